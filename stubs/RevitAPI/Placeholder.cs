@@ -1,0 +1,4 @@
+// Stand-in for Autodesk's Revit API (RevitAPI.dll and RevitAPIUI.dll): see README.
+namespace Autodesk.Revit.DB
+{
+}

@@ -1,0 +1,13 @@
+using Xunit;
+
+namespace EvviLin.Tests
+{
+    public class UpdaterProgramTests
+    {
+        [Fact]
+        public void Placeholder()
+        {
+            Assert.True(true);
+        }
+    }
+}
