@@ -131,7 +131,7 @@ namespace BELRAVEL.Updater
                 // The 5-second timeout gives this process time to exit before the setup opens. The
                 // empty quoted string is the window title for start, so the quoted installer path
                 // is not taken as the title.
-                string delayedLauncher = "timeout /T 5 /NOBREAK >NUL 2>&1 & start \"\" \"%SCE_INSTALLER_PATH%\"";
+                string delayedLauncher = "timeout /T 5 /NOBREAK >NUL 2>&1 & start \"\" \"%BELRAVEL_INSTALLER_PATH%\"";
                 if (silent)
                 {
                     // These switches are passed to the installer only in silent mode.

@@ -1,13 +1,95 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Security.Cryptography;
 using Xunit;
 
 namespace EvviLin.Tests
 {
-    public class UpdaterProgramTests
+    [CollectionDefinition("Updater", DisableParallelization = true)]
+    public class UpdaterCollection
     {
-        [Fact]
-        public void Placeholder()
+    }
+
+    // Main runs by reflection (it is private). Under Mono, LocalApplicationData follows XDG_DATA_HOME,
+    // so the updater's log goes to a temp folder; the collection runs alone because that variable is process-wide.
+    [Collection("Updater")]
+    public class UpdaterProgramTests : IDisposable
+    {
+        private const string HashErrado = "0000000000000000000000000000000000000000000000000000000000000000";
+        private readonly string _pasta = Path.Combine(Path.GetTempPath(), "updater-tests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _xdgAnterior = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        private readonly string _instalador;
+
+        public UpdaterProgramTests()
         {
-            Assert.True(true);
+            Directory.CreateDirectory(_pasta);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _pasta);
+            _instalador = Path.Combine(_pasta, "Setup.exe");
+            File.WriteAllText(_instalador, "instalador de teste");
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdgAnterior);
+            Directory.Delete(_pasta, true);
+        }
+
+        private static int Executar(params string[] args)
+        {
+            MethodInfo main = Assembly.Load("BELRAVEL.Updater").GetType("BELRAVEL.Updater.Program")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            return (int)main.Invoke(null, new object[] { args });
+        }
+
+        private string Log()
+        {
+            return File.ReadAllText(Path.Combine(_pasta, "BELRAVEL Electric Tools", "Updates", "BELRAVEL.Updater.log"));
+        }
+
+        private static string Sha256(string path)
+        {
+            using (SHA256 sha = SHA256.Create())
+            using (FileStream stream = File.OpenRead(path))
+            {
+                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", String.Empty);
+            }
+        }
+
+        [Fact]
+        public void InstaladorValidoChegaAoAgendamentoPeloCmd()
+        {
+            // Under Mono there is no cmd.exe, so the scheduling step itself refuses with the validation code.
+            Environment.SetEnvironmentVariable("ComSpec", null);
+            int codigo = Executar("--silent", "--installer", _instalador, "--sha256", Sha256(_instalador), "--version", "3.0.0");
+
+            Assert.Equal(10, codigo);
+            Assert.Contains("Agendando instalador após o encerramento do BELRAVEL.Updater: " + _instalador + " [silencioso]", Log());
+            Assert.Contains("cmd.exe não encontrado", Log());
+        }
+
+        [Theory]
+        [InlineData(false, HashErrado, "ERRO: A validação SHA-256 do instalador falhou antes da instalação.")]
+        [InlineData(false, "abc", "ERRO: O SHA-256 esperado é inválido.")]
+        [InlineData(true, HashErrado, "ERRO: O instalador da atualização não foi encontrado.")]
+        public void InstaladorOuHashInvalidoRecusadoComCodigoDeValidacao(bool semInstalador, string sha256, string erro)
+        {
+            int codigo = semInstalador
+                ? Executar("--sha256", sha256, "--version", "3.0.0")
+                : Executar("--installer", _instalador, "--sha256", sha256, "--version", "3.0.0");
+
+            Assert.Equal(10, codigo);
+            Assert.Contains(erro, Log());
+            Assert.DoesNotContain("Agendando instalador", Log());
+        }
+
+        [Fact]
+        public void ArgumentosChaveValorLidosComoEscritos()
+        {
+            Executar("--silent", "--Version", " 2.7.4 ", "--wait-pid", "4321", "--installer");
+
+            Assert.Contains("BELRAVEL Updater iniciado. Versao alvo=2.7.4, PID Revit=4321", Log());
+            Assert.Contains("ERRO: O instalador da atualização não foi encontrado.", Log());
         }
     }
 }

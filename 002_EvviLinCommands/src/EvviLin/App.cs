@@ -511,115 +511,125 @@ namespace EvviLin
             // O nome do ícone de catálogo é "catalogo_eletrodutos_belravel.png".
             // =========================================================
 
-            // Etapa 1: configuração da infraestrutura técnica.
-            DefinirIcone(btnConfigurarBELRAVEL, dllFolder, "catalogo_eletrodutos_belravel.png");
-            // LargeImage is still null only when the first file was missing or failed to load,
-            // because DefinirIcone returns without touching the button then; this falls back to a
-            // shared icon.
-            if (btnConfigurarBELRAVEL != null && btnConfigurarBELRAVEL.LargeImage == null)
+            // Os ícones são opcionais: sem WPF para carregá-los (ou em qualquer falha) os botões
+            // seguem sem imagem e a inicialização continua.
+            try
             {
-                DefinirIcone(btnConfigurarBELRAVEL, dllFolder, "eletroduto_belravel.png");
+                // Etapa 1: configuração da infraestrutura técnica.
+                DefinirIcone(btnConfigurarBELRAVEL, dllFolder, "catalogo_eletrodutos_belravel.png");
+                // LargeImage is still null only when the first file was missing or failed to load,
+                // because DefinirIcone returns without touching the button then; this falls back to a
+                // shared icon.
+                if (btnConfigurarBELRAVEL != null && btnConfigurarBELRAVEL.LargeImage == null)
+                {
+                    DefinirIcone(btnConfigurarBELRAVEL, dllFolder, "eletroduto_belravel.png");
+                }
+
+                // Etapa 2: ambiente e separador.
+                DefinirIcone(btnSepararAmbientesPush, dllFolder, "separador_belravel.png");
+
+                // Etapa 3: planejamento do ambiente.
+                DefinirIcone(btnPlanejarAmbientePush, dllFolder, "planejar_belravel.png");
+
+                // Etapa 4: QDC/Painel.
+                DefinirIcone(btnQdcPush, dllFolder, "qdc_belravel.png");
+
+                // Same fallback rule: a missing qdc_belravel.png leaves the button with the planning
+                // icon instead of none.
+                if (btnQdcPush != null && btnQdcPush.LargeImage == null)
+                {
+                    DefinirIcone(btnQdcPush, dllFolder, "planejar_belravel.png");
+                }
+
+                // Etapa 5: circuitação.
+                DefinirIcone(btnCircuitarAmbientePush, dllFolder, "circuitar_ambiente_belravel.png");
+
+                if (btnCircuitarAmbientePush != null && btnCircuitarAmbientePush.LargeImage == null)
+                {
+                    DefinirIcone(btnCircuitarAmbientePush, dllFolder, "planejar_belravel.png");
+                }
+
+                // Etapa técnica posterior.
+                DefinirIcone(btnAnotacaoPush, dllFolder, "anotação_belravel.png");
+
+                // Etapa técnica posterior.
+                DefinirIcone(btnEletrodutoPush, dllFolder, "eletroduto_belravel.png");
+
+                // Etapa técnica posterior.
+                DefinirIcone(btnEletrocalhasPush, dllFolder, "eletroduto_belravel.png");
+
+                // Passing the null button is harmless because DefinirIcone returns at once for null.
+                DefinirIcone(btnTagsEletrocalhasPush, dllFolder, "anotação_belravel.png");
+
+                // Etapa técnica posterior.
+                DefinirIcone(btnDesvioManualPush, dllFolder, "desvio_manual_belravel.png");
+
+                if (btnDesvioManualPush != null && btnDesvioManualPush.LargeImage == null)
+                {
+                    DefinirIcone(btnDesvioManualPush, dllFolder, "eletroduto_belravel.png");
+                }
+                // Etapa 6: fiação automática.
+                DefinirIcone(btnFiacaoPush, dllFolder, "fiacao_belravel.png");
+
+                // Etapa 7: verificação da fiação nos eletrodutos.
+                DefinirIcone(btnVerificarPush, dllFolder, "verificar_eletrodutos_belravel.png");
+
+                if (btnVerificarPush != null && btnVerificarPush.LargeImage == null)
+                {
+                    DefinirIcone(btnVerificarPush, dllFolder, "eletroduto_belravel.png");
+                }
+
+                // Etapa 8: tabela de quantitativo da fiação.
+                DefinirIcone(btnTabelaFiacaoPush, dllFolder, "tabela_fiacao_belravel.png");
+
+                if (btnTabelaFiacaoPush != null && btnTabelaFiacaoPush.LargeImage == null)
+                {
+                    DefinirIcone(btnTabelaFiacaoPush, dllFolder, "fiacao_belravel.png");
+                }
+
+                // Etapa 9: entrega técnica - diagrama e memorial.
+                DefinirIcone(btnDimensionamentoPush, dllFolder, "dimensionamento_belravel.png");
+
+                // Dimensioning is placed before the delivery buttons in the panel, but its icon is set
+                // here; the order of icon calls has no effect on layout.
+                if (btnDimensionamentoPush != null && btnDimensionamentoPush.LargeImage == null)
+                {
+                    DefinirIcone(btnDimensionamentoPush, dllFolder, "qdc_belravel.png");
+                }
+
+                DefinirIcone(btnDiagramaPushButton, dllFolder, "unifilar_belravel.png");
+
+                DefinirIcone(btnMemorialPush, dllFolder, "memorial_belravel.png");
+
+                if (btnMemorialPush != null && btnMemorialPush.LargeImage == null)
+                {
+                    DefinirIcone(btnMemorialPush, dllFolder, "tabela_fiacao_belravel.png");
+                }
+
+                // Etapa 10: Check Elétrico.
+                DefinirIcone(btnCheckEletricoPushButton, dllFolder, "check_belravel.png");
+
+                // Three check buttons share the same icon file, so replacing it changes all of them.
+                DefinirIcone(btnCheckCircuitacaoPush, dllFolder, "check_belravel.png");
+
+                DefinirIcone(btnDiagnosticoPush, dllFolder, "check_belravel.png");
+
+                // Etapa 11: Dúvidas?
+                DefinirIcone(btnDuvidasPush, dllFolder, "duvidas_belravel.png");
+
+                if (btnDuvidasPush != null && btnDuvidasPush.LargeImage == null)
+                {
+                    DefinirIcone(btnDuvidasPush, dllFolder, "licenca_belravel.png");
+                }
+
+                // Etapa 12: Licença.
+                DefinirIcone(btnLicencaPush, dllFolder, "licenca_belravel.png");
+            }
+            catch
+            {
+                // Ícone é opcional.
             }
 
-            // Etapa 2: ambiente e separador.
-            DefinirIcone(btnSepararAmbientesPush, dllFolder, "separador_belravel.png");
-
-            // Etapa 3: planejamento do ambiente.
-            DefinirIcone(btnPlanejarAmbientePush, dllFolder, "planejar_belravel.png");
-
-            // Etapa 4: QDC/Painel.
-            DefinirIcone(btnQdcPush, dllFolder, "qdc_belravel.png");
-
-            // Same fallback rule: a missing qdc_belravel.png leaves the button with the planning
-            // icon instead of none.
-            if (btnQdcPush != null && btnQdcPush.LargeImage == null)
-            {
-                DefinirIcone(btnQdcPush, dllFolder, "planejar_belravel.png");
-            }
-
-            // Etapa 5: circuitação.
-            DefinirIcone(btnCircuitarAmbientePush, dllFolder, "circuitar_ambiente_belravel.png");
-
-            if (btnCircuitarAmbientePush != null && btnCircuitarAmbientePush.LargeImage == null)
-            {
-                DefinirIcone(btnCircuitarAmbientePush, dllFolder, "planejar_belravel.png");
-            }
-
-            // Etapa técnica posterior.
-            DefinirIcone(btnAnotacaoPush, dllFolder, "anotação_belravel.png");
-
-            // Etapa técnica posterior.
-            DefinirIcone(btnEletrodutoPush, dllFolder, "eletroduto_belravel.png");
-
-            // Etapa técnica posterior.
-            DefinirIcone(btnEletrocalhasPush, dllFolder, "eletroduto_belravel.png");
-
-            // Passing the null button is harmless because DefinirIcone returns at once for null.
-            DefinirIcone(btnTagsEletrocalhasPush, dllFolder, "anotação_belravel.png");
-
-            // Etapa técnica posterior.
-            DefinirIcone(btnDesvioManualPush, dllFolder, "desvio_manual_belravel.png");
-
-            if (btnDesvioManualPush != null && btnDesvioManualPush.LargeImage == null)
-            {
-                DefinirIcone(btnDesvioManualPush, dllFolder, "eletroduto_belravel.png");
-            }
-            // Etapa 6: fiação automática.
-            DefinirIcone(btnFiacaoPush, dllFolder, "fiacao_belravel.png");
-
-            // Etapa 7: verificação da fiação nos eletrodutos.
-            DefinirIcone(btnVerificarPush, dllFolder, "verificar_eletrodutos_belravel.png");
-
-            if (btnVerificarPush != null && btnVerificarPush.LargeImage == null)
-            {
-                DefinirIcone(btnVerificarPush, dllFolder, "eletroduto_belravel.png");
-            }
-
-            // Etapa 8: tabela de quantitativo da fiação.
-            DefinirIcone(btnTabelaFiacaoPush, dllFolder, "tabela_fiacao_belravel.png");
-
-            if (btnTabelaFiacaoPush != null && btnTabelaFiacaoPush.LargeImage == null)
-            {
-                DefinirIcone(btnTabelaFiacaoPush, dllFolder, "fiacao_belravel.png");
-            }
-
-            // Etapa 9: entrega técnica - diagrama e memorial.
-            DefinirIcone(btnDimensionamentoPush, dllFolder, "dimensionamento_belravel.png");
-
-            // Dimensioning is placed before the delivery buttons in the panel, but its icon is set
-            // here; the order of icon calls has no effect on layout.
-            if (btnDimensionamentoPush != null && btnDimensionamentoPush.LargeImage == null)
-            {
-                DefinirIcone(btnDimensionamentoPush, dllFolder, "qdc_belravel.png");
-            }
-
-            DefinirIcone(btnDiagramaPushButton, dllFolder, "unifilar_belravel.png");
-
-            DefinirIcone(btnMemorialPush, dllFolder, "memorial_belravel.png");
-
-            if (btnMemorialPush != null && btnMemorialPush.LargeImage == null)
-            {
-                DefinirIcone(btnMemorialPush, dllFolder, "tabela_fiacao_belravel.png");
-            }
-
-            // Etapa 10: Check Elétrico.
-            DefinirIcone(btnCheckEletricoPushButton, dllFolder, "check_belravel.png");
-
-            // Three check buttons share the same icon file, so replacing it changes all of them.
-            DefinirIcone(btnCheckCircuitacaoPush, dllFolder, "check_belravel.png");
-
-            DefinirIcone(btnDiagnosticoPush, dllFolder, "check_belravel.png");
-
-            // Etapa 11: Dúvidas?
-            DefinirIcone(btnDuvidasPush, dllFolder, "duvidas_belravel.png");
-
-            if (btnDuvidasPush != null && btnDuvidasPush.LargeImage == null)
-            {
-                DefinirIcone(btnDuvidasPush, dllFolder, "licenca_belravel.png");
-            }
-
-            // Etapa 12: Licença.
-            DefinirIcone(btnLicencaPush, dllFolder, "licenca_belravel.png");
             // Inicializa a checagem de atualização.
             try
             {

@@ -21,8 +21,8 @@ namespace EvviLin.Licensing
             "KZ6aY5hoY841o+2up4tvw31wUnP704VBamGT</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         /// <summary>
-        /// Enforce turns on both RemoteManagementEnabled and RemoteEnforcementEnabled; Off disables
-        /// both.
+        /// Enforce turns on both RemoteManagementEnabled and RemoteEnforcementEnabled; Disabled
+        /// disables both.
         /// </summary>
         public static readonly RemoteManagementMode RemoteMode = RemoteManagementMode.Enforce;
         public static readonly System.TimeSpan RemoteCheckInterval = System.TimeSpan.FromHours(24);
@@ -40,7 +40,7 @@ namespace EvviLin.Licensing
 
         public static bool RemoteManagementEnabled
         {
-            get { return RemoteMode != RemoteManagementMode.Off; }
+            get { return RemoteMode != RemoteManagementMode.Disabled; }
         }
 
         public static bool RemoteEnforcementEnabled
