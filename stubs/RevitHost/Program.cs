@@ -67,6 +67,12 @@ namespace RevitHost
                 codigo = ExecutarBotao(uiControlada, args[0], args[1]);
             }
 
+            // Revit keeps raising Idling; a second one, after the background check had time to answer,
+            // lets the add-in show what it found.
+            System.Threading.Thread.Sleep(3000);
+            Console.WriteLine("Idling: disparado de novo");
+            uiControlada.RaiseIdling();
+
             Console.WriteLine("OnShutdown: " + Chamar(() => aplicacao.OnShutdown(uiControlada)));
             return codigo;
         }
