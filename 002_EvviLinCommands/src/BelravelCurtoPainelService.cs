@@ -507,13 +507,14 @@ namespace EvviLin.Commands
         }
 
 
-        private static void LerConfiguracaoProtecao(Document doc, BelravelCurtoCircuitoItem item)
+        internal static void LerConfiguracaoProtecao(Document doc, BelravelCurtoCircuitoItem item)
         {
             if (doc == null || item == null || item.CircuitoId == null || item.CircuitoId == ElementId.InvalidElementId) return;
             try
             {
-                var schema = Schema.Lookup(SchemaGuid);
-                var field = schema?.GetField(FieldName);
+                // The protection record lives on the circuit, under the circuit short-circuit schema.
+                var schema = Schema.Lookup(BelravelCurtoCircuitoService.SchemaGuid);
+                var field = schema?.GetField(BelravelCurtoCircuitoService.FieldName);
                 var c = doc.GetElement(item.CircuitoId);
                 if (schema == null || field == null || c == null) return;
                 var entity = c.GetEntity(schema);

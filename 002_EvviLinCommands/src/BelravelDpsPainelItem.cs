@@ -9,7 +9,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.Catalogs;
 
 namespace EvviLin.Commands
 {

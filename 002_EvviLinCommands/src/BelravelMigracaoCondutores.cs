@@ -102,7 +102,7 @@ namespace EvviLin.Commands
                 doc.Application.SharedParametersFilename=temporario;
                 DefinitionFile defs=doc.Application.OpenSharedParameterFile();
                 if(defs==null) throw new InvalidOperationException("Não foi possível abrir arquivo temporário de definições.");
-                DefinitionGroup dg=defs.Groups["BELRAVEL_Teste_V8"]??defs.Groups.Create("BELRAVEL_Teste_V8");
+                DefinitionGroup dg=defs.Groups.get_Item("BELRAVEL_Teste_V8")??defs.Groups.Create("BELRAVEL_Teste_V8");
 
                 var criadas=new Dictionary<string,ExternalDefinition>(StringComparer.OrdinalIgnoreCase);
                 var parametros=new FilteredElementCollector(doc).OfClass(typeof(ParameterElement)).Cast<ParameterElement>().ToList();

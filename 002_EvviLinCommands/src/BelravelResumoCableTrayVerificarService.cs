@@ -68,7 +68,7 @@ namespace EvviLin.Commands
         {
             try
             {
-                Category cat = doc.Settings.Categories[BuiltInCategory.OST_CableTray];
+                Category cat = doc.Settings.Categories.get_Item(BuiltInCategory.OST_CableTray);
                 if (cat == null) return false;
                 DefinitionBindingMapIterator it = doc.ParameterBindings.ForwardIterator();
                 it.Reset();
@@ -96,7 +96,7 @@ namespace EvviLin.Commands
             {
                 if (doc == null) return;
                 Autodesk.Revit.ApplicationServices.Application app = doc.Application;
-                Category cat = doc.Settings.Categories[BuiltInCategory.OST_CableTray];
+                Category cat = doc.Settings.Categories.get_Item(BuiltInCategory.OST_CableTray);
                 if (cat == null) return;
 
                 List<Tuple<Definition, ElementBinding>> alterar = new List<Tuple<Definition, ElementBinding>>();
@@ -168,7 +168,7 @@ namespace EvviLin.Commands
             {
                 if (doc == null) return;
                 Autodesk.Revit.ApplicationServices.Application app = doc.Application;
-                Category cat = doc.Settings.Categories[BuiltInCategory.OST_CableTray];
+                Category cat = doc.Settings.Categories.get_Item(BuiltInCategory.OST_CableTray);
                 if (cat == null || !cat.AllowsBoundParameters) return;
 
                 MoverParametrosResumoParaDados(doc);
@@ -191,12 +191,12 @@ namespace EvviLin.Commands
                     DefinitionFile file = app.OpenSharedParameterFile();
                     if (file == null) return;
 
-                    DefinitionGroup grupo = file.Groups["BELRAVEL Electric Tools - Resumo Eletrocalha"] ?? file.Groups.Create("BELRAVEL Electric Tools - Resumo Eletrocalha");
+                    DefinitionGroup grupo = file.Groups.get_Item("BELRAVEL Electric Tools - Resumo Eletrocalha") ?? file.Groups.Create("BELRAVEL Electric Tools - Resumo Eletrocalha");
                     foreach (string nome in criar)
                     {
                         try
                         {
-                            Definition def = grupo.Definitions[nome];
+                            Definition def = grupo.Definitions.get_Item(nome);
                             if (def == null)
                             {
                                 ExternalDefinitionCreationOptions opt = new ExternalDefinitionCreationOptions(nome, SpecTypeId.String.Text);

@@ -1,5 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
+using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 
@@ -347,7 +350,7 @@ internal static class BelravelSelectividadeService
         var protecoesCriadas = new List<BelravelCurtoCircuitoItem>();
         // Root panels with no feeders are skipped. Nothing downstream could be coordinated against
         // them.
-        foreach (var (chave, painelRaiz) in paineisRaizPorPainel)
+        foreach (var (chave, painelRaiz) in paineisRaizPorPainel.Select(x => (x.Key, x.Value)))
         {
             var alimentadoresDoPainel = listaAlimentadores
                 .Where(x => Normalizar(x.Painel) == chave)
@@ -443,7 +446,7 @@ internal static class BelravelSelectividadeService
     /// Example: 95 A gives 100 A. A current above 1600 A, where FirstOrDefault returns 0, falls
     /// back to the largest rating, 1600 A.
     /// </summary>
-    private static double SugerirDisjuntorComercial(double correnteA)
+    internal static double SugerirDisjuntorComercial(double correnteA)
     {
         double[] catalogo = [2, 4, 6, 10, 16, 20, 25, 32, 40, 50, 63, 80, 100, 125, 160, 200, 250, 315, 400, 500, 630, 800, 1000, 1250, 1600];
         var selecionado = catalogo.FirstOrDefault(x => x + 0.0001 >= correnteA);

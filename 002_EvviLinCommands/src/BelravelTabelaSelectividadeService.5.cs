@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using EvviLin.Ui;
 
 namespace EvviLin.Commands
 {
@@ -64,7 +63,7 @@ namespace EvviLin.Commands
             // A UTF-8 BOM is written on export; import reads UTF-8 and drops a leading BOM.
             File.WriteAllLines(caminho, linhas, new UTF8Encoding(true));
         }
-        private static List<string> Split(string linha)
+        internal static List<string> Split(string linha)
         {
             var o = new List<string>(); var b = new StringBuilder(); bool q = false;
             for (int i = 0; i < (linha ?? "").Length; i++)
@@ -90,21 +89,21 @@ namespace EvviLin.Commands
         /// Uppercases, decomposes accents and keeps only letters and digits, so "Página PDF"
         /// becomes PAGINAPDF; blank input gives an empty key.
         /// </summary>
-        private static string N(string? v) => string.IsNullOrWhiteSpace(v) ? "" : new string(v!.ToUpperInvariant().Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c)).ToArray());
-        private static string Enc(string? v) => Convert.ToBase64String(Encoding.UTF8.GetBytes(v ?? ""));
-        private static string Dec(string? v) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(v ?? "")); } catch { return ""; } }
-        private static double Dbl(string? v) { return double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0; }
+        internal static string N(string? v) => string.IsNullOrWhiteSpace(v) ? "" : new string(v!.ToUpperInvariant().Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c)).ToArray());
+        internal static string Enc(string? v) => Convert.ToBase64String(Encoding.UTF8.GetBytes(v ?? ""));
+        internal static string Dec(string? v) { try { return Encoding.UTF8.GetString(Convert.FromBase64String(v ?? "")); } catch { return ""; } }
+        internal static double Dbl(string? v) { return double.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0; }
         private static int Int(string? v) { return int.TryParse(v, NumberStyles.Any, CultureInfo.InvariantCulture, out var i) ? i : 0; }
         /// <summary>
         /// Accepts a comma decimal by turning it into a dot, so "2,5" reads as 2.5; unparsable or
         /// blank text gives 0.
         /// </summary>
-        private static double DL(string? v) => double.TryParse((v ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
+        internal static double DL(string? v) => double.TryParse((v ?? "").Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out var d) ? d : 0;
         private static int IL(string? v) => int.TryParse((v ?? "").Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out var i) ? i : 0;
         /// <summary>
         /// The first argument wins unless it is blank, which lets newer column names take priority
         /// over older ones.
         /// </summary>
-        private static string Primeiro(string? a, string? b) => !string.IsNullOrWhiteSpace(a) ? a! : b ?? "";
+        internal static string Primeiro(string? a, string? b) => !string.IsNullOrWhiteSpace(a) ? a! : b ?? "";
     }
 }

@@ -122,7 +122,7 @@ namespace EvviLin.Commands
         // ============================================================
         // CONSULTA AUTOMÁTICA DAS TABELAS DO PROJETISTA
         // ============================================================
-        private static double TensaoReferenciaTabela(double tensaoCircuitoV)
+        internal static double TensaoReferenciaTabela(double tensaoCircuitoV)
         {
             // Used only to rank candidates. Below 150 V the circuit voltage is kept as is; up to
             // 250 V it maps to 230; from 300 to 440 V it maps to 400. Voltages between 250 and 300
@@ -133,7 +133,7 @@ namespace EvviLin.Commands
             if (tensaoCircuitoV >= 300.0 && tensaoCircuitoV <= 440.0) return 400.0;
             return tensaoCircuitoV;
         }
-        private static bool TensaoTabelaCompativel(double tensaoTabelaV, double tensaoCircuitoV)
+        internal static bool TensaoTabelaCompativel(double tensaoTabelaV, double tensaoCircuitoV)
         {
             // A table or circuit with no voltage (0 or less) matches any voltage.
             if (tensaoTabelaV <= 0 || tensaoCircuitoV <= 0) return true;

@@ -67,66 +67,6 @@ namespace EvviLin.Commands
         }
     }
 
-    internal class GraphBuildResult
-    {
-        public int EdgeCount { get; set; }
-
-        /// <summary>
-        /// Counts panels that have attached nodes, not the total number of nodes across them.
-        /// </summary>
-        public int PanelAttachmentCount => PanelNodes.Count;
-
-        /// <summary>
-        /// Node keys match without regard to case, in both the node and adjacency maps.
-        /// </summary>
-        public Dictionary<string, NodeInfo> Nodes { get; } =
-            new Dictionary<string, NodeInfo>(StringComparer.OrdinalIgnoreCase);
-
-        public Dictionary<string, List<AdjEdge>> Adjacency { get; } =
-            new Dictionary<string, List<AdjEdge>>(StringComparer.OrdinalIgnoreCase);
-
-        /// <summary>
-        /// Maps an element id to the graph node keys its connectors produced.
-        /// </summary>
-        public Dictionary<long, List<string>> ElementNodes { get; } = new Dictionary<long, List<string>>();
-
-        public Dictionary<long, Element> Elements { get; } = new Dictionary<long, Element>();
-
-        public Dictionary<long, List<string>> PanelNodes { get; } = new Dictionary<long, List<string>>();
-
-        public List<TerminalAttachment> Terminals { get; } = new List<TerminalAttachment>();
-    }
-
-    internal class NodeInfo
-    {
-        public string Key { get; set; } = "";
-        public XYZ Position { get; set; } = XYZ.Zero;
-    }
-
-    internal class AdjEdge
-    {
-        public long OwnerElementId { get; set; }
-        public string ToNode { get; set; } = "";
-    }
-
-    internal class TerminalAttachment
-    {
-        public long TerminalId { get; set; }
-        public long PanelElementId { get; set; }
-        public bool IsLighting { get; set; }
-        public bool IsControlDevice { get; set; }
-        public bool IsParallelControl { get; set; }
-        public string Label { get; set; } = "";
-        public string BaseCircuit { get; set; } = "";
-        public string CommandSuffix { get; set; } = "";
-        public string PanelName { get; set; } = "";
-        public List<string> NodeKeys { get; set; } = new List<string>();
-        public string DeviceName { get; set; } = "";
-        public string CableSize { get; set; } = "";
-        public string GroundCableSize { get; set; } = "";
-        public string DistributionSystem { get; set; } = "";
-    }
-
     internal class PathSearchResult
     {
         public bool Found { get; set; }

@@ -1,4 +1,3 @@
-using EvviLin.Utils;
 using Autodesk.Revit.UI;
 
 namespace EvviLin.Commands

@@ -209,7 +209,7 @@ namespace Autodesk.Revit.UI
         {
         }
 
-        /// <summary>Nothing is drawn here: the ids are only checked.</summary>
+        /// <summary>Nothing is drawn here: the ids are only checked against the document.</summary>
         public void ShowElements(ElementId elementId)
         {
             if (elementId == null)
@@ -230,6 +230,11 @@ namespace Autodesk.Revit.UI
             if (elementIds.Count == 0)
             {
                 throw new ArgumentException("The collection is empty.", nameof(elementIds));
+            }
+
+            if (elementIds.Any(id => id == null || Document.GetElement(id) == null))
+            {
+                throw new ArgumentException("One or more elements do not exist in the document.", nameof(elementIds));
             }
         }
     }

@@ -13,7 +13,7 @@
 // }
 // Every element: "id" (its ElementId), "class" (Level, ViewPlan, ViewDrafting, ViewFamilyType, Family, FamilySymbol,
 // FamilyInstance, ElementType, ConduitType, TextNoteType, Conduit, CableTray, Space, ElectricalSystem,
-// PanelScheduleView, Wall, TextNote, Phase, DataStorage, RevitLinkInstance), "name", "category" (a BuiltInCategory
+// PanelScheduleView, ParameterFilterElement, Wall, TextNote, Phase, DataStorage, RevitLinkInstance), "name", "category" (a BuiltInCategory
 // name such as "OST_ElectricalFixtures"; instances and curves take their type's when absent), "level" (id), "type" (id),
 // "point" [x,y,z] or "curve" [[x,y,z],[x,y,z]] (its location), "rotation" (degrees about Z), "host", "superComponent",
 // "ownerView" (ids), "bbox" { "min": [..], "max": [..] }, and "parameters": a list of
@@ -30,7 +30,7 @@
 // "boundary" [[x,y],...]; ElectricalSystem "panel", "members" (ids), "slot", "poles", "circuitType" (Circuit, Spare,
 // Space); PanelScheduleView "panel", "slots", "template", "columns" [ { "header": "CIRCUITO", "value": "CircuitNumber|
 // PhaseLabel|Poles|CircuitType|<parameter name>" } ]; RevitLinkInstance "path" (a model file, beside this one),
-// "point"; Wall "curve".
+// "point"; Wall "curve"; ParameterFilterElement "rules" [ { "parameter": <id or built-in name>, "equals": "text" } ], "or".
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -48,7 +48,15 @@ namespace Autodesk.Revit.DB
 
         internal static Document Abrir(Autodesk.Revit.ApplicationServices.Application app, string caminho)
         {
-            JObject raiz = JObject.Parse(File.ReadAllText(caminho));
+            JObject raiz;
+            try
+            {
+                raiz = JObject.Parse(File.ReadAllText(caminho));
+            }
+            catch (Newtonsoft.Json.JsonException ex)
+            {
+                throw new Autodesk.Revit.Exceptions.FileLoadException("This stand-in of Revit opens only its JSON model files: " + caminho, ex);
+            }
             var doc = new Document(app, Path.GetFullPath(caminho));
             doc.Carregando = true;
             try
@@ -190,6 +198,15 @@ namespace Autodesk.Revit.DB
                     if (j["circuitType"] != null) es.CircuitType = (CircuitType)Enum.Parse(typeof(CircuitType), (string)j["circuitType"]);
                     foreach (JToken t in (JArray)j["members"] ?? new JArray()) es.Membros.Add(Id(t));
                     return es;
+                case "ParameterFilterElement":
+                    var regras = new List<ElementFilter>();
+                    foreach (JObject r in (JArray)j["rules"] ?? new JArray())
+                    {
+                        ElementId param = r["parameter"].Type == JTokenType.String
+                            ? new ElementId((BuiltInParameter)Enum.Parse(typeof(BuiltInParameter), (string)r["parameter"])) : Id(r["parameter"]);
+                        regras.Add(new ElementParameterFilter(new List<FilterRule> { new RegraTextoIgual(param, (string)r["equals"]) }));
+                    }
+                    return new ParameterFilterElement { Filtro = (bool?)j["or"] ?? false ? (ElementFilter)new LogicalOrFilter(regras) : new LogicalAndFilter(regras) };
                 case "Wall": return new Wall();
                 case "TextNote": return new TextNote();
                 case "Phase": return new Phase();

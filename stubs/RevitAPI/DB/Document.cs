@@ -163,7 +163,7 @@ namespace Autodesk.Revit.DB
         {
             family = null;
             if (!System.IO.File.Exists(filename)) return false;
-            throw new InvalidOperationException("This stand-in of Revit cannot read family files (" + filename + ").");
+            throw new Autodesk.Revit.Exceptions.FileLoadException("This stand-in of Revit cannot read family files (" + filename + ").");
         }
     }
 }

@@ -220,12 +220,13 @@ namespace Autodesk.Revit.DB.Electrical
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEA_PARAM, () => ApparentLoadPhaseA);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEB_PARAM, () => ApparentLoadPhaseB);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEC_PARAM, () => ApparentLoadPhaseC);
+            // as in Revit, only a spare or a space takes its number of poles from the user
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, () => PolesNumber, v =>
             {
                 int? antigos = PolosDeclarados;
                 Alterar(() => PolosDeclarados = antigos);
                 PolosDeclarados = (int)v;
-            });
+            }).SomenteLeituraQuando = () => CircuitType == CircuitType.Circuit;
         }
 
         internal override bool DependeDe(Element outro) { return false; }

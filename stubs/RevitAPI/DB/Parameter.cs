@@ -52,7 +52,8 @@ namespace Autodesk.Revit.DB
 
         public Definition Definition { get; private set; }
         public StorageType StorageType { get; private set; }
-        public bool IsReadOnly { get { return SomenteLeitura || (Calculo != null && AoDefinir == null); } }
+        internal Func<bool> SomenteLeituraQuando { get; set; }
+        public bool IsReadOnly { get { return SomenteLeitura || (Calculo != null && AoDefinir == null) || (SomenteLeituraQuando != null && SomenteLeituraQuando()); } }
 
         private InternalDefinition Interna { get { return (InternalDefinition)Definition; } }
 

@@ -10,6 +10,19 @@ namespace Autodesk.Revit.DB
     {
         internal View() { }
 
+        /// <summary>As in Revit, two views of one kind can't share a name.</summary>
+        public override string Name
+        {
+            get { return base.Name; }
+            set
+            {
+                if (string.IsNullOrWhiteSpace(value)) throw new ArgumentException("The name of a view can't be empty.", "value");
+                if (Document != null && Document.TodosElementos().OfType<View>().Any(v => v != this && v.GetType() == GetType() && v.Name == value))
+                    throw new ArgumentException("The name \"" + value + "\" is already in use by another view.", "value");
+                base.Name = value;
+            }
+        }
+
         public Level GenLevel { get { return Document != null ? Document.GetElement(NivelGeradorId) as Level : null; } }
         internal ElementId NivelGeradorId { get; set; } = ElementId.InvalidElementId;
         public bool IsTemplate { get; internal set; }
@@ -120,7 +133,11 @@ namespace Autodesk.Revit.DB
         {
             Category c = Category.GetCategory(document, categoryId);
             if (c == null) throw new ArgumentException("The category cannot be scheduled.", "categoryId");
-            var vs = new ViewSchedule { Name = c.Name };
+            int n = 0;
+            string nome;
+            do nome = c.Name + " Schedule" + (n++ == 0 ? string.Empty : " " + n.ToString(CultureInfo.InvariantCulture));
+            while (document.TodosElementos().OfType<ViewSchedule>().Any(v => v.Name == nome));
+            var vs = new ViewSchedule { Name = nome };
             vs.Definition = new ScheduleDefinition(vs, categoryId);
             return (ViewSchedule)document.Adicionar(vs);
         }
@@ -335,7 +352,8 @@ namespace Autodesk.Revit.DB.Electrical
             if (secao == SectionType.Header)
             {
                 FamilyInstance painel = Document.GetElement(PainelId) as FamilyInstance;
-                linhas.Add(new List<string> { painel != null ? painel.Name : string.Empty });
+                Parameter nome = painel != null ? painel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME) : null;
+                linhas.Add(new List<string> { nome != null && nome.HasValue ? nome.AsString() : (painel != null ? painel.Name : string.Empty) });
             }
             if (secao != SectionType.Body) return linhas;
             linhas.Add(Colunas.Select(c => c.Key).ToList());
