@@ -28,7 +28,7 @@ using WpfRect = System.Windows.Rect;
 using WpfSize = System.Windows.Size;
 using Path = System.IO.Path;
 using ProcessStartInfo = System.Diagnostics.ProcessStartInfo;
-using RevitSpace = Autodesk.Revit.DB.Space;
+using RevitSpace = Autodesk.Revit.DB.Mechanical.Space;
 using ComboBox = System.Windows.Controls.ComboBox;
 using TextBox = System.Windows.Controls.TextBox;
 
@@ -215,7 +215,7 @@ namespace EvviLin.Commands
         /// Tries each name in order and returns the first usable value, checking the instance first
         /// and then its type. Returns 0 when nothing is found or any exception occurs.
         /// </summary>
-        private static double LerNumeroParametroCheck(Element elemento, IEnumerable<string> nomes)
+        private static double LerNumeroParametroCheck(Element elemento, params IEnumerable<string> nomes)
         {
             try
             {
@@ -275,7 +275,7 @@ namespace EvviLin.Commands
             return valor.ToString("0.###", CultureInfo.CurrentCulture);
         }
 
-        private class CheckCircuitacaoResultado
+        internal class CheckCircuitacaoResultado
         {
             public int TotalCircuitos { get; set; }
             public int TotalPaineis { get; set; }

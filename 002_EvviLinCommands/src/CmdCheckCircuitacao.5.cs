@@ -866,7 +866,7 @@ namespace EvviLin.Commands
         /// whose name contains one of the names, case-insensitively, so "Panel" also matches "Panel
         /// Schedule" and similar. Placeholder values are skipped in both passes.
         /// </summary>
-        private static string ObterPrimeiroParametroPreenchido(Element e, IEnumerable<string> nomes)
+        private static string ObterPrimeiroParametroPreenchido(Element e, params IEnumerable<string> nomes)
         {
             try
             {

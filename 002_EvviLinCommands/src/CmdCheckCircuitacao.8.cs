@@ -374,14 +374,6 @@ namespace EvviLin.Commands
                             continue;
                         }
 
-                        // Elements without a command ID are discarded before the costlier
-                        // search-text build.
-                        string comando = ObterIdComando(e);
-                        if (string.IsNullOrWhiteSpace(comando))
-                        {
-                            continue;
-                        }
-
                         // The match runs on accent-folded text built from the name, type name,
                         // type parameter values and instance parameter names and values. So a word
                         // like "control" in any parameter name qualifies the element, not only its

@@ -11,8 +11,6 @@ using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.Services;
-using EvviLin.Utils;
 namespace EvviLin.Commands
 {
     public partial class CmdCheckCircuitacao : IExternalCommand

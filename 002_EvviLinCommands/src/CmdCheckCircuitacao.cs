@@ -195,7 +195,7 @@ namespace EvviLin.Commands
         /// normalization runs before scoring, so removed alerts never affect the totals or the
         /// score. Progress values rise from 14 to 92, and Execute adds 96 and 100 afterwards.
         /// </summary>
-        private static CheckCircuitacaoResultado ExecutarVerificacoes(Document doc, Action<double, string, string> progresso)
+        internal static CheckCircuitacaoResultado ExecutarVerificacoes(Document doc, Action<double, string, string> progresso)
         {
             CheckCircuitacaoResultado resultado = new CheckCircuitacaoResultado();
 

@@ -746,7 +746,7 @@ namespace EvviLin.Commands
         /// found that is a Double or an Integer ends the search, even when its value is 0. Text
         /// parameters without a positive number move on to the next name.
         /// </summary>
-        private static double LerNumeroParametroCheck(Element elemento, IEnumerable<string> nomes)
+        private static double LerNumeroParametroCheck(Element elemento, params IEnumerable<string> nomes)
         {
             try
             {

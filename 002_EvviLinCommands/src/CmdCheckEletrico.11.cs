@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using EvviLin.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,7 +87,7 @@ namespace EvviLin.Commands
             public double CascataCapacidadeCombinadaKa { get; set; }
         }
 
-        private class CheckEletricoResultado
+        internal class CheckEletricoResultado
         {
             public int TotalCircuitos { get; set; }
             public int TotalPaineis { get; set; }

@@ -11,7 +11,6 @@ using Autodesk.Revit.UI;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdCheckEletrico : IExternalCommand
     {
         /// <summary>

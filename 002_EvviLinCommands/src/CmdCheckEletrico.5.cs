@@ -520,7 +520,7 @@ namespace EvviLin.Commands
         /// case-insensitive substring match over all parameters used, which can pick up unrelated
         /// parameters whose names contain a short target such as "QDC".
         /// </summary>
-        private static string ObterPrimeiroParametroPreenchido(Element e, IEnumerable<string> nomes)
+        private static string ObterPrimeiroParametroPreenchido(Element e, params IEnumerable<string> nomes)
         {
             try
             {

@@ -13,12 +13,10 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.UI;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdCheckEletrico : IExternalCommand
     {
         private static void VerificarPaineisSemNome(Document doc, CheckEletricoResultado resultado)

@@ -149,7 +149,7 @@ namespace EvviLin.Commands
             finally { CmdDiagnosticoRegressao.EndModuleDiagnostic(__belravelDiag); }
 }
 
-        private static CheckEletricoResultado ExecutarVerificacoes(Document doc, Action<double, string, string> progresso)
+        internal static CheckEletricoResultado ExecutarVerificacoes(Document doc, Action<double, string, string> progresso)
         {
             var resultado = new CheckEletricoResultado();
 

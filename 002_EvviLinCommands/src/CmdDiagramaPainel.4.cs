@@ -106,7 +106,7 @@ namespace EvviLin.Commands
 
             try
             {
-                string value = FormatNumber(residualMa, 0);
+                string value = FormatNumber(residualMa, 0, "");
                 bool ok = SetFirstWritableParameter(e, value,
                     "Sensibilidade do IDR Principal",
                     "Sensibilidade IDR Principal",
@@ -947,7 +947,7 @@ namespace EvviLin.Commands
                     continue;
                 }
 
-                string phaseText = NormalizePhaseText(circuito.Phases);
+                string phaseText = NormalizePhaseValue(circuito.Phases) ?? string.Empty;
                 int poles = GetPoleCountFromPhases(circuito.Phases, circuito.CircuitNumber);
 
                 bool hasA = phaseText.Contains("A");

@@ -12,7 +12,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using EvviLin.Coordenacao;
 
 namespace EvviLin.Commands
 {
@@ -108,7 +107,8 @@ namespace EvviLin.Commands
         private bool _belravelBatchUpdateDecisionReady;
 
         // Progresso técnico do Gerar BELRAVEL em uma janela separada.
-        private BelravelUnifilarProgressWindow _belravelUnifilarProgressWindow;
+        // Guardada como object: um campo de tipo WPF impede carregar a classe onde não há WPF.
+        private object _belravelUnifilarProgressWindow;
         private System.Threading.Thread _belravelUnifilarProgressThread;
 
         // Compatível com Revit 2024 e 2026: algumas APIs retornam ElementId.Value (Int64),
@@ -209,7 +209,7 @@ namespace EvviLin.Commands
         {
             try
             {
-                BelravelUnifilarProgressWindow win = _belravelUnifilarProgressWindow;
+                BelravelUnifilarProgressWindow win = _belravelUnifilarProgressWindow as BelravelUnifilarProgressWindow;
                 if (win == null)
                     return;
 
@@ -228,7 +228,7 @@ namespace EvviLin.Commands
             System.Threading.Thread threadRef = null;
             try
             {
-                BelravelUnifilarProgressWindow win = _belravelUnifilarProgressWindow;
+                BelravelUnifilarProgressWindow win = _belravelUnifilarProgressWindow as BelravelUnifilarProgressWindow;
                 threadRef = _belravelUnifilarProgressThread;
                 // Fields are cleared before closing so updates that run meanwhile find null and
                 // return instead of touching a closing window.
