@@ -477,7 +477,7 @@ namespace EvviLin.Commands
         {
             bool algumaAnotacaoCriada = false;
 
-            if (estilo == FiacaoEstiloAutomatico.Desativado)
+            if (estilo == FiacaoEstiloAutomatico.Cancelar)
                 return false;
 
             bool usarLeader = estilo == FiacaoEstiloAutomatico.ComLeader;
@@ -515,15 +515,15 @@ namespace EvviLin.Commands
             int totalDadosTecnicosGravados = 0;
 
             List<string[]> falhasAnotacaoVisual = new List<string[]>();
-            Dictionary<string, ConductorSummary> dadosTecnicosCalculados = null;
+            List<string[]> dadosTecnicosCalculados = null;
 
             BelravelProgressUpdate(16, "Eletrodutos encontrados", "Foram encontrados " + portadoresFiacao.Count.ToString() + " portadores de fiação na vista.");
             BelravelProgressUpdate(18, "Gravando dados técnicos", "Calculando condutores dos eletrodutos antes de criar as anotações.");
 
             Stopwatch swV272DadosTecnicos = Stopwatch.StartNew();
             // Technical data for all carriers is written in one batch before any annotation is
-            // made. dadosTecnicosCalculados is still null at this point, so no precomputed
-            // summaries are passed in.
+            // made. dadosTecnicosCalculados is null, so no diagnostic rows are collected for
+            // this batch.
             totalDadosTecnicosGravados = GravarLevantamentoFiacaoTecnicaEmLote(
                 doc,
                 graph,

@@ -9,7 +9,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.Commands.Fiacao;
 
 namespace EvviLin.Commands
 {
@@ -19,7 +18,7 @@ namespace EvviLin.Commands
         {
             bool criouAlgum = false;
 
-            if (estilo == FiacaoEstiloAutomatico.Nenhum) return false;
+            if (estilo == FiacaoEstiloAutomatico.Cancelar) return false;
 
             bool usarLeaderAutomatico = estilo == FiacaoEstiloAutomatico.ComLeader;
             // Spaces are deduplicated by id, so the same space picked twice is collected only

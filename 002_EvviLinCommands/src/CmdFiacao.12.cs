@@ -26,11 +26,8 @@ using Newtonsoft.Json;
 
 using EvviLin;
 
-using EvviLin.Forms;
 
-using EvviLin.PainelCircuitos;
 
-using EvviLin.Utils;
 
 
 

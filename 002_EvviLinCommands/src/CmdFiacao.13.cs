@@ -16,7 +16,6 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
-using EvviLin.Models;
 
 
 namespace EvviLin.Commands

@@ -3,12 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json;
-using EvviLin.Fiacao.Core;
-using EvviLin.Fiacao.Services;
-using EvviLin.Fiacao.UI;
-using EvviLin.Services;
-using EvviLin.Updates.Service;
-using EvviLin.Updates.Utils;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -47,7 +41,7 @@ namespace EvviLin.Commands
                 // Ids that are zero or negative are excluded, so they can never match a bend id
                 // later.
                 HashSet<long> diretosIds = new HashSet<long>(
-                    diretosVisiveis.Select(e => BelravelIdInt(e.Id)).Where(id => id > 0));
+                    diretosVisiveis.Select(e => (long)BelravelIdInt(e.Id)).Where(id => id > 0));
 
                 HashSet<string> panelNodes = BelravelV194PanelNodes(graph);
 
@@ -77,7 +71,7 @@ namespace EvviLin.Commands
 
                         if (nodesVertical.Count == 0) continue;
 
-                        bool verticalTocaPainel = nodesVertical.Any(BelravelV194IsPanelNode);
+                        bool verticalTocaPainel = nodesVertical.Any(n => panelNodes.Contains(n));
                         bool verticalTemVizinhoDiretoTocandoPainel = false;
 
                         // Besides touching the board directly, a vertical also qualifies when any

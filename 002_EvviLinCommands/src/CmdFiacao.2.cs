@@ -74,7 +74,7 @@ namespace EvviLin.Commands
             try
             {
                 FiacaoOpcaoEscolhida info = EscolherOpcaoFiacaoJanelaUnica();
-                if (info == null || info.Modo == FiacaoModoExecucao.Nenhum)
+                if (info == null || info.Modo == FiacaoModoExecucao.Cancelar)
                     return Result.Cancelled;
 
                 // The tray tags action is delegated entirely and skips the graph, the stage prompt

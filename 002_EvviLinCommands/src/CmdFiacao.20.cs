@@ -10,10 +10,8 @@ using System.Windows.Threading;
 
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.ElectricalAnalysis;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
-using EvviLin.FIACAO;
 
 namespace EvviLin.Commands
 {

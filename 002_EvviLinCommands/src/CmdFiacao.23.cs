@@ -38,7 +38,7 @@ namespace EvviLin.Commands
             try
             {
                 if (doc == null || view == null || graph == null ||
-                    estilo == FiacaoEstiloAutomatico.Nenhum)
+                    estilo == FiacaoEstiloAutomatico.Cancelar)
                     return 0;
 
                 bool usarLeader = estilo == FiacaoEstiloAutomatico.ComLeader;

@@ -500,7 +500,7 @@ namespace EvviLin.Commands
         }
         /// <summary>
         /// Deletes and re-creates the wiring tags of the runs marked by the multi-gang correction
-        /// in this execution. It does nothing when no run was marked or the style is NaoCriar.
+        /// in this execution. It does nothing when no run was marked or the style is Cancelar.
         /// </summary>
         private int BelravelV320RecriarTagsTrechosMultitecla(Document doc,
                                                         View view,
@@ -514,7 +514,7 @@ namespace EvviLin.Commands
                 if (doc == null ||
                     view == null ||
                     graph == null ||
-                    estilo == FiacaoEstiloAutomatico.NaoCriar ||
+                    estilo == FiacaoEstiloAutomatico.Cancelar ||
                     _belravelV320TrechosMultiteclaCorrigidos == null ||
                     _belravelV320TrechosMultiteclaCorrigidos.Count == 0)
                 {

@@ -139,7 +139,7 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Recreates tags only for conduits restored by BelravelV318RestaurarRetornosPreservados,
-        /// so it must run after it in the same run. With style Off, or with an empty set, it does
+        /// so it must run after it in the same run. With style Cancelar, or with an empty set, it does
         /// nothing and returns 0.
         /// </summary>
         private int BelravelV318RecriarTagsTrechosRestaurados(
@@ -152,7 +152,7 @@ namespace EvviLin.Commands
 
             try
             {
-                if (doc == null || view == null || graph == null || estilo == FiacaoEstiloAutomatico.Off)
+                if (doc == null || view == null || graph == null || estilo == FiacaoEstiloAutomatico.Cancelar)
                     return 0;
 
                 if (_belravelV318TrechosRetornoRestaurado == null || _belravelV318TrechosRetornoRestaurado.Count == 0)
@@ -317,7 +317,7 @@ namespace EvviLin.Commands
 
             try
             {
-                if (doc == null || view == null || graph == null || estilo == FiacaoEstiloAutomatico.Off)
+                if (doc == null || view == null || graph == null || estilo == FiacaoEstiloAutomatico.Cancelar)
                     return 0;
 
                 bool criarComLeader = estilo == FiacaoEstiloAutomatico.ComLeader;

@@ -112,12 +112,12 @@ namespace EvviLin.Commands
                 {
                     // Fallback diagnóstico para relatórios sem o parâmetro canónico.  Mantemos os
                     // campos históricos apenas para não perder valores antigos já gravados.
-                    nomeVisual = FirstNonEmptyFiacao(new string[]
+                    nomeVisual = FirstNonEmpty(new string[]
                     {
-                        GetStringParameterFiacao(panelElem, "Panel Name"),
-                        GetStringParameterFiacao(panelElem, "Nome do Painel"),
-                        GetStringParameterFiacao(panelElem, "Nome do painel"),
-                        GetStringParameterFiacao(panelElem, "Nome do Quadro")
+                        ReadStringLikeParameter(panelElem, "Panel Name"),
+                        ReadStringLikeParameter(panelElem, "Nome do Painel"),
+                        ReadStringLikeParameter(panelElem, "Nome do painel"),
+                        ReadStringLikeParameter(panelElem, "Nome do Quadro")
                     });
                 }
 

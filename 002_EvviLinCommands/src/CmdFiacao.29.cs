@@ -11,8 +11,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Newtonsoft.Json.Linq;
-using EvviLin.Models;
-using EvviLin.Services;
 
 namespace EvviLin.Commands
 {

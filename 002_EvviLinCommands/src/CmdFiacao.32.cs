@@ -3,8 +3,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.Services;
-using EvviLin.UI;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -8,8 +8,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.LogExecucao;
-using EvviLin.Services;
 
 namespace EvviLin.Commands
 {

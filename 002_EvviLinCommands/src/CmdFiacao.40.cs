@@ -546,12 +546,12 @@ namespace EvviLin.Commands
             try
             {
                 if (tabela == null) return string.Empty;
-                return SafeStringStatic(tabela.GetCellText(secao, linha, coluna)).Trim();
+                return SafeString(tabela.GetCellText(secao, linha, coluna)).Trim();
             }
             catch { return string.Empty; }
         }
 
-        private static string SafeStringStatic(string valor) => valor ?? string.Empty;
+        private static string SafeString(string valor) => valor ?? string.Empty;
 
         private static string BelravelV269LerValorVizinhoTabela(Autodesk.Revit.DB.Electrical.PanelScheduleView tabela, SectionType secao, TableSectionData dados, int linha, int coluna)
         {

@@ -69,7 +69,7 @@ namespace EvviLin.Commands
                 // medidor: tabela do medidor -> circuito -> alimentação do circuito -> elemento -> painel;
                 // demais circuitos: painel -> circuito -> alimentação do circuito -> elemento.
                 var sistemaBruto = medidorEhMedidor
-                    ? FirstNonEmptyFiacao(new[]
+                    ? FirstNonEmpty(new[]
                     {
                         medidorSistema != null ? medidorSistema.TextoSistema : string.Empty,
                         ReadDistributionSystemFromElectricalSystem(sistema),
@@ -77,7 +77,7 @@ namespace EvviLin.Commands
                         sistemaCircuito,
                         sistemaPainel
                     })
-                    : FirstNonEmptyFiacao(new[]
+                    : FirstNonEmpty(new[]
                     {
                         sistemaPainel,
                         ReadDistributionSystemFromElectricalSystem(sistema),
@@ -443,7 +443,7 @@ namespace EvviLin.Commands
                     if (!nomeParecidoCabo && !nomeParecidoSecao)
                         continue;
 
-                    var val = ParameterToString(p).Trim();
+                    var val = BelravelV316ValorParametro(p).Trim();
                     if (string.IsNullOrWhiteSpace(val)) continue;
 
                     // Ignora apenas valores sem nenhum dígito.

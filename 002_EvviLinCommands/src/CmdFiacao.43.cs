@@ -12,15 +12,14 @@ using Autodesk.Revit.UI.Selection;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdFiacao : IExternalCommand
     {
         private string GetPanelName(Element panel)
         {
             if (panel == null) return "";
             string panelName = FirstNonEmpty(
-                ReadParameterAsString(panel, "Nome do painel"),
-                ReadParameterAsString(panel, "Panel Name"),
+                ReadStringLikeParameter(panel, "Nome do painel"),
+                ReadStringLikeParameter(panel, "Panel Name"),
                 SafeString(panel.Name));
             return SafeString(panelName).Trim();
         }

@@ -5,7 +5,6 @@ using Autodesk.Revit.UI;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdFiacao : IExternalCommand
     {
         private class BelravelV269DadosSistemaMed

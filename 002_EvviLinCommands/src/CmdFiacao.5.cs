@@ -16,17 +16,9 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.ExtensibleStorage;
-using Autodesk.Revit.DB.ExternalService;
-using Autodesk.Revit.DB.Structure.StructuralSections;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Newtonsoft.Json;
-using EvviLin.Core.Platform;
-using EvviLin.Core.Platform.Services;
-using EvviLin.Services;
-using EvviLin.Services.Electrical;
-using EvviLin.Utils;
-using EvviLin.ViewModels;
 
 namespace EvviLin.Commands
 {

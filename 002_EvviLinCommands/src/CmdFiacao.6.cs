@@ -12,7 +12,6 @@ using Newtonsoft.Json;
 
 namespace EvviLin.Commands
 {
-    [TransactionAttribute(TransactionMode.Manual)]
     public partial class CmdFiacao : IExternalCommand
     {
         // V334 + V335: remove definitivamente os parâmetros dinâmicos criados na v333 e inibidos na v334.

@@ -13,7 +13,6 @@ using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdFiacao : IExternalCommand
     {
         /// <summary>

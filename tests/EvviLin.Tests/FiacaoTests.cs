@@ -1,0 +1,109 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using Autodesk.Revit.DB;
+using EvviLin.Commands;
+using Xunit;
+
+namespace EvviLin.Tests
+{
+    /// <summary>
+    /// Fiação Automática sobre Models/Fiacao.json: QDC-01 -> eletrodutos 70, 71 -> tomada 51
+    /// (circuito 1); QDC-01 -> eletroduto 73 -> luminária 52 -> eletroduto 74 -> interruptor 53
+    /// (circuito 2, comando "a"); o eletroduto 72 fica solto. Chama, como o Execute, a montagem do
+    /// grafo, os caches, a análise do trecho e a gravação técnica no eletroduto.
+    /// </summary>
+    public class FiacaoTests
+    {
+        private static Document Abrir([CallerFilePath] string fonte = "")
+        {
+            string caminho = Path.Combine(Path.GetDirectoryName(fonte), "Models", "Fiacao.json");
+            return new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(caminho);
+        }
+
+        private static object Chamar(CmdFiacao cmd, string metodo, params object[] args)
+        {
+            MethodInfo m = typeof(CmdFiacao).GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
+                .Single(x => x.Name == metodo && x.GetParameters().Length == args.Length);
+            return m.Invoke(cmd, args);
+        }
+
+        private static GraphBuildResult PrepararGrafo(CmdFiacao cmd, Document doc)
+        {
+            var grafo = (GraphBuildResult)Chamar(cmd, "BuildHybridGraph", doc);
+            Chamar(cmd, "BelravelV271PrepararCaches", doc);
+            return grafo;
+        }
+
+        [Fact]
+        public void CircuitoDoQdcAteATomada_RotaECondutoresGravadosNoEletroduto()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+            GraphBuildResult grafo = PrepararGrafo(cmd, doc);
+
+            TerminalAttachment tomada = grafo.Terminals.Single(t => t.TerminalId == 51);
+            Assert.Equal("1", tomada.Label);
+            Assert.Equal(50L, tomada.PanelElementId);
+
+            var rota = (PathSearchResult)Chamar(cmd, "FindShortestPathToAnyPanel", grafo, tomada.NodeKeys);
+            Assert.True(rota.Found);
+            Assert.Equal(new long[] { 70, 71 }, rota.OwnerPath.OrderBy(x => x));
+
+            Element eletroduto = doc.GetElement(new ElementId(70));
+            var analise = (SegmentAnalysisResult)Chamar(cmd, "AnalyzeSelectedSegmentStrict", grafo, eletroduto);
+            Assert.Equal(new[] { "1" }, analise.FinalLabels);
+
+            Assert.True((bool)Chamar(cmd, "GravarLevantamentoFiacaoTecnicaNoEletroduto", doc, grafo, eletroduto, null, "Teste"));
+            var gravados = (List<ConductorSummary>)Chamar(cmd, "BelravelV293LerSummariesDoStorage", eletroduto);
+            ConductorSummary resumo = Assert.Single(gravados);
+            Assert.Equal("1", resumo.DisplayLabel);
+            Assert.Equal(new[] { 1, 1, 1, 0 }, new[] { resumo.Hot, resumo.Neutral, resumo.Ground, resumo.Return });
+        }
+    
+        [Fact]
+        public void CircuitoDeIluminacao_RetornoSoNoTrechoDoInterruptor()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+            GraphBuildResult grafo = PrepararGrafo(cmd, doc);
+
+            Assert.Equal(new[] { "2A", "2A" }, grafo.Terminals.Where(t => t.BaseCircuit == "2").Select(t => t.Label));
+
+            ConductorSummary Resumo(long id) => Assert.Single((List<ConductorSummary>)Chamar(cmd, "MontarSummariesLevantamentoFiacao", grafo, doc.GetElement(new ElementId(id))));
+            ConductorSummary painelLuminaria = Resumo(73);
+            ConductorSummary luminariaInterruptor = Resumo(74);
+            Assert.Equal(new[] { 1, 1, 0 }, new[] { painelLuminaria.Hot, painelLuminaria.Neutral, painelLuminaria.Return });
+            Assert.Equal(new[] { 1, 0, 1 }, new[] { luminariaInterruptor.Hot, luminariaInterruptor.Neutral, luminariaInterruptor.Return });
+        }
+
+        [Fact]
+        public void EletrodutoSemLigacao_NaoRecebeCircuitoNemGravacao()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+            GraphBuildResult grafo = PrepararGrafo(cmd, doc);
+            Element solto = doc.GetElement(new ElementId(72));
+
+            var analise = (SegmentAnalysisResult)Chamar(cmd, "AnalyzeSelectedSegmentStrict", grafo, solto);
+            Assert.Empty(analise.FinalLabels);
+            Assert.False((bool)Chamar(cmd, "GravarLevantamentoFiacaoTecnicaNoEletroduto", doc, grafo, solto, null, "Teste"));
+            Assert.Empty((List<ConductorSummary>)Chamar(cmd, "BelravelV293LerSummariesDoStorage", solto));
+        }
+
+        [Fact]
+        public void ApagarAnotacoesDaVista_SoAsDaFamiliaDeFiacao()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+
+            var ids = (List<ElementId>)Chamar(cmd, "ColetarAnotacoesFiacaoParaApagar", doc, doc.ActiveView, null);
+            Assert.Equal(new long[] { 90 }, ids.Select(x => x.Value));
+            Assert.Equal(1, (int)Chamar(cmd, "ApagarAnotacoesFiacao", doc, ids));
+            Assert.Null(doc.GetElement(new ElementId(90)));
+            Assert.NotNull(doc.GetElement(new ElementId(51)));
+        }
+    }
+}
