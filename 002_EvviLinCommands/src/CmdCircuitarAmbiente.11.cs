@@ -11,8 +11,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Interop;
 using WinForms = System.Windows.Forms;
-using EvviLin.Forms;
-using EvviLin.Features.Ambientes;
 
 namespace EvviLin.Commands
 {

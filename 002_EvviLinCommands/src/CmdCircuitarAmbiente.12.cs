@@ -9,10 +9,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
-using EvviLin.Helpers;
-using EvviLin.Views;
-using EvviLin.Services;
-using EvviLin.Models;
 
 
 namespace EvviLin.Commands

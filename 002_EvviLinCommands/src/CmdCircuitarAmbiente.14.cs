@@ -17,7 +17,6 @@ using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
-using EvviLin.BELRAVEL;
 
 namespace EvviLin.Commands
 {

@@ -6,11 +6,9 @@ using System.Text;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
-using EvviLin.Compat;
 
 namespace EvviLin.Commands
 {
-    [Transaction(TransactionMode.Manual)]
     public partial class CmdCircuitarAmbiente : IExternalCommand
     {
         private static string[] CriarLinhaDiagnosticoCsv(
@@ -265,7 +263,7 @@ namespace EvviLin.Commands
             return string.Empty;
         }
 
-        private static void EscreverLinhaCsv(StringBuilder sb, string[] valores)
+        private static void EscreverLinhaCsv(StringBuilder sb, params string[] valores)
         {
             try
             {

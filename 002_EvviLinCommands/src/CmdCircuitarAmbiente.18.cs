@@ -762,7 +762,7 @@ namespace EvviLin.Commands
         }
 
 
-        private static string LerParametroTexto(Element e, string[] nomes)
+        private static string LerParametroTexto(Element e, params string[] nomes)
         {
             try
             {
@@ -792,7 +792,7 @@ namespace EvviLin.Commands
             return string.Empty;
         }
 
-        private static double LerParametroNumeroOuTexto(Element e, string[] nomes)
+        private static double LerParametroNumeroOuTexto(Element e, params string[] nomes)
         {
             try
             {

@@ -296,8 +296,8 @@ namespace EvviLin.Commands
                             qdcSelecionado,
                             aplicarCircuitacao);
 
-                        // This window is modeless, and the command returns Succeeded while the
-                        // window may still be open. The callback above keeps uidoc, doc and the
+                        // This window is modeless, and the command stays in its Revit context
+                        // until the window closes. The callback above keeps uidoc, doc and the
                         // chosen panel captured for later applications.
                         MostrarJanelaModelessMantendoContextoRevit(janelaCircuitar);
 
@@ -595,11 +595,12 @@ namespace EvviLin.Commands
 
                 grid.CellStyle = cellStyle;
                 // The handlers are removed before being added so that styling the same grid more
-                // than once still leaves a single handler each.
-                grid.SelectionChanged -= BelravelDataGridSelectionChangedRefresh;
-                grid.SelectionChanged += BelravelDataGridSelectionChangedRefresh;
-                grid.SelectedCellsChanged -= BelravelDataGridSelectedCellsChangedRefresh;
-                grid.SelectedCellsChanged += BelravelDataGridSelectedCellsChangedRefresh;
+                // than once still leaves a single handler each. The delegates are created
+                // explicitly so the compiler's shared cache of this class holds no WPF type.
+                grid.SelectionChanged -= new Controls.SelectionChangedEventHandler(BelravelDataGridSelectionChangedRefresh);
+                grid.SelectionChanged += new Controls.SelectionChangedEventHandler(BelravelDataGridSelectionChangedRefresh);
+                grid.SelectedCellsChanged -= new Controls.SelectedCellsChangedEventHandler(BelravelDataGridSelectedCellsChangedRefresh);
+                grid.SelectedCellsChanged += new Controls.SelectedCellsChangedEventHandler(BelravelDataGridSelectedCellsChangedRefresh);
             }
             catch
             {
@@ -823,8 +824,8 @@ namespace EvviLin.Commands
                     BelravelApplyEditableComboBoxTemplate(combo);
                     // As with the grid handlers, the handler is removed before being added, so
                     // restyling the same combo leaves only one Loaded handler.
-                    combo.Loaded -= BelravelComboBoxEditavelLoaded;
-                    combo.Loaded += BelravelComboBoxEditavelLoaded;
+                    combo.Loaded -= new System.Windows.RoutedEventHandler(BelravelComboBoxEditavelLoaded);
+                    combo.Loaded += new System.Windows.RoutedEventHandler(BelravelComboBoxEditavelLoaded);
                     BelravelAplicarCoresComboBoxEditavel(combo);
                 }
             }

@@ -14,7 +14,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.UI.Selection;
 using Autodesk.Revit.ApplicationServices;
-using EvviLin.Services;
 
 namespace EvviLin.Commands
 {

@@ -12,7 +12,6 @@ using Microsoft.Win32;
 
 namespace EvviLin.Commands
 {
-    [Autodesk.Revit.Attributes.Transaction(Autodesk.Revit.Attributes.TransactionMode.Manual)]
     public partial class CmdCircuitarAmbiente : IExternalCommand
     {
         private partial class CircuitarAmbienteWindow : Window

@@ -31,10 +31,6 @@ using WpfDrawingVisual = System.Windows.Media.DrawingVisual;
 using WpfFormattedText = System.Windows.Media.FormattedText;
 using WpfFontFamily = System.Windows.Media.FontFamily;
 
-using EvviLin.Utils;
-using EvviLin.Hosting;
-using EvviLin.UI.Common;
-using EvviLin.UI.Modern;
 using EvviLin.Updates;
 
 namespace EvviLin.Commands

@@ -6,8 +6,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using EvviLin.Models;
-using EvviLin.Utils;
 
 namespace EvviLin.Commands
 {
