@@ -24,7 +24,7 @@ namespace EvviLin.Commands
         private const double MM_TO_FEET = 0.0032808398950131233;
 
 
-        private const string BELRAVEL_GRUPOS_SPACES_FIELD = "Dados";
+        internal const string BELRAVEL_GRUPOS_SPACES_FIELD = "Dados";
 
 
         private const string BELRAVEL_USO_STORAGE_SCHEMA_NAME = "BELRAVEL_CircuitarAmbiente_Usos";

@@ -286,7 +286,7 @@ namespace EvviLin.Commands
                         .OfCategory(BuiltInCategory.OST_Conduit)
                         .WhereElementIsNotElementType()
                         .OfType<Conduit>()
-                        .Select(c => c.Location as Curve)
+                        .Select(c => (c.Location as LocationCurve)?.Curve)
                         .Where(c => c != null)
                         .ToList();
 
@@ -398,7 +398,7 @@ namespace EvviLin.Commands
                     .OfCategory(BuiltInCategory.OST_Conduit)
                     .WhereElementIsNotElementType()
                     .OfType<Conduit>()
-                    .Select(c => c.Location as Curve)
+                    .Select(c => (c.Location as LocationCurve)?.Curve)
                     .Where(c => c != null)
                     .ToList();
 
@@ -677,7 +677,7 @@ namespace EvviLin.Commands
                     .OfCategory(BuiltInCategory.OST_Conduit)
                     .WhereElementIsNotElementType()
                     .OfType<Conduit>()
-                    .Select(c => c.Location as Curve)
+                    .Select(c => (c.Location as LocationCurve)?.Curve)
                     .Where(c => c != null)
                     .ToList();
 

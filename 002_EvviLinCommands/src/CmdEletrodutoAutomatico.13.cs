@@ -7,6 +7,11 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
+using Grid = System.Windows.Controls.Grid;
+using Panel = System.Windows.Controls.Panel;
+using Point = System.Windows.Point;
+using Color = System.Windows.Media.Color;
+using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace EvviLin.Commands
 {

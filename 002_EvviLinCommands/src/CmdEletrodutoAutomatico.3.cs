@@ -1,7 +1,6 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using EvviLin.Utils;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -530,10 +529,10 @@ namespace EvviLin.Commands
 
                 var startExit = startPanel
                     ? GetPanelOrDefaultExitPoint(startCandidate, startPoint)
-                    : (GetShortestRouteExitPoint(startCandidate, overrideReto: true) ?? startPoint);
+                    : (GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint);
                 var endExit = endPanel
                     ? GetPanelOrDefaultExitPoint(endCandidate, endPoint)
-                    : (GetShortestRouteExitPoint(endCandidate, overrideReto: false) ?? endPoint);
+                    : (GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint);
 
                 AddRoutePointIfValid(pts, startPoint);
                 // Every optional point is kept at least 20 mm from the previous one. This avoids
@@ -618,8 +617,8 @@ namespace EvviLin.Commands
 
                 var startPoint = startCandidate.Point;
                 var endPoint = endCandidate.Point;
-                var startExit = startInferior ? new XYZ(startPoint.X, startPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(startCandidate, overrideReto: true) ?? startPoint);
-                var endExit = endInferior ? new XYZ(endPoint.X, endPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(endCandidate, overrideReto: false) ?? endPoint);
+                var startExit = startInferior ? new XYZ(startPoint.X, startPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint);
+                var endExit = endInferior ? new XYZ(endPoint.X, endPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint);
                 double minSegment = MmToFeet(20.0);
 
                 AddRoutePointIfValid(pts, startPoint);
@@ -669,8 +668,8 @@ namespace EvviLin.Commands
 
                 var startPoint = startCandidate.Point;
                 var endPoint = endCandidate.Point;
-                var startExit = GetShortestRouteExitPoint(startCandidate, overrideReto: true) ?? startPoint;
-                var endExit = GetShortestRouteExitPoint(endCandidate, overrideReto: false) ?? endPoint;
+                var startExit = GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint;
+                var endExit = GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint;
                 double minSegment = MmToFeet(20.0);
 
                 AddRoutePointIfValid(pts, startPoint);
@@ -733,10 +732,10 @@ namespace EvviLin.Commands
                 // on the side facing the other end.
                 var startExit = startLateral
                     ? GetPanelLateralStraightExitPoint(startCandidate, endCandidate.Point)
-                    : (GetShortestRouteExitPoint(startCandidate, overrideReto: true) ?? startPoint);
+                    : (GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint);
                 var endExit = endLateral
                     ? GetPanelLateralStraightExitPoint(endCandidate, startCandidate.Point)
-                    : (GetShortestRouteExitPoint(endCandidate, overrideReto: false) ?? endPoint);
+                    : (GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint);
                 double minSegment = MmToFeet(20.0);
                 double levelTolerance = MmToFeet(40.0);
 

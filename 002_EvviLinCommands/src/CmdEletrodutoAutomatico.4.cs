@@ -5,7 +5,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using EvviLin.Core;
 
 namespace EvviLin.Commands
 {

@@ -19,6 +19,9 @@ using Ellipse = System.Windows.Shapes.Ellipse;
 using Grid = System.Windows.Controls.Grid;
 using Line = System.Windows.Shapes.Line;
 using Point = System.Windows.Point;
+using ComboBox = System.Windows.Controls.ComboBox;
+using TextBox = System.Windows.Controls.TextBox;
+using Visibility = System.Windows.Visibility;
 
 namespace EvviLin.Commands
 {
