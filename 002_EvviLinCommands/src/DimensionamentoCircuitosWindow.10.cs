@@ -8,7 +8,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Interop;
 using Autodesk.Revit.UI;
 using EvviLin.Updates;
-using EvviLin.Utils;
 
 namespace EvviLin.Commands
 {

@@ -17,6 +17,7 @@ using Autodesk.Revit.UI;
 using Brushes = System.Windows.Media.Brushes;
 using Color = System.Windows.Media.Color;
 using MessageBox = System.Windows.MessageBox;
+using ComboBox = System.Windows.Controls.ComboBox;
 
 namespace EvviLin.Commands
 {

@@ -8,8 +8,8 @@ using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using EvviLin.Dimensionamento;
-using BELRAVEL_Revit;
+using BelravelSeletividadeAnaliseItem = EvviLin.Commands.BelravelSelectividadeItem;
+using BelravelCascataAnaliseItem = EvviLin.Commands.BelravelSelectividadeItem;
 
 namespace EvviLin.Commands;
 

@@ -7,8 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Media;
-using EvviLin.Services;
-using EvviLin.UI;
+using AlimentadorGeralItem = EvviLin.Commands.BelravelAlimentadorGeralConsolidadoItem;
 
 namespace EvviLin.Commands
 {
@@ -30,7 +29,7 @@ namespace EvviLin.Commands
 
             dg.Columns.Add(CriarColunaCentralizada("Painel principal", nameof(AlimentadorGeralItem.PainelOrigem), 155));
             dg.Columns.Add(CriarColunaCentralizada("Classificação", nameof(AlimentadorGeralItem.TipoCircuito), 155));
-            dg.Columns.Add(CriarColunaCircuito("Circuito", nameof(AlimentadorGeralItem.NumeroExibicao), 80));
+            dg.Columns.Add(CriarColunaCircuito("Circuito", nameof(AlimentadorGeralItem.Numero), 80));
             dg.Columns.Add(CriarColunaCentralizada("Pot. registrada", nameof(AlimentadorGeralItem.PotenciaRegistradaTexto), 125));
             dg.Columns.Add(CriarColunaCentralizada("Pot. a jusante", nameof(AlimentadorGeralItem.PotenciaJusanteTexto), 125));
             dg.Columns.Add(CriarColunaCentralizada("FD sugerido", nameof(AlimentadorGeralItem.FatorDemandaSugeridoTexto), 105));
@@ -154,11 +153,11 @@ namespace EvviLin.Commands
             return CriarColunaTemplateEditavel("Tipo de cabo / método", cbFactory, 310);
         }
 
-        private DataGrid CriarDataGridBelravel(bool incluirDemanda)
+        private DataGrid CriarDataGridBelravel(bool incluirDemanda = false, bool autoGenerateColumns = false)
         {
             DataGrid dg = new DataGrid
             {
-                AutoGenerateColumns = false,
+                AutoGenerateColumns = autoGenerateColumns,
                 IsReadOnly = false,
                 CanUserAddRows = false,
                 CanUserDeleteRows = false,

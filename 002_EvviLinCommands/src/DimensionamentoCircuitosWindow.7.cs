@@ -9,12 +9,13 @@ using System.Windows.Data;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using Binding = System.Windows.Data.Binding;
+using Grid = System.Windows.Controls.Grid;
 
 namespace EvviLin.Commands
 {
     internal sealed partial class DimensionamentoCircuitosWindow : Window
     {
-        private readonly Document _doc;
 
         private static DataGridTemplateColumn CriarColunaTipoCabo(IList<BelravelTipoCaboProjetoItem> tipos)
         {

@@ -110,20 +110,13 @@ namespace EvviLin.Commands
 
                 string htmlUri = new Uri(tempHtmlPath).AbsoluteUri;
 
-                // ArgumentList passes each entry as its own argument, so spaces in the PDF path or
-                // the file URI need no manual quoting. The header/footer switch keeps the
-                // browser's own date and URL lines off the pages.
+                // The PDF path and the file URI are quoted, so spaces in them stay inside one
+                // argument. The header/footer switch keeps the browser's own date and URL lines
+                // off the pages.
                 ProcessStartInfo info = new ProcessStartInfo
                 {
                     FileName = browserPath,
-                    ArgumentList =
-                    {
-                        "--headless",
-                        "--disable-gpu",
-                        "--no-pdf-header-footer",
-                        "--print-to-pdf=" + pdfPath,
-                        htmlUri
-                    },
+                    Arguments = "--headless --disable-gpu --no-pdf-header-footer \"--print-to-pdf=" + pdfPath + "\" \"" + htmlUri + "\"",
 
                     UseShellExecute = false,
                     CreateNoWindow = true,

@@ -1,6 +1,3 @@
-using EvviLin.Models;
-using EvviLin.Services;
-using EvviLin.UI;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -68,7 +65,7 @@ namespace EvviLin.Commands
             Grid.SetColumn(_botaoAtualizarCalculos, 1);
             rodape.Children.Add(_botaoAtualizarCalculos);
 
-            Button salvarTiposCabo = new Button
+            salvarTiposCabo = new Button
             {
                 Content = "Salvar dimensionamento",
                 Width = 185,
@@ -82,11 +79,11 @@ namespace EvviLin.Commands
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Margin = new Thickness(0, 0, 8, 0)
             };
-            salvarTiposCabo.Click += delegate { SalvarTiposCaboNoPlugin(); };
+            salvarTiposCabo.Click += SalvarDimensionamento_Click;
             Grid.SetColumn(salvarTiposCabo, 2);
             rodape.Children.Add(salvarTiposCabo);
 
-            Button protecoesPaineis = new Button
+            protecoesPaineis = new Button
             {
                 Content = "DPS / IDR - Painéis",
                 Width = 180,
@@ -101,11 +98,11 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Abre as configurações de IDR dos circuitos, DPS e IDR principal dos painéis."
             };
-            protecoesPaineis.Click += delegate { AbrirConfiguracoesProtecoesPaineis(); };
+            protecoesPaineis.Click += OpenProtecoesPaineis;
             Grid.SetColumn(protecoesPaineis, 3);
             rodape.Children.Add(protecoesPaineis);
 
-            Button curtoSeletividade = new Button
+            curtoSeletividade = new Button
             {
                 Content = "Curto / Seletividade",
                 Width = 165,
@@ -120,11 +117,11 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Configura a fonte de curto-circuito e recalcula o Icc nos barramentos dos painéis."
             };
-            curtoSeletividade.Click += delegate { AbrirCurtoSeletividadePainel(); };
+            curtoSeletividade.Click += OpenConsultaCir;
             Grid.SetColumn(curtoSeletividade, 5);
             rodape.Children.Add(curtoSeletividade);
 
-            Button gravarQdc = new Button
+            gravarQdc = new Button
             {
                 Content = "Gravar nas tabelas",
                 Width = 155,
@@ -139,11 +136,11 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Grava os resultados nas tabelas do projeto, incluindo circuitos, QDC e Padrão de Entrada."
             };
-            gravarQdc.Click += delegate { GravarResultadoEmTabelas(); };
+            gravarQdc.Click += Cadastro_Click;
             Grid.SetColumn(gravarQdc, 4);
             rodape.Children.Add(gravarQdc);
 
-            Button cadastroDispositivos = new Button
+            cadastroDispositivos = new Button
             {
                 Content = "Cadastro de dispositivos",
                 Width = 185,
@@ -158,11 +155,11 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Cadastra fabricantes, linhas e modelos reais de disjuntores, IDRs e DPS no projeto."
             };
-            cadastroDispositivos.Click += delegate { AbrirCadastroDispositivosManuais(); };
+            cadastroDispositivos.Click += OpenCadastroDispositivos;
             Grid.SetColumn(cadastroDispositivos, 7);
             rodape.Children.Add(cadastroDispositivos);
 
-            Button tabelasSelectividade = new Button
+            tabelasSelectividade = new Button
             {
                 Content = "Tabelas seletividade",
                 Width = 165,
@@ -177,11 +174,11 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Cadastra e importa combinações oficiais de seletividade entre modelos montante e jusante."
             };
-            tabelasSelectividade.Click += delegate { AbrirCadastroTabelasSelectividade(); };
+            tabelasSelectividade.Click += OpenTabelasSeletividade;
             Grid.SetColumn(tabelasSelectividade, 6);
             rodape.Children.Add(tabelasSelectividade);
 
-            Button tabelasCascata = new Button
+            tabelasCascata = new Button
             {
                 Content = "Tabelas de cascata",
                 Width = 165,
@@ -196,7 +193,7 @@ namespace EvviLin.Commands
                 Margin = new Thickness(0, 0, 8, 0),
                 ToolTip = "Cadastra e importa combinações oficiais de cascata / backup entre modelos montante e jusante."
             };
-            tabelasCascata.Click += delegate { AbrirCadastroTabelasCascata(); };
+            tabelasCascata.Click += OpenTabelasCascata;
             Grid.SetColumn(tabelasCascata, 6);
             rodape.Children.Add(tabelasCascata);
 
@@ -243,7 +240,7 @@ namespace EvviLin.Commands
             tabelasSelectividade.Visibility = Visibility.Collapsed;
             tabelasCascata.Visibility = Visibility.Collapsed;
 
-            Button configuracoes = new Button
+            configuracoes = new Button
             {
                 Content = "Configurações  ▾",
                 Width = 155,
@@ -269,9 +266,9 @@ namespace EvviLin.Commands
                 BorderThickness = new Thickness(1)
             };
             MenuItem itemProtecoes = new MenuItem { Header = "DPS / IDR dos painéis", Style = menuItemStyle };
-            itemProtecoes.Click += delegate { AbrirConfiguracoesProtecoesPaineis(); };
+            itemProtecoes.Click += OpenProtecoesPaineis;
             MenuItem itemCurto = new MenuItem { Header = "Curto-circuito / fonte", Style = menuItemStyle };
-            itemCurto.Click += delegate { AbrirCurtoSeletividadePainel(); };
+            itemCurto.Click += OpenConsultaCir;
             menuConfiguracoes.Items.Add(itemProtecoes);
             menuConfiguracoes.Items.Add(itemCurto);
 
@@ -286,7 +283,7 @@ namespace EvviLin.Commands
                 cm.IsOpen = true;
             };
 
-            Button cadastros = new Button
+            cadastros = new Button
             {
                 Content = "Cadastros  ▾",
                 Width = 135,
@@ -310,11 +307,11 @@ namespace EvviLin.Commands
                 BorderThickness = new Thickness(1)
             };
             MenuItem itemDispositivos = new MenuItem { Header = "Cadastro de dispositivos", Style = menuItemStyle };
-            itemDispositivos.Click += delegate { AbrirCadastroDispositivosManuais(); };
+            itemDispositivos.Click += OpenCadastroDispositivos;
             MenuItem itemSeletividade = new MenuItem { Header = "Tabelas de seletividade", Style = menuItemStyle };
-            itemSeletividade.Click += delegate { AbrirCadastroTabelasSelectividade(); };
+            itemSeletividade.Click += OpenTabelasSeletividade;
             MenuItem itemCascata = new MenuItem { Header = "Tabelas de cascata / backup", Style = menuItemStyle };
-            itemCascata.Click += delegate { AbrirCadastroTabelasCascata(); };
+            itemCascata.Click += OpenTabelasCascata;
             menuCadastros.Items.Add(itemDispositivos);
             menuCadastros.Items.Add(itemSeletividade);
             menuCadastros.Items.Add(itemCascata);
@@ -327,7 +324,7 @@ namespace EvviLin.Commands
                 cm.IsOpen = true;
             };
 
-            Button salvarGravar = new Button
+            salvarGravar = new Button
             {
                 Content = "Salvar / Gravar  ▾",
                 Width = 155,
@@ -353,11 +350,11 @@ namespace EvviLin.Commands
             // These menu items call the same methods as the collapsed buttons, so the two entry
             // points stay in step as long as both point to the same action.
             MenuItem itemSalvarDim = new MenuItem { Header = "Salvar dimensionamento", Style = menuItemStyle };
-            itemSalvarDim.Click += delegate { SalvarTiposCaboNoPlugin(); };
+            itemSalvarDim.Click += SalvarDimensionamento_Click;
             MenuItem itemGravarTabelas = new MenuItem { Header = "Gravar nas tabelas", Style = menuItemStyle };
-            itemGravarTabelas.Click += delegate { GravarResultadoEmTabelas(); };
+            itemGravarTabelas.Click += Cadastro_Click;
             MenuItem itemExportarPdf = new MenuItem { Header = "Exportar tabelas em PDF", Style = menuItemStyle };
-            itemExportarPdf.Click += delegate { ExportarTabelasPdf(); };
+            itemExportarPdf.Click += ExportarTabelasPdf_Click;
             menuSalvarGravar.Items.Add(itemSalvarDim);
             menuSalvarGravar.Items.Add(itemGravarTabelas);
             // The separator keeps PDF export apart from the save and write actions, matching the

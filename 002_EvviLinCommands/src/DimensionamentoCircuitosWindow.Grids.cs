@@ -562,16 +562,16 @@ internal sealed partial class DimensionamentoCircuitosWindow
         grid.CanUserAddRows = false;
         grid.CanUserDeleteRows = false;
 
-        grid.Columns.Add(CriarColunaCentralizada("Tipo", nameof(BelravelVisaoGeralCircuitoItem.Tipo), 120));
-        grid.Columns.Add(CriarColunaCentralizada("Painel", nameof(BelravelVisaoGeralCircuitoItem.Painel), 135));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Alimentado por", nameof(BelravelVisaoGeralCircuitoItem.AlimentadoPor), 145));
-        grid.Columns.Add(CriarColunaCircuito("Circuito de alimentação", nameof(BelravelVisaoGeralCircuitoItem.CircuitoAlimentacao), 145));
-        grid.Columns.Add(CriarColunaCentralizada("Tensão", nameof(BelravelVisaoGeralCircuitoItem.Tensao), 90));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Disjuntor geral / alimentador", nameof(BelravelVisaoGeralCircuitoItem.Disjuntor), 330));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("IDR principal", nameof(BelravelVisaoGeralCircuitoItem.IdrPrincipal), 360));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("DPS", nameof(BelravelVisaoGeralCircuitoItem.Dps), 410));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Condutor de alimentação", nameof(BelravelVisaoGeralCircuitoItem.CondutorAlimentador), 360));
-        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Aterramento", nameof(BelravelVisaoGeralCircuitoItem.Aterramento), 105));
+        grid.Columns.Add(CriarColunaCentralizada("Tipo", nameof(BelravelVisaoGeralPainelItem.Tipo), 120));
+        grid.Columns.Add(CriarColunaCentralizada("Painel", nameof(BelravelVisaoGeralPainelItem.Painel), 135));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Alimentado por", nameof(BelravelVisaoGeralPainelItem.AlimentadoPor), 145));
+        grid.Columns.Add(CriarColunaCircuito("Circuito de alimentação", nameof(BelravelVisaoGeralPainelItem.CircuitoAlimentacao), 145));
+        grid.Columns.Add(CriarColunaCentralizada("Tensão", nameof(BelravelVisaoGeralPainelItem.Tensao), 90));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Disjuntor geral / alimentador", nameof(BelravelVisaoGeralPainelItem.Disjuntor), 330));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("IDR principal", nameof(BelravelVisaoGeralPainelItem.IdrPrincipal), 360));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("DPS", nameof(BelravelVisaoGeralPainelItem.Dps), 410));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Condutor de alimentação", nameof(BelravelVisaoGeralPainelItem.CondutorAlimentador), 360));
+        grid.Columns.Add(CriarColunaCentralizadaComTooltip("Aterramento", nameof(BelravelVisaoGeralPainelItem.Aterramento), 105));
 
         return grid;
     }
