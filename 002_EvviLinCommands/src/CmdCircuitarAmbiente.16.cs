@@ -541,7 +541,7 @@ namespace EvviLin.Commands
         /// Gives "Family : Type" for family instances, and just the type name when there is no
         /// family name.
         /// </summary>
-        private static string ObterFamiliaTipo(Element e)
+        internal static string ObterFamiliaTipo(Element e)
         {
             try
             {

@@ -273,8 +273,8 @@ namespace EvviLin.Commands
         }
 
         private static readonly bool BELRAVEL_GERAR_CSV_DIAGNOSTICO = false;
-        private static readonly Guid BELRAVEL_FIACAO_QUANT_SCHEMA_GUID = new Guid("1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20");
-        private static readonly Guid BELRAVEL_DIMENSIONAMENTO_SCHEMA_GUID = new Guid("2A9A3D87-1D7A-4E39-83F2-9D2EA9F84E61");
+        internal static readonly Guid BELRAVEL_FIACAO_QUANT_SCHEMA_GUID = new Guid("1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20");
+        internal static readonly Guid BELRAVEL_DIMENSIONAMENTO_SCHEMA_GUID = new Guid("2A9A3D87-1D7A-4E39-83F2-9D2EA9F84E61");
 
         private static bool EhTrechoConduit(Element e)
         {
@@ -679,7 +679,7 @@ namespace EvviLin.Commands
         /// <summary>
         /// BELRAVEL: janela premium padrão BELRAVEL Electric Tools para mensagens informativas e de conclusão.
         /// </summary>
-        private static void BelravelShowCompactMessage(
+        internal static void BelravelShowCompactMessage(
             string title,
             string headerTitle,
             string message,

@@ -17,9 +17,6 @@ using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using s = EvviLin.Services;
-using u = EvviLin.Utils;
-using ui = EvviLin.UI;
 
 namespace EvviLin.Commands
 {

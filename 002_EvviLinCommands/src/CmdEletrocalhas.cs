@@ -31,7 +31,8 @@ namespace EvviLin.Commands
         private const double VIRTUAL_NODE_MERGE_MM = 2.0;
         private const double VIRTUAL_ENDPOINT_GUARD_MM = 8.0;
 
-        private BelravelProgressWindow _belravelProgressWindow;
+        // Typed as object so the command class (and its routing logic) loads where WPF is absent.
+        private object _belravelProgressWindow;
         private Thread _belravelProgressThread;
 
         private void BelravelProgressStart(string titulo, string etapa)
@@ -88,7 +89,7 @@ namespace EvviLin.Commands
         {
             try
             {
-                BelravelProgressWindow win = _belravelProgressWindow;
+                BelravelProgressWindow win = _belravelProgressWindow as BelravelProgressWindow;
                 if (win == null) return;
 
                 // Percent is clamped to 0-100 before it reaches the window, so callers may pass
@@ -111,7 +112,7 @@ namespace EvviLin.Commands
 
             try
             {
-                BelravelProgressWindow win = _belravelProgressWindow;
+                BelravelProgressWindow win = _belravelProgressWindow as BelravelProgressWindow;
                 th = _belravelProgressThread;
 
                 // Fields are cleared first, so updates arriving during shutdown see null and

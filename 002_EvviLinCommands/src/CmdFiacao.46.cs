@@ -9,8 +9,8 @@ namespace EvviLin.Commands
     public partial class CmdFiacao : IExternalCommand
     {
         // Mesmos esquemas gravados por Eletrocalhas, Dimensionamento e Tabela Fiação: o mesmo GUID.
-        private static readonly Guid BELRAVEL_FIACAO_QUANT_SCHEMA_GUID = new Guid("1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20");
-        private static readonly Guid BELRAVEL_DIMENSIONAMENTO_SCHEMA_GUID = new Guid("2A9A3D87-1D7A-4E39-83F2-9D2EA9F84E61");
+        private static readonly Guid BELRAVEL_FIACAO_QUANT_SCHEMA_GUID = CmdEletrocalhas.BELRAVEL_FIACAO_QUANT_SCHEMA_GUID;
+        private static readonly Guid BELRAVEL_DIMENSIONAMENTO_SCHEMA_GUID = CmdEletrocalhas.BELRAVEL_DIMENSIONAMENTO_SCHEMA_GUID;
         private static readonly Guid BELRAVEL_DIMENSIONAMENTO_SNAPSHOT_SCHEMA_GUID = new Guid("B4E1C63A-9A5A-4B2A-93D8-1D1C5B72F641");
         private static readonly Guid BELRAVEL_FIACAO_ESPACO_SCHEMA_GUID = new Guid("9E077DB2-5A9A-41B0-8C21-40E46C75AD0F");
 

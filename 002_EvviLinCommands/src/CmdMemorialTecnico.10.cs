@@ -9,7 +9,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
-using EvviLin.UI;
 
 namespace EvviLin.Commands
 {

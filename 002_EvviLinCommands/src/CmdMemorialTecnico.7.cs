@@ -1,5 +1,3 @@
-using EvviLin.Electrical.Core;
-using EvviLin.Utils;
 using System;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

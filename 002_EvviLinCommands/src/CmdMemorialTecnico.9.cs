@@ -5,8 +5,6 @@ using System.Text;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using EvviLin.Services;
-using RevitElectricalCircuit = Autodesk.Revit.DB.Electrical.ElectricalCircuit;
 using RevitElectricalSystem = Autodesk.Revit.DB.Electrical.ElectricalSystem;
 
 namespace EvviLin.Commands

@@ -14,7 +14,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
 using RevitDocument = Autodesk.Revit.DB.Document;
-using RevitFileInfo = Autodesk.Revit.DB.FileInfo;
 using RevitUiApplication = Autodesk.Revit.UI.UIApplication;
 using RevitUiDocument = Autodesk.Revit.UI.UIDocument;
 

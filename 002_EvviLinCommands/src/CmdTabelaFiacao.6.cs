@@ -545,9 +545,9 @@ namespace EvviLin.Commands
             try
             {
                 if (e == null || nomes == null || cor == null) return;
-                int r = Math.Max(0, Math.Min(255, cor.Red));
-                int g = Math.Max(0, Math.Min(255, cor.Green));
-                int b = Math.Max(0, Math.Min(255, cor.Blue));
+                int r = Math.Max(0, Math.Min(255, (int)cor.Red));
+                int g = Math.Max(0, Math.Min(255, (int)cor.Green));
+                int b = Math.Max(0, Math.Min(255, (int)cor.Blue));
                 int colorRef = (r << 16) | (g << 8) | b;
                 foreach (string nome in nomes)
                 {

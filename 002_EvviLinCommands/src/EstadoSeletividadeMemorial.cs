@@ -1,0 +1,10 @@
+namespace EvviLin.Commands
+{
+    internal enum EstadoSeletividadeMemorial
+    {
+        NaoComprovada,
+        Comprovada,
+        NaoAvaliada,
+        NaoConforme
+    }
+}
