@@ -12,7 +12,7 @@
 //   "connections": [ { "a": [40, 0], "b": [21, 1] } ]           (element id, index of its connector)
 // }
 // Every element: "id" (its ElementId), "class" (Level, ViewPlan, ViewDrafting, ViewFamilyType, Family, FamilySymbol,
-// FamilyInstance, ElementType, ConduitType, TextNoteType, Conduit, CableTray, Space, ElectricalSystem,
+// FamilyInstance, ElementType, ConduitType, TextNoteType, Conduit, CableTray, Space, Room, ElectricalSystem,
 // PanelScheduleView, ParameterFilterElement, Wall, TextNote, Phase, DataStorage, RevitLinkInstance), "name", "category" (a BuiltInCategory
 // name such as "OST_ElectricalFixtures"; instances and curves take their type's when absent), "level" (id), "type" (id),
 // "point" [x,y,z] or "curve" [[x,y,z],[x,y,z]] (its location), "rotation" (degrees about Z), "host", "superComponent",
@@ -26,7 +26,7 @@
 // Schedule); Family "category"; FamilySymbol "family", "active", "tagCategories" (list, empty = multi-category tag) and
 // "connectors" (as below, relative to the instance); FamilyInstance "connectors": a list of { "domain": "Electrical|
 // CableTrayConduit", "origin": [x,y,z], "direction": [x,y,z], "diameter" | "width" + "height" (mm) } (else the
-// symbol's); ElementType "familyName"; ConduitType "diameter" (mm, of new conduits); Space "number", "height",
+// symbol's); ElementType "familyName"; ConduitType "diameter" (mm, of new conduits); Space and Room "number", "height",
 // "boundary" [[x,y],...]; ElectricalSystem "panel", "members" (ids), "slot", "poles", "circuitType" (Circuit, Spare,
 // Space); PanelScheduleView "panel", "slots", "template", "columns" [ { "header": "CIRCUITO", "value": "CircuitNumber|
 // PhaseLabel|Poles|CircuitType|<parameter name>" } ]; RevitLinkInstance "path" (a model file, beside this one),
@@ -190,7 +190,10 @@ namespace Autodesk.Revit.DB
                 case "Conduit": return new Conduit();
                 case "CableTray": return new CableTray();
                 case "Space":
-                    var sp = new Space { Numero = (string)j["number"] ?? string.Empty, Altura = (double)(j["height"] ?? 3.0) / Pe };
+                case "Room":
+                    SpatialElement sp = classe == "Space" ? (SpatialElement)new Space() : new Architecture.Room();
+                    sp.Numero = (string)j["number"] ?? string.Empty;
+                    sp.Altura = (double)(j["height"] ?? 3.0) / Pe;
                     foreach (JToken t in (JArray)j["boundary"] ?? new JArray()) sp.Contorno.Add(Ponto(t));
                     return sp;
                 case "ElectricalSystem":
