@@ -13,17 +13,12 @@ namespace EvviLin.Tests
             return CmdCheckCircuitacao.ExecutarVerificacoes(doc, null);
         }
 
-        private static string[] Achados(CmdCheckCircuitacao.CheckCircuitacaoResultado r)
-        {
-            return CheckModelos.Achados(r.Alertas.Select(a => (a.Tipo, a.ElementIdValue)));
-        }
-
         [Fact]
         public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
         {
             var r = Checar(CheckModelos.Abrir("CheckEletricoLimpo.json"));
 
-            Assert.Empty(Achados(r));
+            Assert.Empty(CheckModelos.Achados(r));
             Assert.Equal(100, r.ScoreProjeto);
         }
 
@@ -46,7 +41,7 @@ namespace EvviLin.Tests
                 "Interruptor sem ID de comando @124",
                 "Luminária sem ID de comando @123",
                 "QDC sem alimentador @120",
-            }, Achados(r));
+            }, CheckModelos.Achados(r));
             Assert.Equal(new[] { "Atenção", "Crítico", "Atenção", "Crítico", "Atenção" },
                 r.Alertas.OrderBy(a => a.Tipo, System.StringComparer.Ordinal).Select(a => a.Severidade).ToArray());
             Assert.Equal(100 - 2 * 2 - 3, r.ScoreProjeto);
@@ -59,7 +54,7 @@ namespace EvviLin.Tests
             CheckModelos.Texto(doc, 124, "ID do Comando", "b");
 
             Assert.Equal(new[] { "BELRAVEL - luminária sem comando correspondente @123", "Comando sem luminária associada @124" },
-                Achados(Checar(doc)));
+                CheckModelos.Achados(Checar(doc)));
         }
     }
 }

@@ -46,7 +46,17 @@ namespace EvviLin.Tests
             Alterar(doc, () => ((ElectricalSystem)El(doc, circuito)).RemoveFromCircuit(saindo));
         }
 
-        public static string[] Achados(System.Collections.Generic.IEnumerable<(string Tipo, long Id)> alertas)
+        public static string[] Achados(CmdCheckEletrico.CheckEletricoResultado r)
+        {
+            return Achados(r.Alertas.Select(a => (a.Tipo, a.ElementIdValue)));
+        }
+
+        public static string[] Achados(CmdCheckCircuitacao.CheckCircuitacaoResultado r)
+        {
+            return Achados(r.Alertas.Select(a => (a.Tipo, a.ElementIdValue)));
+        }
+
+        private static string[] Achados(System.Collections.Generic.IEnumerable<(string Tipo, long Id)> alertas)
         {
             return alertas.Select(a => a.Tipo + " @" + a.Id).OrderBy(s => s, StringComparer.Ordinal).ToArray();
         }
@@ -60,17 +70,12 @@ namespace EvviLin.Tests
             return CmdCheckEletrico.ExecutarVerificacoes(doc, null);
         }
 
-        private static string[] Achados(CmdCheckEletrico.CheckEletricoResultado r)
-        {
-            return CheckModelos.Achados(r.Alertas.Select(a => (a.Tipo, a.ElementIdValue)));
-        }
-
         [Fact]
         public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
         {
             var r = Checar(CheckModelos.Abrir("CheckEletricoLimpo.json"));
 
-            Assert.Empty(Achados(r));
+            Assert.Empty(CheckModelos.Achados(r));
             Assert.Equal(100, r.ScoreProjeto);
             Assert.Equal(new[] { 4, 2, 2, 1 }, new[] { r.TotalCircuitos, r.TotalPaineis, r.TotalTomadas, r.TotalLuminarias });
         }
@@ -91,7 +96,7 @@ namespace EvviLin.Tests
                 "Comando sem luminária associada @124",
                 "Elemento sem circuito @122",
                 "Luminária sem ID de comando @123",
-            }, Achados(r));
+            }, CheckModelos.Achados(r));
             // Os quatro tipos são críticos para a entrega, mesmo criados como Atenção: 2 pontos cada.
             Assert.All(r.Alertas, a => Assert.Equal("Crítico", a.Severidade));
             Assert.Equal(4, r.TotalProntoEntrega);
@@ -107,7 +112,7 @@ namespace EvviLin.Tests
 
             var r = Checar(doc);
 
-            Assert.Equal(new[] { "Circuito sem descrição de carga @131", "NBR 5410 - tensão não informada @130" }, Achados(r));
+            Assert.Equal(new[] { "Circuito sem descrição de carga @131", "NBR 5410 - tensão não informada @130" }, CheckModelos.Achados(r));
             Assert.Equal(1, r.TotalInformativos);
             Assert.Equal(1, r.TotalAtencoes);
             Assert.Equal(99, r.ScoreProjeto);

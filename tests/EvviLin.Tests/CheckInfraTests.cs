@@ -1,4 +1,3 @@
-using System.Linq;
 using Autodesk.Revit.DB;
 using EvviLin.Commands;
 using Xunit;
@@ -11,17 +10,12 @@ namespace EvviLin.Tests
     /// </summary>
     public class CheckInfraTests
     {
-        private static string[] Achados(CmdCheckEletrico.CheckEletricoResultado r)
-        {
-            return CheckModelos.Achados(r.Alertas.Select(a => (a.Tipo, a.ElementIdValue)));
-        }
-
         [Fact]
         public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
         {
             var r = CmdCheckEletrico.ExecutarVerificacoesInfra(CheckModelos.Abrir("CheckInfraLimpo.json"), null);
 
-            Assert.Empty(Achados(r));
+            Assert.Empty(CheckModelos.Achados(r));
             Assert.Equal(2, r.TotalEletrodutos);
             Assert.Equal(100, r.ScoreProjeto);
         }
@@ -46,7 +40,7 @@ namespace EvviLin.Tests
                 "Eletroduto com ponta solta @146",
                 "Eletroduto rígido em diagonal @144",
                 "Eletroduto sem diâmetro @142",
-            }, Achados(r));
+            }, CheckModelos.Achados(r));
             Assert.Equal(5, r.TotalCriticos);
             Assert.Equal(3, r.TotalAtencoes);
             Assert.Equal(100 - 5 * 2 - 3, r.ScoreProjeto);
