@@ -31,17 +31,24 @@ namespace EvviLin.Commands
             return Identificar(BelravelDemandaLightService.CalcularResidencialConsolidado(doc, alimentadores, todosCircuitos));
         }
 
-        /// <summary>
-        /// An empty result (no feeder or no downstream load) is returned as it is, with no summary.
-        /// </summary>
         private static BelravelDemandaEnergisaResultado Identificar(BelravelDemandaEnergisaResultado resultado)
+        {
+            return IdentificarRegraLight(resultado, "CPFL/RGE - GED 13 v46.0 (2026)", "GED 13 v46.0");
+        }
+
+        /// <summary>
+        /// Heads the Light summary with the utility's rule and the note that its own factors are not
+        /// checked; shared by the CPFL, EDP São Paulo and Neoenergia rules. An empty result (no feeder
+        /// or no downstream load) is returned as it is, with no summary.
+        /// </summary>
+        internal static BelravelDemandaEnergisaResultado IdentificarRegraLight(BelravelDemandaEnergisaResultado resultado, string regra, string norma)
         {
             if (resultado == null || string.IsNullOrEmpty(resultado.MemoriaResumo))
                 return resultado;
 
             resultado.MemoriaResumo =
-                "CPFL/RGE - GED 13 v46.0 (2026)" + Environment.NewLine +
-                "Fatores da GED 13 v46.0 não conferidos: aplicados os grupos e fatores de" + Environment.NewLine +
+                regra + Environment.NewLine +
+                "Fatores da " + norma + " não conferidos: aplicados os grupos e fatores de" + Environment.NewLine +
                 resultado.MemoriaResumo;
             return resultado;
         }

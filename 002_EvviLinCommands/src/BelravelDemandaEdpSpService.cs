@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -31,19 +30,9 @@ namespace EvviLin.Commands
             return Identificar(BelravelDemandaLightService.CalcularResidencialConsolidado(doc, alimentadores, todosCircuitos));
         }
 
-        /// <summary>
-        /// An empty result (no feeder or no downstream load) is returned as it is, with no summary.
-        /// </summary>
         private static BelravelDemandaEnergisaResultado Identificar(BelravelDemandaEnergisaResultado resultado)
         {
-            if (resultado == null || string.IsNullOrEmpty(resultado.MemoriaResumo))
-                return resultado;
-
-            resultado.MemoriaResumo =
-                "EDP São Paulo - PT.DT.PDN.00068 v9 (2026)" + Environment.NewLine +
-                "Fatores da PT.DT.PDN.00068 v9 não conferidos: aplicados os grupos e fatores de" + Environment.NewLine +
-                resultado.MemoriaResumo;
-            return resultado;
+            return BelravelDemandaCpflService.IdentificarRegraLight(resultado, "EDP São Paulo - PT.DT.PDN.00068 v9 (2026)", "PT.DT.PDN.00068 v9");
         }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
@@ -31,19 +30,9 @@ namespace EvviLin.Commands
             return Identificar(BelravelDemandaLightService.CalcularResidencialConsolidado(doc, alimentadores, todosCircuitos));
         }
 
-        /// <summary>
-        /// An empty result (no feeder or no downstream load) is returned as it is, with no summary.
-        /// </summary>
         private static BelravelDemandaEnergisaResultado Identificar(BelravelDemandaEnergisaResultado resultado)
         {
-            if (resultado == null || string.IsNullOrEmpty(resultado.MemoriaResumo))
-                return resultado;
-
-            resultado.MemoriaResumo =
-                "Neoenergia - DIS-NOR-030 Rev.07" + Environment.NewLine +
-                "Fatores da DIS-NOR-030 Rev.07 não conferidos: aplicados os grupos e fatores de" + Environment.NewLine +
-                resultado.MemoriaResumo;
-            return resultado;
+            return BelravelDemandaCpflService.IdentificarRegraLight(resultado, "Neoenergia - DIS-NOR-030 Rev.07", "DIS-NOR-030 Rev.07");
         }
     }
 }

@@ -39,30 +39,19 @@ namespace EvviLin.Commands
             _paineis = paineis;
             _circuitos = circuitos;
 
-            Title = "BELRAVEL Electric Tools - Fonte de Curto-Circuito";
-            Width = 1250;
-            Height = 520;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            Background = new SolidColorBrush(Color.FromRgb(13, 20, 32));
+            BelravelSubJanelaLayout.Configurar(this, "BELRAVEL Electric Tools - Fonte de Curto-Circuito", 1250, 520);
 
-            _grade = new DataGrid
-            {
-                AutoGenerateColumns = false,
-                CanUserAddRows = false,
-                CanUserDeleteRows = false,
-                SelectionMode = DataGridSelectionMode.Single,
-                ItemsSource = _fontes
-            };
+            _grade = BelravelSubJanelaLayout.CriarGrade(_fontes, false);
             _grade.Columns.Add(new DataGridTextColumn { Header = "Painel de origem", Binding = new Binding(nameof(BelravelFonteCurtoItem.Painel)), IsReadOnly = true, Width = 150 });
-            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Fonte", ItemsSource = new[] { "Icc informada pela concessionária", "Transformador próprio" }, SelectedItemBinding = Editavel(nameof(BelravelFonteCurtoItem.TipoFonte)), Width = 230 });
-            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Nível", ItemsSource = new[] { "Simplificado", "Avançado" }, SelectedItemBinding = Editavel(nameof(BelravelFonteCurtoItem.NivelEstudo)), Width = 110 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Tensão (V)", Binding = Editavel(nameof(BelravelFonteCurtoItem.TensaoV)), Width = 85 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Icc informada (kA)", Binding = Editavel(nameof(BelravelFonteCurtoItem.IccInformadaKa)), Width = 125 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Icc mín. informada (kA)", Binding = Editavel(nameof(BelravelFonteCurtoItem.IccMinimaInformadaKa)), Width = 150 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Trafo (kVA)", Binding = Editavel(nameof(BelravelFonteCurtoItem.PotenciaTrafoKva)), Width = 90 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Z trafo (%)", Binding = Editavel(nameof(BelravelFonteCurtoItem.ImpedanciaTrafoPct)), Width = 85 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Trafos em paralelo", Binding = Editavel(nameof(BelravelFonteCurtoItem.QuantidadeParalelo)), Width = 120 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "X/R", Binding = Editavel(nameof(BelravelFonteCurtoItem.RelacaoXr)), Width = 60 });
+            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Fonte", ItemsSource = new[] { "Icc informada pela concessionária", "Transformador próprio" }, SelectedItemBinding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.TipoFonte), UpdateSourceTrigger.LostFocus), Width = 230 });
+            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Nível", ItemsSource = new[] { "Simplificado", "Avançado" }, SelectedItemBinding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.NivelEstudo), UpdateSourceTrigger.LostFocus), Width = 110 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Tensão (V)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.TensaoV), UpdateSourceTrigger.LostFocus), Width = 85 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Icc informada (kA)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.IccInformadaKa), UpdateSourceTrigger.LostFocus), Width = 125 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Icc mín. informada (kA)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.IccMinimaInformadaKa), UpdateSourceTrigger.LostFocus), Width = 150 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Trafo (kVA)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.PotenciaTrafoKva), UpdateSourceTrigger.LostFocus), Width = 90 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Z trafo (%)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.ImpedanciaTrafoPct), UpdateSourceTrigger.LostFocus), Width = 85 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Trafos em paralelo", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.QuantidadeParalelo), UpdateSourceTrigger.LostFocus), Width = 120 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "X/R", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelFonteCurtoItem.RelacaoXr), UpdateSourceTrigger.LostFocus), Width = 60 });
             _grade.Columns.Add(new DataGridTextColumn { Header = "Icc máx. origem", Binding = new Binding(nameof(BelravelFonteCurtoItem.IccTexto)), IsReadOnly = true, Width = 115 });
             _grade.Columns.Add(new DataGridTextColumn { Header = "Status", Binding = new Binding(nameof(BelravelFonteCurtoItem.StatusTexto)), IsReadOnly = true, Width = 150 });
             _grade.CellEditEnding += (s, e) => Dispatcher.BeginInvoke(new Action(() =>
@@ -73,30 +62,19 @@ namespace EvviLin.Commands
 
             _status = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(148, 163, 184)), Margin = new Thickness(0, 8, 0, 0), TextWrapping = TextWrapping.Wrap };
 
-            var lerProjeto = Botao("Ler do projeto", false);
+            var lerProjeto = BelravelSubJanelaLayout.Botao("Ler do projeto", false, 130);
             lerProjeto.Click += (s, e) => LerDoProjeto();
-            var confirmar = Botao("Confirmar", true);
+            var confirmar = BelravelSubJanelaLayout.Botao("Confirmar", true, 130);
             confirmar.Click += (s, e) =>
             {
                 _grade.CommitEdit(DataGridEditingUnit.Row, true);
                 ConfiguracaoConfirmada = true;
                 DialogResult = true;
             };
-            var cancelar = Botao("Cancelar", false);
+            var cancelar = BelravelSubJanelaLayout.Botao("Cancelar", false, 130);
             cancelar.IsCancel = true;
 
-            var botoes = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-            botoes.Children.Add(lerProjeto);
-            botoes.Children.Add(confirmar);
-            botoes.Children.Add(cancelar);
-
-            var raiz = new DockPanel { Margin = new Thickness(14) };
-            DockPanel.SetDock(botoes, Dock.Bottom);
-            DockPanel.SetDock(_status, Dock.Bottom);
-            raiz.Children.Add(botoes);
-            raiz.Children.Add(_status);
-            raiz.Children.Add(_grade);
-            Content = raiz;
+            Content = BelravelSubJanelaLayout.Montar(_grade, _status, new StackPanel { Orientation = Orientation.Horizontal }, lerProjeto, confirmar, cancelar);
         }
 
         private void LerDoProjeto()
@@ -111,26 +89,6 @@ namespace EvviLin.Commands
 
             _status.Text = string.Join(Environment.NewLine, mensagens);
             _grade.Items.Refresh();
-        }
-
-        private static Binding Editavel(string caminho)
-        {
-            return new Binding(caminho) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus };
-        }
-
-        private static Button Botao(string texto, bool principal)
-        {
-            return new Button
-            {
-                Content = texto,
-                Width = 130,
-                Height = 32,
-                Margin = new Thickness(8, 0, 0, 0),
-                Foreground = Brushes.White,
-                Background = new SolidColorBrush(principal ? Color.FromRgb(8, 145, 178) : Color.FromRgb(37, 99, 235)),
-                FontWeight = FontWeights.SemiBold,
-                IsDefault = principal
-            };
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Text;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 
@@ -89,10 +88,10 @@ namespace EvviLin.Commands
                     // Each fed panel is written once, from the first feeder that names it.
                     foreach (var alimentador in lista
                         .Where(x => x.EhAlimentadorDemanda && !string.IsNullOrWhiteSpace(x.PainelDestino))
-                        .GroupBy(x => Normalizar(x.PainelDestino))
+                        .GroupBy(x => BelravelProtecaoDpsService.Normalizar(x.PainelDestino))
                         .Select(g => g.First()))
                     {
-                        FamilyInstance quadro = EncontrarPainel(doc, alimentador.PainelDestino);
+                        FamilyInstance quadro = BelravelProtecaoDpsService.EncontrarPainel(doc, alimentador.PainelDestino);
                         if (quadro == null)
                             continue;
 
@@ -158,9 +157,7 @@ namespace EvviLin.Commands
 
         private static bool GravarQuadro(Element quadro, CircuitoDimensionamentoItem alimentador, BelravelGravacaoQdcResultado r)
         {
-            int antes = r.PotenciasJusanteGravadas + r.FatoresDemandaGravados + r.PotenciasDemandadasGravadas
-                + r.CorrentesInstaladasAlimentadorGravadas + r.CorrentesProjetoAlimentadorGravadas + r.RegrasDemandaGravadas
-                + r.DisjuntoresGeraisGravados + r.SecoesAlimentadorGravadas;
+            int antes = TotalQuadro(r);
 
             r.PotenciasJusanteGravadas += Numero(quadro, NomesPotenciaJusante, alimentador.PotenciaInstaladaJusanteVA, r);
             r.FatoresDemandaGravados += Numero(quadro, NomesFatorDemanda, alimentador.FatorDemandaAdotado, r);
@@ -171,10 +168,14 @@ namespace EvviLin.Commands
             r.DisjuntoresGeraisGravados += Numero(quadro, NomesDisjuntorGeral, alimentador.DisjuntorAdotadoA, r);
             r.SecoesAlimentadorGravadas += Numero(quadro, NomesSecaoAlimentador, alimentador.SecaoAdotadaMm2, r);
 
-            int depois = r.PotenciasJusanteGravadas + r.FatoresDemandaGravados + r.PotenciasDemandadasGravadas
+            return TotalQuadro(r) > antes;
+        }
+
+        private static int TotalQuadro(BelravelGravacaoQdcResultado r)
+        {
+            return r.PotenciasJusanteGravadas + r.FatoresDemandaGravados + r.PotenciasDemandadasGravadas
                 + r.CorrentesInstaladasAlimentadorGravadas + r.CorrentesProjetoAlimentadorGravadas + r.RegrasDemandaGravadas
                 + r.DisjuntoresGeraisGravados + r.SecoesAlimentadorGravadas;
-            return depois > antes;
         }
 
         /// <summary>
@@ -204,7 +205,7 @@ namespace EvviLin.Commands
 
         private static int Limpar(Element e, IEnumerable<string> nomes)
         {
-            Parameter p = Encontrar(e, nomes);
+            Parameter p = BelravelProtecaoDpsService.Encontrar(e, nomes);
             if (p == null || p.IsReadOnly)
                 return 0;
             if (p.StorageType == StorageType.Double)
@@ -216,7 +217,7 @@ namespace EvviLin.Commands
 
         private static Parameter Acessar(Element e, IEnumerable<string> nomes, BelravelGravacaoQdcResultado r)
         {
-            Parameter p = Encontrar(e, nomes);
+            Parameter p = BelravelProtecaoDpsService.Encontrar(e, nomes);
             if (p == null)
             {
                 r.ParametrosNaoEncontrados++;
@@ -230,44 +231,6 @@ namespace EvviLin.Commands
             }
 
             return p;
-        }
-
-        private static Parameter Encontrar(Element e, IEnumerable<string> nomes)
-        {
-            foreach (string n in nomes)
-            {
-                Parameter p = e.LookupParameter(n);
-                if (p != null)
-                    return p;
-            }
-            return null;
-        }
-
-        private static FamilyInstance EncontrarPainel(Document doc, string nome)
-        {
-            string alvo = Normalizar(nome);
-            return new FilteredElementCollector(doc)
-                .OfCategory(BuiltInCategory.OST_ElectricalEquipment)
-                .WhereElementIsNotElementType()
-                .OfType<FamilyInstance>()
-                .FirstOrDefault(fi =>
-                {
-                    if (Normalizar(fi.Name) == alvo) return true;
-                    foreach (string nomePar in new[] { "Nome do painel", "Nome do Painel", "Panel Name", "Marca", "Mark" })
-                    {
-                        Parameter p = fi.LookupParameter(nomePar);
-                        if (p != null && Normalizar(p.AsString() ?? p.AsValueString()) == alvo) return true;
-                    }
-                    return false;
-                });
-        }
-
-        private static string Normalizar(string s)
-        {
-            if (string.IsNullOrWhiteSpace(s)) return string.Empty;
-            return new string(s.Trim().ToUpperInvariant().Normalize(NormalizationForm.FormD)
-                .Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c))
-                .ToArray());
         }
     }
 }

@@ -386,7 +386,7 @@ namespace EvviLin.Commands
         /// mark parameters, equals the target after normalization. With duplicate names, which one
         /// wins depends on collector order.
         /// </summary>
-        private static FamilyInstance EncontrarPainel(Document doc, string nome)
+        internal static FamilyInstance EncontrarPainel(Document doc, string nome)
         {
             if (doc == null || string.IsNullOrWhiteSpace(nome)) return null;
             var alvo = Normalizar(nome);
@@ -411,7 +411,7 @@ namespace EvviLin.Commands
         /// Uppercases, splits accents off and keeps only letters and digits. For example " Painél-1
         /// " becomes "PAINEL1", so spacing, punctuation and accents never block a match.
         /// </summary>
-        private static string Normalizar(string s)
+        internal static string Normalizar(string s)
         {
             if (string.IsNullOrWhiteSpace(s)) return string.Empty;
             return new string(s.Trim().ToUpperInvariant().Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark && char.IsLetterOrDigit(c)).ToArray());
@@ -419,7 +419,7 @@ namespace EvviLin.Commands
         /// <summary>
         /// Returns the first existing parameter in list order, or null when none exists.
         /// </summary>
-        private static Parameter Encontrar(Element e, IEnumerable<string> nomes)
+        internal static Parameter Encontrar(Element e, IEnumerable<string> nomes)
         {
             foreach (var n in nomes)
             {

@@ -3,7 +3,6 @@ using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using System.Windows.Media;
 
 namespace EvviLin.Commands
 {
@@ -23,66 +22,23 @@ namespace EvviLin.Commands
             _atualizar = atualizar;
             _gravar = gravar;
 
-            Title = "BELRAVEL Electric Tools - Proteção DPS";
-            Width = 1100;
-            Height = 560;
-            WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            Background = new SolidColorBrush(Color.FromRgb(13, 20, 32));
+            BelravelSubJanelaLayout.Configurar(this, "BELRAVEL Electric Tools - Proteção DPS", 1100, 560);
 
-            _grade = new DataGrid
-            {
-                AutoGenerateColumns = false,
-                CanUserAddRows = false,
-                CanUserDeleteRows = false,
-                SelectionMode = DataGridSelectionMode.Single,
-                ItemsSource = paineis ?? new ObservableCollection<BelravelDpsPainelItem>()
-            };
+            _grade = BelravelSubJanelaLayout.CriarGrade(paineis ?? new ObservableCollection<BelravelDpsPainelItem>(), false);
             _grade.Columns.Add(new DataGridTextColumn { Header = "Painel", Binding = new Binding(nameof(BelravelDpsPainelItem.Painel)), IsReadOnly = true, Width = 170 });
-            _grade.Columns.Add(new DataGridCheckBoxColumn { Header = "Usar DPS", Binding = Editavel(nameof(BelravelDpsPainelItem.UsarDps)), Width = 80 });
-            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Classe", ItemsSource = new[] { "Tipo 1", "Tipo 1+2", "Tipo 2", "Tipo 3" }, SelectedItemBinding = Editavel(nameof(BelravelDpsPainelItem.Tipo)), Width = 100 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Uc (V)", Binding = Editavel(nameof(BelravelDpsPainelItem.UcV)), Width = 80 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "In (kA)", Binding = Editavel(nameof(BelravelDpsPainelItem.InKa)), Width = 80 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Imax (kA)", Binding = Editavel(nameof(BelravelDpsPainelItem.ImaxKa)), Width = 90 });
-            _grade.Columns.Add(new DataGridTextColumn { Header = "Distância ao equipamento (m)", Binding = Editavel(nameof(BelravelDpsPainelItem.DistanciaEquipamentoM)), Width = 180 });
+            _grade.Columns.Add(new DataGridCheckBoxColumn { Header = "Usar DPS", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.UsarDps), UpdateSourceTrigger.PropertyChanged), Width = 80 });
+            _grade.Columns.Add(new DataGridComboBoxColumn { Header = "Classe", ItemsSource = new[] { "Tipo 1", "Tipo 1+2", "Tipo 2", "Tipo 3" }, SelectedItemBinding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.Tipo), UpdateSourceTrigger.PropertyChanged), Width = 100 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Uc (V)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.UcV), UpdateSourceTrigger.PropertyChanged), Width = 80 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "In (kA)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.InKa), UpdateSourceTrigger.PropertyChanged), Width = 80 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Imax (kA)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.ImaxKa), UpdateSourceTrigger.PropertyChanged), Width = 90 });
+            _grade.Columns.Add(new DataGridTextColumn { Header = "Distância ao equipamento (m)", Binding = BelravelSubJanelaLayout.Editavel(nameof(BelravelDpsPainelItem.DistanciaEquipamentoM), UpdateSourceTrigger.PropertyChanged), Width = 180 });
             _grade.Columns.Add(new DataGridTextColumn { Header = "Modelo sugerido", Binding = new Binding(nameof(BelravelDpsPainelItem.ModeloDpsCatalogoTexto)), IsReadOnly = true, Width = 260 });
 
-            var aplicar = Botao("Aplicar", false);
-            aplicar.Click += (s, e) => Aplicar();
-            var gravarProjeto = Botao("Gravar no projeto", false);
-            gravarProjeto.Click += (s, e) =>
+            Content = BelravelSubJanelaLayout.MontarEditorPaineis(this, _grade, "Proteção DPS", Aplicar, _gravar, () =>
             {
-                Aplicar();
-                try
-                {
-                    _gravar?.Invoke();
-                    BelravelMensagemWindow.Show(this, "Proteção DPS", "Configuração gravada no projeto.");
-                }
-                catch (Exception ex)
-                {
-                    BelravelMensagemWindow.Show(this, "Proteção DPS", "Não foi possível gravar a configuração.\n\n" + ex.Message);
-                }
-            };
-            var confirmar = Botao("Confirmar", true);
-            confirmar.Click += (s, e) =>
-            {
-                Aplicar();
                 ConfiguracaoConfirmada = true;
                 DialogResult = true;
-            };
-            var cancelar = Botao("Cancelar", false);
-            cancelar.IsCancel = true;
-
-            var botoes = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 10, 0, 0) };
-            botoes.Children.Add(aplicar);
-            botoes.Children.Add(gravarProjeto);
-            botoes.Children.Add(confirmar);
-            botoes.Children.Add(cancelar);
-
-            var raiz = new DockPanel { Margin = new Thickness(14) };
-            DockPanel.SetDock(botoes, Dock.Bottom);
-            raiz.Children.Add(botoes);
-            raiz.Children.Add(_grade);
-            Content = raiz;
+            });
         }
 
         private void Aplicar()
@@ -90,26 +46,6 @@ namespace EvviLin.Commands
             _grade.CommitEdit(DataGridEditingUnit.Row, true);
             _atualizar?.Invoke();
             _grade.Items.Refresh();
-        }
-
-        private static Binding Editavel(string caminho)
-        {
-            return new Binding(caminho) { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged };
-        }
-
-        private static Button Botao(string texto, bool principal)
-        {
-            return new Button
-            {
-                Content = texto,
-                Width = 140,
-                Height = 32,
-                Margin = new Thickness(8, 0, 0, 0),
-                Foreground = Brushes.White,
-                Background = new SolidColorBrush(principal ? Color.FromRgb(8, 145, 178) : Color.FromRgb(37, 99, 235)),
-                FontWeight = FontWeights.SemiBold,
-                IsDefault = principal
-            };
         }
     }
 }
