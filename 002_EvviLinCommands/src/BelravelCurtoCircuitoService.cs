@@ -287,7 +287,7 @@ namespace EvviLin.Commands
             }
         }
 
-        private static string F(double v) => v.ToString("0.########", CultureInfo.InvariantCulture);
+        private static string F(double v) => BelravelCurtoPainelService.F(v);
 
         private static string Normalizar(string texto)
         {

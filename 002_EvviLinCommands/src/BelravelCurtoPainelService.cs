@@ -562,7 +562,7 @@ namespace EvviLin.Commands
         /// Up to eight decimals in invariant culture, with no grouping. Example: 0.0125 is written
         /// as "0.0125", so files read back the same on any locale.
         /// </summary>
-        private static string F(double v) => v.ToString("0.########", CultureInfo.InvariantCulture);
+        internal static string F(double v) => v.ToString("0.########", CultureInfo.InvariantCulture);
 
     }
 }

@@ -137,11 +137,9 @@ namespace EvviLin.Commands
             var lista = new List<BelravelTabelaCascataItem>(oficiais);
             foreach (var item in Ler(doc).Where(x => x != null))
             {
-                bool repetida = lista.Any(o =>
-                    BelravelTabelaSelectividadeService.N(o.Fabricante) == BelravelTabelaSelectividadeService.N(item.Fabricante)
-                    && BelravelTabelaSelectividadeService.N(o.ModeloMontante) == BelravelTabelaSelectividadeService.N(item.ModeloMontante)
-                    && BelravelTabelaSelectividadeService.N(o.ModeloJusante) == BelravelTabelaSelectividadeService.N(item.ModeloJusante)
-                    && Math.Abs(o.TensaoV - item.TensaoV) <= 0.001);
+                bool repetida = lista.Any(o => BelravelTabelaSelectividadeService.MesmaCombinacao(
+                    o.Fabricante, o.ModeloMontante, o.ModeloJusante, o.TensaoV,
+                    item.Fabricante, item.ModeloMontante, item.ModeloJusante, item.TensaoV));
                 if (!repetida) lista.Add(item);
             }
             return lista;

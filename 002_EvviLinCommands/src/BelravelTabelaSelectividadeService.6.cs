@@ -36,10 +36,21 @@ namespace EvviLin.Commands
 
         private static bool MesmaCombinacao(BelravelTabelaSelectividadeItem a, BelravelTabelaSelectividadeItem b)
         {
-            return N(a.Fabricante) == N(b.Fabricante)
-                && N(a.ModeloMontante) == N(b.ModeloMontante)
-                && N(a.ModeloJusante) == N(b.ModeloJusante)
-                && Math.Abs(a.TensaoV - b.TensaoV) <= 0.001;
+            return MesmaCombinacao(a.Fabricante, a.ModeloMontante, a.ModeloJusante, a.TensaoV, b.Fabricante, b.ModeloMontante, b.ModeloJusante, b.TensaoV);
+        }
+
+        /// <summary>
+        /// Mesmo fabricante, modelos e tensão (textos normalizados): a regra também serve às
+        /// tabelas de cascata.
+        /// </summary>
+        internal static bool MesmaCombinacao(
+            string fabricanteA, string montanteA, string jusanteA, double tensaoA,
+            string fabricanteB, string montanteB, string jusanteB, double tensaoB)
+        {
+            return N(fabricanteA) == N(fabricanteB)
+                && N(montanteA) == N(montanteB)
+                && N(jusanteA) == N(jusanteB)
+                && Math.Abs(tensaoA - tensaoB) <= 0.001;
         }
     }
 }

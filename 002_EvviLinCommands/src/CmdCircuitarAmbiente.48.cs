@@ -65,12 +65,7 @@ namespace EvviLin.Commands
             };
             raiz.Children.Add(BelravelTechCard(rolagem, new System.Windows.Thickness(14, 0, 14, 10)));
 
-            var painelBotoes = new Controls.StackPanel
-            {
-                Orientation = Controls.Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                Margin = new System.Windows.Thickness(14, 0, 14, 14)
-            };
+            var painelBotoes = BelravelCriarRodapeBotoes();
             for (int i = 0; i < botoes.Length; i++)
             {
                 int numero = i + 1;

@@ -313,20 +313,9 @@ namespace EvviLin.Commands
         {
             List<Space> escolhidos = null;
 
-            var janela = new System.Windows.Window
-            {
-                Title = "BELRAVEL Electric Tools - Circuitar Ambiente",
-                Width = 520,
-                Height = 640,
-                Background = BelravelBrush(17, 24, 39)
-            };
-            BelravelConfigurarJanelaFilha(janela);
-
-            var raiz = new System.Windows.Controls.DockPanel { LastChildFill = true };
-
-            var cabecalho = BelravelTechHeader("Selecionar ambientes", "Escolha os espaços MEP que serão circuitados. Use Ctrl ou Shift para selecionar mais de um.");
-            System.Windows.Controls.DockPanel.SetDock(cabecalho, System.Windows.Controls.Dock.Top);
-            raiz.Children.Add(cabecalho);
+            var janela = new System.Windows.Window();
+            BelravelConfigurarJanelaTech(janela, "BELRAVEL Electric Tools - Circuitar Ambiente", 520, 640);
+            var raiz = BelravelRaizComCabecalho("Selecionar ambientes", "Escolha os espaços MEP que serão circuitados. Use Ctrl ou Shift para selecionar mais de um.");
 
             var lista = new System.Windows.Controls.ListBox
             {
@@ -338,12 +327,7 @@ namespace EvviLin.Commands
                 BorderThickness = new System.Windows.Thickness(0)
             };
 
-            var botoes = new System.Windows.Controls.StackPanel
-            {
-                Orientation = System.Windows.Controls.Orientation.Horizontal,
-                HorizontalAlignment = System.Windows.HorizontalAlignment.Right,
-                Margin = new System.Windows.Thickness(14, 0, 14, 14)
-            };
+            var botoes = BelravelCriarRodapeBotoes();
             System.Windows.Controls.DockPanel.SetDock(botoes, System.Windows.Controls.Dock.Bottom);
 
             var btnTodos = new System.Windows.Controls.Button { Content = "Selecionar todos", MinWidth = 130, Height = 32, Margin = new System.Windows.Thickness(8, 0, 0, 0) };

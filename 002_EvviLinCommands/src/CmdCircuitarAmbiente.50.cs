@@ -162,10 +162,7 @@ namespace EvviLin.Commands
                 // assistente junto.
                 WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
-                var raiz = new DockPanel { LastChildFill = true };
-                var cabecalho = BelravelTechHeader("Vínculo nativo de interruptores", "Circuitação aplicada. Vincule cada comando às suas luminárias no Revit.");
-                DockPanel.SetDock(cabecalho, Dock.Top);
-                raiz.Children.Add(cabecalho);
+                var raiz = BelravelRaizComCabecalho("Vínculo nativo de interruptores", "Circuitação aplicada. Vincule cada comando às suas luminárias no Revit.");
 
                 _btnSelecionarLuminarias = new Button { Content = "Selecionar luminárias" };
                 _btnSelecionarTecla = new Button { Content = "Selecionar tecla" };
@@ -202,12 +199,7 @@ namespace EvviLin.Commands
                     acoes.Children.Add(b);
                 }
 
-                var navegacao = new StackPanel
-                {
-                    Orientation = Orientation.Horizontal,
-                    HorizontalAlignment = HorizontalAlignment.Right,
-                    Margin = new Thickness(14, 0, 14, 14)
-                };
+                var navegacao = BelravelCriarRodapeBotoes();
                 foreach (Button b in new[] { _btnAnterior, _btnProximo, btnFechar })
                 {
                     b.MinWidth = 110;

@@ -47,18 +47,10 @@ namespace EvviLin.Commands
                 _associacaoMultiteclaHandler.Janela = this;
                 _associacaoMultiteclaExternalEvent = ExternalEvent.Create(_associacaoMultiteclaHandler);
 
-                Title = "BELRAVEL Electric Tools - Circuitar Ambiente";
-                Width = 1320;
-                Height = 820;
-                Background = BelravelBrush(17, 24, 39);
-                BelravelConfigurarJanelaFilha(this);
-
-                var raiz = new DockPanel { LastChildFill = true };
-                var cabecalho = BelravelTechHeader(
+                BelravelConfigurarJanelaTech(this, "BELRAVEL Electric Tools - Circuitar Ambiente", 1320, 820);
+                var raiz = BelravelRaizComCabecalho(
                     "Circuitar Ambiente",
                     "QDC/Painel: " + (string.IsNullOrWhiteSpace(nomeQdc) ? "-" : nomeQdc) + "  |  " + Itens.Count.ToString(CultureInfo.InvariantCulture) + " dispositivo(s)");
-                DockPanel.SetDock(cabecalho, Dock.Top);
-                raiz.Children.Add(cabecalho);
 
                 _txtQdc = new TextBox { Text = nomeQdc ?? string.Empty };
                 _comboUso = new ComboBox { IsEditable = true, ItemsSource = opcoesUso };
@@ -130,7 +122,7 @@ namespace EvviLin.Commands
                 DockPanel.SetDock(topo, Dock.Top);
                 raiz.Children.Add(topo);
 
-                var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                var rodape = BelravelCriarRodapeBotoes();
                 AdicionarBotao(rodape, "Aplicar", () => AplicarEFechar());
                 AdicionarBotao(rodape, "Cancelar", () => FecharComValidacaoObrigatoria());
                 DockPanel.SetDock(rodape, Dock.Bottom);
@@ -140,14 +132,7 @@ namespace EvviLin.Commands
                 AtualizarNumeracaoDasLinhas();
 
                 _viewItens = CollectionViewSource.GetDefaultView(Itens);
-                _grid = new DataGrid
-                {
-                    AutoGenerateColumns = false,
-                    CanUserAddRows = false,
-                    CanUserDeleteRows = false,
-                    ItemsSource = _viewItens,
-                    HeadersVisibility = DataGridHeadersVisibility.Column
-                };
+                _grid = BelravelCriarGrade(_viewItens);
                 AdicionarColuna("Nº", "Linha", 45, true);
                 AdicionarColuna("Ambiente", "Ambiente", 150, true);
                 AdicionarColuna("Categoria", "Categoria", 120, true);
@@ -184,13 +169,7 @@ namespace EvviLin.Commands
 
             private static void AdicionarCampoRapido(Panel painel, string rotulo, FrameworkElement controle, double largura)
             {
-                var texto = new TextBlock { Text = rotulo };
-                BelravelStyleTextBlock(texto, 12, false);
-                controle.Width = largura;
-                var pilha = new StackPanel { Margin = new Thickness(0, 0, 10, 4) };
-                pilha.Children.Add(texto);
-                pilha.Children.Add(controle);
-                painel.Children.Add(pilha);
+                AdicionarCampoRotulado(painel, rotulo, controle, largura, new Thickness(0, 0, 10, 4));
             }
 
             private static void AdicionarBotao(Panel painel, string texto, Action acao)

@@ -54,16 +54,8 @@ namespace EvviLin.Commands
                     _circuitosOcupadosReserva = circuitosOcupados ?? new HashSet<int>();
                     Reservas = ClonarReservasPainel(reservas);
 
-                    Title = "BELRAVEL Electric Tools - Circuitação Rápida";
-                    Width = 1280;
-                    Height = 760;
-                    Background = BelravelBrush(17, 24, 39);
-                    BelravelConfigurarJanelaFilha(this);
-
-                    var raiz = new DockPanel { LastChildFill = true };
-                    var cabecalho = BelravelTechHeader("Circuitação Rápida em Grade", "Cada linha é um grupo de dispositivos do ambiente. Confira os circuitos e use Aplicar Grupos para levar os dados à tabela.");
-                    DockPanel.SetDock(cabecalho, Dock.Top);
-                    raiz.Children.Add(cabecalho);
+                    BelravelConfigurarJanelaTech(this, "BELRAVEL Electric Tools - Circuitação Rápida", 1280, 760);
+                    var raiz = BelravelRaizComCabecalho("Circuitação Rápida em Grade", "Cada linha é um grupo de dispositivos do ambiente. Confira os circuitos e use Aplicar Grupos para levar os dados à tabela.");
 
                     _txtMassaUso = new TextBox();
                     _txtMassaPotencia = new TextBox();
@@ -99,7 +91,7 @@ namespace EvviLin.Commands
                     DockPanel.SetDock(topo, Dock.Top);
                     raiz.Children.Add(topo);
 
-                    var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                    var rodape = BelravelCriarRodapeBotoes();
                     AdicionarBotao(rodape, "Aplicar Grupos", () =>
                     {
                         try
@@ -115,40 +107,22 @@ namespace EvviLin.Commands
                     DockPanel.SetDock(rodape, Dock.Bottom);
                     raiz.Children.Add(rodape);
 
-                    _gridGrupos = new DataGrid
-                    {
-                        AutoGenerateColumns = false,
-                        CanUserAddRows = false,
-                        CanUserDeleteRows = false,
-                        ItemsSource = _grupos,
-                        HeadersVisibility = DataGridHeadersVisibility.Column
-                    };
-                    AdicionarColunaGrupo("Ambiente", "Ambiente", 150, true);
-                    AdicionarColunaGrupo("Grupo", "Grupo", 190, true);
-                    AdicionarColunaGrupo("Tipo", "Tipo", 90, true);
-                    AdicionarColunaGrupo("Qtd", "Qtd", 50, true);
-                    AdicionarColunaGrupo("Uso", "Uso", 150, false);
-                    AdicionarColunaGrupo("Potência VA", "PotenciaVa", 85, false);
-                    AdicionarColunaGrupo("Tensão", "Tensao", 65, false);
-                    AdicionarColunaGrupo("Nº Fases", "Fase", 65, false);
-                    AdicionarColunaGrupo("Circuito", "Circuito", 80, false);
-                    AdicionarColunaGrupo("QDC", "Qdc", 90, false);
-                    AdicionarColunaGrupo("ID Comando", "IdComando", 85, false);
-                    AdicionarColunaGrupo("Descrição", "Descricao", -1, false);
+                    _gridGrupos = BelravelCriarGrade(_grupos);
+                    AdicionarColunaTexto(_gridGrupos, "Ambiente", "Ambiente", 150, true);
+                    AdicionarColunaTexto(_gridGrupos, "Grupo", "Grupo", 190, true);
+                    AdicionarColunaTexto(_gridGrupos, "Tipo", "Tipo", 90, true);
+                    AdicionarColunaTexto(_gridGrupos, "Qtd", "Qtd", 50, true);
+                    AdicionarColunaTexto(_gridGrupos, "Uso", "Uso", 150, false);
+                    AdicionarColunaTexto(_gridGrupos, "Potência VA", "PotenciaVa", 85, false);
+                    AdicionarColunaTexto(_gridGrupos, "Tensão", "Tensao", 65, false);
+                    AdicionarColunaTexto(_gridGrupos, "Nº Fases", "Fase", 65, false);
+                    AdicionarColunaTexto(_gridGrupos, "Circuito", "Circuito", 80, false);
+                    AdicionarColunaTexto(_gridGrupos, "QDC", "Qdc", 90, false);
+                    AdicionarColunaTexto(_gridGrupos, "ID Comando", "IdComando", 85, false);
+                    AdicionarColunaTexto(_gridGrupos, "Descrição", "Descricao", -1, false);
 
                     raiz.Children.Add(BelravelTechCard(_gridGrupos, new Thickness(14, 0, 14, 10)));
                     Content = raiz;
-                }
-
-                private void AdicionarColunaGrupo(string header, string binding, double width, bool readOnly)
-                {
-                    _gridGrupos.Columns.Add(new DataGridTextColumn
-                    {
-                        Header = header,
-                        Binding = new Binding(binding) { Mode = readOnly ? BindingMode.OneWay : BindingMode.TwoWay },
-                        Width = width < 0 ? new DataGridLength(1, DataGridLengthUnitType.Star) : new DataGridLength(width),
-                        IsReadOnly = readOnly
-                    });
                 }
 
                 private void AbrirCircuitosReserva()
@@ -204,16 +178,8 @@ namespace EvviLin.Commands
                         _reservas = new ObservableCollection<BelravelReservaCircuito>(ClonarReservasPainel(reservas));
                         _ocupados = ocupados ?? new HashSet<int>();
 
-                        Title = "BELRAVEL Electric Tools - Circuitos reserva";
-                        Width = 640;
-                        Height = 560;
-                        Background = BelravelBrush(17, 24, 39);
-                        BelravelConfigurarJanelaFilha(this);
-
-                        var raiz = new DockPanel { LastChildFill = true };
-                        var cabecalho = BelravelTechHeader("Circuitos reserva", "As reservas ficam gravadas no QDC/Painel ao aplicar a circuitação.");
-                        DockPanel.SetDock(cabecalho, Dock.Top);
-                        raiz.Children.Add(cabecalho);
+                        BelravelConfigurarJanelaTech(this, "BELRAVEL Electric Tools - Circuitos reserva", 640, 560);
+                        var raiz = BelravelRaizComCabecalho("Circuitos reserva", "As reservas ficam gravadas no QDC/Painel ao aplicar a circuitação.");
 
                         _txtCircuito = new TextBox();
                         _comboPolos = new ComboBox { ItemsSource = new[] { "1", "2", "3" }, SelectedIndex = 0 };
@@ -228,7 +194,7 @@ namespace EvviLin.Commands
                         DockPanel.SetDock(campos, Dock.Top);
                         raiz.Children.Add(campos);
 
-                        var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                        var rodape = BelravelCriarRodapeBotoes();
                         AdicionarBotao(rodape, "Remover selecionada", () =>
                         {
                             var selecionada = _grid.SelectedItem as BelravelReservaCircuito;

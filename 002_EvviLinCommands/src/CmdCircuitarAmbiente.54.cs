@@ -29,16 +29,8 @@ namespace EvviLin.Commands
                     GruposSelecionados = new List<CircuitarNoGrupo>();
                     List<CircuitarNoGrupo> disponiveis = (grupos ?? new List<CircuitarNoGrupo>()).Where(g => g != null).ToList();
 
-                    Title = "BELRAVEL Electric Tools - Circuitar Especial";
-                    Width = 560;
-                    Height = 620;
-                    Background = BelravelBrush(17, 24, 39);
-                    BelravelConfigurarJanelaFilha(this);
-
-                    var raiz = new DockPanel { LastChildFill = true };
-                    var cabecalho = BelravelTechHeader("Circuitar Especial", "Escolha os grupos de dispositivos que ficarão visíveis e selecionados na tabela.");
-                    DockPanel.SetDock(cabecalho, Dock.Top);
-                    raiz.Children.Add(cabecalho);
+                    BelravelConfigurarJanelaTech(this, "BELRAVEL Electric Tools - Circuitar Especial", 560, 620);
+                    var raiz = BelravelRaizComCabecalho("Circuitar Especial", "Escolha os grupos de dispositivos que ficarão visíveis e selecionados na tabela.");
 
                     var lista = new ListBox
                     {
@@ -51,7 +43,7 @@ namespace EvviLin.Commands
                     };
                     lista.ItemTemplate = CriarTemplateNo();
 
-                    var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                    var rodape = BelravelCriarRodapeBotoes();
                     AdicionarBotao(rodape, "Selecionar na tabela", () =>
                     {
                         GruposSelecionados = lista.SelectedItems.OfType<CircuitarNoGrupo>().ToList();
@@ -123,7 +115,7 @@ namespace EvviLin.Commands
                         AdicionarCampoRapido(campos, "Nome do segundo grupo", _txtNomeSegundo, 190);
                         raiz.Children.Add(campos);
 
-                        var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                        var rodape = BelravelCriarRodapeBotoes();
                         AdicionarBotao(rodape, "Dividir", () =>
                         {
                             int quantidade;
@@ -157,18 +149,10 @@ namespace EvviLin.Commands
                     {
                         _grupos = grupos ?? new ObservableCollection<CircuitarGrupoRapido>();
 
-                        Title = "BELRAVEL Electric Tools - Verificar Cargas";
-                        Width = 1150;
-                        Height = 620;
-                        Background = BelravelBrush(17, 24, 39);
-                        BelravelConfigurarJanelaFilha(this);
+                        BelravelConfigurarJanelaTech(this, "BELRAVEL Electric Tools - Verificar Cargas", 1150, 620);
+                        var raiz = BelravelRaizComCabecalho("Verificar cargas dos circuitos", "Regra de sugestão: 1270 VA em 127 V e 2200 VA em 220 V para iluminação e TUG. Circuitos de força são exclusivos.");
 
-                        var raiz = new DockPanel { LastChildFill = true };
-                        var cabecalho = BelravelTechHeader("Verificar cargas dos circuitos", "Regra de sugestão: 1270 VA em 127 V e 2200 VA em 220 V para iluminação e TUG. Circuitos de força são exclusivos.");
-                        DockPanel.SetDock(cabecalho, Dock.Top);
-                        raiz.Children.Add(cabecalho);
-
-                        var rodape = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(14, 0, 14, 14) };
+                        var rodape = BelravelCriarRodapeBotoes();
                         AdicionarBotao(rodape, "Aplicar sugestão", () => Corrigir(false));
                         AdicionarBotao(rodape, "Criar novo circuito", () => Corrigir(true));
                         AdicionarBotao(rodape, "Fechar", () => Close());
