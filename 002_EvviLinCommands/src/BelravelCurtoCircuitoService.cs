@@ -89,8 +89,9 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Soma o trecho do circuito à impedância do painel: trifásica U/(√3·|Z|), fase-fase
-        /// U/(2·|Z|) e, com neutro ou PE, U0/|Z + Zretorno|. A mínima repete o cálculo com a
-        /// impedância mínima do painel e o cobre em temperatura de operação.
+        /// U/(2·|Z|) e, com neutro ou PE, U0/|Z + Zretorno|, o retorno passando de novo pela
+        /// impedância do painel (ZSD_N/ZSD_PE) e pelo condutor N ou PE do circuito. A mínima
+        /// repete o cálculo com a impedância mínima do painel e o cobre em temperatura de operação.
         /// </summary>
         private static void CalcularItem(BelravelCurtoCircuitoItem item, CircuitoDimensionamentoItem circuito, BelravelCurtoPainelItem painel)
         {
@@ -127,7 +128,7 @@ namespace EvviLin.Commands
             item.TensaoLinhaUsadaV = tensaoLinha;
             item.TensaoFaseUsadaV = u0;
             item.U0UsadoNoCalculoV = u0;
-            item.ZFonteLacoOhm = painel.ImpedanciaAcumuladaOhm;
+            item.ZFonteLacoOhm = 2.0 * painel.ImpedanciaAcumuladaOhm;
 
             double comprimento = item.ComprimentoM;
             if (comprimento <= 0.0001 || item.SecaoMm2 <= 0.0001 || tensaoLinha <= 0)
@@ -147,6 +148,8 @@ namespace EvviLin.Commands
             double rMin = painel.ResistenciaAcumuladaMinimaOhm + rCaboMin, xMin = painel.ReatanciaAcumuladaMinimaOhm + xCabo;
             item.ImpedanciaTotalOhm = Modulo(r, x);
             double zMin = Modulo(rMin, xMin);
+            double rLaco = r + painel.ResistenciaAcumuladaOhm, xLaco = x + painel.ReatanciaAcumuladaOhm;
+            double rLacoMin = rMin + painel.ResistenciaAcumuladaMinimaOhm, xLacoMin = xMin + painel.ReatanciaAcumuladaMinimaOhm;
 
             item.IccMaximaKa = KiloAmpere(tensaoLinha / Math.Sqrt(3.0), item.ImpedanciaTotalOhm);
             item.IccMinimaKa = KiloAmpere(tensaoLinha / Math.Sqrt(3.0), zMin);
@@ -158,23 +161,24 @@ namespace EvviLin.Commands
             }
             if (item.TemNeutro)
             {
-                item.ZFnFimOhm = Laco(r, x, item.SecaoNeutroMm2, comprimento, paralelos, RhoCobre20OhmMm2M);
+                item.ZFnFimOhm = Laco(rLaco, xLaco, item.SecaoNeutroMm2, comprimento, paralelos, RhoCobre20OhmMm2M);
                 item.IccMaximaFnKa = KiloAmpere(u0, item.ZFnFimOhm);
-                item.IccMinimaFnKa = KiloAmpere(u0, Laco(rMin, xMin, item.SecaoNeutroMm2, comprimento, paralelos, RhoCobreOperacaoOhmMm2M));
+                item.IccMinimaFnKa = KiloAmpere(u0, Laco(rLacoMin, xLacoMin, item.SecaoNeutroMm2, comprimento, paralelos, RhoCobreOperacaoOhmMm2M));
             }
             if (item.TemPe)
             {
                 // A single PE conductor accompanies the circuit, so it is not divided by the
                 // phase parallels.
-                item.ZFpeFimOhm = Laco(r, x, item.SecaoPeMm2, comprimento, 1, RhoCobre20OhmMm2M);
+                item.ZFpeFimOhm = Laco(rLaco, xLaco, item.SecaoPeMm2, comprimento, 1, RhoCobre20OhmMm2M);
                 item.IccMaximaFpeKa = KiloAmpere(u0, item.ZFpeFimOhm);
-                item.IccMinimaFpeKa = KiloAmpere(u0, Laco(rMin, xMin, item.SecaoPeMm2, comprimento, 1, RhoCobreOperacaoOhmMm2M));
+                item.IccMinimaFpeKa = KiloAmpere(u0, Laco(rLacoMin, xLacoMin, item.SecaoPeMm2, comprimento, 1, RhoCobreOperacaoOhmMm2M));
             }
             item.Status = item.EhEstudoSimplificado ? "Calculado — nível de estudo simplificado" : "Calculado";
         }
 
         /// <summary>
-        /// |Z| of the fault loop: the phase path so far plus the return conductor of the circuit.
+        /// |Z| of the fault loop: the phase path and the panel's return path so far, plus the
+        /// return conductor of the circuit.
         /// </summary>
         private static double Laco(double r, double x, double secaoRetornoMm2, double comprimentoM, int paralelos, double rho)
         {

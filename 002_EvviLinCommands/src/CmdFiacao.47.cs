@@ -36,8 +36,9 @@ namespace EvviLin.Commands
                 if (fi != null && fi.Symbol != null) return fi.Symbol.FamilyName ?? string.Empty;
                 ElementType tipo = e as ElementType;
                 if (tipo != null) return tipo.FamilyName ?? string.Empty;
-                ElementType tipoDoElemento = e != null ? e.Document.GetElement(e.GetTypeId()) as ElementType : null;
-                return tipoDoElemento != null ? (tipoDoElemento.FamilyName ?? string.Empty) : string.Empty;
+                // Eletrodutos e eletrocalhas não têm família carregável: a família de sistema do
+                // tipo ("Conduit with Fittings") faria todo trecho parecer conexão pelo nome.
+                return string.Empty;
             }
             catch { return string.Empty; }
         }

@@ -262,7 +262,7 @@ namespace EvviLin.Commands
             b.AppendLine("<div class='cover-title-block'>");
             b.AppendLine("<span class='cover-kicker'>INSTALAÇÕES ELÉTRICAS • BIM</span>");
             b.AppendLine("<h1>Memorial Técnico de<br>Instalações Elétricas</h1>");
-            b.AppendLine("<p>" + H(tituloProjeto) + "</p>");
+            b.AppendLine("<p>" + tituloProjeto + "</p>");
             b.AppendLine("</div>");
             b.AppendLine("<div class='cover-info-grid'>");
             b.AppendLine(CoverItem("Cliente", empreendimento.Cliente));

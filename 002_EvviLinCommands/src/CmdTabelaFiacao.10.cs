@@ -432,7 +432,12 @@ namespace EvviLin.Commands
                 }
 
                 if (string.Equals(ChaveComparacaoQdc(q), chaveEscopo, StringComparison.OrdinalIgnoreCase))
+                {
+                    // Grafias equivalentes ("QDC 01") passam a usar o nome do escopo, que é o valor
+                    // do filtro de QDC dos schedules.
+                    r.Qdc = NormalizarQdc(qdcEscopo);
                     resultado.Add(r);
+                }
             }
 
             if (semQdc > 0)

@@ -84,9 +84,18 @@ namespace EvviLin.Tests
         {
             Document doc = Abrir();
             var cmd = new CmdFiacao();
+            Element reserva;
+            using (var t = new Transaction(doc, "Eletroduto reserva na tomada"))
+            {
+                t.Start();
+                reserva = Autodesk.Revit.DB.Electrical.Conduit.Create(doc, new ElementId(30), new XYZ(4 / 0.3048, 0, 1 / 0.3048), new XYZ(6 / 0.3048, 0, 1 / 0.3048), new ElementId(1));
+                t.Commit();
+            }
             GraphBuildResult grafo = PrepararGrafo(cmd, doc);
             Element solto = doc.GetElement(new ElementId(72));
 
+            // Um eletroduto comum, mesmo ligado à tomada, não é curva: não herda os circuitos do componente.
+            Assert.Empty(((SegmentAnalysisResult)Chamar(cmd, "AnalyzeSelectedSegmentStrict", grafo, reserva)).FinalLabels);
             var analise = (SegmentAnalysisResult)Chamar(cmd, "AnalyzeSelectedSegmentStrict", grafo, solto);
             Assert.Empty(analise.FinalLabels);
             Assert.False((bool)Chamar(cmd, "GravarLevantamentoFiacaoTecnicaNoEletroduto", doc, grafo, solto, null, "Teste"));

@@ -263,6 +263,14 @@ namespace EvviLin.Tests
         }
 
         [Fact]
+        public void CapaUsaOTituloJaEscapadoPorGerarHtml()
+        {
+            string capa = (string)Chamar("GerarCapa", AbrirModelo(), null, Chamar("H", "Obra A & B"), "01/01/2025 10:00");
+
+            Assert.Contains("<p>Obra A &amp; B</p>", capa);
+        }
+
+        [Fact]
         public void SemNavegadorOPdfNaoEGerado()
         {
             string pdf = Path.Combine(Path.GetTempPath(), "memorial_" + Guid.NewGuid().ToString("N") + ".pdf");

@@ -142,7 +142,11 @@ namespace EvviLin.Tests
             var terminais = BelravelCurtoCircuitoService.Calcular(doc, itens, curtos, null);
             var tug = terminais.Single(x => x.Circuito == itens[2].Numero);
             Assert.True(tug.IccMaximaKa > 0 && tug.IccMaximaKa < qdc.IccBarramentoKa);
-            Assert.True(tug.IccMaximaFnKa > 0 && tug.IccMinimaKa < tug.IccMaximaKa);
+            Assert.True(tug.IccMinimaKa < tug.IccMaximaKa);
+            // F-N loop: the QDC impedance out and back (ZSD_S + ZSD_N) plus the circuit's phase and neutral.
+            double rc = 0.0175 * tug.ComprimentoM / tug.SecaoMm2, xc = 0.00008 * tug.ComprimentoM;
+            double zFn = 2 * Math.Sqrt(Math.Pow(qdc.ResistenciaAcumuladaOhm + rc, 2) + Math.Pow(qdc.ReatanciaAcumuladaOhm + xc, 2));
+            Assert.Equal(380 / Math.Sqrt(3) / zFn / 1000, tug.IccMaximaFnKa, 6);
             var chuveiro = terminais.Single(x => x.Circuito == itens[3].Numero);
             Assert.Equal("Comprimento do circuito pendente", chuveiro.Status);
             Assert.Equal(0, chuveiro.IccMaximaKa);

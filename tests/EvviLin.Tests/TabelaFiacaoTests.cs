@@ -68,8 +68,9 @@ namespace EvviLin.Tests
             using (var t = new Transaction(doc, "Fiação"))
             {
                 t.Start();
+                // O eletroduto 71 grafa o QDC de outro jeito ("QDC 01"): entra no mesmo escopo e nas mesmas tabelas.
                 foreach (long id in new long[] { 70, 71 })
-                    Gravar(doc, id, "SCEMETA\t2\t1", "QDC\tQDC-01", "REG\t1\tFase A\t2,5\t1", "REG\t1\tNeutro\t2,5\t1", "REG\t1\tTerra\t2,5\t1");
+                    Gravar(doc, id, "SCEMETA\t2\t1", id == 70 ? "QDC\tQDC-01" : "QDC\tQDC 01", "REG\t1\tFase A\t2,5\t1", "REG\t1\tNeutro\t2,5\t1", "REG\t1\tTerra\t2,5\t1");
                 t.Commit();
             }
 

@@ -122,15 +122,16 @@ namespace Autodesk.Revit.DB
                 e.LevelId = Id(j["level"]);
                 e.TipoId = Id(j["type"]);
                 e.VistaDonaId = Id(j["ownerView"]);
-                if (j["point"] != null) e.Location = new LocationPoint(Ponto(j["point"]));
+                if (j["point"] != null) e.Location = new LocationPoint(Ponto(j["point"])) { Rotation = (double)(j["rotation"] ?? 0) * Math.PI / 180.0 };
                 if (j["curve"] != null) e.Location = new LocationCurve(Line.CreateBound(Ponto(j["curve"][0]), Ponto(j["curve"][1])));
                 if (j["bbox"] != null) e.CaixaDeclarada = new BoundingBoxXYZ(Ponto(j["bbox"]["min"]), Ponto(j["bbox"]["max"]));
                 doc.Adicionar(e, (long)j["id"]);
                 lidos.Add(new KeyValuePair<Element, JObject>(e, j));
             }
 
-            foreach (var kv in lidos) Completar(doc, kv.Key, kv.Value);
+            foreach (var kv in lidos.OrderBy(x => x.Key is ElementType ? 0 : 1)) Completar(doc, kv.Key, kv.Value);
             foreach (var kv in lidos) LerParametros(doc, kv.Key, kv.Value["parameters"] as JArray);
+            foreach (var kv in lidos) MedidasDoTipo(doc, kv.Key);
             var info = raiz["projectInfo"] as JObject;
             doc.ProjectInformation = (ProjectInfo)doc.Adicionar(new ProjectInfo { Name = "Project Information" }, info != null && info["id"] != null ? (long)info["id"] : 0);
             if (info != null) LerParametros(doc, doc.ProjectInformation, info["parameters"] as JArray);
@@ -283,9 +284,16 @@ namespace Autodesk.Revit.DB
             if (e is ElectricalSystem && e.CategoriaInterna == null) e.CategoriaInterna = doc.Settings.Categories.get_Item(BuiltInCategory.OST_ElectricalCircuit);
             if (e is Conduit && tipo is ConduitType)
                 e.AdicionarParametro(ParametrosInternos.Definicao(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM, doc), StorageType.Double, ((ConduitType)tipo).DiametroPadrao);
+        }
+
+        /// <summary>A tray takes the width and height its own entry doesn't give from its type, once the type's parameters are read.</summary>
+        private static void MedidasDoTipo(Document doc, Element e)
+        {
+            Element tipo = doc.GetElement(e.TipoId);
             if (e is CableTray && tipo != null)
                 foreach (BuiltInParameter bip in new[] { BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM, BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM })
                 {
+                    if (e.get_Parameter(bip) != null) continue;
                     Parameter p = tipo.get_Parameter(bip);
                     e.AdicionarParametro(ParametrosInternos.Definicao(bip, doc), StorageType.Double, p != null ? p.AsDouble() : 0.0);
                 }

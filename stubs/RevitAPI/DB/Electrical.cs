@@ -216,6 +216,7 @@ namespace Autodesk.Revit.DB.Electrical
                 Parameter n = painel.get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME);
                 return n != null && n.HasValue ? n.AsString() : painel.Name;
             });
+            AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER, () => CircuitNumber);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_APPARENT_LOAD, () => ApparentLoad);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEA_PARAM, () => ApparentLoadPhaseA);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEB_PARAM, () => ApparentLoadPhaseB);

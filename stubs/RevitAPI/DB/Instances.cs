@@ -122,6 +122,18 @@ namespace Autodesk.Revit.DB
                     XYZ p = ((LocationPoint)Location).Point;
                     ((LocationPoint)Location).Point = new XYZ(p.X, p.Y, ElevacaoDoNivel() + (double)v);
                 });
+            // as in Revit, an electrical element shows the number and the panel of the circuits it is in (read-only)
+            if (Conectores.Any(c => c.Domain == Domain.DomainElectrical))
+            {
+                AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER, () => DosCircuitos(s => s.CircuitNumber));
+                AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_PANEL_PARAM, () => DosCircuitos(s => s.get_Parameter(BuiltInParameter.RBS_ELEC_CIRCUIT_PANEL_PARAM).AsString()));
+            }
+        }
+
+        private string DosCircuitos(Func<Electrical.ElectricalSystem, string> valor)
+        {
+            return string.Join(", ", Document.TodosElementos().OfType<Electrical.ElectricalSystem>().Where(s => s.Membros.Contains(Id))
+                .OrderBy(s => s.Id.Value).Select(valor).Distinct());
         }
 
         internal double ElevacaoDoNivel()

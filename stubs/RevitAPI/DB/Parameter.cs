@@ -235,6 +235,7 @@ namespace Autodesk.Revit.DB
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NAME, "Load Name", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NOTES, "Circuit Notes", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NOTES_PARAM, "Circuit Notes", StorageType.String);
+            D(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER, "Circuit Number", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_PANEL_PARAM, "Panel", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_RATING_PARAM, "Rating", StorageType.Double, new ForgeTypeId("autodesk.spec.aec.electrical:current-2.0.0"));
             D(BuiltInParameter.RBS_ELEC_LOAD_SWITCH_ID, "Switch ID", StorageType.String);
