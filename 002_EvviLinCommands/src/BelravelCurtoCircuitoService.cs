@@ -11,7 +11,8 @@ namespace EvviLin.Commands
     /// <summary>
     /// Curto-circuito no fim de cada alimentador e de cada circuito terminal: parte da impedância
     /// acumulada no painel de origem (BelravelCurtoPainelService) e soma o trecho de cabo do
-    /// circuito. Grava o registro BELRAVEL_CURTO_CIRCUITO_V5 lido pelo Check, Memorial e Diagrama.
+    /// circuito. Grava o registro BELRAVEL_CURTO_CIRCUITO_V5 lido pelo Check e pelo Diagrama; o Memorial
+    /// lê só o layout V3 desse registro e o snapshot do Dimensionamento.
     /// </summary>
     internal static class BelravelCurtoCircuitoService
     {

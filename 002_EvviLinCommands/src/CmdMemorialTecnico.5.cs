@@ -12,7 +12,7 @@ namespace EvviLin.Commands
 {
     public partial class CmdMemorialTecnico : IExternalCommand
     {
-        private static string GerarHtml(Document doc, DadosMemorial dados, JanelaMemorialTecnico opcoes)
+        private static string GerarHtml(Document doc, DadosMemorial dados, IOpcoesMemorialTecnico opcoes)
         {
             // The title is HTML-encoded once here and reused raw in the title tag, hero,
             // description and cover, so it must not be passed through H again. The project name

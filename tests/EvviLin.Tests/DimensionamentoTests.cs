@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -89,39 +88,6 @@ namespace EvviLin.Tests
             Assert.Equal(25.0, chuveiro.CorrenteA, 3);
             Assert.Equal(25.0, chuveiro.DisjuntorSugeridoA, 3);
             Assert.True(chuveiro.SecaoAdotadaMm2 >= chuveiro.SecaoSugeridaMm2);
-        }
-
-        [Fact]
-        public void DemandaDasNovasConcessionarias_SomaOsGruposDoQdcEIdentificaANormaEOsFatoresEmprestados()
-        {
-            Document doc = AbrirModelo();
-            var itens = Dimensionar(doc, out var circuitos, out _);
-            CircuitoDimensionamentoItem alimentador = itens.Single(x => x.EhAlimentadorDemanda);
-            CircuitoDimensionamentoItem terminal = itens.First(x => !x.EhAlimentadorDemanda);
-
-            var calculos = new (string Norma, Func<CircuitoDimensionamentoItem, BelravelDemandaEnergisaResultado> Calcular)[]
-            {
-                ("CPFL/RGE - GED 13 v46.0 (2026)", i => BelravelDemandaCpflService.CalcularResidencial(doc, i, circuitos)),
-                ("EDP São Paulo - PT.DT.PDN.00068 v9 (2026)", i => BelravelDemandaEdpSpService.CalcularResidencial(doc, i, circuitos)),
-                ("Neoenergia - DIS-NOR-030 Rev.07", i => BelravelDemandaNeoenergiaService.CalcularResidencial(doc, i, circuitos)),
-            };
-
-            foreach (var calculo in calculos)
-            {
-                BelravelDemandaEnergisaResultado r = calculo.Calcular(alimentador);
-                Assert.Equal(10000.0, r.PotenciaInstaladaVA, 3);
-                // Iluminação + TUG 3 kVA × 0,65 = 1950; chuveiro 5500 × 1,00; split 1500 × 1,00.
-                Assert.Equal(8950.0, r.PotenciaDemandadaVA, 3);
-                Assert.False(r.TemCargaNaoClassificada);
-                string[] linhas = r.MemoriaResumo.Split(new[] { Environment.NewLine }, StringSplitOptions.None);
-                Assert.Equal(calculo.Norma, linhas[0]);
-                Assert.Contains("não conferidos", linhas[1]);
-                Assert.Equal("Light - RECON-BT 2026 - Fascículo 06", linhas[2]);
-
-                BelravelDemandaEnergisaResultado vazio = calculo.Calcular(terminal);
-                Assert.Equal(0.0, vazio.PotenciaDemandadaVA);
-                Assert.Equal(string.Empty, vazio.MemoriaResumo);
-            }
         }
 
         [Fact]

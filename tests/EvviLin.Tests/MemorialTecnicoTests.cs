@@ -14,21 +14,29 @@ namespace EvviLin.Tests
 {
     /// <summary>
     /// Memorial Técnico: o que CmdMemorialTecnico.Execute faz depois da licença e da janela de opções
-    /// (coleta do modelo e do snapshot do Dimensionamento, seções HTML), sobre o modelo do RevitHost.
-    /// GerarHtml e as janelas nomeiam tipos WPF e não rodam no Mono.
+    /// (coleta do modelo e do snapshot do Dimensionamento, GerarHtml), sobre o modelo do RevitHost.
+    /// As janelas nomeiam tipos WPF e não rodam no Mono.
     /// </summary>
     public class MemorialTecnicoTests
     {
         private const string SnapshotGuid = "1D6D3722-76EB-4848-946C-81ED128612AB";
         private const string FiacaoGuid = "1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20";
 
-        private static readonly string[] Secoes =
+        private static readonly object TravaSchema = new object();
+
+        /// <summary>As opções como a janela as entrega ao confirmar sem desmarcar nada.</summary>
+        private sealed class Opcoes : IOpcoesMemorialTecnico
         {
-            "GerarResumoAlimentacao", "GerarFluxoEnergia", "GerarResumoDemanda", "GerarResumoCondutores", "GerarResumoProtecoes",
-            "GerarMemoriaDemanda", "GerarMemoriaFatores", "GerarCalculosCircuitos", "GerarMemoriaQuedaTensao", "GerarMemoriaIdr",
-            "GerarMemoriaProtecoesPaineisAvancada", "GerarMemoriaDps", "GerarMemoriaFonteCurtoCircuito", "GerarMemoriaCurtoCircuito",
-            "GerarMemoriaAterramento", "GerarMemoriaSeletividadeCascata", "GerarConclusaoTecnica"
-        };
+            public DadosEmpreendimento DadosDoEmpreendimento { get; set; }
+
+            public bool GerarMemorialDescritivo => true;
+
+            public bool GerarMemorialCalculo => true;
+
+            public bool IncluirGraficos => true;
+
+            public bool IncluirTabelaCompletaCircuitos => false;
+        }
 
         private static Document AbrirModelo([CallerFilePath] string fonte = "")
         {
@@ -44,18 +52,9 @@ namespace EvviLin.Tests
             catch (TargetInvocationException ex) { throw ex.InnerException; }
         }
 
-        /// <summary>O corpo do memorial como GerarHtml o monta a partir dos dados (sem capa nem opções).</summary>
-        private static string Html(Document doc, DadosMemorial dados)
+        private static string GerarHtml(Document doc, DadosMemorial dados, string projeto)
         {
-            var partes = new List<string>
-            {
-                (string)Chamar("GerarIdentificacaoProjeto", doc, dados, null),
-                (string)Chamar("TabelaPaineis", dados.Paineis),
-                (string)Chamar("TabelaCircuitos", (List<CircuitoInfo>)Chamar("ObterCircuitosTerminais", dados), true, dados),
-                (string)Chamar("TabelaEletrodutos", dados.Eletrodutos)
-            };
-            partes.AddRange(Secoes.Select(s => (string)Chamar(s, dados)));
-            return string.Join("\n", partes);
+            return (string)Chamar("GerarHtml", doc, dados, new Opcoes { DadosDoEmpreendimento = new DadosEmpreendimento { Projeto = projeto } });
         }
 
         private static void Transacao(Document doc, Action acao)
@@ -70,7 +69,7 @@ namespace EvviLin.Tests
 
         private static Schema ObterSchema(string guid, string campo)
         {
-            lock (Secoes)
+            lock (TravaSchema)
             {
                 Schema s = Schema.Lookup(new Guid(guid));
                 if (s != null) return s;
@@ -109,7 +108,7 @@ namespace EvviLin.Tests
             Assert.False(legado.Snapshot.Disponivel);
             Assert.Contains(legado.Diagnostico, d => d.StartsWith("\"SNAPSHOT\";\"FALLBACK\""));
             Assert.Contains("Circuito 3,4 do painel QDC-01 sem disjuntor adotado.", legado.Pendencias);
-            Assert.Contains("Leitura legada do modelo", Html(doc, legado));
+            Assert.Contains("Leitura legada do modelo", GerarHtml(doc, legado, null));
 
             // O Dimensionamento grava o snapshot a partir dos mesmos circuitos; o memorial o consome.
             List<CircuitoDimensionamentoItem> itens = new FilteredElementCollector(doc).OfClass(typeof(ElectricalSystem))
@@ -138,7 +137,10 @@ namespace EvviLin.Tests
             Assert.DoesNotContain(dados.Pendencias, p => p.Contains("sem disjuntor adotado"));
             Assert.Equal(4, dados.Eletrodutos.Count);
 
-            string html = Html(doc, dados);
+            // O título do empreendimento é escapado uma vez só, na capa e no cabeçalho.
+            string html = GerarHtml(doc, dados, "Obra A & B");
+            Assert.Contains("<p>Obra A &amp; B</p>", html);
+            Assert.DoesNotContain("&amp;amp;", html);
             Assert.Contains("BELRAVEL_MEMORIAL_DIM_V1 — 3 registros", html);
             Assert.Contains("<td><b>QDC-01</b>", html);
             foreach (string texto in new[] { "Tomadas sala", "Iluminação", "Forno", "PVC rígido", "Foram analisados <b>3 circuitos" })
@@ -260,14 +262,6 @@ namespace EvviLin.Tests
             Assert.Equal("—", Chamar("PeExibicaoSnapshot", dados, Linha("CIRCUITO", 4, "QDC-01", 5, "7", 32, 2.5)));
             Assert.NotEqual("—", Chamar("PeExibicaoSnapshot", dados, Linha("CIRCUITO", 4, "QDC-01", 5, "12B", 32, 2.5)));
             Assert.Equal("Sem PE na fiação final gravada pelo CmdFiação", Chamar("CriterioPeExibicaoSnapshot", dados, Linha("CIRCUITO", 4, "QDC-01", 5, "7")));
-        }
-
-        [Fact]
-        public void CapaUsaOTituloJaEscapadoPorGerarHtml()
-        {
-            string capa = (string)Chamar("GerarCapa", AbrirModelo(), null, Chamar("H", "Obra A & B"), "01/01/2025 10:00");
-
-            Assert.Contains("<p>Obra A &amp; B</p>", capa);
         }
 
         [Fact]

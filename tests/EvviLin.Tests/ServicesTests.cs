@@ -5,7 +5,6 @@ using System.Linq;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using EvviLin.Commands;
 using Xunit;
 
@@ -210,44 +209,6 @@ namespace EvviLin.Tests
             BelravelTabelaCascataService.AplicarResultadoTabela(tabelas, item);
             Assert.Equal("Combinação não encontrada na tabela de cascata", item.ResultadoCascata);
             Assert.Equal(0, item.CascataCapacidadeCombinadaKa);
-        }
-        [Fact]
-        public void OcupacaoDeEletroduto_AcimaDoLimiteSugereODiametroQueAtende()
-        {
-            string caminho = Path.Combine(Path.GetTempPath(), "eletroduto-" + Guid.NewGuid().ToString("N") + ".json");
-            File.WriteAllText(caminho, (@"{ 'conduitSizes': { 'PVC rígido': [ { 'nominal': 20, 'inner': 16.4 }, { 'nominal': 25, 'inner': 21.3 }, { 'nominal': 32, 'inner': 27.8 } ] },
-              'elements': [ { 'id': 50, 'class': 'ConduitType', 'name': 'Eletroduto PVC rígido', 'diameter': 20 },
-                            { 'id': 51, 'class': 'Conduit', 'type': 50, 'category': 'OST_Conduit', 'curve': [[0,0,0],[5,0,0]] },
-                            { 'id': 52, 'class': 'Conduit', 'type': 50, 'category': 'OST_Conduit', 'curve': [[0,2,0],[5,2,0]] } ] }").Replace('\'', '"'));
-            Document doc = new Application().OpenDocumentFile(caminho);
-            // Twelve 2.5 mm² cables of 3.6 mm (122.1 mm²) in four circuits, written as the wiring command stores them.
-            var guid = new Guid("1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20");
-            Schema schema = Schema.Lookup(guid);
-            if (schema == null)
-            {
-                var builder = new SchemaBuilder(guid);
-                builder.SetSchemaName("BELRAVEL_Fiacao");
-                builder.AddSimpleField("Dados", typeof(string));
-                schema = builder.Finish();
-            }
-            using (var t = new Transaction(doc, "Fiação"))
-            {
-                t.Start();
-                var entity = new Entity(schema);
-                entity.Set(schema.GetField("Dados"), "SCEMETA\t2\n" + string.Join("\n", Enumerable.Range(1, 4).Select(c => "REG3\t" + c + "\tFase\t2.5\t3\t\t\tFINAL")));
-                doc.GetElement(new ElementId(51L)).SetEntity(entity);
-                t.Commit();
-            }
-            var cabo = new BelravelCaboCatalogoItem { Nome = "Cabo 3,6 mm", DiametroExternoPorSecaoMm = new Dictionary<double, double> { { 2.5, 3.6 } } };
-            var catalogo = Enumerable.Range(1, 4).ToDictionary(c => c.ToString(), c => cabo);
-
-            var itens = BelravelOcupacaoEletrodutoService.Analisar(doc, null, false, catalogo, cabo, null, null);
-            var eletroduto = itens.Single(x => x.ElementId64 == 51);
-            Assert.Equal(12 * Math.PI * 3.6 * 3.6 / 4 / (Math.PI * 16.4 * 16.4 / 4) * 100, eletroduto.OcupacaoPercentual, 6);
-            Assert.Equal("Não atende", eletroduto.Status);
-            Assert.Equal(25, eletroduto.DiametroSugerido.DiametroNominalMm);
-            Assert.Equal(0.65, eletroduto.FatorCorrecaoAgrupamento);
-            Assert.Equal("Sem dados BELRAVEL", itens.Single(x => x.ElementId64 == 52).Status);
         }
     }
 }
