@@ -1,31 +1,96 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using EvviLin.Licensing;
 
 namespace EvviLin.Commands
 {
     /// <summary>
-    /// Mostra os canais de suporte do BELRAVEL Electric Tools. Fica fora da licença para que a
+    /// Abre os canais de suporte do BELRAVEL Electric Tools. Fica fora da licença para que a
     /// ajuda esteja sempre disponível.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     public class CmdDuvidas : IExternalCommand
     {
+        private const string Titulo = "BELRAVEL Electric Tools - Dúvidas?";
+
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            TaskDialog dialogo = new TaskDialog("BELRAVEL Electric Tools - Dúvidas?")
+            TaskDialog dialogo = new TaskDialog(Titulo)
             {
                 MainInstruction = "Canais de suporte do BELRAVEL Electric Tools",
-                MainContent =
-                    "• YouTube: vídeos com o uso de cada ferramenta.\n" +
-                    "• Dúvidas frequentes: respostas às perguntas mais comuns.\n" +
-                    "• Atendimento: fale com o suporte do BELRAVEL Electric Tools.\n\n" +
-                    "Ativação, compra e período de teste ficam no botão Ativar / Comprar.",
-                CommonButtons = TaskDialogCommonButtons.Close
+                MainContent = "Ativação, compra e período de teste ficam no botão Ativar / Comprar.",
+                CommonButtons = TaskDialogCommonButtons.Close,
+                DefaultButton = TaskDialogResult.CommandLink1
             };
+            dialogo.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "YouTube: vídeos com o uso de cada ferramenta");
+            dialogo.AddCommandLink(TaskDialogCommandLinkId.CommandLink2, "Dúvidas frequentes: respostas às perguntas mais comuns");
+            dialogo.AddCommandLink(TaskDialogCommandLinkId.CommandLink3, "Atendimento: fale com o suporte do BELRAVEL Electric Tools");
 
-            dialogo.Show();
+            TaskDialogResult escolha = dialogo.Show();
+            if (escolha == TaskDialogResult.CommandLink1)
+                AbrirCanal("YouTubeUrl", "do YouTube");
+            else if (escolha == TaskDialogResult.CommandLink2)
+                AbrirCanal("FaqUrl", "das dúvidas frequentes");
+            else if (escolha == TaskDialogResult.CommandLink3)
+                AbrirCanal("SupportUrl", "do atendimento");
+
             return Result.Succeeded;
+        }
+
+        private static void AbrirCanal(string chave, string nome)
+        {
+            string endereco = ObterEndereco(chave);
+
+            if (string.IsNullOrWhiteSpace(endereco))
+            {
+                TaskDialog.Show(
+                    Titulo,
+                    "O endereço " + nome + " não está configurado neste computador. Informe-o em \"" + chave + "\" no arquivo " +
+                    RemoteLicenseClientOptions.GetConfigPath() + " ou entre em contato com o suporte do BELRAVEL Electric Tools.");
+                return;
+            }
+
+            try
+            {
+                Process.Start(new ProcessStartInfo(endereco) { UseShellExecute = true });
+            }
+            catch (Exception ex)
+            {
+                TaskDialog.Show(Titulo, "Não foi possível abrir o endereço " + nome + ": " + ex.Message);
+            }
+        }
+
+        /// <summary>Lê o endereço do arquivo de configuração como LicenseManager lê "PurchaseUrl".</summary>
+        private static string ObterEndereco(string chave)
+        {
+            try
+            {
+                string path = RemoteLicenseClientOptions.GetConfigPath();
+                if (!File.Exists(path))
+                    return string.Empty;
+
+                Dictionary<string, string> values = RemoteLicenseJson.ParseFlatObject(File.ReadAllText(path));
+                string endereco = RemoteLicenseJson.GetString(values, chave).Trim();
+
+                Uri uri;
+                // Só endereços web abrem no navegador; outro texto conta como não configurado.
+                if (!Uri.TryCreate(endereco, UriKind.Absolute, out uri) ||
+                    (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
+                {
+                    return string.Empty;
+                }
+
+                return uri.AbsoluteUri;
+            }
+            catch
+            {
+                return string.Empty;
+            }
         }
     }
 }

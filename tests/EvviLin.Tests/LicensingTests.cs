@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using EvviLin.Licensing;
 using Microsoft.Win32;
@@ -10,12 +11,17 @@ namespace EvviLin.Tests
     /// <summary>
     /// The licence code keeps its state in fixed places of the machine (CommonApplicationData and the
     /// current user's registry) and takes no path or clock, so each test starts by clearing exactly
-    /// those places. The tests that touch them share one collection and never run in parallel.
+    /// those places. The tests that touch them share one collection and never run in parallel; the
+    /// collection saves that state before its first test and puts it back after its last.
     /// </summary>
     [CollectionDefinition(Nome, DisableParallelization = true)]
-    public sealed class LicensingEstadoDaMaquina
+    public sealed class LicensingEstadoDaMaquina : ICollectionFixture<LicensingEstadoDaMaquina.EstadoSalvo>
     {
         public const string Nome = "Estado da licença na máquina";
+
+        private const string Chave = @"Software\BELRAVEL Electric Tools";
+
+        private static readonly string[] Arquivos = { "license.dat", "trial.sentinel", "trial28.migration", "remote-license.json" };
 
         private static readonly string Pasta = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
@@ -23,13 +29,85 @@ namespace EvviLin.Tests
 
         public static void Limpar()
         {
-            foreach (string arquivo in new[] { "license.dat", "trial.sentinel", "trial28.migration", "remote-license.json" })
+            foreach (string arquivo in Arquivos)
             {
                 File.Delete(Path.Combine(Pasta, arquivo));
             }
 
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\BELRAVEL Electric Tools", false);
+            Registry.CurrentUser.DeleteSubKeyTree(Chave, false);
             RemoteLicenseService.SetProvider(null);
+        }
+
+        /// <summary>This machine's licence files and registry key as they were when it was created; Dispose puts them back.</summary>
+        public sealed class EstadoSalvo : IDisposable
+        {
+            private readonly bool _pastaExistia = Directory.Exists(Pasta);
+            private readonly Dictionary<string, byte[]> _arquivos = new Dictionary<string, byte[]>();
+            private readonly List<string> _chaves = new List<string>();
+            private readonly List<Tuple<string, string, object, RegistryValueKind>> _valores = new List<Tuple<string, string, object, RegistryValueKind>>();
+
+            public EstadoSalvo()
+            {
+                foreach (string arquivo in Arquivos)
+                {
+                    string caminho = Path.Combine(Pasta, arquivo);
+                    if (File.Exists(caminho))
+                    {
+                        _arquivos[caminho] = File.ReadAllBytes(caminho);
+                    }
+                }
+
+                LerChave(Chave);
+            }
+
+            public void Dispose()
+            {
+                Limpar();
+                foreach (KeyValuePair<string, byte[]> arquivo in _arquivos)
+                {
+                    File.WriteAllBytes(arquivo.Key, arquivo.Value);
+                }
+
+                foreach (string caminho in _chaves)
+                {
+                    Registry.CurrentUser.CreateSubKey(caminho).Dispose();
+                }
+
+                foreach (Tuple<string, string, object, RegistryValueKind> valor in _valores)
+                {
+                    using (RegistryKey chave = Registry.CurrentUser.CreateSubKey(valor.Item1))
+                    {
+                        chave.SetValue(valor.Item2, valor.Item3, valor.Item4);
+                    }
+                }
+
+                if (!_pastaExistia && Directory.Exists(Pasta) && Directory.GetFileSystemEntries(Pasta).Length == 0)
+                {
+                    Directory.Delete(Pasta);
+                }
+            }
+
+            private void LerChave(string caminho)
+            {
+                using (RegistryKey chave = Registry.CurrentUser.OpenSubKey(caminho))
+                {
+                    if (chave == null)
+                    {
+                        return;
+                    }
+
+                    _chaves.Add(caminho);
+                    foreach (string nome in chave.GetValueNames())
+                    {
+                        _valores.Add(Tuple.Create(caminho, nome, chave.GetValue(nome, null, RegistryValueOptions.DoNotExpandEnvironmentNames), chave.GetValueKind(nome)));
+                    }
+
+                    foreach (string subchave in chave.GetSubKeyNames())
+                    {
+                        LerChave(caminho + "\\" + subchave);
+                    }
+                }
+            }
         }
 
         /// <summary>Points remote-license.json at the server and rebuilds the provider from it, as at Revit's start.</summary>
@@ -66,14 +144,24 @@ namespace EvviLin.Tests
         }
 
         [Fact]
-        public void ExpiredTrialWithoutLicence_IsRefused_AndButtonsFollow()
+        public void ExpiredTrialWithoutLicence_IsRefusedByTheGate_AndButtonsFollow()
         {
             SalvarTeste(DateTime.UtcNow.AddDays(-40), DateTime.UtcNow.AddDays(-12));
 
-            string mensagem;
-            LicenseStatus status;
-            Assert.False(LicenseManager.AvaliarUso(out status, out mensagem));
-            Assert.Contains("teste", mensagem);
+            // The activation window needs WPF, which Mono lacks: the gate falls back to its TaskDialog.
+            TextWriter anterior = Console.Out;
+            StringWriter saida = new StringWriter();
+            Console.SetOut(saida);
+            try
+            {
+                Assert.False(LicenseManager.EnsureLicenseOrTrial());
+            }
+            finally
+            {
+                Console.SetOut(anterior);
+            }
+
+            Assert.Contains("O período de teste do BELRAVEL Electric Tools terminou.", saida.ToString());
             Assert.False(new ProtectedCommandAvailability().IsCommandAvailable(null, null));
         }
 

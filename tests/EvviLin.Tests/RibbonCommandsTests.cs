@@ -247,20 +247,26 @@ namespace EvviLin.Tests
         [Fact]
         public void DuvidasMostraOsCanaisDeSuporte()
         {
+            // The stand-in's TaskDialog answers its default link (YouTube); without remote-license.json no address is set.
             TextWriter anterior = Console.Out;
             StringWriter saida = new StringWriter();
-            Console.SetOut(saida);
-            try
+            using (new LicensingEstadoDaMaquina.EstadoSalvo())
             {
-                string msg = string.Empty;
-                Assert.Equal(Result.Succeeded, new CmdDuvidas().Execute(null, ref msg, new ElementSet()));
-            }
-            finally
-            {
-                Console.SetOut(anterior);
+                LicensingEstadoDaMaquina.Limpar();
+                Console.SetOut(saida);
+                try
+                {
+                    string msg = string.Empty;
+                    Assert.Equal(Result.Succeeded, new CmdDuvidas().Execute(null, ref msg, new ElementSet()));
+                }
+                finally
+                {
+                    Console.SetOut(anterior);
+                }
             }
 
-            Assert.Contains("YouTube: vídeos", saida.ToString());
+            Assert.Contains("[CommandLink3] Atendimento", saida.ToString());
+            Assert.Contains("O endereço do YouTube não está configurado neste computador. Informe-o em \"YouTubeUrl\"", saida.ToString());
         }
 
         [Fact]

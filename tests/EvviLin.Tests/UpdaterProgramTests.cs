@@ -1,7 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace EvviLin.Tests
@@ -66,6 +69,38 @@ namespace EvviLin.Tests
             Assert.Equal(10, codigo);
             Assert.Contains("Agendando instalador após o encerramento do BELRAVEL.Updater: " + _instalador + " [silencioso]", Log());
             Assert.Contains("cmd.exe não encontrado", Log());
+        }
+
+        [Fact]
+        public void AgendamentoPoeOInstaladorNaVariavelQueOComandoExpande()
+        {
+            // Main ends in Environment.Exit, so the updater runs as a child; ComSpec points at a script that
+            // records the arguments and the environment it is started with.
+            string argumentos = Path.Combine(_pasta, "argumentos.txt");
+            string ambiente = Path.Combine(_pasta, "ambiente.txt");
+            string script = Path.Combine(_pasta, "cmd.sh");
+            File.WriteAllText(script, "#!/bin/sh\nprintf '%s\\n' \"$@\" > '" + argumentos + "'\nenv > '" + ambiente + ".tmp' && mv '" + ambiente + ".tmp' '" + ambiente + "'\n");
+            Process.Start("chmod", "+x \"" + script + "\"").WaitForExit();
+
+            ProcessStartInfo psi = new ProcessStartInfo(
+                "mono",
+                "\"" + Assembly.Load("BELRAVEL.Updater").Location + "\" --installer \"" + _instalador + "\" --sha256 " + Sha256(_instalador) + " --version 3.0.0");
+            psi.UseShellExecute = false;
+            psi.EnvironmentVariables["ComSpec"] = script;
+            using (Process updater = Process.Start(psi))
+            {
+                Assert.True(updater.WaitForExit(60000));
+                Assert.Equal(0, updater.ExitCode);
+            }
+
+            for (int i = 0; i < 100 && !File.Exists(ambiente); i++)
+            {
+                Thread.Sleep(100);
+            }
+
+            Match variavel = Regex.Match(File.ReadAllText(argumentos), "%(\\w+)%");
+            Assert.True(variavel.Success, File.ReadAllText(argumentos));
+            Assert.Contains(variavel.Groups[1].Value + "=" + _instalador, File.ReadAllLines(ambiente));
         }
 
         [Theory]
