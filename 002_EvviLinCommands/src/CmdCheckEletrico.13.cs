@@ -514,7 +514,7 @@ namespace EvviLin.Commands
                 {
                     StringBuilder sb = new StringBuilder();
 
-                    sb.AppendLine("BELRAVEL Check Elétrico");
+                    sb.AppendLine(_titulo);
                     sb.AppendLine(MontarResumoCurto(_resultado));
                     sb.AppendLine();
 
@@ -540,13 +540,13 @@ namespace EvviLin.Commands
                     System.Windows.Clipboard.SetText(sb.ToString());
 
                     TaskDialog.Show(
-                        "BELRAVEL Check Elétrico",
+                        _titulo,
                         "Relatório copiado para a área de transferência.");
                 }
                 catch
                 {
                     TaskDialog.Show(
-                        "BELRAVEL Check Elétrico",
+                        _titulo,
                         "Não foi possível copiar o relatório.");
                 }
             }
@@ -556,9 +556,12 @@ namespace EvviLin.Commands
                 try
                 {
                     SaveFileDialog sfd = new SaveFileDialog();
-                    sfd.Title = "Exportar relatório BELRAVEL Check Elétrico";
+                    sfd.Title = "Exportar relatório " + _titulo;
                     sfd.Filter = "Arquivo CSV (*.csv)|*.csv|Arquivo de texto (*.txt)|*.txt";
-                    sfd.FileName = "BELRAVEL_Check_Eletrico.csv";
+                    // O título sem acentos e com "_" nos espaços: BELRAVEL_Check_Eletrico.csv.
+                    sfd.FileName = new string(_titulo.Normalize(NormalizationForm.FormD)
+                        .Where(c => char.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
+                        .ToArray()).Replace(' ', '_') + ".csv";
 
                     // ShowDialog returns null or false when the dialog is cancelled, and both
                     // cases abort without writing anything.
@@ -610,13 +613,13 @@ namespace EvviLin.Commands
                         Encoding.UTF8);
 
                     TaskDialog.Show(
-                        "BELRAVEL Check Elétrico",
+                        _titulo,
                         "Relatório exportado com sucesso.");
                 }
                 catch (Exception ex)
                 {
                     TaskDialog.Show(
-                        "BELRAVEL Check Elétrico",
+                        _titulo,
                         "Não foi possível exportar o relatório:\n\n" +
                         ex.Message);
                 }

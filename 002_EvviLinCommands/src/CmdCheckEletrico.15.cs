@@ -76,11 +76,13 @@ namespace EvviLin.Commands
         private partial class CheckEletricoWindow : Window
         {
             private List<CheckEletricoAlerta> _alertasFiltrados = new List<CheckEletricoAlerta>();
+            private readonly string _titulo;
 
             public CheckEletricoWindow(UIDocument uidoc, CheckEletricoResultado resultado, string titulo = "BELRAVEL Check Elétrico")
             {
                 _uidoc = uidoc;
                 _resultado = resultado ?? new CheckEletricoResultado();
+                _titulo = titulo;
 
                 Title = "BELRAVEL Electric Tools - " + titulo;
                 Width = 1280;

@@ -296,8 +296,8 @@ namespace EvviLin.Commands
                             qdcSelecionado,
                             aplicarCircuitacao);
 
-                        // This window is modeless, and the command stays in its Revit context
-                        // until the window closes. The callback above keeps uidoc, doc and the
+                        // This window is modeless, and the command returns Succeeded while the
+                        // window may still be open. The callback above keeps uidoc, doc and the
                         // chosen panel captured for later applications.
                         MostrarJanelaModelessMantendoContextoRevit(janelaCircuitar);
 

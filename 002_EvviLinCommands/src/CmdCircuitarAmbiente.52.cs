@@ -255,6 +255,13 @@ namespace EvviLin.Commands
                         circuito = circuitoNormalizado;
                     }
 
+                    string erroPolos;
+                    if (!ValidarCompatibilidadePolosComandosNosItensDaGrade(alvos, fase, circuito, tensao, temTensao, out erroPolos))
+                    {
+                        MostrarMensagemTecnologica("BELRAVEL Electric Tools - Circuitar Ambiente", "Interruptor Incompatível Com O Circuito", erroPolos);
+                        return;
+                    }
+
                     foreach (CircuitarDispositivoItem item in alvos)
                     {
                         if (!string.IsNullOrWhiteSpace(qdc)) item.Qdc = qdc;

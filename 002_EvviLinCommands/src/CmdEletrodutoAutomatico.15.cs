@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -34,7 +33,7 @@ namespace EvviLin.Commands
                 _diametroCombo = new ComboBox { Height = 30 };
                 foreach (BelravelDiametroComercialItem item in BelravelCatalogoOcupacaoService.CriarTodosDiametrosDoTemplate(doc))
                     _diametroCombo.Items.Add(item.DiametroNominalMm);
-                _diametroCombo.SelectedItem = _diametroCombo.Items.Cast<object>().FirstOrDefault(x => Math.Abs((double)x - 20.0) < 0.01);
+                _diametroCombo.SelectedItem = _diametroCombo.Items.Cast<object>().FirstOrDefault(x => Math.Abs((double)x - DIAMETRO_PADRAO_MM) < 0.01);
                 if (_diametroCombo.SelectedItem == null && _diametroCombo.Items.Count > 0) _diametroCombo.SelectedIndex = 0;
 
                 _saidaSuperior = CreateRadio(GetPreferenceLabel(QdcExitPreference.Superior), true);

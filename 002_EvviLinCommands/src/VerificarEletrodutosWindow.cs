@@ -30,6 +30,7 @@ namespace EvviLin.Commands
         private readonly CheckBox _somenteVista;
         private readonly ComboBox _tipoEletrodutoCombo;
         private readonly ComboBox _modeloCaboCombo;
+        private readonly ComboBox _catalogoCaboCombo;
         private readonly TextBox _sobraText;
         private readonly DataGrid _grid;
         private readonly TextBlock _resumo;
@@ -49,11 +50,13 @@ namespace EvviLin.Commands
             Background = Brush(13, 20, 32);
 
             List<BelravelCaboCatalogoItem> modelos = BelravelCatalogoOcupacaoService.CriarCatalogosCabos(doc).Where(x => x != null).ToList();
+            List<BelravelCaboCatalogoItem> personalizados = new List<BelravelCaboCatalogoItem>();
             try
             {
-                modelos.AddRange(BelravelCatalogoCaboPersonalizadoService.CarregarTodos().Where(x => x != null));
+                personalizados = BelravelCatalogoCaboPersonalizadoService.CarregarTodos().Where(x => x != null).ToList();
             }
             catch { }
+            modelos.AddRange(personalizados);
 
             _somenteVista = new CheckBox
             {
@@ -83,6 +86,23 @@ namespace EvviLin.Commands
                 .FirstOrDefault(x => !x.ConformeSugerido && string.Equals(x.Nome, (preferencia.ModeloAdotado ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
                 ?? _modeloCaboCombo.Items[0];
 
+            // O catálogo vale para as Eletrocalhas quando o modelo adotado não dá o diâmetro.
+            _catalogoCaboCombo = new ComboBox { Width = 240, Margin = new Thickness(6, 0, 18, 0) };
+            _catalogoCaboCombo.Items.Add(new BelravelCatalogoCaboSelecaoItem { Nome = "Automático", Automatico = true });
+            _catalogoCaboCombo.Items.Add(new BelravelCatalogoCaboSelecaoItem { Nome = "Conservador (maior diâmetro)", Conservador = true });
+            foreach (BelravelCaboCatalogoItem personalizado in personalizados)
+                _catalogoCaboCombo.Items.Add(new BelravelCatalogoCaboSelecaoItem { Nome = "Personalizado: " + personalizado.Nome, Catalogo = personalizado, Personalizado = true });
+            foreach (string fabricante in modelos
+                .Where(x => x.TipoRevitId == ElementId.InvalidElementId && !x.Conservador && !string.IsNullOrWhiteSpace(x.Fabricante))
+                .Select(x => x.Fabricante.Trim())
+                .Distinct(StringComparer.OrdinalIgnoreCase))
+            {
+                _catalogoCaboCombo.Items.Add(new BelravelCatalogoCaboSelecaoItem { Nome = "Fabricante: " + fabricante, Fabricante = fabricante });
+            }
+            _catalogoCaboCombo.SelectedItem = _catalogoCaboCombo.Items.Cast<BelravelCatalogoCaboSelecaoItem>()
+                .FirstOrDefault(x => string.Equals(ChaveCatalogo(x), (preferencia.ChaveCatalogo ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase))
+                ?? _catalogoCaboCombo.Items[0];
+
             _sobraText = new TextBox
             {
                 Width = 60,
@@ -102,6 +122,8 @@ namespace EvviLin.Commands
             opcoes.Children.Add(_tipoEletrodutoCombo);
             opcoes.Children.Add(CriarRotulo("Modelo de cabo:"));
             opcoes.Children.Add(_modeloCaboCombo);
+            opcoes.Children.Add(CriarRotulo("Catálogo de cabos:"));
+            opcoes.Children.Add(_catalogoCaboCombo);
             opcoes.Children.Add(analisar);
             opcoes.Children.Add(CriarRotulo("Sobra de fiação (%):"));
             opcoes.Children.Add(_sobraText);
@@ -179,7 +201,8 @@ namespace EvviLin.Commands
             root.Children.Add(_grid);
             Content = root;
 
-            Analisar(modelos, false);
+            // Só depois de aberta a janela pode ser dona da mensagem de erro da análise.
+            Loaded += (s, e) => Analisar(modelos, false);
         }
 
         private void Analisar(List<BelravelCaboCatalogoItem> modelos, bool gravarPreferencia)
@@ -201,12 +224,7 @@ namespace EvviLin.Commands
                 }
 
                 if (gravarPreferencia && modelo != null)
-                {
-                    string chave = modelo.Catalogo != null && !string.IsNullOrWhiteSpace(modelo.Catalogo.Fabricante)
-                        ? "FABRICANTE|" + modelo.Catalogo.Fabricante
-                        : string.Empty;
-                    BelravelPreferenciaCatalogoEletrodutosService.Gravar(_doc, chave, modelo.Nome);
-                }
+                    BelravelPreferenciaCatalogoEletrodutosService.Gravar(_doc, ChaveCatalogo(_catalogoCaboCombo.SelectedItem as BelravelCatalogoCaboSelecaoItem), modelo.Nome);
 
                 List<BelravelEletrodutoOcupacaoItem> resultado = BelravelOcupacaoEletrodutoService.Analisar(
                     _doc,
@@ -294,6 +312,18 @@ namespace EvviLin.Commands
                 _uiDoc.Selection.SetElementIds(ids);
             }
             catch { }
+        }
+
+        /// <summary>
+        /// Chave que CmdEletrocalhas.ResolverDiametroExternoCaboMm lê: vazia no automático,
+        /// "CONSERVADOR", "CATALOGO|nome" ou "FABRICANTE|nome".
+        /// </summary>
+        private static string ChaveCatalogo(BelravelCatalogoCaboSelecaoItem item)
+        {
+            if (item == null || item.Automatico) return string.Empty;
+            if (item.Conservador) return "CONSERVADOR";
+            if (item.Personalizado && item.Catalogo != null) return "CATALOGO|" + item.Catalogo.Nome;
+            return string.IsNullOrWhiteSpace(item.Fabricante) ? string.Empty : "FABRICANTE|" + item.Fabricante;
         }
 
         private void AdicionarColunaTexto(string titulo, string propriedade)

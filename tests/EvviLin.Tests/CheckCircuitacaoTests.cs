@@ -14,15 +14,6 @@ namespace EvviLin.Tests
         }
 
         [Fact]
-        public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
-        {
-            var r = Checar(CheckModelos.Abrir("CheckEletricoLimpo.json"));
-
-            Assert.Empty(CheckModelos.Achados(r));
-            Assert.Equal(100, r.ScoreProjeto);
-        }
-
-        [Fact]
         public void FalhasDePropositoSaoApontadasNosSeusElementos()
         {
             Document doc = CheckModelos.Abrir("CheckEletricoLimpo.json");

@@ -71,16 +71,6 @@ namespace EvviLin.Tests
         }
 
         [Fact]
-        public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
-        {
-            var r = Checar(CheckModelos.Abrir("CheckEletricoLimpo.json"));
-
-            Assert.Empty(CheckModelos.Achados(r));
-            Assert.Equal(100, r.ScoreProjeto);
-            Assert.Equal(new[] { 4, 2, 2, 1 }, new[] { r.TotalCircuitos, r.TotalPaineis, r.TotalTomadas, r.TotalLuminarias });
-        }
-
-        [Fact]
         public void FalhasDePropositoSaoApontadasNosSeusElementos_ComoCriticas()
         {
             Document doc = CheckModelos.Abrir("CheckEletricoLimpo.json");

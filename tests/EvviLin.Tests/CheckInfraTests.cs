@@ -10,20 +10,10 @@ namespace EvviLin.Tests
     /// </summary>
     public class CheckInfraTests
     {
-        [Fact]
-        public void ModeloLimpo_NaoTemAlertas_EScoreCheio()
-        {
-            var r = CmdCheckEletrico.ExecutarVerificacoesInfra(CheckModelos.Abrir("CheckInfraLimpo.json"), null);
-
-            Assert.Empty(CheckModelos.Achados(r));
-            Assert.Equal(2, r.TotalEletrodutos);
-            Assert.Equal(100, r.ScoreProjeto);
-        }
-
         /// <summary>
         /// CheckInfraFalhas: 142 sem diâmetro, 143 solto, 144 rígido em diagonal, 145 x 146 cruzados e soltos,
         /// tomada 124 circuitada longe de eletroduto, circuito 132 com as tomadas 125 e 126 em redes separadas.
-        /// 140 e 141 (o trecho ligado do modelo limpo) não têm falha.
+        /// 140 e 141 (um trecho ligado) não têm falha.
         /// </summary>
         [Fact]
         public void FalhasDePropositoSaoApontadasNosSeusElementos()

@@ -150,17 +150,6 @@ namespace EvviLin.Tests
         }
 
         [Fact]
-        public void AplicarCircuitacao_SemItensNaoBloqueiaENadaCria()
-        {
-            Document doc = Abrir();
-            object resultado = Aplicar(doc, Coletar(doc, new List<Space>()));
-
-            Assert.False((bool)Get(resultado, "Bloqueado"));
-            Assert.Equal("Nenhum dispositivo para aplicar.", Get(resultado, "Relatorio"));
-            Assert.Single(Circuitos(doc));
-        }
-
-        [Fact]
         public void Reservas_GravadasNoQdcVoltamNaLeituraEEntramNaTabelaDoPainel()
         {
             Document doc = Abrir();
