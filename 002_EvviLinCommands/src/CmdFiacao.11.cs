@@ -234,7 +234,7 @@ namespace EvviLin.Commands
             return lista;
         }
 
-        private bool PontoEstaNoEspaco(Space space, XYZ ponto)
+        internal static bool PontoEstaNoEspaco(Space space, XYZ ponto)
         {
             try
             {

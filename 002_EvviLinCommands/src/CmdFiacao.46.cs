@@ -14,7 +14,7 @@ namespace EvviLin.Commands
         private static readonly Guid BELRAVEL_DIMENSIONAMENTO_SNAPSHOT_SCHEMA_GUID = new Guid("B4E1C63A-9A5A-4B2A-93D8-1D1C5B72F641");
         private static readonly Guid BELRAVEL_FIACAO_ESPACO_SCHEMA_GUID = new Guid("9E077DB2-5A9A-41B0-8C21-40E46C75AD0F");
 
-        private const bool BELRAVEL_GERAR_CSV_DIAGNOSTICO = true;
+        private const bool BELRAVEL_GERAR_CSV_DIAGNOSTICO = false;
         private const bool BELRAVEL_DIAG_MOVE_SEM_LEADER_ATIVO = false;
         private const bool BELRAVEL_V199_FILTRO_CAMINHO_CIRCUITO_ATIVO = true;
         private const bool BELRAVEL_V200_QDC_SAIDA_COPIA_CURVA_IMEDIATA_ATIVO = true;

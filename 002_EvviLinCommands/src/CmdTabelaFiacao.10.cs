@@ -624,7 +624,8 @@ namespace EvviLin.Commands
         // -------------------------------------------------------------
 
         /// <summary>
-        /// Nome do espaço (Space) que contém o meio do elemento, ou "" quando nenhum o contém.
+        /// Nome do espaço (Space) que contém o meio do elemento, à sua altura ou à meia-altura do espaço
+        /// (como na Fiação), ou "" quando nenhum o contém.
         /// </summary>
         private static string ObterAmbientePorElemento(Document doc, Element e)
         {
@@ -647,7 +648,7 @@ namespace EvviLin.Commands
                 {
                     try
                     {
-                        if (s.IsPointInSpace(ponto))
+                        if (CmdFiacao.PontoEstaNoEspaco(s, ponto))
                             return Safe(s.Name);
                     }
                     catch { }

@@ -244,8 +244,8 @@ namespace EvviLin.Commands
             {
                 // Whitespace, hyphens, underscores and dots are removed, and accents and case are
                 // ignored. "QDC-01" and "qdc 01" are equal, but two empty names are never equal.
-                string x = System.Text.RegularExpressions.Regex.Replace(RemoverAcentos(Safe(nomeA)).ToUpperInvariant(), @"[\s\-_\.]+", "");
-                string y = System.Text.RegularExpressions.Regex.Replace(RemoverAcentos(Safe(nomeB)).ToUpperInvariant(), @"[\s\-_\.]+", "");
+                string x = ChaveComparacaoQdc(nomeA);
+                string y = ChaveComparacaoQdc(nomeB);
                 return !string.IsNullOrWhiteSpace(x) && !string.IsNullOrWhiteSpace(y) && string.Equals(x, y, StringComparison.OrdinalIgnoreCase);
             }
             catch { return false; }

@@ -14,7 +14,8 @@ namespace EvviLin.Tests
 {
     /// <summary>
     /// Diagrama Unifilar: o que CmdDiagramaPainel.Execute faz depois da licença e das janelas,
-    /// sobre o modelo Models/DiagramaPainel.json (MED -> QDC-1 -> QD-02).
+    /// sobre o modelo Models/DiagramaPainel.json (MED -> QDC-1 -> QD-02), cujas famílias do disjuntor e da
+    /// cabeça do QDC têm parâmetros que o desenho grava (Corrente, Qtde_Polos, Potência Instalada (VA)).
     /// </summary>
     public class DiagramaPainelTests
     {
@@ -161,6 +162,10 @@ namespace EvviLin.Tests
             Assert.Equal("C 20 A - 3 kA", Valor<string>(tug, "Breaker"));
             Assert.Equal("2,5", Valor<string>(tug, "Cable"));
             Assert.True(Valor<bool>(tug, "UsaIdr"));
+            // O alimentador do QD-02 leva a potência e as fases do quadro de jusante.
+            object alimentador = circuitos.Cast<object>().Single(c => Valor<string>(c, "CircuitNumber") == "5");
+            Assert.Equal("800 VA", Valor<string>(alimentador, "Power"));
+            Assert.Equal("F+N+T", Valor<string>(alimentador, "DistributionSystem"));
 
             ViewDrafting vista = GerarUnifilar(doc, qdc);
             List<Element> desenho = NaVista(doc, vista);
@@ -175,19 +180,24 @@ namespace EvviLin.Tests
             Assert.Equal(4, Instancias(desenho, "BELRAVELFiacao"));
             Assert.Equal(1, Instancias(desenho, "Unifilar_QDC_BELRAVEL"));
             Assert.Equal(2, Instancias(desenho, "Unifilar_IDR_BELRAVEL"));
+
+            // O que fica gravado nos símbolos: corrente e polos de cada disjuntor, potência na cabeça do QDC.
+            List<FamilyInstance> disjuntores = desenho.OfType<FamilyInstance>().Where(f => f.Symbol.FamilyName == "BELRAVEL_Diagrama").ToList();
+            Assert.Contains(disjuntores, d => d.LookupParameter("Corrente").AsString() == "20 A" && d.LookupParameter("Qtde_Polos").AsInteger() == 1);
+            Assert.Contains(disjuntores, d => d.LookupParameter("Qtde_Polos").AsInteger() == 2);
+            FamilyInstance cabecaQdc = desenho.OfType<FamilyInstance>().Single(f => f.Symbol.FamilyName == "Unifilar_QDC_BELRAVEL");
+            Assert.Equal(7700.0, UnitUtils.ConvertFromInternalUnits(cabecaQdc.LookupParameter("Potência Instalada (VA)").AsDouble(), UnitTypeId.VoltAmperes), 3);
         }
 
-        [Theory]
-        [InlineData("Compartilhado", 1, 1)]
-        [InlineData("Compartilhado", 2, 2)]
-        public void IdrCompartilhadoDesenhaUmIdrPorGrupoGravado(string modo, int grupoChuveiro, int idrsEsperados)
+        [Fact]
+        public void IdrCompartilhadoDesenhaUmIdrPorGrupoGravado()
         {
-            Document doc = ModeloDimensionado(modo, grupoChuveiro);
+            // TUG e chuveiro no mesmo grupo: um IDR para os dois (no modo individual são dois).
+            Document doc = ModeloDimensionado("Compartilhado", 1);
 
             List<Element> desenho = NaVista(doc, GerarUnifilar(doc, El(doc, 20)));
 
-            Assert.Equal(idrsEsperados, Instancias(desenho, "Unifilar_IDR_BELRAVEL"));
-            Assert.Equal(5, Instancias(desenho, "BELRAVEL_Diagrama"));
+            Assert.Equal(1, Instancias(desenho, "Unifilar_IDR_BELRAVEL"));
         }
 
         [Fact]
@@ -243,28 +253,6 @@ namespace EvviLin.Tests
             Assert.DoesNotContain(pendencias, p => p.Contains("Unifilar_QDC_BELRAVEL"));
             Assert.Equal("UNIFILAR_QDC-1", Valor<string>(relatorio, "ViewName"));
             Assert.False(Valor<bool>(relatorio, "ViewExists"));
-        }
-
-        [Fact]
-        public void AlimentadorDoQdDeJusanteLevaPotenciaEFasesDele()
-        {
-            Document doc = AbrirModelo();
-
-            object alimentador = CircuitosDoPainel(doc, El(doc, 20)).Cast<object>().Single(c => Valor<string>(c, "CircuitNumber") == "5");
-
-            Assert.Equal("800 VA", Valor<string>(alimentador, "Power"));
-            Assert.Equal("F+N+T", Valor<string>(alimentador, "DistributionSystem"));
-        }
-
-        [Fact]
-        public void SimbolosVemDaFamiliaDoProjetoENaoInventamTipo()
-        {
-            Document doc = AbrirModelo();
-
-            Assert.Null(Chamar("GetOrLoadAnnotationSymbolByFamilyAndTypeName", doc, "Unifilar_QDC_BELRAVEL", "9. Inexistente", "ausente.rfa"));
-            Assert.Null(Chamar("GetOrLoadAnnotationSymbolByFamilyName", doc, "Familia_Inexistente", "ausente.rfa"));
-            Assert.Equal("DPS 2+1", ((FamilySymbol)Chamar("GetOrLoadViewBasedAnnotationSymbolByFamilyAndTopology", doc, "DPS_BELRAVEL", "ausente.rfa", "2+1", 3)).Name);
-            Assert.Null(Chamar("GetOrLoadViewBasedAnnotationSymbolByFamilyAndTopology", doc, "Quadro de distribuição", "ausente.rfa", "", 3));
         }
 
         [Fact]

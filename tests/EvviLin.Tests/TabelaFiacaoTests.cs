@@ -14,7 +14,7 @@ namespace EvviLin.Tests
 {
     /// <summary>
     /// Tabela de Fiação sobre Models/TabelaFiacao.json: QDC-01 com o circuito 1 ("Tomadas Sala"),
-    /// eletrodutos 70 (3 m) e 71 (2 m) e o leito 80 (10 m). A fiação é gravada nos elementos como a
+    /// eletrodutos 70 (3 m) e 71 (2 m) e o leito 80 (10 m), este acima do espaço Sala. A fiação é gravada nos elementos como a
     /// Fiação Automática e as Eletrocalhas a gravam; os testes seguem o Execute depois da janela.
     /// </summary>
     public class TabelaFiacaoTests
@@ -124,6 +124,8 @@ namespace EvviLin.Tests
             IEnumerable registros = (IEnumerable)C("ColetarRegistrosDosEletrodutos", doc, new List<string> { "QDC-01" });
             object r = Assert.Single(registros.Cast<object>());
             Assert.Equal("80", EletrocalhasTests.Campo(r, "EletrodutoId"));
+            // O leito passa acima do espaço Sala: entra nele pela meia-altura do espaço.
+            Assert.Equal("Sala 101", EletrocalhasTests.Campo(r, "Ambiente"));
             Assert.Equal("Fase A", EletrocalhasTests.Campo(r, "Condutor"));
             // União de 0-0,4 e 0,3-0,6 = 60% dos 10 m do leito.
             Assert.Equal(6.0, (double)EletrocalhasTests.Campo(r, "LiquidoM"), 2);
