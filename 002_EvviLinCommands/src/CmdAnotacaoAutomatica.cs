@@ -110,6 +110,8 @@ namespace EvviLin.Commands
                 .Where(x => x != null)
                 .Select(x => RevitCompatibility.ObterValorId(x.ElementId)));
 
+            HashSet<string> categoriasComTag = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
             foreach (Element e in candidatos)
             {
                 string categoria = e.Category.Name;
@@ -120,9 +122,6 @@ namespace EvviLin.Commands
                     continue;
                 }
 
-                if (r.CategoriasSemTipo.Contains(categoria))
-                    continue;
-
                 XYZ ponto = PontoDoElemento(e, vista);
 
                 if (ponto == null)
@@ -132,11 +131,15 @@ namespace EvviLin.Commands
                 {
                     IndependentTag.Create(doc, vista.Id, new Reference(e), false, TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, ponto);
                     r.Anotados++;
+                    categoriasComTag.Add(categoria);
+                    r.CategoriasSemTipo.Remove(categoria);
                 }
                 catch
                 {
-                    // O Revit recusa a tag quando não há tipo de tag carregado para a categoria.
-                    r.CategoriasSemTipo.Add(categoria);
+                    // Sem tipo de tag carregado, o Revit recusa a tag de todos os elementos da categoria;
+                    // quando outro elemento dela recebeu tag, só este fica sem tag.
+                    if (!categoriasComTag.Contains(categoria))
+                        r.CategoriasSemTipo.Add(categoria);
                 }
             }
 

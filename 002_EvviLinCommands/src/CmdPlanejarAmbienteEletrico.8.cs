@@ -318,8 +318,8 @@ namespace EvviLin.Commands
         }
 
         /// <summary>
-        /// Portas e janelas do documento (do modelo atual ou de um vínculo, pela transformação
-        /// dada) próximas ao espaço.
+        /// Portas, janelas e famílias de ar-condicionado do documento (do modelo atual ou de um
+        /// vínculo, pela transformação dada) próximas ao espaço.
         /// </summary>
         private static void AddObstaculosDocumento(
             Document doc,
@@ -357,6 +357,28 @@ namespace EvviLin.Commands
                 }
                 catch { }
             }
+
+            // Famílias de ar-condicionado, de qualquer categoria e nível, pelo nome da família ou do tipo.
+            try
+            {
+                foreach (FamilyInstance fi in new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
+                {
+                    try
+                    {
+                        string nome = Normalizar((fi.Symbol != null ? fi.Symbol.FamilyName + " " + fi.Symbol.Name : fi.Name).Replace("-", " "));
+
+                        if (!nome.Contains("ar condicionado") && !nome.Contains("split"))
+                            continue;
+
+                        ObstaculoPerimetro o = CriarObstaculoDeBoundingBox(fi.get_BoundingBox(null), transform, "ArCondicionado");
+
+                        if (o != null && ObstaculoInteressaAoAmbiente(o, bbSpace, inflate))
+                            resultado.Add(o);
+                    }
+                    catch { }
+                }
+            }
+            catch { }
         }
 
         /// <summary>

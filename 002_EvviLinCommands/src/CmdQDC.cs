@@ -135,7 +135,7 @@ namespace EvviLin.Commands
 
             Parameter pTensao = ObterParametro(painel, NOMES_TENSAO, BuiltInParameter.INVALID, false);
             if (pTensao != null && pTensao.StorageType == StorageType.Double)
-                dados.TensaoV = Math.Round(UnitUtils.ConvertFromInternalUnits(pTensao.AsDouble(), UnitTypeId.Volts), 1);
+                dados.TensaoV = Math.Round(pTensao.Definition.GetDataType() == SpecTypeId.ElectricalPotential ? UnitUtils.ConvertFromInternalUnits(pTensao.AsDouble(), UnitTypeId.Volts) : pTensao.AsDouble(), 1);
             else if (pTensao != null)
                 dados.TensaoV = LerNumero(pTensao.StorageType == StorageType.Integer ? pTensao.AsInteger().ToString(CultureInfo.InvariantCulture) : pTensao.AsString());
 
@@ -221,7 +221,7 @@ namespace EvviLin.Commands
             switch (p.StorageType)
             {
                 case StorageType.Double:
-                    return p.Set(unidade != null ? UnitUtils.ConvertToInternalUnits(valor, unidade) : valor);
+                    return p.Set(unidade != null && p.Definition.GetDataType() == SpecTypeId.ElectricalPotential ? UnitUtils.ConvertToInternalUnits(valor, unidade) : valor);
                 case StorageType.Integer:
                     return p.Set((int)Math.Round(valor));
                 case StorageType.String:

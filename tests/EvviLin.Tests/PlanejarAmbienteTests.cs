@@ -91,6 +91,8 @@ namespace EvviLin.Tests
                 Assert.True(naParede, "fora da parede: " + x + ", " + y);
                 // Nenhuma tomada na abertura da porta (1,05 a 1,95 m na parede y = 0).
                 Assert.False(Math.Abs(y) < 0.01 && x > 1.0 && x < 2.0, "tomada na porta: " + x);
+                // Nem sob o ar-condicionado (1,8 a 2,9 m na parede x = 0).
+                Assert.False(Math.Abs(x) < 0.01 && y > 1.8 && y < 2.9, "tomada sob o ar-condicionado: " + y);
             }
 
             for (int i = 0; i < pontos.Count; i++)

@@ -184,6 +184,20 @@ namespace EvviLin.Tests
             Assert.Equal("QGBT", El(doc, 51).get_Parameter(BuiltInParameter.RBS_ELEC_PANEL_NAME).AsString());
         }
 
+        [Fact]
+        public void QdcGuardaATensaoComoEstaEmParametroNumero()
+        {
+            Document doc = Abrir();
+            Element painel = El(doc, 70);
+
+            Assert.Equal(220.0, Ler<double>(Chamar(typeof(CmdQDC), "LerDadosQdc", painel), "TensaoV"), 3);
+
+            EmTransacao(doc, () => Chamar(typeof(CmdQDC), "GravarDadosQdc", doc, painel, DadosQdc("QDC-02", string.Empty, 380, 0)));
+
+            // Um Número guarda os volts como estão, não 4090,29 (380 V em unidades internas).
+            Assert.Equal(380.0, painel.LookupParameter("Tensão nominal").AsDouble(), 3);
+        }
+
         // ---------- Anotação Automática ----------
 
         private static object Anotar(Document doc, ICollection<ElementId> selecao)
@@ -227,15 +241,36 @@ namespace EvviLin.Tests
         // ---------- Configurar catálogos ----------
 
         [Fact]
-        public void CatalogosValidamEletrodutosEListamOsAusentes()
+        public void CatalogosValidamEletrodutosECriamOsPersonalizadosAusentes()
         {
-            object r = Chamar(typeof(CmdGerarCatalogoEletrodutos), "MontarResumoCatalogos", Abrir());
+            Type t = typeof(CmdGerarCatalogoEletrodutos);
+            object r = Chamar(t, "MontarResumoCatalogos", Abrir());
 
             Assert.Equal(new[] { 20.0, 25.0 }, ((IEnumerable)Ler<object>(r, "Diametros")).Cast<object>().Select(d => Ler<double>(d, "DiametroNominalMm")).ToArray());
             Assert.Empty(Ler<List<string>>(r, "Pendencias"));
-            List<object> ausentes = ((IEnumerable)Ler<object>(r, "Ausentes")).Cast<object>().ToList();
-            Assert.NotEmpty(ausentes);
-            Assert.All(ausentes, a => Assert.False(Ler<bool>(a, "Conservador")));
+            List<BelravelCaboCatalogoItem> ausentes = Ler<List<BelravelCaboCatalogoItem>>(r, "Ausentes");
+            Assert.All(ausentes, a => Assert.False(a.Conservador));
+
+            // A pasta é a do usuário: o teste apaga só os arquivos e pastas que o comando criou nela.
+            string pasta = BelravelCatalogoCaboPersonalizadoService.PastaCatalogos;
+            string[] pastasNovas = new[] { pasta, Path.GetDirectoryName(pasta) }.Where(d => !Directory.Exists(d)).ToArray();
+            HashSet<string> existentes = new HashSet<string>(Directory.Exists(pasta) ? Directory.GetFiles(pasta) : new string[0]);
+            List<string> criados = (List<string>)Chamar(t, "CriarCatalogosAusentes", ausentes);
+            try
+            {
+                Assert.Equal(ausentes.Count, criados.Count);
+
+                object depois = Chamar(t, "MontarResumoCatalogos", Abrir());
+                Assert.Empty(Ler<List<BelravelCaboCatalogoItem>>(depois, "Ausentes"));
+                Assert.Equal(Ler<List<BelravelCaboCatalogoItem>>(r, "Personalizados").Count + criados.Count, Ler<List<BelravelCaboCatalogoItem>>(depois, "Personalizados").Count);
+            }
+            finally
+            {
+                foreach (string arquivo in criados.Where(a => !existentes.Contains(a)))
+                    File.Delete(arquivo);
+                foreach (string d in pastasNovas.Where(d => Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any()))
+                    Directory.Delete(d);
+            }
 
             object semEletrodutos = Chamar(typeof(CmdGerarCatalogoEletrodutos), "MontarResumoCatalogos", Abrir("PlanejarAmbiente.json"));
             Assert.Equal(new[] { "Nenhum tipo de eletroduto no projeto.", "O template não tem diâmetros comerciais de eletroduto a partir de 20 mm." },
