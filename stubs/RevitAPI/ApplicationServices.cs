@@ -19,6 +19,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string VersionNumber { get { return "2025"; } }
         public string VersionName { get { return "Autodesk Revit 2025"; } }
 
+        /// <summary>The length below which Revit refuses a curve (1/32 inch), as Line.CreateBound checks.</summary>
+        public double ShortCurveTolerance { get { return 1.0 / 12.0 / 32.0; } }
+
         /// <summary>Opens a model from the stand-in's JSON model file (see Carregador for the format).</summary>
         public Document OpenDocumentFile(string fileName)
         {

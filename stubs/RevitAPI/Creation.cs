@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation
@@ -21,6 +22,7 @@ namespace Autodesk.Revit.Creation
     public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document doc;
+        private int lotesSeparacao;
 
         internal Document(Autodesk.Revit.DB.Document doc) { this.doc = doc; }
 
@@ -31,6 +33,17 @@ namespace Autodesk.Revit.Creation
             FamilyInstance fi = Nova(origin, symbol, ElementId.InvalidElementId);
             fi.VistaDonaId = specView.Id;
             return (FamilyInstance)doc.Adicionar(fi);
+        }
+
+        /// <summary>A detail curve owned by the view.</summary>
+        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
+        {
+            if (view == null) throw new ArgumentNullException("view");
+            if (geometryCurve == null) throw new ArgumentNullException("geometryCurve");
+            if (view is ViewSchedule || view.IsTemplate) throw new ArgumentException("Detail curves can't be drawn in this view.", "view");
+            var curva = new DetailCurve { GeometryCurve = geometryCurve, VistaDonaId = view.Id };
+            curva.Location = new LocationCurve(geometryCurve);
+            return (DetailCurve)doc.Adicionar(curva);
         }
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
@@ -94,6 +107,117 @@ namespace Autodesk.Revit.Creation
             fi.Conectores[0].ConnectTo(connector1);
             fi.Conectores[1].ConnectTo(connector2);
             return fi;
+        }
+
+        public ModelCurveArray NewSpaceBoundaryLines(SketchPlane sketchPlane, CurveArray curves, View view)
+        {
+            if (sketchPlane == null || doc.GetElement(sketchPlane.Id) != sketchPlane) throw new ArgumentException("The sketch plane does not exist in the given document.", "sketchPlane");
+            if (view == null || doc.GetElement(view.Id) != view) throw new ArgumentException("The view does not exist in the given document.", "view");
+            if (curves == null) throw new ArgumentNullException("curves");
+            int lote = ++lotesSeparacao;
+            var resultado = new ModelCurveArray();
+            foreach (Curve c in curves)
+            {
+                var linha = new ModelCurve { GeometryCurve = c, SketchPlane = sketchPlane, Lote = lote };
+                linha.Location = new LocationCurve(c);
+                resultado.Append((ModelCurve)doc.Adicionar(linha));
+            }
+            return resultado;
+        }
+
+        /// <summary>A space whose boundary is the smallest closed loop of space separation lines, drawn on its level,
+        /// around its point; with none it is placed but not enclosed (no area), as in Revit.</summary>
+        public Space NewSpace(Level level, UV point)
+        {
+            if (level == null) throw new ArgumentNullException("level");
+            if (point == null) throw new ArgumentNullException("point");
+            var espaco = new Space();
+            espaco.Numero = (doc.TodosElementos().Count(x => x is Space) + 1).ToString();
+            espaco.NomeProprio = "Space";
+            espaco.LevelId = level.Id;
+            espaco.CategoriaInterna = doc.Settings.Categories.get_Item(BuiltInCategory.OST_MEPSpaces);
+            espaco.Location = new LocationPoint(new XYZ(point.U, point.V, level.Elevation));
+            espaco.Contorno = ContornoEm(level.Elevation, point) ?? new List<XYZ>();
+            doc.Adicionar(espaco);
+            return espaco;
+        }
+
+        /// <summary>The smallest closed loop, among the lines drawn together on that level, that holds the point.</summary>
+        private List<XYZ> ContornoEm(double elevacao, UV ponto)
+        {
+            List<XYZ> melhor = null;
+            double melhorArea = double.MaxValue;
+            var lotes = doc.TodosElementos().OfType<ModelCurve>()
+                .Where(m => m.SketchPlane != null && Math.Abs(m.SketchPlane.GetPlane().Origin.Z - elevacao) < 1e-6)
+                .GroupBy(m => m.Lote);
+            foreach (var lote in lotes)
+            {
+                List<XYZ> laco = Encadear(lote.Select(m => m.GeometryCurve).ToList());
+                if (laco == null || !Contem(laco, ponto)) continue;
+                double area = Area(laco);
+                if (area < melhorArea)
+                {
+                    melhorArea = area;
+                    melhor = laco;
+                }
+            }
+            return melhor;
+        }
+
+        private static List<XYZ> Encadear(List<Curve> curvas)
+        {
+            if (curvas.Count < 3) return null;
+            var restantes = curvas.ToList();
+            var pontos = new List<XYZ> { restantes[0].GetEndPoint(0) };
+            XYZ atual = restantes[0].GetEndPoint(1);
+            restantes.RemoveAt(0);
+            while (restantes.Count > 0)
+            {
+                int i = restantes.FindIndex(c => c.GetEndPoint(0).DistanceTo(atual) < 1e-6 || c.GetEndPoint(1).DistanceTo(atual) < 1e-6);
+                if (i < 0) return null;
+                Curve c2 = restantes[i];
+                restantes.RemoveAt(i);
+                pontos.Add(atual);
+                atual = c2.GetEndPoint(0).DistanceTo(atual) < 1e-6 ? c2.GetEndPoint(1) : c2.GetEndPoint(0);
+            }
+            return atual.DistanceTo(pontos[0]) < 1e-6 ? pontos : null;
+        }
+
+        private static bool Contem(List<XYZ> laco, UV p)
+        {
+            bool dentro = false;
+            for (int i = 0, j = laco.Count - 1; i < laco.Count; j = i++)
+            {
+                XYZ a = laco[i], b = laco[j];
+                if ((a.Y > p.V) != (b.Y > p.V) && p.U < (b.X - a.X) * (p.V - a.Y) / (b.Y - a.Y) + a.X) dentro = !dentro;
+            }
+            return dentro;
+        }
+
+        private static double Area(List<XYZ> laco)
+        {
+            double a = 0;
+            for (int i = 0; i < laco.Count; i++)
+            {
+                XYZ p = laco[i], q = laco[(i + 1) % laco.Count];
+                a += p.X * q.Y - q.X * p.Y;
+            }
+            return Math.Abs(a) / 2.0;
+        }
+
+        /// <summary>A tag of the first space tag type loaded; null when none is loaded, as Revit answers.</summary>
+        public SpaceTag NewSpaceTag(Space space, UV point, View view)
+        {
+            if (space == null || doc.GetElement(space.Id) != space) throw new ArgumentException("The space does not exist in the given document.", "space");
+            if (view == null || doc.GetElement(view.Id) != view) throw new ArgumentException("The view does not exist in the given document.", "view");
+            if (point == null) throw new ArgumentNullException("point");
+            FamilySymbol tipo = doc.TodosElementos().OfType<FamilySymbol>()
+                .FirstOrDefault(s => s.CategoriasEtiquetadas != null && s.CategoriasEtiquetadas.Contains(BuiltInCategory.OST_MEPSpaces));
+            if (tipo == null) return null;
+            Level nivel = doc.GetElement(space.LevelId) as Level;
+            var tag = new SpaceTag { EspacoId = space.Id, TipoId = tipo.Id, CategoriaInterna = tipo.Category, VistaDonaId = view.Id };
+            tag.Location = new LocationPoint(new XYZ(point.U, point.V, nivel != null ? nivel.Elevation : 0.0));
+            return (SpaceTag)doc.Adicionar(tag);
         }
     }
 }

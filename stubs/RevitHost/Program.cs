@@ -1,6 +1,7 @@
 // RevitHost: does Revit's part for the add-in, on the stand-in of Autodesk's Revit API (stubs/RevitAPI).
 //   RevitHost                              starts the add-in from its manifest and prints its ribbon
 //   RevitHost <button-name> <model.json>   the same start, then runs that button over the model
+//   RevitHost <FullClassName> <model.json> the same, for a Command entry of the manifest (Revit's External Tools)
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -35,13 +36,14 @@ namespace RevitHost
         {
             if (args.Length != 0 && args.Length != 2)
             {
-                Console.WriteLine("Uso: RevitHost [<nome-do-botao> <modelo.json>]");
+                Console.WriteLine("Uso: RevitHost [<nome-do-botao>|<classe-de-comando-do-manifesto> <modelo.json>]");
                 return 2;
             }
 
             string pasta = AppDomain.CurrentDomain.BaseDirectory;
             string caminhoManifesto = Path.Combine(pasta, Manifesto);
-            XElement addIn = XDocument.Load(caminhoManifesto).Root
+            XElement manifesto = XDocument.Load(caminhoManifesto).Root;
+            XElement addIn = manifesto
                 .Elements("AddIn")
                 .First(e => (string)e.Attribute("Type") == "Application");
             string caminhoDll = Path.Combine(pasta, ((string)addIn.Element("Assembly")).Trim());
@@ -64,7 +66,7 @@ namespace RevitHost
             int codigo = 0;
             if (args.Length == 2)
             {
-                codigo = ExecutarBotao(uiControlada, args[0], args[1]);
+                codigo = ExecutarBotao(uiControlada, manifesto, pasta, args[0], args[1]);
             }
 
             // Revit keeps raising Idling; a second one, after the background check had time to answer,
@@ -97,38 +99,57 @@ namespace RevitHost
             }
         }
 
-        private static int ExecutarBotao(UIControlledApplication uiControlada, string nomeBotao, string caminhoModelo)
+        private static int ExecutarBotao(UIControlledApplication uiControlada, XElement manifesto, string pasta, string nomeBotao, string caminhoModelo)
         {
             PushButton botao = uiControlada.GetRibbonTabNames()
                 .SelectMany(aba => uiControlada.GetRibbonPanels(aba))
                 .SelectMany(painel => painel.GetItems())
                 .OfType<PushButton>()
                 .FirstOrDefault(b => b.Name == nomeBotao);
-            if (botao == null)
+            string caminhoDll, nomeClasse, nomeDisponibilidade;
+            if (botao != null)
             {
-                Console.WriteLine("Botão não encontrado no ribbon: " + nomeBotao);
-                return 1;
+                caminhoDll = botao.AssemblyName;
+                nomeClasse = botao.ClassName;
+                nomeDisponibilidade = botao.AvailabilityClassName;
+            }
+            else
+            {
+                // A Command entry of the manifest, which Revit lists under Add-Ins > External Tools.
+                XElement comando = manifesto.Elements("AddIn")
+                    .FirstOrDefault(e => (string)e.Attribute("Type") == "Command" && ((string)e.Element("FullClassName") ?? string.Empty).Trim() == nomeBotao);
+                if (comando == null)
+                {
+                    Console.WriteLine("Botão não encontrado no ribbon nem comando no manifesto: " + nomeBotao);
+                    return 1;
+                }
+
+                caminhoDll = Path.Combine(pasta, ((string)comando.Element("Assembly")).Trim());
+                nomeClasse = nomeBotao;
+                nomeDisponibilidade = ((string)comando.Element("AvailabilityClassName") ?? string.Empty).Trim();
+                Console.WriteLine("Comando do manifesto: " + Linha(((string)comando.Element("Text") ?? string.Empty).Trim()) + " | " + nomeClasse +
+                    " | disponibilidade: " + (nomeDisponibilidade.Length > 0 ? nomeDisponibilidade : "-"));
             }
 
             UIApplication uiApp = new UIApplication(new Autodesk.Revit.ApplicationServices.Application());
             UIDocument uiDoc = uiApp.OpenAndActivateDocument(Path.GetFullPath(caminhoModelo));
             Console.WriteLine("Modelo aberto: " + uiDoc.Document.Title);
 
-            Assembly assembly = Assembly.LoadFrom(botao.AssemblyName);
-            if (!string.IsNullOrEmpty(botao.AvailabilityClassName))
+            Assembly assembly = Assembly.LoadFrom(caminhoDll);
+            if (!string.IsNullOrEmpty(nomeDisponibilidade))
             {
-                // Revit disables the button when the availability class can't be found or created.
+                // Revit disables the button (or command) when the availability class can't be found or created.
                 bool disponivel = false;
                 string erro = Tentar(() =>
                 {
                     IExternalCommandAvailability disponibilidade = (IExternalCommandAvailability)Activator.CreateInstance(
-                        assembly.GetType(botao.AvailabilityClassName, true));
+                        assembly.GetType(nomeDisponibilidade, true));
                     disponivel = disponibilidade.IsCommandAvailable(uiApp, uiApp.Application.Create.NewCategorySet());
                 });
-                Console.WriteLine("Disponível (" + botao.AvailabilityClassName + "): " + (erro ?? (disponivel ? "sim" : "não")));
+                Console.WriteLine("Disponível (" + nomeDisponibilidade + "): " + (erro ?? (disponivel ? "sim" : "não")));
                 if (!disponivel)
                 {
-                    Console.WriteLine("Botão desativado: o comando não é executado.");
+                    Console.WriteLine((botao != null ? "Botão" : "Comando") + " desativado: o comando não é executado.");
                     return 1;
                 }
             }
@@ -137,7 +158,7 @@ namespace RevitHost
             string mensagem = string.Empty;
             string falha = Tentar(() =>
             {
-                IExternalCommand comando = (IExternalCommand)Activator.CreateInstance(assembly.GetType(botao.ClassName, true));
+                IExternalCommand comando = (IExternalCommand)Activator.CreateInstance(assembly.GetType(nomeClasse, true));
                 ExternalCommandData dados = new ExternalCommandData();
                 dados.Application = uiApp;
                 dados.View = uiDoc.ActiveView;

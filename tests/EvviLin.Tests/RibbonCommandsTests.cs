@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
 using Autodesk.Revit.UI;
 using EvviLin.Commands;
@@ -57,30 +56,10 @@ namespace EvviLin.Tests
 
         // ---------- Separar Ambientes ----------
 
-        private static void CriarAmbiente(Document arq, SketchPlane plano, View vista, Level nivel, double x0, double y0, double x1, double y1, string nome, string numero)
-        {
-            XYZ[] p = { new XYZ(x0 / Pe, y0 / Pe, 0), new XYZ(x1 / Pe, y0 / Pe, 0), new XYZ(x1 / Pe, y1 / Pe, 0), new XYZ(x0 / Pe, y1 / Pe, 0) };
-            CurveArray curvas = new CurveArray();
-            for (int i = 0; i < 4; i++)
-                curvas.Append(Line.CreateBound(p[i], p[(i + 1) % 4]));
-            arq.Create.NewRoomBoundaryLines(plano, curvas, vista);
-            Room room = arq.Create.NewRoom(nivel, new UV((x0 + x1) / 2 / Pe, (y0 + y1) / 2 / Pe));
-            room.Name = nome;
-            room.get_Parameter(BuiltInParameter.ROOM_NUMBER).Set(numero);
-        }
-
+        // Ribbon.json liga RibbonVinculo.json, deslocado 10 m em X, com os ambientes Sala 1 (4 x 3 m) e Cozinha 2.
         private static Document ModeloComVinculo()
         {
-            Document doc = Abrir();
-            Document arq = ((RevitLinkInstance)El(doc, 5)).GetLinkDocument();
-            EmTransacao(arq, () =>
-            {
-                SketchPlane plano = SketchPlane.Create(arq, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
-                CriarAmbiente(arq, plano, (View)El(arq, 4), (Level)El(arq, 1), 0, 0, 4, 3, "Sala", "1");
-                CriarAmbiente(arq, plano, (View)El(arq, 4), (Level)El(arq, 1), 4, 0, 7, 3, "Cozinha", "2");
-                return null;
-            });
-            return doc;
+            return Abrir();
         }
 
         private static object Separar(Document doc)

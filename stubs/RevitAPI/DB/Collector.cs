@@ -16,13 +16,14 @@ namespace Autodesk.Revit.DB
             atual = document.TodosElementos().OrderBy(e => e.Id.Value);
         }
 
-        /// <summary>Elements of a view: those it owns and the model elements (the stand-in keeps no visibility per view).</summary>
+        /// <summary>Elements of a view: those it owns and the model elements, but a drafting view shows only its own (the stand-in keeps no visibility per view).</summary>
         public FilteredElementCollector(Document document, ElementId viewId)
         {
             if (document == null) throw new ArgumentNullException("document");
-            if (!(document.GetElement(viewId) is View)) throw new ArgumentException("The view id is not a view of the document.", "viewId");
+            View vista = document.GetElement(viewId) as View;
+            if (vista == null) throw new ArgumentException("The view id is not a view of the document.", "viewId");
             atual = document.TodosElementos().OrderBy(e => e.Id.Value)
-                .Where(e => !(e is ElementType) && !(e is View) && (e.VistaDonaId == viewId || e.VistaDonaId == ElementId.InvalidElementId));
+                .Where(e => !(e is ElementType) && !(e is View) && (e.VistaDonaId == viewId || (!(vista is ViewDrafting) && e.VistaDonaId == ElementId.InvalidElementId)));
         }
 
         public FilteredElementCollector(Document document, ICollection<ElementId> elementIds)
@@ -46,7 +47,8 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector OfCategory(BuiltInCategory category)
         {
-            return Filtrar(e => e.Category != null && e.Category.BuiltInCategory == category);
+            // As Revit's category filter, it passes no Family: a family only names the category of its types.
+            return Filtrar(e => !(e is Family) && e.Category != null && e.Category.BuiltInCategory == category);
         }
 
         public FilteredElementCollector WhereElementIsNotElementType() { return Filtrar(e => !(e is ElementType)); }

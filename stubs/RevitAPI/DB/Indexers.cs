@@ -1,4 +1,5 @@
-// Stands in for Autodesk's Revit API (RevitAPI.dll): members the wiring command (issue 7) uses.
+// Stands in for Autodesk's Revit API (RevitAPI.dll): the indexers of Categories, DefinitionGroups and Definitions,
+// which the wiring, circuit, wiring table and conductor migration commands use; other files call get_Item.
 // Revit exposes Item both as a C# indexer and through get_Item; the indexer here gets another
 // metadata name so both forms compile against the same stand-in.
 using System.Runtime.CompilerServices;

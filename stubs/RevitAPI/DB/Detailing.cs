@@ -1,36 +1,8 @@
-// Stands in for Autodesk's Revit API (RevitAPI.dll): members the panel diagram command (issue 10) uses —
-// detail lines, arcs, text notes and filled regions in a drafting view, the owner view of an element,
-// the family placement type and the two-argument LoadFamily.
+// Stands in for Autodesk's Revit API (RevitAPI.dll): detail lines, arcs, text notes and filled regions drawn in a view,
+// the owner view of an element, the family placement type and the two-argument LoadFamily.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Autodesk.Revit.DB;
-
-namespace Autodesk.Revit.ApplicationServices
-{
-    public partial class Application
-    {
-        /// <summary>The length below which Revit refuses a curve (1/32 inch), as Line.CreateBound checks.</summary>
-        public double ShortCurveTolerance { get { return 1.0 / 12.0 / 32.0; } }
-    }
-}
-
-namespace Autodesk.Revit.Creation
-{
-    public partial class Document
-    {
-        /// <summary>A detail curve owned by the view.</summary>
-        public DetailCurve NewDetailCurve(View view, Curve geometryCurve)
-        {
-            if (view == null) throw new ArgumentNullException("view");
-            if (geometryCurve == null) throw new ArgumentNullException("geometryCurve");
-            if (view is ViewSchedule || view.IsTemplate) throw new ArgumentException("Detail curves can't be drawn in this view.", "view");
-            var curva = new DetailCurve { GeometryCurve = geometryCurve, VistaDonaId = view.Id };
-            curva.Location = new LocationCurve(geometryCurve);
-            return (DetailCurve)doc.Adicionar(curva);
-        }
-    }
-}
 
 namespace Autodesk.Revit.DB
 {
@@ -92,7 +64,6 @@ namespace Autodesk.Revit.DB
     public partial class TextNote
     {
         public string Text { get; internal set; }
-        public XYZ Coord { get { return ((LocationPoint)Location).Point; } }
         public double Width { get; internal set; }
 
         public static TextNote Create(Document document, ElementId viewId, XYZ position, double width, string text, ElementId typeId)
