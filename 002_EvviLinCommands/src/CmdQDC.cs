@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using EvviLin.Licensing;
@@ -189,8 +190,8 @@ namespace EvviLin.Commands
         }
 
         /// <summary>
-        /// Um parâmetro de texto recebe o texto; um que aponta para um tipo recebe o tipo de mesmo
-        /// nome carregado no projeto.
+        /// Um parâmetro de texto recebe o texto; um que aponta para um tipo recebe o tipo de sistema
+        /// de distribuição de mesmo nome carregado no projeto.
         /// </summary>
         private static bool GravarTexto(Document doc, Parameter p, string texto)
         {
@@ -203,7 +204,7 @@ namespace EvviLin.Commands
             if (p.StorageType == StorageType.ElementId)
             {
                 Element tipo = new FilteredElementCollector(doc)
-                    .WhereElementIsElementType()
+                    .OfClass(typeof(DistributionSysType))
                     .ToElements()
                     .FirstOrDefault(t => string.Equals((t.Name ?? string.Empty).Trim(), texto, StringComparison.OrdinalIgnoreCase));
 

@@ -202,6 +202,7 @@ namespace EvviLin.Commands
                 .ToList();
 
             SketchPlane plano = SketchPlane.Create(doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, new XYZ(0, 0, nivel.Elevation)));
+            List<Curve> desenhadas = new List<Curve>();
 
             foreach (AmbienteVinculado ambiente in ambientes)
             {
@@ -216,10 +217,14 @@ namespace EvviLin.Commands
 
                 CurveArray curvas = new CurveArray();
 
-                foreach (Curve c in ambiente.Contorno)
+                // A parede entre dois ambientes já recebeu o separador do primeiro.
+                foreach (Curve c in ambiente.Contorno.Where(c => !desenhadas.Any(d => MesmaLinha(d, c))))
+                {
                     curvas.Append(c);
+                    desenhadas.Add(c);
+                }
 
-                ModelCurveArray linhas = doc.Create.NewSpaceBoundaryLines(plano, curvas, vista);
+                ModelCurveArray linhas = curvas.IsEmpty ? null : doc.Create.NewSpaceBoundaryLines(plano, curvas, vista);
                 r.Linhas += linhas != null ? linhas.Size : 0;
 
                 UV uv = new UV(ambiente.Ponto.X, ambiente.Ponto.Y);
@@ -259,6 +264,14 @@ namespace EvviLin.Commands
             {
                 return string.Empty;
             }
+        }
+
+        private static bool MesmaLinha(Curve a, Curve b)
+        {
+            const double tol = 0.001;
+            XYZ a0 = a.GetEndPoint(0), a1 = a.GetEndPoint(1), b0 = b.GetEndPoint(0), b1 = b.GetEndPoint(1);
+            bool pontas = (a0.DistanceTo(b0) < tol && a1.DistanceTo(b1) < tol) || (a0.DistanceTo(b1) < tol && a1.DistanceTo(b0) < tol);
+            return pontas && a.Evaluate(0.5, true).DistanceTo(b.Evaluate(0.5, true)) < tol;
         }
 
         private static XYZ CentroDoContorno(List<Curve> contorno)

@@ -22,7 +22,6 @@ namespace Autodesk.Revit.Creation
     public partial class Document
     {
         private readonly Autodesk.Revit.DB.Document doc;
-        private int lotesSeparacao;
 
         internal Document(Autodesk.Revit.DB.Document doc) { this.doc = doc; }
 
@@ -114,11 +113,10 @@ namespace Autodesk.Revit.Creation
             if (sketchPlane == null || doc.GetElement(sketchPlane.Id) != sketchPlane) throw new ArgumentException("The sketch plane does not exist in the given document.", "sketchPlane");
             if (view == null || doc.GetElement(view.Id) != view) throw new ArgumentException("The view does not exist in the given document.", "view");
             if (curves == null) throw new ArgumentNullException("curves");
-            int lote = ++lotesSeparacao;
             var resultado = new ModelCurveArray();
             foreach (Curve c in curves)
             {
-                var linha = new ModelCurve { GeometryCurve = c, SketchPlane = sketchPlane, Lote = lote };
+                var linha = new ModelCurve { GeometryCurve = c, SketchPlane = sketchPlane };
                 linha.Location = new LocationCurve(c);
                 resultado.Append((ModelCurve)doc.Adicionar(linha));
             }
@@ -142,18 +140,17 @@ namespace Autodesk.Revit.Creation
             return espaco;
         }
 
-        /// <summary>The smallest closed loop, among the lines drawn together on that level, that holds the point.</summary>
+        /// <summary>The smallest closed loop, among all the separation lines on that level, that holds the point.</summary>
         private List<XYZ> ContornoEm(double elevacao, UV ponto)
         {
             List<XYZ> melhor = null;
             double melhorArea = double.MaxValue;
-            var lotes = doc.TodosElementos().OfType<ModelCurve>()
+            List<Curve> curvas = doc.TodosElementos().OfType<ModelCurve>()
                 .Where(m => m.SketchPlane != null && Math.Abs(m.SketchPlane.GetPlane().Origin.Z - elevacao) < 1e-6)
-                .GroupBy(m => m.Lote);
-            foreach (var lote in lotes)
+                .Select(m => m.GeometryCurve).ToList();
+            foreach (List<XYZ> laco in Lacos(curvas))
             {
-                List<XYZ> laco = Encadear(lote.Select(m => m.GeometryCurve).ToList());
-                if (laco == null || !Contem(laco, ponto)) continue;
+                if (!Contem(laco, ponto)) continue;
                 double area = Area(laco);
                 if (area < melhorArea)
                 {
@@ -164,23 +161,43 @@ namespace Autodesk.Revit.Creation
             return melhor;
         }
 
-        private static List<XYZ> Encadear(List<Curve> curvas)
+        /// <summary>The faces of the plan graph the lines make: from each directed line, take at its end the first line met
+        /// turning counter-clockwise from the way back (the way back itself only at a dead end), until back at the start.</summary>
+        private static List<List<XYZ>> Lacos(List<Curve> curvas)
         {
-            if (curvas.Count < 3) return null;
-            var restantes = curvas.ToList();
-            var pontos = new List<XYZ> { restantes[0].GetEndPoint(0) };
-            XYZ atual = restantes[0].GetEndPoint(1);
-            restantes.RemoveAt(0);
-            while (restantes.Count > 0)
+            var nos = new List<XYZ>();
+            Func<XYZ, int> no = p =>
             {
-                int i = restantes.FindIndex(c => c.GetEndPoint(0).DistanceTo(atual) < 1e-6 || c.GetEndPoint(1).DistanceTo(atual) < 1e-6);
-                if (i < 0) return null;
-                Curve c2 = restantes[i];
-                restantes.RemoveAt(i);
-                pontos.Add(atual);
-                atual = c2.GetEndPoint(0).DistanceTo(atual) < 1e-6 ? c2.GetEndPoint(1) : c2.GetEndPoint(0);
+                int k = nos.FindIndex(q => q.DistanceTo(p) < 1e-6);
+                if (k < 0) { nos.Add(p); k = nos.Count - 1; }
+                return k;
+            };
+            var arestas = curvas.Select(c => Tuple.Create(no(c.GetEndPoint(0)), no(c.GetEndPoint(1))))
+                .SelectMany(a => new[] { a, Tuple.Create(a.Item2, a.Item1) }).Distinct().ToList();
+            var usadas = new HashSet<Tuple<int, int>>();
+            var lacos = new List<List<XYZ>>();
+            foreach (var inicio in arestas)
+            {
+                var laco = new List<XYZ>();
+                var e = inicio;
+                while (e != null && usadas.Add(e))
+                {
+                    laco.Add(nos[e.Item1]);
+                    XYZ u = nos[e.Item1], v = nos[e.Item2];
+                    double volta = Math.Atan2(u.Y - v.Y, u.X - v.X);
+                    Tuple<int, int> proxima = null;
+                    double menor = double.MaxValue;
+                    foreach (var f in arestas.Where(f => f.Item1 == e.Item2))
+                    {
+                        double d = Math.Atan2(nos[f.Item2].Y - v.Y, nos[f.Item2].X - v.X) - volta;
+                        while (d <= 0) d += 2 * Math.PI;
+                        if (d < menor) { menor = d; proxima = f; }
+                    }
+                    e = proxima;
+                }
+                if (e != null && e.Equals(inicio) && laco.Count >= 3) lacos.Add(laco);
             }
-            return atual.DistanceTo(pontos[0]) < 1e-6 ? pontos : null;
+            return lacos;
         }
 
         private static bool Contem(List<XYZ> laco, UV p)

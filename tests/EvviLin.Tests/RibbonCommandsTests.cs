@@ -78,12 +78,14 @@ namespace EvviLin.Tests
             object r = Separar(doc);
 
             Assert.Equal(2, Ler<int>(r, "Espacos"));
-            Assert.Equal(8, Ler<int>(r, "Linhas"));
+            Assert.Equal(7, Ler<int>(r, "Linhas"));
             Assert.Equal(2, Ler<int>(r, "Identificadores"));
 
             List<Space> spaces = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_MEPSpaces).Cast<Space>().OrderBy(s => s.Number).ToList();
             Assert.Equal(new[] { "Sala 1", "Cozinha 2" }, spaces.Select(s => s.Name).ToArray());
             Assert.Equal(12.0, spaces[0].Area * Pe * Pe, 3);
+            // A Cozinha fecha com o separador da parede comum, desenhado uma vez só.
+            Assert.Equal(9.0, spaces[1].Area * Pe * Pe, 3);
             // O vínculo está deslocado 10 m em X.
             Assert.True(spaces[0].IsPointInSpace(new XYZ(12 / Pe, 1.5 / Pe, 1.0)));
             Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(SpaceTag)).GetElementCount());

@@ -12,7 +12,7 @@
 //   "connections": [ { "a": [40, 0], "b": [21, 1] } ]           (element id, index of its connector)
 // }
 // Every element: "id" (its ElementId), "class" (Level, ViewPlan, ViewDrafting, ViewFamilyType, Family, FamilySymbol,
-// FamilyInstance, ElementType, ConduitType, TextNoteType, Conduit, CableTray, Space, Room, ElectricalSystem,
+// FamilyInstance, ElementType, ConduitType, TextNoteType, DistributionSysType, Conduit, CableTray, Space, Room, ElectricalSystem,
 // PanelScheduleView, ParameterFilterElement, Wall, TextNote, Phase, DataStorage, RevitLinkInstance), "name", "category" (a BuiltInCategory
 // name such as "OST_ElectricalFixtures"; instances and curves take their type's when absent), "level" (id), "type" (id),
 // "point" [x,y,z] or "curve" [[x,y,z],[x,y,z]] (its location), "rotation" (degrees about Z), "host", "superComponent",
@@ -186,6 +186,7 @@ namespace Autodesk.Revit.DB
                     return fi;
                 case "ElementType": return new ElementType { NomeFamilia = (string)j["familyName"] ?? string.Empty };
                 case "TextNoteType": return new TextNoteType { NomeFamilia = (string)j["familyName"] ?? "Text" };
+                case "DistributionSysType": return new DistributionSysType();
                 case "ConduitType":
                     return new ConduitType { NomeFamilia = (string)j["familyName"] ?? "Conduit without Fittings", DiametroPadrao = (double)(j["diameter"] ?? 0) / 304.8 };
                 case "Conduit": return new Conduit();

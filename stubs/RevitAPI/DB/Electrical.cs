@@ -104,6 +104,11 @@ namespace Autodesk.Revit.DB.Electrical
         IEnumerator IEnumerable.GetEnumerator() { return Padroes.GetEnumerator(); }
     }
 
+    public partial class DistributionSysType : ElementType
+    {
+        internal DistributionSysType() { }
+    }
+
     public partial class ElectricalSetting : Element
     {
         internal ElectricalSetting() { }

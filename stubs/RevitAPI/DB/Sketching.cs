@@ -108,9 +108,6 @@ namespace Autodesk.Revit.DB
     {
         internal ModelCurve() { }
 
-        /// <summary>The call that drew the line with its neighbours.</summary>
-        internal int Lote { get; set; }
-
         public SketchPlane SketchPlane { get; internal set; }
     }
 
