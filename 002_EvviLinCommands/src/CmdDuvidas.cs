@@ -1,7 +1,5 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.IO;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -44,7 +42,7 @@ namespace EvviLin.Commands
 
         private static void AbrirCanal(string chave, string nome)
         {
-            string endereco = ObterEndereco(chave);
+            string endereco = LicenseManager.ObterEnderecoConfigurado(chave);
 
             if (string.IsNullOrWhiteSpace(endereco))
             {
@@ -62,34 +60,6 @@ namespace EvviLin.Commands
             catch (Exception ex)
             {
                 TaskDialog.Show(Titulo, "Não foi possível abrir o endereço " + nome + ": " + ex.Message);
-            }
-        }
-
-        /// <summary>Lê o endereço do arquivo de configuração como LicenseManager lê "PurchaseUrl".</summary>
-        private static string ObterEndereco(string chave)
-        {
-            try
-            {
-                string path = RemoteLicenseClientOptions.GetConfigPath();
-                if (!File.Exists(path))
-                    return string.Empty;
-
-                Dictionary<string, string> values = RemoteLicenseJson.ParseFlatObject(File.ReadAllText(path));
-                string endereco = RemoteLicenseJson.GetString(values, chave).Trim();
-
-                Uri uri;
-                // Só endereços web abrem no navegador; outro texto conta como não configurado.
-                if (!Uri.TryCreate(endereco, UriKind.Absolute, out uri) ||
-                    (uri.Scheme != Uri.UriSchemeHttps && uri.Scheme != Uri.UriSchemeHttp))
-                {
-                    return string.Empty;
-                }
-
-                return uri.AbsoluteUri;
-            }
-            catch
-            {
-                return string.Empty;
             }
         }
     }

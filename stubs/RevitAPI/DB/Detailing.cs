@@ -1,5 +1,5 @@
 // Stands in for Autodesk's Revit API (RevitAPI.dll): detail lines, arcs, text notes and filled regions drawn in a view,
-// the owner view of an element, the family placement type and the two-argument LoadFamily.
+// the owner view of an element and the family placement type.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,14 +40,6 @@ namespace Autodesk.Revit.DB
                     ? FamilyPlacementType.ViewBased
                     : FamilyPlacementType.OneLevelBased;
             }
-        }
-    }
-
-    public partial class Document
-    {
-        public bool LoadFamily(string filename, out Family family)
-        {
-            return LoadFamily(filename, null, out family);
         }
     }
 

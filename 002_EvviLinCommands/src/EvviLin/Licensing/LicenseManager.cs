@@ -106,7 +106,7 @@ namespace EvviLin.Licensing
 
         public static void OpenPurchaseLink()
         {
-            string endereco = ObterEnderecoCompra();
+            string endereco = ObterEnderecoConfigurado("PurchaseUrl");
 
             if (string.IsNullOrWhiteSpace(endereco))
             {
@@ -259,7 +259,8 @@ namespace EvviLin.Licensing
             dialog.ShowDialog();
         }
 
-        private static string ObterEnderecoCompra()
+        /// <summary>Um endereço web do arquivo de configuração ("PurchaseUrl", os canais de "Dúvidas?").</summary>
+        internal static string ObterEnderecoConfigurado(string chave)
         {
             try
             {
@@ -268,7 +269,7 @@ namespace EvviLin.Licensing
                     return string.Empty;
 
                 Dictionary<string, string> values = RemoteLicenseJson.ParseFlatObject(File.ReadAllText(path));
-                string endereco = RemoteLicenseJson.GetString(values, "PurchaseUrl").Trim();
+                string endereco = RemoteLicenseJson.GetString(values, chave).Trim();
 
                 Uri uri;
                 // Só endereços web abrem no navegador; outro texto conta como não configurado.
