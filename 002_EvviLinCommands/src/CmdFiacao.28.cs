@@ -560,7 +560,7 @@ namespace EvviLin.Commands
         /// parameter count is checked, so with overloads the first one of that arity is used. Any
         /// failure gives null.
         /// </summary>
-        private object InvocarFiacao(object alvo, string metodo, params object[] args)
+        internal static object InvocarFiacao(object alvo, string metodo, params object[] args)
         {
             try
             {
@@ -576,7 +576,7 @@ namespace EvviLin.Commands
             catch { return null; }
         }
 
-        private int GetIntPropFiacao(object alvo, string prop, int fallback)
+        internal static int GetIntPropFiacao(object alvo, string prop, int fallback)
         {
             try
             {

@@ -159,38 +159,15 @@ namespace EvviLin.Commands
             catch { }
         }
 
-        /// <summary>
-        /// Chama por reflexão o primeiro método público com o nome e a quantidade de argumentos
-        /// dados; qualquer falha devolve null.
-        /// </summary>
+        /// <summary>Chama por reflexão um método pelo nome (CmdFiacao.InvocarFiacao); qualquer falha devolve null.</summary>
         private static object Invocar(object alvo, string metodo, params object[] args)
         {
-            try
-            {
-                if (alvo == null || string.IsNullOrWhiteSpace(metodo)) return null;
-
-                MethodInfo m = alvo.GetType().GetMethods()
-                    .FirstOrDefault(x => string.Equals(x.Name, metodo, StringComparison.OrdinalIgnoreCase)
-                                      && x.GetParameters().Length == (args == null ? 0 : args.Length));
-
-                if (m == null) return null;
-                return m.Invoke(alvo, args ?? new object[0]);
-            }
-            catch { return null; }
+            return CmdFiacao.InvocarFiacao(alvo, metodo, args);
         }
 
         private static int GetIntProp(object alvo, string prop, int fallback)
         {
-            try
-            {
-                if (alvo == null || string.IsNullOrWhiteSpace(prop)) return fallback;
-                PropertyInfo pi = alvo.GetType().GetProperty(prop);
-                if (pi == null) return fallback;
-                object v = pi.GetValue(alvo, null);
-                if (v == null) return fallback;
-                return Convert.ToInt32(v, CultureInfo.InvariantCulture);
-            }
-            catch { return fallback; }
+            return CmdFiacao.GetIntPropFiacao(alvo, prop, fallback);
         }
 
         private static void SetEnumPropByReflection(object obj, string propName, string valorEnum)
