@@ -761,8 +761,7 @@ namespace EvviLin.Commands
 
 
             // A feeder without its own IDR can take the main IDR of the destination panel. Panel
-            // names match when equal or when either contains the other after normalization, so a
-            // short name like "QD1" also matches "QD10". The first match wins.
+            // names match when equal after normalization.
             if (item.EhAlimentadorProtecao && !item.UsaIdrTt)
             {
                 string destino = (item.Descricao ?? string.Empty).Trim();
@@ -775,9 +774,7 @@ namespace EvviLin.Commands
                         string painelNormalizado = NormalizarNomePainelTt(x.Painel);
                         if (string.IsNullOrWhiteSpace(painelNormalizado) || string.IsNullOrWhiteSpace(destinoNormalizado))
                             return false;
-                        return string.Equals(painelNormalizado, destinoNormalizado, StringComparison.OrdinalIgnoreCase)
-                            || destinoNormalizado.IndexOf(painelNormalizado, StringComparison.OrdinalIgnoreCase) >= 0
-                            || painelNormalizado.IndexOf(destinoNormalizado, StringComparison.OrdinalIgnoreCase) >= 0;
+                        return string.Equals(painelNormalizado, destinoNormalizado, StringComparison.OrdinalIgnoreCase);
                     });
 
                 if (dps != null && dps.UsarIdrPrincipal && dps.SensibilidadeIdrPrincipalMa > 0.0)

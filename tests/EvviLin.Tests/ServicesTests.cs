@@ -210,5 +210,20 @@ namespace EvviLin.Tests
             Assert.Equal("Combinação não encontrada na tabela de cascata", item.ResultadoCascata);
             Assert.Equal(0, item.CascataCapacidadeCombinadaKa);
         }
+
+        [Fact]
+        public void Aterramento_AlimentadorNaoHerdaIdrPrincipalDeOutroPainel()
+        {
+            var alimentador = new BelravelCurtoCircuitoItem { Painel = "QGBT", Circuito = "4", Descricao = "QD10", TipoCircuitoProtecao = "Alimentador" };
+            var paineis = new[] { new BelravelDpsPainelItem { Painel = "QD1", UsarIdrPrincipal = true, CorrenteIdrPrincipalA = 40, SensibilidadeIdrPrincipalMa = 300 } };
+            BelravelAterramentoService.AplicarVerificacaoAterramento(new[] { alimentador }, new List<CircuitoDimensionamentoItem>(), (BelravelAterramentoItem)null, paineis);
+            Assert.False(alimentador.UsaIdrTt);
+            Assert.Equal(string.Empty, alimentador.OrigemIdrTt);
+
+            alimentador.Descricao = "QD1";
+            BelravelAterramentoService.AplicarVerificacaoAterramento(new[] { alimentador }, new List<CircuitoDimensionamentoItem>(), (BelravelAterramentoItem)null, paineis);
+            Assert.True(alimentador.UsaIdrTt);
+            Assert.Equal("IDR principal do painel QD1", alimentador.OrigemIdrTt);
+        }
     }
 }
