@@ -620,10 +620,11 @@ namespace EvviLin.Commands
                     if (statusPen.StartsWith("NÃO CONFORME", StringComparison.OrdinalIgnoreCase))
                         return statusPen + " — separe N e PE antes do alimentador ou revise a seção do PEN | " + ResumoTn;
 
-                    // A pending PEN status blocks the result only when the PEN actually runs in
-                    // this feeder. Otherwise the circuit counts decide.
+                    // A pending PEN status blocks the result when the PEN actually runs in this
+                    // feeder or the split point does not belong to it. Otherwise the circuit
+                    // counts decide.
                     if (statusPen.StartsWith("PENDENTE", StringComparison.OrdinalIgnoreCase) &&
-                        PenNoAlimentador)
+                        (PenNoAlimentador || !PontoSeparacaoValidoNoRamo))
                         return statusPen + " | " + ResumoTn;
 
                     // Non-conforming circuits outrank pending ones. A result is conforming only

@@ -225,5 +225,13 @@ namespace EvviLin.Tests
             Assert.True(alimentador.UsaIdrTt);
             Assert.Equal("IDR principal do painel QD1", alimentador.OrigemIdrTt);
         }
+        [Fact]
+        public void Aterramento_TnCsComPontoDeSeparacaoForaDoRamoFicaPendente()
+        {
+            var aterramento = new BelravelAterramentoItem { Esquema = "TN-C-S", PainelOrigem = "QGBT", PainelDestino = "QDC1", PontoSeparacaoPen = "QDC2" };
+            Assert.False(aterramento.PontoSeparacaoValidoNoRamo);
+            Assert.StartsWith("PENDENTE", aterramento.Resultado);
+        }
+
     }
 }
