@@ -481,6 +481,14 @@ namespace EvviLin.Commands
                 : CriarMapa(Par(1.5,3.4), Par(2.5,3.8), Par(4,4.4), Par(6,5.0), Par(10,6.2), Par(16,7.3),
                             Par(25,8.9), Par(35,10.2), Par(50,11.9), Par(70,13.7), Par(95,15.8),
                             Par(120,17.4), Par(150,19.3), Par(185,21.6), Par(240,24.4));
+            string classeEnvelope = heprXlpe ? "0,6/1 kV" : "450/750 V";
+            foreach (BelravelCaboCatalogoItem fab in CriarCatalogosFabricantes().Where(x => x.ClasseTensao == classeEnvelope))
+            {
+                foreach (KeyValuePair<double, double> kv in fab.DiametroExternoPorSecaoMm)
+                {
+                    if (!unipolar.TryGetValue(kv.Key, out double atual) || kv.Value > atual) unipolar[kv.Key] = kv.Value;
+                }
+            }
             return new BelravelCaboCatalogoItem
             {
                 TipoRevitId = ElementId.InvalidElementId,
@@ -587,12 +595,11 @@ namespace EvviLin.Commands
 
             if (catalogos.Count > 0)
             {
-                // Two conduit types with the same name would make ToDictionary throw here, since
-                // names are the keys. A null name is replaced by a new GUID so each one stays
-                // unique.
+                // Keys are the item positions, so conduit types that share a name stay separate.
                 var dimensoesGerais = UnirTodosOsTamanhos(
                     catalogos.Where(x => x != null && x.DiametroInternoPorNominalMm != null)
-                             .ToDictionary(x => x.Nome ?? Guid.NewGuid().ToString(), x => x.DiametroInternoPorNominalMm, StringComparer.OrdinalIgnoreCase));
+                             .Select((x, i) => new KeyValuePair<string, Dictionary<double, double>>(i.ToString(System.Globalization.CultureInfo.InvariantCulture), x.DiametroInternoPorNominalMm))
+                             .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase));
 
                 catalogos.Insert(0, new BelravelEletrodutoCatalogoItem
                 {

@@ -123,5 +123,36 @@ namespace EvviLin.Tests
             Assert.False(item.Selecionado);
             Assert.Equal(0, BelravelOcupacaoEletrodutoService.AplicarDiametros(doc, new[] { item }));
         }
+
+        [Fact]
+        public void DoisTiposDeEletrodutoComOMesmoNome_EntramNoCatalogo()
+        {
+            Document doc = EletrodutoAutomaticoTests.Abrir(@"{ 'conduitSizes': { 'PVC rígido': [ { 'nominal': 20, 'inner': 16.4 }, { 'nominal': 25, 'inner': 21.3 } ] },
+  'elements': [
+  { 'id': 50, 'class': 'ConduitType', 'name': 'Eletroduto PVC', 'category': 'OST_Conduit', 'diameter': 20 },
+  { 'id': 51, 'class': 'ConduitType', 'name': 'Eletroduto PVC', 'category': 'OST_Conduit', 'diameter': 25 }
+] }");
+
+            List<BelravelEletrodutoCatalogoItem> catalogos = BelravelCatalogoOcupacaoService.CriarCatalogosEletrodutos(doc);
+
+            Assert.Equal(3, catalogos.Count);
+            Assert.True(catalogos[0].TodosOsTipos);
+            Assert.Equal(new[] { 20.0, 25.0 }, catalogos[0].DiametroInternoPorNominalMm.Keys.OrderBy(x => x).ToArray());
+        }
+
+        [Fact]
+        public void EnvelopeConservador_NaoFicaAbaixoDeNenhumFabricanteDaMesmaClasse()
+        {
+            List<BelravelCaboCatalogoItem> cabos = BelravelCatalogoOcupacaoService.CriarCatalogosCabos(EletrodutoAutomaticoTests.Abrir(Modelo));
+
+            foreach (BelravelCaboCatalogoItem conservador in cabos.Where(x => x.Conservador))
+            {
+                foreach (BelravelCaboCatalogoItem fabricante in cabos.Where(x => !x.Conservador && x.ClasseTensao == conservador.ClasseTensao))
+                {
+                    foreach (KeyValuePair<double, double> secao in fabricante.DiametroExternoPorSecaoMm)
+                        Assert.True(conservador.DiametroExternoPorSecaoMm[secao.Key] >= secao.Value, conservador.Nome + ", " + secao.Key + " mm² abaixo de " + fabricante.Nome);
+                }
+            }
+        }
     }
 }
