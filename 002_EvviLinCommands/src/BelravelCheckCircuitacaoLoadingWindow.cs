@@ -146,6 +146,8 @@ namespace EvviLin.Commands
         {
             BelravelCheckCircuitacaoLoadingWindow janela = null;
             var pronto = new ManualResetEvent(false);
+            var sincronia = new object();
+            bool abandonada = false;
 
             try
             {
@@ -153,7 +155,7 @@ namespace EvviLin.Commands
                 {
                     try
                     {
-                        janela = new BelravelCheckCircuitacaoLoadingWindow(tituloPrincipal);
+                        var criada = new BelravelCheckCircuitacaoLoadingWindow(tituloPrincipal);
 
                         try
                         {
@@ -162,14 +164,25 @@ namespace EvviLin.Commands
                                 // Setting the owner by handle links this window to a window on
                                 // another thread, so it stays above its owner. A zero handle
                                 // leaves it without an owner.
-                                new WindowInteropHelper(janela).Owner = ownerHandle;
+                                new WindowInteropHelper(criada).Owner = ownerHandle;
                             }
                         }
                         catch
                         {
                         }
 
-                        janela.Show();
+                        lock (sincronia)
+                        {
+                            // The caller stopped waiting, so the window is never shown.
+                            if (abandonada)
+                            {
+                                return;
+                            }
+
+                            criada.Show();
+                            janela = criada;
+                        }
+
                         // Signalled only after Show, so a non-null result from Abrir is a window
                         // that is already visible.
                         pronto.Set();
@@ -221,7 +234,15 @@ namespace EvviLin.Commands
                 }
             }
 
-            return janela;
+            lock (sincronia)
+            {
+                if (janela == null)
+                {
+                    abandonada = true;
+                }
+
+                return janela;
+            }
         }
 
         private void AnimarIndicador()
