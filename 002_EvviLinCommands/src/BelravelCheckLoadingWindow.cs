@@ -141,6 +141,8 @@ namespace EvviLin.Commands
         {
             BelravelCheckLoadingWindow janela = null;
             var pronto = new ManualResetEvent(false);
+            var sincronia = new object();
+            bool desistiu = false;
 
             try
             {
@@ -164,10 +166,15 @@ namespace EvviLin.Commands
                         {
                         }
 
-                        janela.Show();
-                        // Signalled only after Show, so a non-null return value is already
-                        // visible.
-                        pronto.Set();
+                        lock (sincronia)
+                        {
+                            // The caller stopped waiting, so the window is never shown.
+                            if (desistiu) return;
+                            janela.Show();
+                            // Signalled only after Show, so a non-null return value is already
+                            // visible.
+                            pronto.Set();
+                        }
                         // Blocks this thread in the window's message loop until OnClosed requests
                         // dispatcher shutdown; without it the window would not respond or repaint.
                         Dispatcher.Run();
@@ -192,7 +199,13 @@ namespace EvviLin.Commands
                     // Waits at most 1.5 s for the window to appear; if the thread is slower or
                     // fails, this may return null, so callers must null-check the result before
                     // updating or closing.
-                    pronto.WaitOne(1500);
+                    if (!pronto.WaitOne(1500))
+                    {
+                        lock (sincronia)
+                        {
+                            if (!pronto.WaitOne(0)) desistiu = true;
+                        }
+                    }
                 }
                 catch
                 {
@@ -203,7 +216,7 @@ namespace EvviLin.Commands
                 try { pronto.Set(); } catch { }
             }
 
-            return janela;
+            return desistiu ? null : janela;
         }
 
         private void AnimarIndicador()
