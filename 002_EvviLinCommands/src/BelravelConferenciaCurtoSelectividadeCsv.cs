@@ -72,7 +72,7 @@ namespace EvviLin.Commands
                     FormatarTexto(a.FabricanteDisjuntor), FormatarTexto(a.LinhaDisjuntor), FormatarTexto(a.ModeloDisjuntor), FormatarTexto(a.FonteDadosProtecao),
                     "", "", "", "", "", "", "", "", FormatarTexto(a.FabricanteIdrCatalogo), FormatarTexto(a.LinhaIdrCatalogo), FormatarTexto(a.ModeloIdrCatalogo), FormatarTexto(a.ClasseIdrCatalogo), FormatarTexto(a.FonteIdrCatalogo), "", "", "", ""));
 
-                // Audit rows put values at fixed header positions: 58–61 for the breaker
+                // Audit rows put values at fixed header positions: 57–60 for the breaker
                 // manufacturer, line, model and data source, and 126 for the breaker selection
                 // diagnosis. These indexes have to move if header columns are added or reordered.
                 string[] colA = Enumerable.Repeat(string.Empty, 127).ToArray();
@@ -80,10 +80,10 @@ namespace EvviLin.Commands
                 colA[1] = FormatarTexto(a.Painel);
                 colA[2] = FormatarTexto(a.Circuito);
                 colA[3] = FormatarTexto(a.Descricao);
-                colA[58] = FormatarTexto(a.FabricanteDisjuntor);
-                colA[59] = FormatarTexto(a.LinhaDisjuntor);
-                colA[60] = FormatarTexto(a.ModeloDisjuntor);
-                colA[61] = FormatarTexto(a.FonteDadosProtecao);
+                colA[57] = FormatarTexto(a.FabricanteDisjuntor);
+                colA[58] = FormatarTexto(a.LinhaDisjuntor);
+                colA[59] = FormatarTexto(a.ModeloDisjuntor);
+                colA[60] = FormatarTexto(a.FonteDadosProtecao);
                 colA[126] = FormatarTexto(a.DiagnosticoSelecaoDisjuntor);
                 linhas.Add(string.Join(";", colA));
             }
@@ -104,10 +104,10 @@ namespace EvviLin.Commands
                 colC[1] = FormatarTexto(c.Painel);
                 colC[2] = FormatarTexto(c.Circuito);
                 colC[3] = FormatarTexto(c.Descricao);
-                colC[58] = FormatarTexto(c.FabricanteDisjuntor);
-                colC[59] = FormatarTexto(c.LinhaDisjuntor);
-                colC[60] = FormatarTexto(c.ModeloDisjuntor);
-                colC[61] = FormatarTexto(c.FonteDadosProtecao);
+                colC[57] = FormatarTexto(c.FabricanteDisjuntor);
+                colC[58] = FormatarTexto(c.LinhaDisjuntor);
+                colC[59] = FormatarTexto(c.ModeloDisjuntor);
+                colC[60] = FormatarTexto(c.FonteDadosProtecao);
                 colC[126] = FormatarTexto(c.DiagnosticoSelecaoDisjuntor);
                 linhas.Add(string.Join(";", colC));
             }
