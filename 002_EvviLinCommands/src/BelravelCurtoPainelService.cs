@@ -302,12 +302,14 @@ namespace EvviLin.Commands
                         Nivel = origemItem.Nivel + 1
                     };
 
-                    // With missing length or section, no impedance is added and Icc stays zero.
+                    // With missing length or section, or without the upstream accumulated
+                    // impedance, no impedance is added and Icc stays zero.
                     // The panel is still registered as reached below, so the feeders that leave it
                     // are still evaluated.
-                    if (lBase <= 0.0001 || secao <= 0.0001)
+                    if (lBase <= 0.0001 || secao <= 0.0001 || origemItem.ImpedanciaAcumuladaOhm <= 0)
                     {
-                        item.Status = lBase <= 0.0001 ? "Comprimento do alimentador pendente" : "Seção do alimentador pendente";
+                        item.Status = lBase <= 0.0001 ? "Comprimento do alimentador pendente" :
+                            secao <= 0.0001 ? "Seção do alimentador pendente" : "Dados insuficientes";
                     }
                     else
                     {

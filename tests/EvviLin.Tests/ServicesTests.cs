@@ -233,5 +233,32 @@ namespace EvviLin.Tests
             Assert.StartsWith("PENDENTE", aterramento.Resultado);
         }
 
+        [Fact]
+        public void CurtoCircuito_PainelAbaixoDeAlimentadorSemComprimentoNaoECalculado()
+        {
+            Document doc = AbrirModelo();
+            // QGBT → QDC2, a feeder without length.
+            var semComprimento = Item(doc, 31);
+            semComprimento.TipoCircuito = "Alimentador";
+            semComprimento.PainelDestino = "QDC2";
+            var doQdc2 = Item(doc, 30);
+            doQdc2.Painel = "QDC2";
+            doQdc2.PainelDestino = "QDC3";
+            doQdc2.AplicarSecaoAdotadaGravada(16, true);
+            var paineis = new List<BelravelDpsPainelItem>
+            {
+                new BelravelDpsPainelItem { Painel = "QGBT", EquipamentoId = new ElementId(10L) },
+                new BelravelDpsPainelItem { Painel = "QDC2", EquipamentoId = new ElementId(12L) },
+                new BelravelDpsPainelItem { Painel = "QDC3" }
+            };
+            var fonte = new BelravelFonteCurtoItem { Painel = "QGBT", EquipamentoId = new ElementId(10L), TensaoV = 380, IccInformadaKa = 10 };
+
+            var curtos = BelravelCurtoPainelService.Calcular(doc, paineis, new[] { semComprimento, doQdc2 }, fonte);
+            Assert.Equal("Comprimento do alimentador pendente", curtos.Single(x => x.Painel == "QDC2").Status);
+            // QDC3 is fed from QDC2, whose impedance is unknown: its Icc can't be told from its own feeder alone.
+            var qdc3 = curtos.Single(x => x.Painel == "QDC3");
+            Assert.Equal("Dados insuficientes", qdc3.Status);
+            Assert.Equal(0, qdc3.IccBarramentoKa);
+        }
     }
 }
