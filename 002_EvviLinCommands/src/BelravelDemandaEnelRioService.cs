@@ -66,8 +66,8 @@ namespace EvviLin.Commands
                     if (txt.Contains("BANHEIR") || txt.Contains(" WC") || txt.StartsWith("WC") || txt.Contains("LAVABO"))
                     {
                         // A bathroom counts as a full bathroom module only when a shower is named
-                        // on it. Otherwise it gets the lighter lavabo module.
-                        if (txt.Contains("CHUVEIR") || txt.Contains("DUCHA")) ban.Add(chave); else lavabos.Add(chave);
+                        // on one of its circuits. Otherwise it gets the lighter lavabo module.
+                        if (txt.Contains("CHUVEIR") || txt.Contains("DUCHA")) { ban.Add(chave); lavabos.Remove(chave); } else if (!ban.Contains(chave)) lavabos.Add(chave);
                         continue;
                     }
                     if (txt.Contains("AREA DE SERVICO") || txt.Contains("LAVANDER"))
@@ -233,7 +233,7 @@ namespace EvviLin.Commands
                     { salas.Add(chave); continue; }
                     if (txt.Contains("BANHEIR") || txt.Contains(" WC") || txt.StartsWith("WC") || txt.Contains("LAVABO"))
                     {
-                        if (txt.Contains("CHUVEIR") || txt.Contains("DUCHA")) ban.Add(chave); else lavabos.Add(chave);
+                        if (txt.Contains("CHUVEIR") || txt.Contains("DUCHA")) { ban.Add(chave); lavabos.Remove(chave); } else if (!ban.Contains(chave)) lavabos.Add(chave);
                         continue;
                     }
                     if (txt.Contains("AREA DE SERVICO") || txt.Contains("LAVANDER"))
