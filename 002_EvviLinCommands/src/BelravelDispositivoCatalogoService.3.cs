@@ -380,6 +380,7 @@ namespace EvviLin.Commands
             }
             catch
             {
+                throw;
             }
         }
 
