@@ -143,6 +143,7 @@ namespace EvviLin.Commands
                             item.FonteIdrCatalogo = DiagnosticarIdrSemModelo(podeFallbackOficial ? oficial : candidatosPreferidos,
                                                                              correnteMinima, polosMinimos, item.TensaoV,
                                                                              item.ClasseIdrTt, item.SensibilidadeIdrTtMa);
+                            item.Atualizar();
                             continue;
                         }
                         item.FabricanteIdrCatalogo = melhor.Fabricante ?? string.Empty;
