@@ -121,8 +121,10 @@ namespace EvviLin.Commands
 
                 _usarDps = value;
                 OnPropertyChanged(nameof(UsarDps));
-                // TipoTexto, UcTexto, InTexto and ImaxTexto also depend on UsarDps but are not
-                // raised here, so a bound view may keep showing stale values after the toggle.
+                OnPropertyChanged(nameof(TipoTexto));
+                OnPropertyChanged(nameof(UcTexto));
+                OnPropertyChanged(nameof(InTexto));
+                OnPropertyChanged(nameof(ImaxTexto));
                 OnPropertyChanged(nameof(StatusTexto));
                 OnPropertyChanged(nameof(AvaliacaoDistanciaDpsTexto));
                 // ProtecaoMontanteProjetoTexto, RetaguardaMaxCatalogoTexto and
