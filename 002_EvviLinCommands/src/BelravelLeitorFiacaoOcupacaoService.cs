@@ -233,11 +233,11 @@ namespace EvviLin.Commands
                         continue;
                     }
 
-                    const int quantidadeCabos = 1;
-                    // Core count is the summed quantity clamped to 2..5; for example 7 conductors
-                    // of 4 mm² become one 5-core cable, and the extra conductors are not
-                    // represented.
-                    var veias = Math.Max(2, Math.Min(5, quantidadeTotal));
+                    var quantidadeCabos = (quantidadeTotal + 4) / 5;
+                    // Conductors are split evenly over as many cables of at most 5 cores as
+                    // needed, with the core count clamped to 2..5; for example 7 conductors
+                    // of 4 mm² become two 4-core cables.
+                    var veias = Math.Max(2, Math.Min(5, (quantidadeTotal + quantidadeCabos - 1) / quantidadeCabos));
                     var exemploSecao = grupoSecao.FirstOrDefault() ?? exemplo;
                     convertidos.Add(new BelravelCondutorOcupacaoItem
                     {

@@ -154,5 +154,29 @@ namespace EvviLin.Tests
                 }
             }
         }
+
+        [Fact]
+        public void SeteCondutoresNumCaboMultipolar_ViramDoisCabosDeQuatroVeias()
+        {
+            Document doc = AbrirComFiacaoEDimensionamento();
+            Schema schema = Schema.Lookup(new Guid("1E0FA5C5-2B5E-4E02-9E14-1A83F6134B20"));
+            using (var t = new Transaction(doc, "Fiação"))
+            {
+                t.Start();
+                var entity = new Entity(schema);
+                entity.Set(schema.GetField("Dados"), "SCEMETA\t2\nREG3\t1\tFase\t2.5\t7\t10\tQDC\tFINAL");
+                doc.GetElement(new ElementId(51L)).SetEntity(entity);
+                t.Commit();
+            }
+            BelravelCaboCatalogoItem multipolar = BelravelCatalogoOcupacaoService.CriarCatalogosCabos(doc).Single(x => x.Nome == "Corfio — Flexível HEPR 90 °C Multipolar");
+            var porCircuito = new Dictionary<string, BelravelCaboCatalogoItem> { { "10::1", multipolar } };
+
+            BelravelCondutorOcupacaoItem cabo = BelravelLeitorFiacaoOcupacaoService.LerCondutores(doc.GetElement(new ElementId(51L)), porCircuito, null).Single();
+
+            Assert.True(cabo.Multipolar);
+            Assert.Equal(2, cabo.Quantidade);
+            Assert.Equal(4, cabo.NumeroVeias);
+            Assert.Equal(10.57, cabo.DiametroExternoMm, 6);
+        }
     }
 }
