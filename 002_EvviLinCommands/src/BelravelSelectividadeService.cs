@@ -288,7 +288,7 @@ internal static class BelravelSelectividadeService
             {
                 // Here cascade is reported as unnecessary when the downstream Icn covers the
                 // available Icc within 0.0001 kA.
-                if (item.IcnJusanteKa > 0 && item.IccDisponivelKa <= item.IcnJusanteKa + 0.0001)
+                if (item.IcnJusanteKa > 0 && item.IccDisponivelKa > 0 && item.IccDisponivelKa <= item.IcnJusanteKa + 0.0001)
                 {
                     item.ResultadoCascata = "Capacidade própria suficiente — cascata não necessária. Nenhuma tabela de cascata importada pelo projetista";
                     item.StatusCascata = "Icn/Icu jusante ≥ Icc local; sem comprovação por tabela de cascata";
