@@ -260,5 +260,21 @@ namespace EvviLin.Tests
             Assert.Equal("Dados insuficientes", qdc3.Status);
             Assert.Equal(0, qdc3.IccBarramentoKa);
         }
+
+        [Fact]
+        public void Seletividade_ImportarCsvDoModeloComCelulasVaziasNaoLeOutrasColunas()
+        {
+            string csv = Path.Combine(Path.GetTempPath(), "seletividade-" + Guid.NewGuid().ToString("N") + ".csv");
+            File.WriteAllLines(csv, new[]
+            {
+                "Fabricante;FamiliaMontante;ModeloMontante;CorrenteMontante_A;PolosMontante;FamiliaJusante;ModeloJusante;CorrenteJusante_A;PolosJusante;CurvaJusante;TensaoTabela_V;TipoResultado;LimiteSeletividade_kA;FonteDocumento;Edicao;PaginaPDF;Condicoes;Observacao",
+                "Fabricante A;Linha M;DJ-100;100;3;Linha J;DJ-16;16;1;C;;Parcial;;;;;;"
+            });
+            var item = BelravelTabelaSelectividadeService.ImportarCsv(csv).Single();
+            Assert.Equal("DJ-100", item.ModeloMontante);
+            Assert.Equal("DJ-16", item.ModeloJusante);
+            Assert.Equal(0, item.TensaoV);
+            Assert.Equal(string.Empty, item.Fonte);
+        }
     }
 }
