@@ -174,14 +174,17 @@ namespace EvviLin.Commands
                     // box.
                     bodyFactory.SetValue(UIElement.ClipToBoundsProperty, true);
 
-                    var col1Factory = new FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-                    bodyFactory.AppendChild(col1Factory);
-                    var col2Factory = new FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
                     // The fixed 26 column reserves room for the caret. The first column takes the
                     // remaining width, and long item text is cut with an ellipsis.
-                    col2Factory.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty,
-                        new GridLength(26));
-                    bodyFactory.AppendChild(col2Factory);
+                    bodyFactory.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
+                    {
+                        var grid = s as Grid;
+                        if (grid != null && grid.ColumnDefinitions.Count == 0)
+                        {
+                            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+                            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(26) });
+                        }
+                    }));
 
                     // Texto do item selecionado (coluna 0)
                     var itemTextFactory = new FrameworkElementFactory(typeof(TextBlock));
