@@ -158,13 +158,15 @@ namespace EvviLin.Commands
                     // Clipping keeps the trimmed text and the arrow inside the 28-high box.
                     gridConteudo.SetValue(System.Windows.UIElement.ClipToBoundsProperty, true);
 
-                    var col1 = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-                    gridConteudo.AppendChild(col1);
-                    var col2 = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
                     // Column 1 is fixed at 26 wide for the arrow. Column 0 takes the rest, and
                     // long text there is cut short with an ellipsis.
-                    col2.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new System.Windows.GridLength(26));
-                    gridConteudo.AppendChild(col2);
+                    gridConteudo.AddHandler(System.Windows.FrameworkElement.LoadedEvent, new System.Windows.RoutedEventHandler((s, e) =>
+                    {
+                        var g = s as System.Windows.Controls.Grid;
+                        if (g == null || g.ColumnDefinitions.Count > 0) return;
+                        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
+                        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(26) });
+                    }));
 
                     // Texto do item selecionado (coluna 0)
                     var textBlockFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));
