@@ -616,8 +616,8 @@ namespace EvviLin.Commands
         /// <summary>
         /// Builds a key that identifies which board an element belongs to. A real panel from any
         /// electrical system wins and yields "PANEL_ID_" plus its id. Otherwise the key is the
-        /// normalized panel text plus level and rounded location suffixes, so two unassigned
-        /// devices on different levels or spots never share a key.
+        /// normalized panel text; level and rounded location suffixes are added only when no panel
+        /// text is found, so two unassigned devices on different levels or spots never share a key.
         /// </summary>
         private static string ObterChaveQdcOuPainelUnicaDoElemento(Element e)
         {
@@ -693,7 +693,8 @@ namespace EvviLin.Commands
 
                 // Without a level parameter or a location, the suffix is simply left out, so the
                 // key can end up as the bare normalized text.
-                return qdcNormalizado + sufixoNivel + sufixoLocal;
+                bool semQdc = qdcNormalizado == "semqdc" || qdcNormalizado == "sem_qdc";
+                return semQdc ? qdcNormalizado + sufixoNivel + sufixoLocal : qdcNormalizado;
             }
             catch
             {
