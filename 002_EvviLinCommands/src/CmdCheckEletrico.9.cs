@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.UI;
@@ -618,9 +619,9 @@ namespace EvviLin.Commands
                 if (!temTermoTt)
                     return false;
 
-                // These are substring tests, so "pen" also matches inside longer words. Any such
-                // word marks the text as TN-relevant and keeps it.
-                return !(joined.Contains("pen") ||
+                // "pen" is matched only as a whole word; the other terms are substring tests.
+                // Any such term marks the text as TN-relevant and keeps it.
+                return !(Regex.IsMatch(joined, @"\bpen\b") ||
                          joined.Contains("laco tn") ||
                          joined.Contains("zs") ||
                          joined.Contains("curva tempo") ||

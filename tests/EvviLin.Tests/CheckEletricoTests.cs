@@ -109,5 +109,14 @@ namespace EvviLin.Tests
             // A ordem final segue o grupo: NBR 5410 antes de Circuitos.
             Assert.Equal("NBR 5410", r.Alertas[0].Grupo);
         }
+
+        [Fact]
+        public void PendenciaSoDoEsquemaTt_NaoValeNoEsquemaTn()
+        {
+            System.Reflection.MethodInfo m = typeof(CmdCheckEletrico).GetMethod("PendenciaTtIncompativelComEsquemaTn", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+            Assert.Equal(true, m.Invoke(null, new object[] { "TN-C-S", new[] { "Pendente", "Resistência do eletrodo RA não informada" } }));
+            Assert.Equal(false, m.Invoke(null, new object[] { "TN-C-S", new[] { "Pendente", "Confirmar o condutor PEN e o DDR" } }));
+        }
     }
 }
