@@ -706,6 +706,50 @@ namespace EvviLin.Commands
             }
         }
 
+        private static void AplicarClassificacaoCargaExcetoTomada(Element e, string nomeClassificacao, ref int ok, ref int falha)
+        {
+            try
+            {
+                if (e == null || string.IsNullOrWhiteSpace(nomeClassificacao))
+                    return;
+
+                List<Parameter> parametros = EncontrarParametrosClassificacaoCarga(e, true)
+                    .Where(p => !NomeParametroNormalizado(p).StartsWith("tomada"))
+                    .ToList();
+                if (parametros.Count == 0)
+                    return;
+
+                ElementId id = EncontrarClassificacaoCargaPorNome(e.Document, nomeClassificacao);
+                if (id == ElementId.InvalidElementId)
+                {
+                    falha++;
+                    return;
+                }
+
+                int aplicados = 0;
+                foreach (Parameter p in parametros)
+                {
+                    try
+                    {
+                        p.Set(id);
+                        aplicados++;
+                    }
+                    catch
+                    {
+                    }
+                }
+
+                if (aplicados > 0)
+                    ok++;
+                else
+                    falha++;
+            }
+            catch
+            {
+                falha++;
+            }
+        }
+
         private static List<Parameter> EncontrarParametrosClassificacaoCarga(Element e, bool somenteGravavel)
         {
             List<Parameter> lista = new List<Parameter>();
@@ -1080,10 +1124,10 @@ namespace EvviLin.Commands
                         else if (funcao == "comando")
                         {
                             AplicarClassificacaoCargaComFiltro(e, usoOriginal, "interruptor", ref foco, ref falha);
-                            // Command items also get the unfiltered classification write, so
-                            // ElementId load parameters without an "interruptor" prefix are set
-                            // too.
-                            AplicarClassificacaoCarga(e, usoOriginal, ref foco, ref falha);
+                            // Command items also get a wider classification write, so ElementId
+                            // load parameters without an "interruptor" prefix are set too, except
+                            // the "tomada" prefixed ones.
+                            AplicarClassificacaoCargaExcetoTomada(e, usoOriginal, ref foco, ref falha);
                             AplicarParametroTexto(e, new string[] {
                                 "Interruptor_Tipo de Carga", "Interruptor_Tipo da Carga", "Interruptor_Load Classification", "Interruptor_Load Type", "Interruptor_Uso", "Interruptor_Use"
                             }, usoOriginal, ref foco, ref falha);
