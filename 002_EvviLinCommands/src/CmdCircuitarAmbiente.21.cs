@@ -98,7 +98,7 @@ namespace EvviLin.Commands
                         achouSistemaDistribuicao = true;
                         string valorParam = Normalizar(ValorParametroComoTextoSimples(p));
 
-                        if (!string.IsNullOrWhiteSpace(valorParam) && !valorParam.Contains("nenhum") && !valorParam.Contains("none") && !valorParam.Contains("<") && !valorParam.Contains("nao especificado") && !valorParam.Contains("não especificado"))
+                        if (!string.IsNullOrWhiteSpace(valorParam) && !valorParam.Contains("nenhum") && !valorParam.Contains("none") && !valorParam.Contains("<") && !valorParam.Contains("nao especificado") && !valorParam.Contains("não especificado") && !string.Equals(valorParam, "-1", StringComparison.OrdinalIgnoreCase))
                         {
                             temSistemaDistribuicao = true;
                             // The first parameter with a real value is enough, so the scan stops

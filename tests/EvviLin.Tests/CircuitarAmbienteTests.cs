@@ -172,5 +172,29 @@ namespace EvviLin.Tests
             Assert.True((bool)Chamar("SincronizarReservasNativasPainel", sincronizar), (string)sincronizar[3]);
             Assert.Equal(1, sincronizar[4]);
         }
+
+        private static string ModeloCircuitar([CallerFilePath] string fonte = "")
+        {
+            return Path.Combine(Path.GetDirectoryName(fonte), "Models", "CircuitarAmbiente.json");
+        }
+
+        [Fact]
+        public void ValidarQdc_SistemaDeDistribuicaoNaoDefinidoNaoPassa()
+        {
+            // QDC-01 fed by a QGBT, with its distribution system left unset (element id -1).
+            string modelo = File.ReadAllText(ModeloCircuitar())
+                .Replace("{\"builtIn\": \"RBS_ELEC_PANEL_NAME\", \"value\": \"QDC-01\"}",
+                    "{\"builtIn\": \"RBS_ELEC_PANEL_NAME\", \"value\": \"QDC-01\"}, {\"name\": \"Sistema de distribuição\", \"storage\": \"ElementId\", \"value\": -1}")
+                .Replace("{\"id\": 90,",
+                    "{\"id\": 80, \"class\": \"FamilyInstance\", \"type\": 11, \"name\": \"QGBT\", \"level\": 1, \"point\": [0.6, 0.2, 1.5]},\n" +
+                    "{\"id\": 81, \"class\": \"ElectricalSystem\", \"panel\": 80, \"members\": [50], \"slot\": 1},\n{\"id\": 90,");
+            string caminho = Path.Combine(Path.GetTempPath(), "CircuitarAmbienteQdcSemSistema.json");
+            File.WriteAllText(caminho, modelo);
+            Document doc = new Autodesk.Revit.ApplicationServices.Application().OpenDocumentFile(caminho);
+            object[] args = { doc, doc.GetElement(new ElementId(50L)), null };
+
+            Assert.False((bool)Chamar("QdcSelecionadoValidoParaCriarCircuitos", args), (string)args[2]);
+            Assert.Contains("sem Sistema de Distribuição", (string)args[2]);
+        }
     }
 }
