@@ -329,7 +329,7 @@ namespace EvviLin.Commands
                             // already limited by the filter can only assign fixtures that were
                             // pending.
                             HashSet<int> idsPickMapeados = new HashSet<int>(referenciasSelecionadasLuz
-                                .Select(r => r != null ? CmdCircuitarAmbiente.BelravelIdInt(r.ElementId) : -1)
+                                .Select(r => r != null ? ResolverIdPickLuminaria(r, idsSelecionaveisAtual) : -1)
                                 .Where(id => id > 0));
 
                             foreach (CircuitarDispositivoItem item in luminariasAtuaisPendentes)
@@ -424,6 +424,17 @@ namespace EvviLin.Commands
                     RestaurarSnapshot(snapshotIds);
                     NotificarJanela(false, "Não foi possível concluir a associação multitecla:\n\n" + ex.Message);
                 }
+            }
+
+            private int ResolverIdPickLuminaria(Reference reference, HashSet<int> idsPermitidos)
+            {
+                int idDireto = CmdCircuitarAmbiente.BelravelIdInt(reference.ElementId);
+                if (idsPermitidos.Contains(idDireto))
+                    return idDireto;
+
+                FamilyInstance fi = _doc.GetElement(reference.ElementId) as FamilyInstance;
+                FamilyInstance hostFi = fi != null ? fi.SuperComponent as FamilyInstance : null;
+                return hostFi != null ? CmdCircuitarAmbiente.BelravelIdInt(hostFi.Id) : -1;
             }
 
             private void RestaurarSnapshot(Dictionary<int, string> snapshotIds)
