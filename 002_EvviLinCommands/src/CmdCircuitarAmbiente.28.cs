@@ -21,6 +21,8 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
     private bool SelecionarLuminariasDoGrupoMultitecla(AssistenteGrupoVinculoNativo grupo, out string detalhe)
     {
         detalhe = string.Empty;
+        Action restaurarGrupoV48 = null;
+        bool selecaoAplicadaV48 = false;
         try
         {
             // At least one of the multi-key, parallel/intermediate or simple-manual modes must be
@@ -31,6 +33,18 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
                 return false;
             }
 
+            bool paraleloOriginalV48 = grupo.ParaleloIntermediario;
+            bool somenteLogicoOriginalV48 = grupo.VinculoParaleloSomenteLogico;
+            var hostOrigemOriginalV48 = grupo.HostOrigemParaleloId;
+            string idComandoOriginalV48 = grupo.IdComando;
+            restaurarGrupoV48 = () =>
+            {
+                grupo.ParaleloIntermediario = paraleloOriginalV48;
+                grupo.VinculoParaleloSomenteLogico = somenteLogicoOriginalV48;
+                grupo.HostOrigemParaleloId = hostOrigemOriginalV48;
+                grupo.IdComando = idComandoOriginalV48;
+            };
+
             List<ElementId> escolhidas;
             bool usarHostDeOutroGrupo;
             bool confirmouCargaV48;
@@ -39,6 +53,7 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
             // choose again. Every other exit returns or breaks.
             while (true)
             {
+                restaurarGrupoV48();
                 // V.6.0.9: no paralelo/intermediario nao exclui automaticamente as
                 // luminarias do primeiro comando nem reaproveita o proprio grupo.
                 // Pode haver o mesmo Switch ID em dois pontos fisicos do segundo
@@ -388,16 +403,6 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
                 return false;
             }
 
-            // Se alguma luminária escolhida já tem outro circuito, a BELRAVEL
-            // não deve tentar reatribuí-la. Apenas se ela estiver sem
-            // circuito o BELRAVEL transfere o circuito escolhido nesta janela.
-            bool circuitosOk = CmdCircuitarAmbiente.AdicionarLuminariasSemCircuitoAoCircuitoDoGrupoMultitecla(
-                _doc,
-                grupo,
-                escolhidas,
-                out int adicionadasAoCircuito,
-                out string conflitosCircuito);
-
             if (grupo.ParaleloIntermediario)
             {
                 List<string> idComandosSelecionados = escolhidas
@@ -462,10 +467,21 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
                 }
             }
 
+            // Se alguma luminária escolhida já tem outro circuito, a BELRAVEL
+            // não deve tentar reatribuí-la. Apenas se ela estiver sem
+            // circuito o BELRAVEL transfere o circuito escolhido nesta janela.
+            bool circuitosOk = CmdCircuitarAmbiente.AdicionarLuminariasSemCircuitoAoCircuitoDoGrupoMultitecla(
+                _doc,
+                grupo,
+                escolhidas,
+                out int adicionadasAoCircuito,
+                out string conflitosCircuito);
+
             // The new choice replaces the old list. It is not merged with it.
             grupo.LuminariaIds.Clear();
             grupo.LuminariaIds.AddRange(escolhidas);
             grupo.SelecaoLuminariasConfirmada = true;
+            selecaoAplicadaV48 = true;
             // Switches already gathered are cleared for a primary multi-key group, but kept for
             // parallel and simple-manual groups. Switch confirmation is always reset, so the
             // switch step must run again after this one.
@@ -500,6 +516,11 @@ private partial class AssistenteVinculoNativoExternalEventHandler : IExternalEve
         {
             detalhe = "Falha ao selecionar luminárias: " + ex.Message;
             return false;
+        }
+        finally
+        {
+            if (!selecaoAplicadaV48 && restaurarGrupoV48 != null)
+                restaurarGrupoV48();
         }
     }
 
