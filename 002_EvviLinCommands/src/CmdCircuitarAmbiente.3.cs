@@ -47,6 +47,18 @@ namespace EvviLin.Commands
         }
 
         /// <summary>
+        /// Gives a templated Grid a star text column and a 26-unit arrow column once it is loaded.
+        /// </summary>
+        private static void BelravelAddGridColumns(object sender, RoutedEventArgs e)
+        {
+            if (sender is Grid g && g.ColumnDefinitions.Count == 0)
+            {
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
+            }
+        }
+
+        /// <summary>
         /// Replaces the whole template of an editable ComboBox with a dark one. It has a text box,
         /// an arrow toggle and a scrolling popup. Failures are swallowed, leaving the old template
         /// in place.
@@ -69,19 +81,10 @@ namespace EvviLin.Commands
 
                 var innerGrid = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.Grid));
 
-                // Coluna do texto editável
-                var textColumn = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
+                // Colunas do texto editável e da seta.
                 // Star width gives the text all space left after the fixed 26-unit arrow column.
                 // For example, a combo 200 wide leaves 174 for text, minus the border.
-                textColumn.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty,
-                    new System.Windows.GridLength(1, System.Windows.GridUnitType.Star));
-                innerGrid.AppendChild(textColumn);
-
-                // Coluna da seta
-                var arrowColumn = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-                arrowColumn.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty,
-                    new System.Windows.GridLength(26));
-                innerGrid.AppendChild(arrowColumn);
+                innerGrid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BelravelAddGridColumns));
 
                 var editableTextBox = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBox));
                 // ComboBox finds its editable text box by this exact part name. Renaming it stops
@@ -263,12 +266,9 @@ namespace EvviLin.Commands
                 // narrower than its content.
                 content.SetValue(UIElement.ClipToBoundsProperty, true);
 
-                // A ColumnDefinition with no width defaults to one star, so the text takes
+                // The first column is one star wide, so the text takes
                 // everything except the 26-unit arrow column.
-                content.AppendChild(new System.Windows.FrameworkElementFactory(typeof(ColumnDefinition)));
-                var arrowColumn = new System.Windows.FrameworkElementFactory(typeof(ColumnDefinition));
-                arrowColumn.SetValue(ColumnDefinition.WidthProperty, new System.Windows.GridLength(26));
-                content.AppendChild(arrowColumn);
+                content.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BelravelAddGridColumns));
 
                 var contentPresenter = new System.Windows.FrameworkElementFactory(typeof(TextBlock));
                 contentPresenter.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 4, 0));
