@@ -405,7 +405,7 @@ namespace EvviLin.Commands
                                         tipoCarga += " " + Normalizar(textoAmbienteElemento + " " + ObterNomeElemento(el) + " " + ObterFamiliaTipo(el) + " " + ObterCategoriaLegivel(el));
 
                                         // Sem potência no sistema, soma a potência lida nos elementos.
-                                        if (va <= 0)
+                                        if (vaSistemaInicial <= 0)
                                         {
                                             va += LerParametroNumeroOuTexto(el, new string[]
                                             {
