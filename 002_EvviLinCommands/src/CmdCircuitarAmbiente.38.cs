@@ -315,7 +315,7 @@ namespace EvviLin.Commands
                             // A group with no power is counted as 100 VA per unit. Example: Qtd 3
                             // with 0 VA adds 300 VA; a Qtd of 0 or less counts as 1.
                             double adicional = (g.PotenciaVa > 0 ? g.PotenciaVa : 100.0) * Math.Max(1, g.Qtd);
-                            compativel.PotenciaVa = Math.Max(0, compativel.PotenciaVa) + adicional;
+                            compativel.PotenciaVa = Math.Max(0, compativel.PotenciaVa) * Math.Max(1, compativel.Qtd) + adicional;
                             // The existing circuit's total now lives in PotenciaVa, so Qtd is
                             // reset to 1. Otherwise the next current check would multiply the
                             // total again.
