@@ -416,7 +416,7 @@ namespace EvviLin.Commands
                                 // 400 VA. Qtd is then reset to 1 so the merged PotenciaVa is not
                                 // multiplied again by the next capacity check.
                                 double potenciaGrupoOriginal = (grupo.PotenciaVa > 0 ? grupo.PotenciaVa : 100d) * Math.Max(1, grupo.Qtd);
-                                compatExistente.PotenciaVa = Math.Max(0, compatExistente.PotenciaVa) + potenciaGrupoOriginal;
+                                compatExistente.PotenciaVa = Math.Max(0, compatExistente.PotenciaVa) * Math.Max(1, compatExistente.Qtd) + potenciaGrupoOriginal;
                                 compatExistente.Qtd = 1;
 
                                 foreach (int n in NumerosCircuitoRapido(grupo.Circuito))
