@@ -28,6 +28,8 @@ namespace EvviLin.Commands
                     if (tugComum.Count == 0)
                         return;
 
+                    var acrescimo = new Dictionary<string, double>(StringComparer.OrdinalIgnoreCase);
+
                     foreach (var g in grupos)
                     {
                         try
@@ -53,17 +55,17 @@ namespace EvviLin.Commands
                                 .Where(e => Math.Abs(TensaoGrupoRapido(e) - tensao) < 0.5)
                                 .Where(e => !string.Equals((classe ?? "COMUM"), "COMUM", StringComparison.OrdinalIgnoreCase)
                                             || string.Equals((ClasseCompatibilidadeQdcRapido(e) ?? "COMUM"), "COMUM", StringComparison.OrdinalIgnoreCase))
-                                .Where(e => CorrenteGrupoRapido(e) + corrente <= Math.Min(LimiteCorrenteGrupoRapido(e), LimiteCorrenteGrupoRapido(g)))
+                                .Where(e => CorrenteGrupoRapido(e) + (acrescimo.TryGetValue(e.Circuito, out var ja) ? ja : 0) + corrente <= Math.Min(LimiteCorrenteGrupoRapido(e), LimiteCorrenteGrupoRapido(g)))
                                 .OrderBy(e => ObterPrimeiroNumeroCircuitoLocal(e.Circuito))
                                 .FirstOrDefault();
 
                             if (best == null)
                                 continue;
 
-                            // Only the circuit name is copied; the existing circuit's current is
-                            // not updated here, so several groups can each fit on their own
-                            // against the same circuit.
+                            // Only the circuit name is copied; the added current is tracked per
+                            // circuit so later groups are checked against the combined load.
                             g.Circuito = best.Circuito;
+                            acrescimo[best.Circuito] = (acrescimo.TryGetValue(best.Circuito, out var soma) ? soma : 0) + corrente;
                         }
                         catch { }
                     }
@@ -300,7 +302,8 @@ namespace EvviLin.Commands
 
                     var ordem = grupos
                         .Where(g => g != null)
-                        .OrderBy(g => OrdemTipoGrupoRapido(g))
+                        .OrderBy(g => (!sobrescreverCircuitos && !string.IsNullOrWhiteSpace(g.Circuito)) ? 0 : 1)
+                        .ThenBy(g => OrdemTipoGrupoRapido(g))
                         .ThenBy(g => g.Ambiente ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                         .ThenBy(g => g.Grupo ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                         .ToList();
