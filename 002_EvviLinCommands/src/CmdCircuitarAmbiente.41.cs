@@ -328,7 +328,7 @@ namespace EvviLin.Commands
                         try
                         {
                             string original = ObterPrimeiroNumeroCircuitoLocal(g.Circuito).ToString(System.Globalization.CultureInfo.InvariantCulture);
-                            if (string.IsNullOrWhiteSpace(original))
+                            if (string.IsNullOrWhiteSpace(g.Circuito))
                             {
                                 continue;
                             }
