@@ -178,9 +178,9 @@ namespace EvviLin.Commands
                             continue;
                         }
 
-                        // All selected ids are passed, not only this circuit's, so the remove call
-                        // gets the full set each time.
-                        TentarRemoverElementosDoElectricalSystemPorReflexao(doc, sistema, idsElementos);
+                        // Only the selected ids that belong to this circuit are passed, so the remove
+                        // call gets just this circuit's chosen members.
+                        TentarRemoverElementosDoElectricalSystemPorReflexao(doc, sistema, idsElementos.Where(id => idsSistema.Contains(BelravelIdInt(id))).ToList());
                     }
                     catch
                     {
