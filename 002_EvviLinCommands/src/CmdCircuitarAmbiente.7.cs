@@ -393,13 +393,19 @@ namespace EvviLin.Commands
                     try
                     {
                         int ok = 0, fail = 0;
-                        // The text number is written only after a successful move, so the text
-                        // always matches the actual slot.
-                        AplicarParametroTexto(
-                            sistema,
-                            new[] { "BELRAVEL_Numero_Circuito", "V8_Numero_Circuito", "Circuito", "Circuit" },
-                            circuitoDesejado,
-                            ref ok, ref fail);
+                        using (Transaction txTexto = new Transaction(doc, "BELRAVEL - Sincronizar Número do Circuito"))
+                        {
+                            txTexto.Start();
+                            ConfigurarFalhasParaRollbackSeguro(txTexto);
+                            // The text number is written only after a successful move, so the text
+                            // always matches the actual slot.
+                            AplicarParametroTexto(
+                                sistema,
+                                new[] { "BELRAVEL_Numero_Circuito", "V8_Numero_Circuito", "Circuito", "Circuit" },
+                                circuitoDesejado,
+                                ref ok, ref fail);
+                            txTexto.Commit();
+                        }
                     }
                     catch { }
                 }
@@ -740,13 +746,18 @@ namespace EvviLin.Commands
                         {
                             if (m == null || m.Name != "MoveSlotTo") return false;
                             ParameterInfo[] ps = m.GetParameters();
-                            return ps != null && ps.Length == 2 && ps[0].ParameterType == typeof(int) && ps[1].ParameterType == typeof(int);
+                            return ps != null && ps.Length == 4 && ps.All(p => p.ParameterType == typeof(int));
                         }
                         catch { return false; }
                     });
 
                 if (metodoMoveSlotTo == null)
                     return false;
+
+                IList<int> linhasAtual, colunasAtual, linhasDesejado, colunasDesejado;
+                tabela.GetCellsBySlotNumber(slotAtual, out linhasAtual, out colunasAtual);
+                tabela.GetCellsBySlotNumber(slotDesejado, out linhasDesejado, out colunasDesejado);
+                object[] argsMove = new object[] { linhasAtual[0], colunasAtual[0], linhasDesejado[0], colunasDesejado[0] };
 
                 // When CanMoveSlotTo is missing, throws, or returns a non-bool, the move is still
                 // attempted, and MoveSlotTo's own exception decides the result.
@@ -759,7 +770,7 @@ namespace EvviLin.Commands
                         {
                             if (m == null || m.Name != "CanMoveSlotTo") return false;
                             ParameterInfo[] ps = m.GetParameters();
-                            return ps != null && ps.Length == 2 && ps[0].ParameterType == typeof(int) && ps[1].ParameterType == typeof(int);
+                            return ps != null && ps.Length == 4 && ps.All(p => p.ParameterType == typeof(int));
                         }
                         catch { return false; }
                     });
@@ -768,7 +779,7 @@ namespace EvviLin.Commands
                 {
                     try
                     {
-                        object retCan = metodoCanMove.Invoke(tabela, new object[] { slotAtual, slotDesejado });
+                        object retCan = metodoCanMove.Invoke(tabela, argsMove);
                         if (retCan is bool)
                             pode = (bool)retCan;
                     }
@@ -781,7 +792,7 @@ namespace EvviLin.Commands
                 if (!pode)
                     return false;
 
-                metodoMoveSlotTo.Invoke(tabela, new object[] { slotAtual, slotDesejado });
+                metodoMoveSlotTo.Invoke(tabela, argsMove);
                 return true;
             }
             catch
