@@ -204,6 +204,7 @@ namespace EvviLin.Commands
 
                         // Primeiro remove o original apenas depois que todos os segmentos novos existem.
                         // IMPORTANTE: antes do Delete, remove as conexões do elemento original.
+                        var vizinhos = ObterVizinhosExternos(infra);
                         try
                         {
                             DesconectarElementoDaRede(infra);
@@ -228,6 +229,7 @@ namespace EvviLin.Commands
 
                         // Depois cria as conexões internas entre os segmentos — devem estar dentro da mesma transação
                         ConectarSegmentosComCurvas(doc, criados);
+                        ReconectarVizinhos(doc, criados, vizinhos);
 
                         doc.Regenerate();
                         tx.Commit();
@@ -750,6 +752,9 @@ namespace EvviLin.Commands
 
                     Element el = CriarSegmentoMesmoTipo(doc, infra, sourceTypeId, levelId, a, b);
 
+                    if (el == null)
+                        return new List<Element>();
+
                     if (el != null)
                     {
                         // Parameters are copied right after each creation, before any fittings are
@@ -761,6 +766,7 @@ namespace EvviLin.Commands
             }
             catch
             {
+                criados.Clear();
             }
 
             return criados;
@@ -914,6 +920,68 @@ namespace EvviLin.Commands
                 }
             }
             catch { }
+        }
+
+        // Records the owner and origin of each physical connector on other elements linked to e.
+        private static List<Tuple<ElementId, XYZ>> ObterVizinhosExternos(Element e)
+        {
+            var lista = new List<Tuple<ElementId, XYZ>>();
+
+            try
+            {
+                MEPCurve mep = e as MEPCurve;
+                if (mep == null || mep.ConnectorManager == null)
+                    return lista;
+
+                foreach (Connector c in mep.ConnectorManager.Connectors)
+                {
+                    if (c == null || c.AllRefs == null) continue;
+
+                    foreach (Connector r in c.AllRefs)
+                    {
+                        try
+                        {
+                            if (r == null || r.Owner == null || r.Owner.Id == e.Id)
+                                continue;
+
+                            if ((r.ConnectorType & ConnectorType.Physical) == 0)
+                                continue;
+
+                            lista.Add(Tuple.Create(r.Owner.Id, r.Origin));
+                        }
+                        catch { }
+                    }
+                }
+            }
+            catch { }
+
+            return lista;
+        }
+
+        // Connects the chain's end segments to the recorded neighbour connectors.
+        private static void ReconectarVizinhos(Document doc, List<Element> segmentos, List<Tuple<ElementId, XYZ>> vizinhos)
+        {
+            if (doc == null || segmentos == null || segmentos.Count == 0 || vizinhos == null)
+                return;
+
+            foreach (Tuple<ElementId, XYZ> v in vizinhos)
+            {
+                try
+                {
+                    Connector cv = ObterConectorMaisProximo(doc.GetElement(v.Item1), v.Item2);
+                    Connector cs = ObterConectorMaisProximo(segmentos[0], v.Item2);
+                    Connector cl = ObterConectorMaisProximo(segmentos[segmentos.Count - 1], v.Item2);
+
+                    if (cs == null || (cl != null && cl.Origin.DistanceTo(v.Item2) < cs.Origin.DistanceTo(v.Item2)))
+                        cs = cl;
+
+                    if (cv == null || cs == null || cs.IsConnected)
+                        continue;
+
+                    cs.ConnectTo(cv);
+                }
+                catch { }
+            }
         }
 
         // -------------------------------------------------------------------
@@ -1277,8 +1345,12 @@ namespace EvviLin.Commands
                     XYZ perpHoriz = new XYZ(-horizontalAxis.Y, horizontalAxis.X, 0.0);
 
                     // The plan perpendicular is flipped when needed so that Right still means
-                    // toward the view's right side.
-                    if (rightDir != null && perpHoriz.DotProduct(rightDir) < 0.0)
+                    // toward the view's right side, or toward the view's up side when the run
+                    // lies along the view's right.
+                    XYZ refDir = rightDir;
+                    if (refDir != null && Math.Abs(perpHoriz.DotProduct(refDir)) < 0.0001)
+                        refDir = cfg.Direcao == DesvioDirecao.Esquerda ? GetViewUpSafe(view).Negate() : GetViewUpSafe(view);
+                    if (refDir != null && perpHoriz.DotProduct(refDir) < 0.0)
                         perpHoriz = perpHoriz.Negate();
 
                     return perpHoriz.Normalize();
