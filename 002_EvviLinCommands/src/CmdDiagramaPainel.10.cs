@@ -563,8 +563,8 @@ namespace EvviLin.Commands
 
                 // AsValueString comes first, so a Double parameter yields the number as displayed,
                 // in display units. The raw AsDouble is reached only when no display text parses.
-                // For example, a display of "1.500,00 VA" parses as 1.5, because only the first
-                // separator group is kept.
+                // For example, a display of "1.500,00 VA" parses as 1500, with the "." read as a
+                // thousands separator.
                 if (TryParseDoubleLoose(p.AsValueString(), out double vs))
                     return vs;
 
@@ -697,18 +697,33 @@ namespace EvviLin.Commands
             if (string.IsNullOrWhiteSpace(s))
                 return false;
 
-            // Only the first number in the text is taken, and a comma is treated as the decimal
-            // point. So "12,5 mm" becomes 12.5, and "1.234,5" becomes 1.234.
+            // Only the first number in the text is taken. The last separator is the decimal point
+            // unless it repeats or is a lone culture group separator before three digits. So
+            // "12,5 mm" becomes 12.5, and "1.234,5" becomes 1234.5.
             System.Text.RegularExpressions.Match m =
                 System.Text.RegularExpressions.Regex.Match(
                     s.Trim(),
-                    @"[-+]?\d+([.,]\d+)?");
+                    @"[-+]?\d+([.,]\d+)*");
 
             if (!m.Success)
                 return false;
 
+            string num = m.Value;
+            int last = num.LastIndexOfAny(new[] { '.', ',' });
+            if (last >= 0)
+            {
+                char dec = num[last];
+                bool single = num.IndexOfAny(new[] { '.', ',' }) == last;
+                if (num.IndexOf(dec) != last ||
+                    (single && num.Length - last == 4 &&
+                     CultureInfo.CurrentCulture.NumberFormat.NumberGroupSeparator == dec.ToString()))
+                    num = num.Replace(".", "").Replace(",", "");
+                else
+                    num = num.Replace(dec == ',' ? "." : ",", "").Replace(',', '.');
+            }
+
             return double.TryParse(
-                m.Value.Replace(",", "."),
+                num,
                 NumberStyles.Any,
                 CultureInfo.InvariantCulture,
                 out value);

@@ -268,5 +268,20 @@ namespace EvviLin.Tests
             Assert.Equal(20, Valor<int>(item, "PanelId"));
             Assert.Equal("UNIFILAR_QDC-1", Valor<string>(item, "ViewName"));
         }
+
+        [Fact]
+        public void PotenciaComSeparadorDeMilharSomaOValorInteiro()
+        {
+            Type tipo = typeof(CmdDiagramaPainel).GetNestedType("CircuitData", BindingFlags.NonPublic);
+            IList circuitos = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(tipo));
+            foreach (string potencia in new[] { "1.500,00 VA", "800 VA" })
+            {
+                object c = Activator.CreateInstance(tipo);
+                tipo.GetProperty("Power").SetValue(c, potencia);
+                circuitos.Add(c);
+            }
+
+            Assert.Equal(2300.0, (double)Chamar("SumTotalVA", circuitos), 6);
+        }
     }
 }
