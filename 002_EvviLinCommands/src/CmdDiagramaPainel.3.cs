@@ -575,7 +575,7 @@ namespace EvviLin.Commands
                 SetHeadDpsParameters(qdcHead, dimensionamento.DpsConfigurado, dimensionamento.DpsTipo, dpsVoltage, dpsIn, dpsCurrent);
 
                 IdrPrincipalPainelData idrPrincipalPainel = LerIdrPrincipalDoPainel(panel);
-                if (idrPrincipalPainel != null && idrPrincipalPainel.Usar)
+                if (idrPrincipalPainel != null && idrPrincipalPainel.Usar && idrPrincipalSymbol != null)
                 {
                     FamilyInstance idrPrincipal = doc.Create.NewFamilyInstance(new XYZ(MmToFt(X_IDR_HEAD_MM), originY, 0), idrPrincipalSymbol, view);
                     SetHeadIdrCurrentParameters(idrPrincipal, idrPrincipalPainel.CorrenteA);
