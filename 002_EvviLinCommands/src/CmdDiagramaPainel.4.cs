@@ -471,14 +471,14 @@ namespace EvviLin.Commands
                 return 0;
             }
 
-            // All headed, non-template schedules in the document are searched. Those whose name
-            // contains the panel name are ordered first, but any other schedule's demand column
-            // can still supply the value when none of those has one.
+            // Headed, non-template schedules whose name contains the panel name are searched.
+            // Schedules of other panels cannot supply the value.
             var schedules = new FilteredElementCollector(doc)
                 .OfClass(typeof(ViewSchedule))
                 .Cast<ViewSchedule>()
                 .Where(vs => vs != null && !vs.IsTemplate)
                 .Where(vs => vs.Definition != null && vs.Definition.ShowHeaders)
+                .Where(vs => ScheduleLikelyBelongsToPanelForDemand(vs, panel))
                 .OrderByDescending(vs => ScheduleLikelyBelongsToPanelForDemand(vs, panel))
                 .ToList();
 
@@ -555,6 +555,7 @@ namespace EvviLin.Commands
                 .Cast<ViewSchedule>()
                 .Where(vs => vs != null && !vs.IsTemplate)
                 .Where(vs => vs.Definition != null && vs.Definition.ShowHeaders)
+                .Where(vs => ScheduleLikelyBelongsToPanelForDemand(vs, panel))
                 .OrderByDescending(vs => ScheduleLikelyBelongsToPanelForDemand(vs, panel))
                 .ToList();
 
@@ -1085,10 +1086,10 @@ namespace EvviLin.Commands
                 return 220;
             }
 
-            // For single-pole panels, a text that mentions 220 anywhere (including "220/380")
-            // yields 220 before "127" is checked. So "127/220" also yields 220 here.
-            if (t.Contains("220")) return 220;
+            // For single-pole panels, "127" is checked first, so "127/220" yields 127. A text
+            // that mentions 220 otherwise (including "220/380") yields 220.
             if (t.Contains("127")) return 127;
+            if (t.Contains("220")) return 220;
             // These checks run after the "220" and "127" tests, so they only decide texts with no
             // number. They still return 220, while an empty or unknown text ends at 127.
             if (t.Contains("F+N")) return 220;

@@ -283,5 +283,12 @@ namespace EvviLin.Tests
 
             Assert.Equal(2300.0, (double)Chamar("SumTotalVA", circuitos), 6);
         }
+
+        [Fact]
+        public void QuadroMonofasicoEm127220UsaATensaoDeFase()
+        {
+            Assert.Equal(127.0, (double)Chamar("InferPanelNominalVoltageForCurrent", "127/220", 1));
+            Assert.Equal(220.0, (double)Chamar("InferPanelNominalVoltageForCurrent", "220/380", 1));
+        }
     }
 }
