@@ -690,13 +690,20 @@ public partial class CmdDiagramaPainel
         if (iColDescricao < 0)
             return data;
 
+        int matchRow = -1;
+        for (int r = firstRow; r <= lastRow && matchRow < 0; r++)
+        {
+            if (ContainsWholeName(Normalize(SafeString(upstreamPsv.GetCellText(SectionType.Body, r, iColDescricao))), panelName))
+                matchRow = r;
+        }
+
         for (int r = firstRow; r <= lastRow; r++)
         {
             string txtDesc = SafeString(upstreamPsv.GetCellText(SectionType.Body, r, iColDescricao));
             if (string.IsNullOrWhiteSpace(txtDesc))
                 continue;
 
-            if (!Normalize(txtDesc).Contains(panelName))
+            if (!Normalize(txtDesc).Contains(panelName) || (matchRow >= 0 && r != matchRow))
                 continue;
 
             if (iColDisjuntor >= 0)
@@ -715,8 +722,8 @@ public partial class CmdDiagramaPainel
                 data.CableSection = NormalizeCableText(txtCabo);
             }
 
-            // Only the first row whose description matches is used, even if some fields stay
-            // empty.
+            // Only one matching row is used, preferring a row where the name stands alone, even
+            // if some fields stay empty.
             break;
         }
 
@@ -726,6 +733,7 @@ public partial class CmdDiagramaPainel
     private static PanelScheduleView FindPanelScheduleViewByPanelName(Document doc, string panelName)
     {
         string target = Normalize(panelName);
+        PanelScheduleView fallback = null;
 
         foreach (PanelScheduleView psv in new FilteredElementCollector(doc).OfClass(typeof(PanelScheduleView)).Cast<PanelScheduleView>())
         {
@@ -742,17 +750,25 @@ public partial class CmdDiagramaPainel
                         return psv;
                 }
 
-                // If the panel name does not match exactly, the view name is checked by substring.
-                // An empty target would match the first view.
-                if (Normalize(psv.Name).Contains(target))
-                    return psv;
+                // If no panel name matches exactly, the first view whose name contains the target
+                // is used. An empty target would match the first view.
+                if (fallback == null && Normalize(psv.Name).Contains(target))
+                    fallback = psv;
             }
             catch
             {
             }
         }
 
-        return null;
+        return fallback;
+    }
+
+    private static bool ContainsWholeName(string text, string name)
+    {
+        if (string.IsNullOrEmpty(text) || string.IsNullOrEmpty(name))
+            return false;
+
+        return Regex.IsMatch(text, "(?<![A-Z0-9])" + Regex.Escape(name) + "(?![A-Z0-9])", RegexOptions.IgnoreCase);
     }
 
     private static string FormatHeadSizingDiagnosticMessage(Document doc, Element panel, List<CircuitData> circuits)
@@ -871,8 +887,8 @@ public partial class CmdDiagramaPainel
 
     /// <summary>
     /// Sets the first writable parameter with Integer or String storage found by exact name, trying
-    /// the names in the order given. Otherwise it falls back to a loose match on normalized names
-    /// in either direction, which can hit an unrelated parameter. Returns true once one value is
+    /// the names in the order given. Otherwise it falls back to comparing normalized names for
+    /// equality. Returns true once one value is
     /// written. Errors on individual parameters are skipped.
     /// </summary>
     private static bool SetFirstWritableYesNoParameter(Element e, bool value, params string[] names)
@@ -927,7 +943,7 @@ public partial class CmdDiagramaPainel
                         if (string.IsNullOrWhiteSpace(req))
                             continue;
 
-                        bool match = defName == req || defName.Contains(req) || req.Contains(defName);
+                        bool match = defName == req;
                         if (!match)
                             continue;
 
