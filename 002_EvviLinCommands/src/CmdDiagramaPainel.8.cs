@@ -322,7 +322,7 @@ namespace EvviLin.Commands
                          header.Contains("APPARENTLOAD") ||
                          header.Contains("CONNECTEDLOAD") ||
                          header.Contains("TOTALLOAD") ||
-                         header.Contains("LOAD") ||
+                         (header.Contains("LOAD") && !header.Contains("NAME")) ||
                          header == "VA"))
                     {
                         colPower = col;
@@ -456,8 +456,8 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Reads the conductor section for the circuit. It prefers the conductor-section column. If
-        /// that cell is empty, it returns the first non-blank cell in the row, which can be the
-        /// circuit number itself. colEarth is found here but not read.
+        /// that cell is empty, it returns the first non-blank cell in the row outside the circuit
+        /// column. colEarth is found here but not read.
         /// </summary>
         private static string ReadCircuitCableSectionFromPanelSchedule(
             Document doc,
@@ -533,6 +533,9 @@ namespace EvviLin.Commands
                 // Fallback: varrer todas as colunas da linha
                 for (int col = firstCol; col <= lastCol; col++)
                 {
+                    if (col == colCircuit)
+                        continue;
+
                     string txt = NormalizeCableText(SafeString(psv.GetCellText(SectionType.Body, r, col)));
                     if (string.IsNullOrWhiteSpace(txt))
                         continue;
@@ -671,14 +674,14 @@ namespace EvviLin.Commands
                 // Evitar textos típicos de condutor / terra como descrição
                 if (normalized.IndexOf("MM2", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     normalized.IndexOf("#", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    normalized.IndexOf("PE", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    normalized.IndexOf("TERRA", StringComparison.OrdinalIgnoreCase) >= 0)
+                    Regex.IsMatch(normalized, @"(?<!\p{L})PE(?!\p{L})", RegexOptions.IgnoreCase) ||
+                    Regex.IsMatch(normalized, @"(?<!\p{L})TERRA(?!\p{L})", RegexOptions.IgnoreCase))
                 {
                     return false;
                 }
 
                 // Evitar valores de potência / breaker
-                if (normalized.IndexOf("VA", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                if (Regex.IsMatch(normalized, @"(?<!\p{L})VA(?!\p{L})", RegexOptions.IgnoreCase) ||
                     normalized.IndexOf("KVA", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     normalized.IndexOf("A-3KA", StringComparison.OrdinalIgnoreCase) >= 0 ||
                     normalized.IndexOf("3KA", StringComparison.OrdinalIgnoreCase) >= 0)
@@ -950,8 +953,9 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Finds the schedule linked to the panel by its element id. Failing that, it returns the
-        /// first non-template schedule whose normalised name contains the normalised panel name.
-        /// That match is by containment, so panel "Q1" also matches "Q10".
+        /// first non-template schedule not linked to another panel whose normalised name contains
+        /// the normalised panel name, which must not be empty.
+        /// That match is by containment, so panel "Q1" also matches an unlinked "Q10" view.
         /// </summary>
         private static PanelScheduleView FindPanelScheduleViewForPanel(Document doc, Element panel)
         {
@@ -998,8 +1002,14 @@ namespace EvviLin.Commands
                     if (psv.IsPanelScheduleTemplate())
                         continue;
 
+                    ElementId otherPanelId = psv.GetPanel();
+                    if (otherPanelId != null &&
+                        otherPanelId != ElementId.InvalidElementId &&
+                        otherPanelId != panel.Id)
+                        continue;
+
                     string name = Normalize(psv.Name);
-                    if (name.Contains(wanted))
+                    if (!string.IsNullOrWhiteSpace(wanted) && name.Contains(wanted))
                         return psv;
                 }
                 catch

@@ -321,5 +321,15 @@ namespace EvviLin.Tests
 
             Assert.Equal(40.0, Valor<double>(alimentador, "BreakerCurrentA"));
         }
+
+        [Fact]
+        public void QuadroSemTabelaPropriaNaoUsaATabelaDeOutroQuadro()
+        {
+            Document doc = EletrodutoAutomaticoTests.Abrir(ModeloQuadrosDeNomesParecidos);
+            Transacao(doc, () => doc.Delete(new ElementId(91L)));
+
+            Assert.Null(Chamar("FindPanelScheduleViewForPanel", doc, El(doc, 21)));
+            Assert.Equal("QDC-10", ((View)Chamar("FindPanelScheduleViewForPanel", doc, El(doc, 20))).Name);
+        }
     }
 }
