@@ -102,6 +102,7 @@ public partial class CmdDiagramaPainel : IExternalCommand
             {
                 if (c == colCircuit) continue;
                 string raw = SafeString(vs.GetCellText(SectionType.Body, row, c));
+                if (!Regex.IsMatch(raw, @"\d\s*A(?![A-Za-z])", RegexOptions.IgnoreCase)) continue;
                 string parsed = TryExtractBreakerFromRowText(raw);
                 if (!string.IsNullOrWhiteSpace(parsed)) return parsed;
             }
@@ -154,6 +155,7 @@ public partial class CmdDiagramaPainel : IExternalCommand
                 {
                     if (c == colCircuit) continue;
                     string raw = SafeString(vs.GetCellText(SectionType.Body, row, c)).Trim();
+                    if (raw.IndexOf("mm", StringComparison.OrdinalIgnoreCase) < 0 && raw.IndexOf('#') < 0) continue;
                     string phase = NormalizeCableText(raw);
                     if (HasUsefulCableText(phase)) return phase;
                     string parsedPhase = TryExtractPhaseSectionFromRowText(raw);
@@ -201,6 +203,7 @@ public partial class CmdDiagramaPainel : IExternalCommand
             if (string.IsNullOrWhiteSpace(norm)) return false;
             // The generic "SIZE", "CABO" and "CONDUTOR" tests make almost any size column qualify.
             // The cell value must still pass HasUsefulCableText.
+            if (norm.Contains("BREAKER") || norm.Contains("DISJ")) return false;
             return norm.Contains("SCESECAOMM2") || norm.Contains("SCECONDUTORADOTADOMM2") ||
                    norm.Contains("SECAODOCONDUTORADOTADO") || norm.Contains("SECAODOCONDUTOR") || norm.Contains("SEÇÃODOCONDUTORADOTADO") || norm.Contains("SEÇÃODOCONDUTOR") ||
                    norm.Contains("SECAOFASE") || norm.Contains("SEÇÃOFASE") || norm.Contains("SECAOCABO") || norm.Contains("SEÇÃOCABO") ||
@@ -260,7 +263,7 @@ public partial class CmdDiagramaPainel : IExternalCommand
             // Only a number followed by "A" counts as an amperage; a label is built only for
             // values in (0, 300]. For example "32A" becomes "C 32 A - 3 kA", while "400 A" yields
             // null and the bare-number parse below is tried.
-            var m = Regex.Match(txt, @"(\d+[\.,]?\d*)\s*A", RegexOptions.IgnoreCase);
+            var m = Regex.Match(txt, @"(\d+[\.,]?\d*)\s*A(?![A-Za-z])", RegexOptions.IgnoreCase);
             if (m.Success && double.TryParse(m.Groups[1].Value.Replace(".", ","), NumberStyles.Any, new CultureInfo("pt-BR"), out double aVal))
             {
                 if (aVal > 0 && aVal <= 300)
@@ -402,8 +405,8 @@ public partial class CmdDiagramaPainel : IExternalCommand
                     }
 
                     // A circuit row is accepted only by an exact key match in the circuit column.
-                    // If there is no such column, or no row matches in it, the code falls back to
-                    // searching every cell of the body.
+                    // If there is no such column, the code falls back to searching every cell of
+                    // the body; if no row matches in it, the schedule is skipped.
                     if (circuitCol >= 0)
                     {
                         for (int r = firstRow; r <= lastRow; r++)
@@ -420,6 +423,8 @@ public partial class CmdDiagramaPainel : IExternalCommand
                             return true;
                         }
                     }
+
+                    if (circuitCol >= 0) continue;
 
                     for (int r = firstRow; r <= lastRow; r++)
                     {
