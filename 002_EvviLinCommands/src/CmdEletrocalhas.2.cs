@@ -392,7 +392,8 @@ namespace EvviLin.Commands
                         }
                     }
 
-                    t.Commit();
+                    if (t.Commit() != TransactionStatus.Committed)
+                        throw new InvalidOperationException("Gravacao da rota nao confirmada.");
                 }
             }
             catch (Exception ex)
