@@ -242,9 +242,9 @@ namespace EvviLin.Commands
                 // Linha reta da própria luminária = lateral horizontal apontando para X+/X- ou Y+/Y-.
                 // Diagonal, para cima/baixo ou guia de montagem inferior não completam o eletroduto.
                 var flat = new XYZ(dir.X, dir.Y, 0);
-                // A purely vertical axis has no horizontal part and is accepted here as straight.
+                // A purely vertical axis has no horizontal part and is rejected here.
                 if (flat.GetLength() < 0.0001)
-                    return true;
+                    return false;
 
                 flat = flat.Normalize();
                 // 0.94 allows roughly 20° off a plan axis. A 45° diagonal (about 0.707) is

@@ -181,5 +181,26 @@ namespace EvviLin.Tests
             Assert.Equal(-5.3, UnitUtils.ConvertFromInternalUnits(fora.GetEndPoint(1).Y, UnitTypeId.Meters), 6);
             Assert.Equal(5, new FilteredElementCollector(doc).OfClass(typeof(Conduit)).GetElementCount());
         }
+
+        [Fact]
+        public void SaidaDeCimaDaLuminariaNaoContaComoSaidaLateralReta()
+        {
+            Document doc = Abrir(Modelo);
+            var luminaria = (FamilyInstance)doc.GetElement(new ElementId(52L));
+            Type tipo = typeof(CmdEletrodutoAutomatico).GetNestedType("ConnectionCandidate", BindingFlags.NonPublic);
+            Func<Connector, bool> reta = c =>
+            {
+                object candidato = Activator.CreateInstance(tipo, true);
+                tipo.GetProperty("Owner").SetValue(candidato, luminaria);
+                tipo.GetProperty("Connector").SetValue(candidato, c);
+                tipo.GetProperty("Point").SetValue(candidato, c.Origin);
+                tipo.GetProperty("IsConduitLikeConnector").SetValue(candidato, true);
+                return (bool)Chamar("IsStraightLightingConnectorForRigidCondulete", candidato);
+            };
+            List<Connector> saidas = luminaria.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Where(c => c.Domain == Domain.DomainCableTrayConduit).ToList();
+
+            Assert.False(reta(saidas.Single(c => c.CoordinateSystem.BasisZ.Z > 0.9)));
+            Assert.True(reta(saidas.Single(c => c.CoordinateSystem.BasisZ.X > 0.9)));
+        }
     }
 }
