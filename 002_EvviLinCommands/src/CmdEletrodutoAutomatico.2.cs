@@ -618,7 +618,8 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Drops any point closer than 35 mm to the last kept point, since the larger of 20 mm and
-        /// 35 mm is 35 mm. Routes with fewer than three points are returned as they are. If
+        /// 35 mm is 35 mm; the route's last point takes the place of the last kept point instead
+        /// of being dropped. Routes with fewer than three points are returned as they are. If
         /// filtering leaves fewer than two points, the original first and last points are used
         /// instead.
         /// </summary>
@@ -634,6 +635,7 @@ namespace EvviLin.Commands
                     if (p == null) continue;
                     if (result.Count == 0) { result.Add(p); continue; }
                     if (result.Last().DistanceTo(p) >= minUseful) result.Add(p);
+                    else if (result.Count > 1 && ReferenceEquals(p, route.Last())) result[result.Count - 1] = p;
                 }
                 if (result.Count < 2 && route.Count >= 2) { result.Clear(); result.Add(route.First()); result.Add(route.Last()); }
                 return RemoveCollinearRoutePoints(RemoveDuplicateRoutePoints(result));

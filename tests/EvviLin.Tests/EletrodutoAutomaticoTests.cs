@@ -202,5 +202,16 @@ namespace EvviLin.Tests
             Assert.False(reta(saidas.Single(c => c.CoordinateSystem.BasisZ.Z > 0.9)));
             Assert.True(reta(saidas.Single(c => c.CoordinateSystem.BasisZ.X > 0.9)));
         }
+
+        [Fact]
+        public void RotaComUltimoTrechoMenorQue35mm_TerminaNoPontoFinal()
+        {
+            // A saída final fica 30 mm depois da última curva: a rota ainda acaba nela, sem trecho curto.
+            XYZ fim = new XYZ(3.0, 3.0 + 30.0 / 304.8, 0.0);
+            var rota = (List<XYZ>)Chamar("RemoverSegmentosMuitoCurtosDaRota", new List<XYZ> { XYZ.Zero, new XYZ(3.0, 0.0, 0.0), new XYZ(3.0, 3.0, 0.0), fim });
+
+            Assert.Equal(3, rota.Count);
+            Assert.Equal(0.0, rota.Last().DistanceTo(fim), 9);
+        }
     }
 }
