@@ -480,7 +480,8 @@ namespace EvviLin.Commands
             double tol = MmToFeet(20);
 
             // Null points are skipped, and a point closer than 20 mm to the last kept point is
-            // dropped, so conduits shorter than 20 mm are never requested.
+            // dropped, so conduits shorter than 20 mm are never requested; the final point always
+            // ends the route, taking the place of the last kept point when too close to it.
             foreach (XYZ p in pts)
             {
                 if (p == null) continue;
@@ -494,6 +495,10 @@ namespace EvviLin.Commands
                 if (result.Last().DistanceTo(p) >= tol)
                     result.Add(p);
             }
+
+            XYZ finalPoint = pts.LastOrDefault(x => x != null);
+            if (finalPoint != null && result.Count > 1 && !ReferenceEquals(result.Last(), finalPoint))
+                result[result.Count - 1] = finalPoint;
 
             return result;
         }

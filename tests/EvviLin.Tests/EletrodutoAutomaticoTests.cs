@@ -213,5 +213,16 @@ namespace EvviLin.Tests
             Assert.Equal(3, rota.Count);
             Assert.Equal(0.0, rota.Last().DistanceTo(fim), 9);
         }
+
+        [Fact]
+        public void RotaComUltimoTrechoCurto_TerminaNoPontoFinal()
+        {
+            // A saída final fica 10 mm depois da última curva: a rota ainda acaba nela.
+            XYZ fim = new XYZ(3.0, 10.0 / 304.8, 0.0);
+            var rota = (List<XYZ>)Chamar("RemoveDuplicateRoutePoints", new List<XYZ> { XYZ.Zero, new XYZ(3.0, 0.0, 0.0), fim });
+
+            Assert.Equal(2, rota.Count);
+            Assert.Equal(0.0, rota.Last().DistanceTo(fim), 9);
+        }
     }
 }
