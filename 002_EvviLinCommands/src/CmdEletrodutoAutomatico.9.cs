@@ -245,6 +245,10 @@ namespace EvviLin.Commands
                 // of the segment after the minimum gap. For example, with a 300 mm segment and a
                 // 100 mm minimum gap, the cap is max(100, 100) = 100 mm instead of 250 mm.
                 backDistance = Math.Min(backDistance, maxPerpendicularBack);
+                // The run-out also stays within the distance from the crossing to each segment end.
+                double distToStart = Math.Max(0.0, Math.Min(segLength,
+                    new XYZ(p.X - a.X, p.Y - a.Y, 0.0).DotProduct(dir)));
+                backDistance = Math.Min(backDistance, Math.Min(distToStart, segLength - distToStart));
 
                 // Ponto anterior e posterior ao cruzamento na rota original.
                 // A subida/descida em Z ocorre entre esses pontos.

@@ -224,5 +224,21 @@ namespace EvviLin.Tests
             Assert.Equal(2, rota.Count);
             Assert.Equal(0.0, rota.Last().DistanceTo(fim), 9);
         }
+
+        [Fact]
+        public void SaltoSobreEletrodutoPertoDoInicioDoTrecho_NaoVoltaAtras()
+        {
+            Document doc = Abrir(ModeloComEletrodutosNoCaminho);
+            double z = 2.8 / 0.3048;
+            // O trecho começa 50 mm antes do eletroduto 60 (x = 2 m) e termina antes do 61.
+            var rota = new List<XYZ> { new XYZ(1.95 / 0.3048, 0.5 / 0.3048, z), new XYZ(2.5 / 0.3048, 0.5 / 0.3048, z) };
+
+            var salto = (List<XYZ>)Chamar("TryBuildVerticalJumpAroundFirstConflict", doc, rota);
+
+            Assert.NotNull(salto);
+            Assert.True(salto.Max(p => p.Z) > z);
+            for (int i = 1; i < salto.Count; i++)
+                Assert.True(salto[i].X >= salto[i - 1].X - 1e-9, "A rota volta atrás no ponto " + i + ".");
+        }
     }
 }
