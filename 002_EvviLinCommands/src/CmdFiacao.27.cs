@@ -86,8 +86,10 @@ namespace EvviLin.Commands
 
                 // Every per-size count field that holds a value is reset to zero first, so sizes
                 // no longer in the route do not keep stale counts. This also runs when summaries
-                // is empty and the method returns early.
-                ZerarParametrosCondutoresFiacaoVisiveis(eletroduto);
+                // is empty and the method returns early. In preliminary mode with summaries the
+                // fields are not rewritten below, so they are left as they are.
+                if (!_belravelV286ModoPreliminar || summaries == null || summaries.Count == 0)
+                    ZerarParametrosCondutoresFiacaoVisiveis(eletroduto);
 
                 // With no summaries, preserved route lines are written back under a fresh SCEMETA
                 // header. Only when there are none is the whole entity removed.
