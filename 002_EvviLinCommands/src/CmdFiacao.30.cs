@@ -330,10 +330,10 @@ namespace EvviLin.Commands
                             if (panelElementId > 0 && baseId == panelElementId) score += 80;
                             if (!string.IsNullOrWhiteSpace(panelName) && string.Equals(BelravelV265NormalizarTexto(baseName), BelravelV265NormalizarTexto(panelName), StringComparison.OrdinalIgnoreCase)) score += 40;
                         }
-                        // A stored valid sizing record outweighs both panel matches (+200 against
-                        // +80 and +40), so a sized circuit on another panel beats an unsized one
-                        // on the right panel.
-                        if (BelravelV264LerDimensionamento(sistema).Valido) score += 200;
+                        // A stored valid sizing record weighs less than either panel match (+20
+                        // against +80 and +40), so it only decides between circuits with the same
+                        // panel match.
+                        if (BelravelV264LerDimensionamento(sistema).Valido) score += 20;
                         if (score > melhorScore) { melhor = sistema; melhorScore = score; }
                     }
                     catch { }
