@@ -692,8 +692,8 @@ namespace EvviLin.Commands
 
 
         /// <summary>
-        /// Finds the first body row matching the circuit in any user schedule, excluding panel
-        /// schedules and templates. On success, all out values describe that schedule.
+        /// Finds the first body row matching the circuit in any user schedule that belongs to the
+        /// panel, excluding panel schedules and templates. On success, all out values describe that schedule.
         /// </summary>
         private bool TryFindCircuitRowInAnyUserSchedule(
             Autodesk.Revit.DB.Document doc,
@@ -723,7 +723,7 @@ namespace EvviLin.Commands
                 .Cast<Autodesk.Revit.DB.ViewSchedule>()
                 .Where(vs => vs != null && !vs.IsTemplate)
                 .Where(vs => !(vs is Autodesk.Revit.DB.Electrical.PanelScheduleView))
-                .OrderByDescending(vs => ScheduleLikelyBelongsToPanel(vs, panel))
+                .Where(vs => ScheduleLikelyBelongsToPanel(vs, panel))
                 .ToList();
 
             foreach (var vs in schedules)
@@ -773,6 +773,8 @@ namespace EvviLin.Commands
                             return true;
                         }
                     }
+
+                    if (myCol >= 0) continue;
 
                     // Fallback genérico dentro da própria tabela: varre todas as células
                     // e aceita célula cujo número bate com o circuito.
