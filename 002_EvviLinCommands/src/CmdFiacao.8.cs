@@ -85,15 +85,9 @@ namespace EvviLin.Commands
                 // ellipsis.
                 dock.SetValue(System.Windows.Controls.Grid.ClipToBoundsProperty, true);
 
-                var col1 = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
-                col1.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new System.Windows.GridLength(1, System.Windows.GridUnitType.Star));
-                dock.AppendChild(col1);
-
-                var col2 = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.ColumnDefinition));
                 // The fixed 26-pixel column keeps room for the arrow. The star column gives all
                 // remaining width to the selected text.
-                col2.SetValue(System.Windows.Controls.ColumnDefinition.WidthProperty, new System.Windows.GridLength(26));
-                dock.AppendChild(col2);
+                dock.AddHandler(System.Windows.FrameworkElement.LoadedEvent, new System.Windows.RoutedEventHandler(BelravelAddComboColumns));
 
                 var text = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));
                 text.SetValue(System.Windows.Controls.TextBlock.MarginProperty, new System.Windows.Thickness(8, 0, 4, 0));
@@ -166,6 +160,14 @@ namespace EvviLin.Commands
                 combo.Template = template;
             }
             catch { }
+        }
+
+        private static void BelravelAddComboColumns(object sender, System.Windows.RoutedEventArgs e)
+        {
+            var g = sender as System.Windows.Controls.Grid;
+            if (g == null || g.ColumnDefinitions.Count > 0) return;
+            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(26) });
         }
 
         private static void BelravelStyleButton(Button b, bool primary)
