@@ -478,10 +478,11 @@ namespace EvviLin.Commands
                     {
                         var sideA = CollectReachableNodesSkippingOwner(graph, nodes[i], skippedOwner);
                         var sideB = CollectReachableNodesSkippingOwner(graph, nodes[j], skippedOwner);
-                        // Fallback test: either side of any cut through the segment reaches a
-                        // light carrying exactly this label. The explicit path checks above run
-                        // first because they are stricter.
-                        if (ComponentHasExactLightingLabel(graph, sideA, label) || ComponentHasExactLightingLabel(graph, sideB, label))
+                        // Fallback test: one side of a cut through the segment reaches a light
+                        // carrying exactly this label and the other side reaches a control of the
+                        // same label. The explicit path checks above run first because they are stricter.
+                        if ((ComponentHasExactLightingLabel(graph, sideA, label) && ComponentHasExactControlLabel(graph, sideB, label)) ||
+                            (ComponentHasExactLightingLabel(graph, sideB, label) && ComponentHasExactControlLabel(graph, sideA, label)))
                             return true;
                     }
                 }

@@ -114,5 +114,24 @@ namespace EvviLin.Tests
             Assert.Null(doc.GetElement(new ElementId(90)));
             Assert.NotNull(doc.GetElement(new ElementId(51)));
         }
+
+        [Fact]
+        public void EletrodutoReservaNaLuminaria_NaoLevaOComandoDaIluminacao()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+            Element reserva;
+            using (var t = new Transaction(doc, "Eletroduto reserva na luminária"))
+            {
+                t.Start();
+                reserva = Autodesk.Revit.DB.Electrical.Conduit.Create(doc, new ElementId(30), new XYZ(0, -3 / 0.3048, 2.8 / 0.3048), new XYZ(0, -5 / 0.3048, 2.8 / 0.3048), new ElementId(1));
+                t.Commit();
+            }
+            GraphBuildResult grafo = PrepararGrafo(cmd, doc);
+
+            // O trecho entre o QDC e a luminária segue com o comando; a ponta solta além da luminária não.
+            Assert.Equal(new[] { "2A" }, (List<string>)Chamar(cmd, "FiltrarComandosPeloRamoReal", grafo, doc.GetElement(new ElementId(73)), new List<string> { "2A" }));
+            Assert.Empty((List<string>)Chamar(cmd, "FiltrarComandosPeloRamoReal", grafo, reserva, new List<string> { "2A" }));
+        }
     }
 }
