@@ -359,7 +359,7 @@ footer{padding:8px 0}
         {
             valor = 0;
             if (string.IsNullOrWhiteSpace(texto)) return false;
-            var m = Regex.Match(texto, @"[-+]?\d+(?:[\.,]\d+)?");
+            var m = Regex.Match(texto, @"[-+]?\d+(?:\.\d{3})+,\d+|[-+]?\d+(?:[\.,]\d+)?");
             if (!m.Success) return false;
             string raw = m.Value;
             if (raw.Contains(",") && raw.Contains(".")) raw = raw.Replace(".", "").Replace(",", ".");

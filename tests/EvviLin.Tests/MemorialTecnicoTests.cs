@@ -272,5 +272,13 @@ namespace EvviLin.Tests
             Assert.Contains("Microsoft Edge ou Google Chrome", ex.Message);
             Assert.False(File.Exists(pdf));
         }
+
+        [Fact]
+        public void NumeroComMilharEDecimalBrasileiroELidoInteiro()
+        {
+            object[] args = { "12.345,67 VA", 0.0 };
+            Assert.True((bool)Chamar("TentarExtrairNumero", args));
+            Assert.Equal(12345.67, (double)args[1], 6);
+        }
     }
 }
