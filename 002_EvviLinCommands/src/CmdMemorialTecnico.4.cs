@@ -291,10 +291,9 @@ namespace EvviLin.Commands
 
                 if (contexto != null)
                 {
-                    // A child's positive installed power always replaces the context panel's
-                    // value, unlike the other fields below, which are filled only while still
-                    // zero.
-                    if (filho != null && filho.PotenciaInstaladaVa > 0)
+                    // A child's positive installed power fills the context panel's value only
+                    // while it is still zero, like the other fields below.
+                    if (filho != null && filho.PotenciaInstaladaVa > 0 && contexto.PotenciaInstaladaVa <= 0)
                         contexto.PotenciaInstaladaVa = filho.PotenciaInstaladaVa;
                     else if (contexto.PotenciaInstaladaVa <= 0)
                         contexto.PotenciaInstaladaVa = info.PotenciaVa;

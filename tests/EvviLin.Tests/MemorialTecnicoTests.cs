@@ -280,5 +280,19 @@ namespace EvviLin.Tests
             Assert.True((bool)Chamar("TentarExtrairNumero", args));
             Assert.Equal(12345.67, (double)args[1], 6);
         }
+
+        [Fact]
+        public void PotenciaInstaladaDoPainelPaiNaoEhTrocadaPelaDoFilho()
+        {
+            var dados = new DadosMemorial();
+            dados.Paineis.Add(new PainelInfo { Nome = "QGBT", PotenciaInstaladaVa = 9000 });
+            dados.Paineis.Add(new PainelInfo { Nome = "QD-02", PotenciaInstaladaVa = 5000 });
+            dados.Circuitos.Add(new CircuitoInfo { Painel = "QGBT", Numero = "1", Descricao = "QD-02", PotenciaVa = 5000 });
+
+            Chamar("CompletarRelacoesPaineis", dados);
+
+            Assert.Equal(9000, dados.Paineis[0].PotenciaInstaladaVa);
+            Assert.Equal("QGBT", dados.Paineis[1].AlimentadoPor);
+        }
     }
 }
