@@ -294,5 +294,17 @@ namespace EvviLin.Tests
             Assert.Equal(9000, dados.Paineis[0].PotenciaInstaladaVa);
             Assert.Equal("QGBT", dados.Paineis[1].AlimentadoPor);
         }
+
+        [Fact]
+        public void PotenciaBaseDoAlimentadorVemDoPainelDestino()
+        {
+            var dados = new DadosMemorial();
+            dados.Paineis.Add(new PainelInfo { Nome = "QGBT", PotenciaDemandadaVa = 20000 });
+            dados.Paineis.Add(new PainelInfo { Nome = "QD-02", PotenciaDemandadaVa = 5000 });
+            var alimentador = new CircuitoInfo { Painel = "QGBT", Numero = "1", Descricao = "Alimentador QD-02", PainelDestino = "QD-02", TensaoV = 220 };
+            dados.Circuitos.Add(alimentador);
+
+            Assert.Equal(5000, (double)Chamar("ObterPotenciaBaseIb", alimentador, dados, 30.0), 6);
+        }
     }
 }
