@@ -267,7 +267,7 @@ namespace EvviLin.Commands
 
                 // Subscribed before the first explicit run, so the list state set by the sort is
                 // in place before the window shows.
-                organizarPor.SelectionChanged += (s, e) => aplicarOrganizacao(false);
+                organizarPor.SelectionChanged += (s, e) => aplicarOrganizacao(true);
                 aplicarOrganizacao(false);
 
                 UiGrid.SetRow(lista, 2);
