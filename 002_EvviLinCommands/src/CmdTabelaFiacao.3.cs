@@ -537,7 +537,7 @@ namespace EvviLin.Commands
                    n.Contains("METODO DE INSTALACAO") || n.Contains("MÉTODO DE INSTALAÇÃO") ||
                    n.Contains("METODO INSTALACAO") || n.Contains("MÉTODO INSTALAÇÃO") ||
                    n.Contains("TIPO DE CABO") || n.Contains("TIPO DO CABO") ||
-                   n.Contains("CABO") ||
+                   n == "CABO" ||
                    n.Contains("INSTALLATION TYPE") || n.Contains("INSTALLATION METHOD") ||
                    n.Contains("METHOD OF INSTALLATION") || n.Contains("CABLE TYPE") || n.Contains("WIRING TYPE");
         }

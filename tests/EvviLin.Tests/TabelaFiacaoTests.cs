@@ -162,5 +162,12 @@ namespace EvviLin.Tests
             // O terra de 0,8 m da iluminação sai; o do circuito de tomadas fica.
             Assert.Equal(new Dictionary<string, double> { { "Fase A", 17.0 }, { "Terra", 5.0 } }, lista);
         }
+
+        [Fact]
+        public void TipoDeInstalacaoComAPalavraCabo_FicaComoTipoDoCircuito()
+        {
+            Assert.Equal("Cabo flexível 750 V", C("NormalizarTipoCabo", "Cabo flexível 750 V"));
+            Assert.Equal("", C("NormalizarTipoCabo", "Tipo de Cabo"));
+        }
     }
 }
