@@ -49,7 +49,7 @@ namespace EvviLin.Commands
                         EletrodutoM = r.EletrodutoM,
                         LiquidoM = r.LiquidoM,
                         SobraPercentual = opcoes.SobraPercentual,
-                        FinalM = r.LiquidoM,
+                        FinalM = r.LiquidoM * (1 + (opcoes.SobraPercentual / 100.0)),
 
                         TipoCabo = r.TipoCabo,
                         Cor = CorCondutor(r.Condutor),
