@@ -80,12 +80,13 @@ namespace EvviLin.Commands
 
                     var grid = new FrameworkElementFactory(typeof(Grid));
                     grid.SetValue(Panel.BackgroundProperty, bg);
-                    var col1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-                    col1.SetValue(ColumnDefinition.WidthProperty, new GridLength(1, GridUnitType.Star));
-                    grid.AppendChild(col1);
-                    var col2 = new FrameworkElementFactory(typeof(ColumnDefinition));
-                    col2.SetValue(ColumnDefinition.WidthProperty, new GridLength(28));
-                    grid.AppendChild(col2);
+                    grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
+                    {
+                        var g = s as System.Windows.Controls.Grid;
+                        if (g == null || g.ColumnDefinitions.Count > 0) return;
+                        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
+                    }));
 
                     var contentText = new FrameworkElementFactory(typeof(TextBlock));
                     contentText.SetValue(TextBlock.ForegroundProperty, fg);
