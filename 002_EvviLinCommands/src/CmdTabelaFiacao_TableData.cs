@@ -300,7 +300,7 @@ namespace EvviLin.Commands
 
                 // 2) Circuito sem sufixo alfabético, ex.: 12A -> 12.
                 string semSufixo = Regex.Replace(c, "[A-Z]+$", "");
-                if (!string.Equals(semSufixo, c, StringComparison.OrdinalIgnoreCase))
+                if (fases.Count == 0 && !string.Equals(semSufixo, c, StringComparison.OrdinalIgnoreCase))
                     TentarChave(semSufixo);
 
                 // 3) Circuito combinado/compartilhado, ex.: 14,150.

@@ -164,6 +164,23 @@ namespace EvviLin.Tests
         }
 
         [Fact]
+        public void FaseGenericaDoCircuito12B_RecebeAFaseDaPropriaLinhaDoQdc()
+        {
+            // Como a leitura da tabela do QDC registra as linhas 12A (fase A) e 12B (fase B), cada uma também sob "12".
+            var mapa = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var linha in new[] { new[] { "12A", "Fase A" }, new[] { "12B", "Fase B" } })
+            {
+                C("RegistrarFasesCircuito", mapa, linha[0], new List<string> { linha[1] });
+                C("RegistrarFasesCircuito", mapa, "12", new List<string> { linha[1] });
+            }
+            object fase = Novo("RegistroFiacaoNovo", "Qdc", "QDC-01", "Ambiente", "Sala", "Circuito", "12B", "Condutor", "Fase", "Secao", "2,5", "Quantidade", 1, "LiquidoM", 5.0, "EletrodutoId", "70");
+
+            C("AplicarFasesDoQdc", Lista("RegistroFiacaoNovo", fase), mapa);
+
+            Assert.Equal("Fase B", EletrocalhasTests.Campo(fase, "Condutor"));
+        }
+
+        [Fact]
         public void TipoDeInstalacaoComAPalavraCabo_FicaComoTipoDoCircuito()
         {
             Assert.Equal("Cabo flexível 750 V", C("NormalizarTipoCabo", "Cabo flexível 750 V"));
