@@ -240,7 +240,7 @@ namespace EvviLin.Commands
                 // number in the name is ignored.
                 var m = System.Text.RegularExpressions.Regex.Match(
                     n,
-                    @"\b(tomada|modulo|modulo|ponto|saida|carga|load|outlet|receptacle)\s*[_\-\s]*(\d+)\b",
+                    @"\b(tomada|modulo|modulo|ponto|saida|carga|load|outlet|receptacle)\s*[_\-\s]*(\d+)(?![a-z0-9])",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 if (m.Success)

@@ -118,5 +118,15 @@ namespace EvviLin.Tests
             Assert.Equal(true, m.Invoke(null, new object[] { "TN-C-S", new[] { "Pendente", "Resistência do eletrodo RA não informada" } }));
             Assert.Equal(false, m.Invoke(null, new object[] { "TN-C-S", new[] { "Pendente", "Confirmar o condutor PEN e o DDR" } }));
         }
+
+        [Fact]
+        public void PotenciaPorModulo_NumeroSeguidoDeSublinhadoDaAChaveDoModulo()
+        {
+            System.Reflection.MethodInfo m = typeof(CmdCheckEletrico).GetMethod("ObterChaveModuloPotenciaDispositivo", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
+            Assert.Equal("tomada_2", m.Invoke(null, new object[] { "Tomada 2_Potência" }));
+            Assert.Equal("tomada_2", m.Invoke(null, new object[] { "Tomada 2 Potência" }));
+            Assert.Equal(string.Empty, m.Invoke(null, new object[] { "Carga 1500W" }));
+        }
     }
 }
