@@ -835,9 +835,9 @@ namespace EvviLin.Commands
                     }
                     else if (esquema.StartsWith("TN"))
                     {
-                        // For TN the PEN checks come first. TN-C-S without a separation point, a
-                        // non-conforming PEN, and a pending PEN on the feeder each override the
-                        // loop status.
+                        // For TN the PEN checks come first. TN-C-S without a separation point or
+                        // with one outside the branch, a non-conforming PEN, and a pending PEN on
+                        // the feeder each override the loop status.
                         if (string.Equals(esquema, "TN-C-S", StringComparison.OrdinalIgnoreCase) && string.IsNullOrWhiteSpace(terra.PontoSeparacaoPen))
                         {
                             status = "PENDENTE — TN-C-S sem ponto de separação do PEN definido";
@@ -847,6 +847,11 @@ namespace EvviLin.Commands
                         {
                             status = terra.StatusPen;
                             problema = "Separe N e PE antes do alimentador ou revise a seção/material do condutor PEN.";
+                        }
+                        else if (!terra.PontoSeparacaoValidoNoRamo)
+                        {
+                            status = terra.StatusPen;
+                            problema = "Selecione o painel/equipamento onde o PEN é separado em N + PE.";
                         }
                         else if ((terra.StatusPen ?? string.Empty).StartsWith("PENDENTE", StringComparison.OrdinalIgnoreCase) && terra.PenNoAlimentador)
                         {
