@@ -548,7 +548,7 @@ namespace EvviLin.Commands
                 // 1" and "carga 1" as separate keys instead of both becoming "modulo_1".
                 var matchComPrefixo = System.Text.RegularExpressions.Regex.Match(
                     nome,
-                    @"\b(tomada|modulo|modulo|ponto|saida|carga|load|outlet|receptacle)\s*[_\-\s]*(\d+)\b",
+                    @"\b(tomada|modulo|modulo|ponto|saida|carga|load|outlet|receptacle)\s*[_\-\s]*(\d+)(?![a-z0-9])",
                     System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 if (matchComPrefixo.Success)
