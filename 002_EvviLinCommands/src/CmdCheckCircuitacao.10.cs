@@ -788,8 +788,8 @@ namespace EvviLin.Commands
         /// <summary>
         /// True only when a TN scheme item carries TT/DDR wording and no TN wording at all; such an
         /// item is dropped instead of alerting. The check is substring based on normalized text, so
-        /// "ddr" and "pen" also match inside longer words. Any exception yields false, which keeps
-        /// the item.
+        /// "ddr" also matches inside longer words; "pen" counts only as a whole word. Any exception
+        /// yields false, which keeps the item.
         /// </summary>
         private static bool PendenciaTtIncompativelComEsquemaTn(string esquema, params string[] textos)
         {
@@ -819,7 +819,7 @@ namespace EvviLin.Commands
 
                 // Se o mesmo item mencionar protocolo PEN do TN, trata-se de informação compatível.
                 // Tratamos apenas pendências TT genéricas misturadas em resumo/mensagem/status TN.
-                bool mencionaTn = joined.Contains("pen") ||
+                bool mencionaTn = System.Text.RegularExpressions.Regex.IsMatch(joined, @"\bpen\b") ||
                                   joined.Contains("laco tn") ||
                                   joined.Contains("zs") ||
                                   joined.Contains("curva tempo") ||
