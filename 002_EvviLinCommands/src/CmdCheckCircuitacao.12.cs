@@ -379,12 +379,12 @@ namespace EvviLin.Commands
                         if (descNorm.Contains("tn-c-s")
                             || descNorm.Contains("esquema tn")
                             || descNorm.Contains("laco tn")
-                            || descNorm.Contains("pen")
+                            || System.Text.RegularExpressions.Regex.IsMatch(descNorm, @"\bpen\b")
                             || descNorm.Contains("curva tempo")
                             || descNorm.Contains("icc minima")
                             || descNorm.Contains("zs"))
                         {
-                            if (descNorm.Contains("ponto de separacao") || descNorm.Contains("pen"))
+                            if (descNorm.Contains("ponto de separacao") || System.Text.RegularExpressions.Regex.IsMatch(descNorm, @"\bpen\b"))
                                 return "No Dimensionamento > Aterramento, confirme o ponto de separação PEN → N + PE e os dados do PEN deste alimentador. Para TN-C-S, o Check usa as verificações TN; não aplica o critério TT de RA × IΔn.";
 
                             return "Revise no Dimensionamento > Aterramento somente a pendência TN indicada (Zs/atuação da proteção, curva tempo × corrente ou Icc mínima, conforme o diagnóstico). O critério TT de RA × IΔn não é aplicado ao alimentador TN-C-S.";
