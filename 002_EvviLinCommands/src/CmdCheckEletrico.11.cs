@@ -209,12 +209,13 @@ namespace EvviLin.Commands
                             "dimensionamento - aterramento"))
                     {
                         // TN checks come before TT checks because TN-C-S feeders must not get the
-                        // TT RA × IΔn hint. These short tokens ("pen", "zs", and "ra" below) are
-                        // raw substrings, so they can also match inside longer words.
+                        // TT RA × IΔn hint. The short tokens "zs" and "ra" (below) are raw
+                        // substrings, so they can also match inside longer words; "pen" must be a
+                        // whole word.
                         if (descricaoNormalizada.Contains("tn-c-s") ||
                             descricaoNormalizada.Contains("esquema tn") ||
                             descricaoNormalizada.Contains("laco tn") ||
-                            descricaoNormalizada.Contains("pen") ||
+                            System.Text.RegularExpressions.Regex.IsMatch(descricaoNormalizada, @"\bpen\b") ||
                             descricaoNormalizada.Contains("curva tempo") ||
                             descricaoNormalizada.Contains("icc minima") ||
                             descricaoNormalizada.Contains("zs"))
@@ -224,7 +225,7 @@ namespace EvviLin.Commands
                             // separation-point hint.
                             if (descricaoNormalizada.Contains(
                                     "ponto de separacao") ||
-                                descricaoNormalizada.Contains("pen"))
+                                System.Text.RegularExpressions.Regex.IsMatch(descricaoNormalizada, @"\bpen\b"))
                             {
                                 return
                                     "No Dimensionamento > Aterramento, " +
