@@ -978,8 +978,8 @@ namespace EvviLin.Commands
 
         /// <summary>
         /// Builds a grouping key. If any electrical system has a base, the key is
-        /// "PANEL_ID_&lt;id&gt;" from the first one found. Otherwise it joins the normalized panel
-        /// text, the reference level id and the position in plan.
+        /// "PANEL_ID_&lt;id&gt;" from the first one found. Otherwise it is the normalized panel text;
+        /// without panel text, the reference level id and the position in plan are joined to it.
         /// </summary>
         private static string ObterChaveQdcOuPainelUnicaDoElemento(Element e)
         {
@@ -1062,17 +1062,18 @@ namespace EvviLin.Commands
                 if (centro != null)
                 {
                     // Feet are multiplied by 0.3048 and rounded, so positions are bucketed to
-                    // whole meters. For example, X = 10 ft → 3.048 → 3. Two elements under the
-                    // same panel text fall in different groups when they are about a meter apart.
+                    // whole meters. For example, X = 10 ft → 3.048 → 3.
                     int x = (int)Math.Round(centro.X * 0.3048);
                     int y = (int)Math.Round(centro.Y * 0.3048);
 
                     locKey = "_LOC_" + x + "_" + y;
                 }
 
-                // With no panel text the prefix is "sem_qdc", so panel-less elements are split
-                // only by level and position.
-                return qdc + nivelKey + locKey;
+                // With no panel text the prefix is "sem_qdc" ("semqdc" when the fallback
+                // "SEM_QDC" is normalized), so panel-less elements are split only by level and
+                // position; elements with panel text are grouped by it alone.
+                bool semQdc = qdc == "semqdc" || qdc == "sem_qdc";
+                return semQdc ? qdc + nivelKey + locKey : qdc;
             }
             catch
             {
