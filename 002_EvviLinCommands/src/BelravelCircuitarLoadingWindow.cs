@@ -138,6 +138,8 @@ namespace EvviLin.Commands
             // Signaled once the window is shown, or on any failure, so the caller never waits
             // longer than necessary.
             ManualResetEvent pronto = new ManualResetEvent(false);
+            object sincronia = new object();
+            bool desistiu = false;
 
             try
             {
@@ -148,7 +150,7 @@ namespace EvviLin.Commands
                 {
                     try
                     {
-                        janela = new BelravelCircuitarLoadingWindow();
+                        BelravelCircuitarLoadingWindow criada = new BelravelCircuitarLoadingWindow();
 
                         try
                         {
@@ -157,7 +159,7 @@ namespace EvviLin.Commands
                                 // Setting the native owner ties this window to the owner across
                                 // threads, since the WPF Owner property cannot take a window from
                                 // another thread.
-                                new WindowInteropHelper(janela).Owner = ownerHandle;
+                                new WindowInteropHelper(criada).Owner = ownerHandle;
                             }
                         }
                         catch
@@ -165,7 +167,14 @@ namespace EvviLin.Commands
                             // Não impedimos a abertura da janela por causa do owner.
                         }
 
-                        janela.Show();
+                        lock (sincronia)
+                        {
+                            // The caller stopped waiting, so the window is never shown.
+                            if (desistiu) return;
+                            criada.Show();
+                            janela = criada;
+                        }
+
                         pronto.Set();
 
                         // Dispatcher.Run mantém esta janela viva somente neste thread.
@@ -199,8 +208,13 @@ namespace EvviLin.Commands
                 catch { }
             }
 
-            // Read after the wait, because the field is assigned on the other thread.
-            return janela;
+            // Read after the wait, because the field is assigned on the other thread. Without a
+            // window by now, the thread no longer shows one.
+            lock (sincronia)
+            {
+                desistiu = janela == null;
+                return janela;
+            }
         }
 
         private void AnimarIndicador()
