@@ -182,6 +182,8 @@ namespace EvviLin.Commands
             // constructor throws or the wait below times out first.
             BelravelCheckInfraLoadingWindow? janela = null;
             var pronto = new ManualResetEvent(false);
+            var sincronia = new object();
+            bool desistiu = false;
 
             try
             {
@@ -193,7 +195,7 @@ namespace EvviLin.Commands
                     {
                         // The window must be created on the STA thread that will pump its
                         // messages, since WPF ties it to the Dispatcher of the creating thread.
-                        janela = new BelravelCheckInfraLoadingWindow(tituloPrincipal);
+                        var criada = new BelravelCheckInfraLoadingWindow(tituloPrincipal);
 
                         try
                         {
@@ -201,11 +203,18 @@ namespace EvviLin.Commands
                             // here only loses that link, so it is swallowed and the window still
                             // opens.
                             if (ownerHandle != IntPtr.Zero)
-                                new WindowInteropHelper(janela).Owner = ownerHandle;
+                                new WindowInteropHelper(criada).Owner = ownerHandle;
                         }
                         catch { }
 
-                        janela.Show();
+                        lock (sincronia)
+                        {
+                            // The caller stopped waiting, so the window is never shown.
+                            if (desistiu) return;
+                            criada.Show();
+                            janela = criada;
+                        }
+
                         // Set only after Show, so a caller that waited successfully gets a window
                         // that is already visible.
                         pronto.Set();
@@ -228,8 +237,8 @@ namespace EvviLin.Commands
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
 
-                // Waits at most 1.5 s; after a timeout the method can return null even though a
-                // window may still appear later.
+                // Waits at most 1.5 s; after a timeout the method returns null and the window is
+                // not shown.
                 try { pronto.WaitOne(1500); } catch { }
             }
             catch
@@ -237,7 +246,11 @@ namespace EvviLin.Commands
                 try { pronto.Set(); } catch { }
             }
 
-            return janela;
+            lock (sincronia)
+            {
+                desistiu = janela == null;
+                return janela;
+            }
         }
 
     public void Atualizar(double valor, string etapa, string detalhe)
