@@ -146,6 +146,8 @@ namespace EvviLin.Commands
         {
             BelravelDimensionamentoLoadingWindow janela = null;
             var pronto = new ManualResetEvent(false);
+            var sincronia = new object();
+            bool desistiu = false;
 
             try
             {
@@ -153,7 +155,7 @@ namespace EvviLin.Commands
                 {
                     try
                     {
-                        janela = new BelravelDimensionamentoLoadingWindow(tituloPrincipal);
+                        var criada = new BelravelDimensionamentoLoadingWindow(tituloPrincipal);
 
                         try
                         {
@@ -161,7 +163,7 @@ namespace EvviLin.Commands
                             // Topmost to stay visible.
                             if (ownerHandle != IntPtr.Zero)
                             {
-                                var helper = new WindowInteropHelper(janela);
+                                var helper = new WindowInteropHelper(criada);
                                 // Setting the native owner keeps the window above the host window
                                 // and ties minimising to it, even though it runs on a different
                                 // thread.
@@ -172,7 +174,14 @@ namespace EvviLin.Commands
                         {
                         }
 
-                        janela.Show();
+                        lock (sincronia)
+                        {
+                            // The caller stopped waiting, so the window is never shown.
+                            if (desistiu) return;
+                            criada.Show();
+                            janela = criada;
+                        }
+
                         // Signalled only after Show so the caller does not get the window back
                         // before it is visible.
                         pronto.Set();
@@ -184,7 +193,7 @@ namespace EvviLin.Commands
                     catch
                     {
                         // Releases the waiting caller when construction or Show throws; the caller
-                        // then gets null or a window that was never shown.
+                        // then gets null.
                         try { pronto.Set(); } catch { }
                     }
                 })
@@ -197,8 +206,8 @@ namespace EvviLin.Commands
                 // WPF windows need an STA thread, and this must be set before Start.
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
-                // Waits at most 1.5 seconds, so a slow start can return null even though the
-                // window appears later on its own thread.
+                // Waits at most 1.5 seconds; after a slow start this returns null and the window
+                // is not shown.
                 try { pronto.WaitOne(1500); } catch { }
             }
             catch
@@ -207,7 +216,11 @@ namespace EvviLin.Commands
             }
 
             // May be null, so callers must check before calling Atualizar or FecharSeguro.
-            return janela;
+            lock (sincronia)
+            {
+                desistiu = janela == null;
+                return janela;
+            }
         }
 
         private void AnimarIndicador()
