@@ -151,14 +151,19 @@ namespace EvviLin.Commands
                     selectedBox.SetValue(Panel.BackgroundProperty, combo_bg);
                     selectedBox.SetValue(UIElement.ClipToBoundsProperty, true);
 
-                    var selectedCol1 = new FrameworkElementFactory(typeof(ColumnDefinition));
-                    selectedBox.AppendChild(selectedCol1);
-                    var selectedCol2 = new FrameworkElementFactory(typeof(ColumnDefinition));
                     // The fixed 26-pixel second column holds the arrow glyph. The first column
                     // takes the rest, and long text is trimmed with an ellipsis before it reaches
-                    // the arrow.
-                    selectedCol2.SetValue(ColumnDefinition.WidthProperty, new GridLength(26));
-                    selectedBox.AppendChild(selectedCol2);
+                    // the arrow. A Grid takes no ColumnDefinition as a template child, so the
+                    // columns are added once the Grid is loaded.
+                    selectedBox.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
+                    {
+                        var grid = s as Grid;
+                        if (grid != null && grid.ColumnDefinitions.Count == 0)
+                        {
+                            grid.ColumnDefinitions.Add(new ColumnDefinition());
+                            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
+                        }
+                    }));
 
                     var selectedText = new FrameworkElementFactory(typeof(TextBlock));
                     selectedText.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 4, 0));
