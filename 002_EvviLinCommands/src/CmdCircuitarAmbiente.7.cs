@@ -245,7 +245,7 @@ namespace EvviLin.Commands
                                     if (sistemaAntigo == null || sistemaAntigo.Id == ElementId.InvalidElementId)
                                         continue;
 
-                                    if (TentarRemoverElementosDoCircuito(sistemaAntigo, ids, doc))
+                                    if (TentarRemoverElementosDoCircuito(sistemaAntigo, ids.Where(id => ObterIdsElementosDoSistema(sistemaAntigo).Contains(BelravelIdInt(id))).ToList(), doc))
                                         algumaRemocaoFeita = true;
                                     else if (SistemaContemSomenteIdsSelecionados(sistemaAntigo, ids))
                                     {
