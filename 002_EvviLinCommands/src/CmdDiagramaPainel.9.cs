@@ -348,8 +348,8 @@ public partial class CmdDiagramaPainel : IExternalCommand
         }
 
         /// <summary>
-        /// Finds the first body row, across all non-template schedules, whose circuit cell matches
-        /// circuitNumber. On failure it returns false with row and column indices set to -1 and
+        /// Finds the first body row, across the non-template schedules that seem to belong to the
+        /// panel, whose circuit cell matches circuitNumber. On failure it returns false with row and column indices set to -1 and
         /// schedule and body set to null.
         /// </summary>
         private static bool TryFindCircuitRowInAnyUserSchedule(Document doc, Element panel, string circuitNumber,
@@ -370,6 +370,7 @@ public partial class CmdDiagramaPainel : IExternalCommand
                 .OfClass(typeof(ViewSchedule))
                 .Cast<ViewSchedule>()
                 .Where(vs => vs != null && !vs.IsTemplate)
+                .Where(vs => ScheduleLikelyBelongsToPanel(vs, panel))
                 .OrderByDescending(vs => ScheduleLikelyBelongsToPanel(vs, panel))
                 .ToList();
 
