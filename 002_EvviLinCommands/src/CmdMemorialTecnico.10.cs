@@ -84,11 +84,15 @@ namespace EvviLin.Commands
 
             // Negative drops are clamped to zero so they cannot reduce the total.
             double total = Math.Max(0, circuito.QuedaTensaoPct);
-            // The feeder is found as the circuit in another panel whose description matches this
-            // circuit's panel name after normalization. Only the first match is added, so the sum
-            // covers feeder plus terminal only. For example, a 1.5 % feeder and a 2.0 % terminal
-            // give 3.5 %.
-            CircuitoInfo alim = dados.Circuitos.FirstOrDefault(x => !string.IsNullOrWhiteSpace(x.Descricao) && Normalizar(x.Descricao) == Normalizar(circuito.Painel) && Normalizar(x.Painel) != Normalizar(circuito.Painel));
+            // The feeder is found as the circuit in another panel whose destination panel (or,
+            // without one, description) matches this circuit's panel name after normalization.
+            // Only the first match is added, so the sum covers feeder plus terminal only. For
+            // example, a 1.5 % feeder and a 2.0 % terminal give 3.5 %.
+            CircuitoInfo alim = dados.Circuitos.FirstOrDefault(x =>
+            {
+                string destino = !string.IsNullOrWhiteSpace(x.PainelDestino) ? x.PainelDestino : x.Descricao;
+                return !string.IsNullOrWhiteSpace(destino) && Normalizar(destino) == Normalizar(circuito.Painel) && Normalizar(x.Painel) != Normalizar(circuito.Painel);
+            });
             if (alim != null) total += Math.Max(0, alim.QuedaTensaoPct);
             return total;
         }
