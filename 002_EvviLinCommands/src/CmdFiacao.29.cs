@@ -84,14 +84,14 @@ namespace EvviLin.Commands
 
                 adicionarCandidatos(circuitoNormalizado);
 
-                // A circuit with a trailing letter, such as "12B", is also looked up as "12" so
-                // phases stored under the bare number are still found.
+                // A circuit with a trailing letter, such as "12B", with no phases of its own is
+                // also looked up as "12" so phases stored under the bare number are still found.
                 string circuitoSemLetra = Regex.Replace(
                     circuitoNormalizado,
                     "[A-Z]+$",
                     "");
 
-                if (!string.Equals(circuitoSemLetra, circuitoNormalizado, StringComparison.OrdinalIgnoreCase))
+                if (fases.Count == 0 && !string.Equals(circuitoSemLetra, circuitoNormalizado, StringComparison.OrdinalIgnoreCase))
                 {
                     adicionarCandidatos(circuitoSemLetra);
                 }

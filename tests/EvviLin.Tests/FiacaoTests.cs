@@ -133,5 +133,21 @@ namespace EvviLin.Tests
             Assert.Equal(new[] { "2A" }, (List<string>)Chamar(cmd, "FiltrarComandosPeloRamoReal", grafo, doc.GetElement(new ElementId(73)), new List<string> { "2A" }));
             Assert.Empty((List<string>)Chamar(cmd, "FiltrarComandosPeloRamoReal", grafo, reserva, new List<string> { "2A" }));
         }
+
+        [Fact]
+        public void CircuitoDeLinha12BNaTabelaDoQdc_FicaComAPropriaFase()
+        {
+            var cmd = new CmdFiacao();
+            // Como a leitura da tabela do QDC registra as linhas 12A (fase A) e 12B (fase B), cada uma também sob "12".
+            var mapa = new Dictionary<string, List<string>>(System.StringComparer.OrdinalIgnoreCase);
+            foreach (var linha in new[] { new[] { "12A", "Fase A" }, new[] { "12B", "Fase B" } })
+            {
+                Chamar(cmd, "RegistrarFasesCircuitoQdcFiacao", mapa, linha[0], new List<string> { linha[1] }, 50L, "QDC-01");
+                Chamar(cmd, "RegistrarFasesCircuitoQdcFiacao", mapa, "12", new List<string> { linha[1] }, 50L, "QDC-01");
+            }
+            typeof(CmdFiacao).GetField("_belravelMapaFasesQdcFiacao", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(cmd, mapa);
+
+            Assert.Equal(new[] { "Fase B" }, (List<string>)Chamar(cmd, "ObterFasesQdcFiacaoParaCircuito", "12B", 50L, "QDC-01"));
+        }
     }
 }
