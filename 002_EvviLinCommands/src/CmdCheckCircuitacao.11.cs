@@ -222,10 +222,10 @@ namespace EvviLin.Commands
                         // Module rows have no record-type prefix. Shifting them one slot right
                         // behind "DEMANDA" gives the 11-field layout that
                         // VerificarRegistroDemandaSnapshot expects, so fields 0–9 become 1–10.
-                        string[] v11 = new string[11];
-                        v11[0] = "DEMANDA";
-                        Array.Copy(f, 0, v11, 1, Math.Min(f.Length, 10));
-                        VerificarRegistroDemandaSnapshot(v11, resultado);
+                        string[] campos11 = new string[11];
+                        campos11[0] = "DEMANDA";
+                        Array.Copy(f, 0, campos11, 1, Math.Min(f.Length, 10));
+                        VerificarRegistroDemandaSnapshot(campos11, resultado);
                     }
                 }
             }

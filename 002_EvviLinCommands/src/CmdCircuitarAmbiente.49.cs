@@ -92,7 +92,7 @@ namespace EvviLin.Commands
                 if (criarCircuitoNativoIluminacao)
                     CriarCircuitosNativosIluminacaoDoRevit(doc, qdcSelecionado, itens, out iluminacaoCriados, out iluminacaoFalhas);
                 if (criarCircuitoNativoTomadasTeste)
-                    CriarCircuitosNativosTomadasTesteDoRevit(doc, qdcSelecionado, itens, out tomadasCriados, out tomadasFalhas);
+                    CriarCircuitosNativosTomadasDoRevit(doc, qdcSelecionado, itens, out tomadasCriados, out tomadasFalhas);
 
                 AtualizarItensComCircuitosNativosDoRevit(doc, itens, qdcNome);
                 SincronizarDadosReaisNosElementos(doc, itens);

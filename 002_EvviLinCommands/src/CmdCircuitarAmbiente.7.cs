@@ -21,7 +21,7 @@ namespace EvviLin.Commands
         /// panel. Every group adds exactly one to either the created count or the failure count,
         /// except groups whose work is redone by a later path.
         /// </summary>
-        private static void CriarCircuitosNativosTomadasTesteDoRevit(
+        private static void CriarCircuitosNativosTomadasDoRevit(
             Document doc,
             Element qdcSelecionado,
             List<CircuitarDispositivoItem> itens,

@@ -294,7 +294,7 @@ internal sealed partial class DimensionamentoCircuitosWindow : Window
 
         Action atualizarCamposTt = () =>
         {
-            objetCamposTtFinal();
+            AtualizarGradeAterramento();
         };
 
         // Handlers are attached only to the items present when the grid is built; rows added to

@@ -642,10 +642,10 @@ namespace EvviLin.Commands
                 // Two points at the same height snap only if they are closer than 120 mm in plan.
                 // Points at different heights, such as an outlet below a switch, snap within 500
                 // mm so that they share a vertical line.
-                const double toleranciaMismaDirecaoMm = 120.0;
+                const double toleranciaMesmaDirecaoMm = 120.0;
                 const double toleranciaAlturaDiferenteMm = 500.0;
 
-                double tolMesma = MmToFeet(toleranciaMismaDirecaoMm);
+                double tolMesma = MmToFeet(toleranciaMesmaDirecaoMm);
                 double tolAlturaDif = MmToFeet(toleranciaAlturaDiferenteMm);
 
                 double melhorDistancia = double.MaxValue;
