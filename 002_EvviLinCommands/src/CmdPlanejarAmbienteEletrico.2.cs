@@ -498,7 +498,7 @@ namespace EvviLin.Commands
                         {
                             // If the last entry is null it stays zero, and the correction loops
                             // below absorb the drift.
-                            double proporcao = (double)Math.Max(0, item.Quantidade) / (double)totalAtual;
+                            double proporcao = (double)Math.Max(0, item.Quantidade) / totalAtual;
                             nova = (int)Math.Round(totalDesejado * proporcao);
 
                             // Each non-empty item keeps at least one unit, but only when the

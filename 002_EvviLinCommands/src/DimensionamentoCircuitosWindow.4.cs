@@ -255,11 +255,7 @@ internal sealed partial class DimensionamentoCircuitosWindow : Window
         tempCenterStyle.Setters.Add(new Setter(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center));
         tempCenterStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, Brushes.Black));
 
-        Func<string, string, double, DataGridTextColumn> criarTT = (header, prop, width) =>
-        {
-            var c = CriarColunaCentralizada(header, prop, width);
-            return c;
-        };
+        Func<string, string, double, DataGridTextColumn> criarTT = (header, prop, width) => CriarColunaCentralizada(header, prop, width);
 
         var colunaU0 = criarTT("U0 automático (V)", nameof(BelravelAterramentoItem.U0V), 110);
         colunaU0.IsReadOnly = true;
