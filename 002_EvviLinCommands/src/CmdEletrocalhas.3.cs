@@ -127,10 +127,10 @@ namespace EvviLin.Commands
                         .FirstOrDefault();
 
                     if (bMaisProximo == null) continue;
-                    // Revit connector origins are in feet; 304.8 converts to millimetres, so a
+                    // Revit connector origins are in feet; MM_PER_FOOT converts to millimetres, so a
                     // referenced connector only links when the nearest recorded connector of that
                     // owner lies within 5 mm of it, e.g. 0.01 ft = 3.048 mm passes.
-                    if (bMaisProximo.Point.DistanceTo(pOutro) * 304.8 > 5.0) continue;
+                    if (bMaisProximo.Point.DistanceTo(pOutro) * MM_PER_FOOT > CONNECTOR_MATCH_TOL_MM) continue;
 
                     AddEdge(graph, a.NodeKey, bMaisProximo.NodeKey, MIN_EDGE_FT, 0);
                 }

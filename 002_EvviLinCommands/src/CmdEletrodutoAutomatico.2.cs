@@ -197,7 +197,7 @@ namespace EvviLin.Commands
                     ? end
                     : (GetShortestRouteExitPoint(endCandidate, false) ?? end);
 
-                double minSegment = MmToFeet(20);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
                 double planeThreshold = MmToFeet(40);
 
                 AddRoutePointIfValid(route, start);
@@ -324,7 +324,7 @@ namespace EvviLin.Commands
                 XYZ start = startCandidate.Point;
                 XYZ end = endCandidate.Point;
 
-                double minSegment = MmToFeet(20);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
                 double planeThreshold = MmToFeet(40);
 
                 bool isRigidStart = IsRigidConduleteElement(startCandidate.Owner);
@@ -669,7 +669,7 @@ namespace EvviLin.Commands
                 XYZ startExit = GetShortestRouteExitPoint(startCandidate, true) ?? start;
                 XYZ endExit = GetShortestRouteExitPoint(endCandidate, false) ?? end;
 
-                double minSegment = MmToFeet(20);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
                 double planeThreshold = MmToFeet(40);
 
                 AddRoutePointIfValid(route, start);

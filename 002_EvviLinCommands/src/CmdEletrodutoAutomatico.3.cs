@@ -519,7 +519,7 @@ namespace EvviLin.Commands
 
                 var startPoint = startCandidate.Point;
                 var endPoint = endCandidate.Point;
-                double minSegment = MmToFeet(20.0);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
 
                 var panelClearanceMm = startPanel ? startCandidate.DirectRouteClearanceMm : endCandidate.DirectRouteClearanceMm;
                 var panelTrayElevationFeet = startPanel ? startCandidate.DirectRouteLevelElevationFeet : endCandidate.DirectRouteLevelElevationFeet;
@@ -619,7 +619,7 @@ namespace EvviLin.Commands
                 var endPoint = endCandidate.Point;
                 var startExit = startInferior ? new XYZ(startPoint.X, startPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint);
                 var endExit = endInferior ? new XYZ(endPoint.X, endPoint.Y, qdcFloorElevation) : (GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint);
-                double minSegment = MmToFeet(20.0);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
 
                 AddRoutePointIfValid(pts, startPoint);
                 if (startPoint.DistanceTo(startExit) >= minSegment)
@@ -670,7 +670,7 @@ namespace EvviLin.Commands
                 var endPoint = endCandidate.Point;
                 var startExit = GetShortestRouteExitPoint(startCandidate, isStart: true) ?? startPoint;
                 var endExit = GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint;
-                double minSegment = MmToFeet(20.0);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
 
                 AddRoutePointIfValid(pts, startPoint);
                 if (startPoint.DistanceTo(startExit) >= minSegment)
@@ -736,7 +736,7 @@ namespace EvviLin.Commands
                 var endExit = endLateral
                     ? GetPanelLateralStraightExitPoint(endCandidate, startCandidate.Point)
                     : (GetShortestRouteExitPoint(endCandidate, isStart: false) ?? endPoint);
-                double minSegment = MmToFeet(20.0);
+                double minSegment = MmToFeet(MIN_SEGMENT_MM);
                 double levelTolerance = MmToFeet(40.0);
 
                 AddRoutePointIfValid(pts, startPoint);

@@ -210,7 +210,7 @@ namespace EvviLin.Commands
         private static List<XYZ> BuildOrthogonalRouteAtFixedZ(XYZ start, XYZ end, double fixedZ)
         {
             List<XYZ> pts = new List<XYZ>();
-            double minSeg = MmToFeet(20); // segmento mínimo: 20 mm
+            double minSeg = MmToFeet(MIN_SEGMENT_MM);
 
             if (start == null || end == null)
                 return pts;
