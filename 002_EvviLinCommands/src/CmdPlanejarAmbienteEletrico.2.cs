@@ -18,7 +18,7 @@ namespace EvviLin.Commands
 {
     public partial class CmdPlanejarAmbienteEletrico : IExternalCommand
     {
-        #region Regra existente dos espaos
+        #region Regra existente dos espaços
 
         /// <summary>
         /// Lists the plannable spaces for the picker. The list is limited to the active plan's
