@@ -250,10 +250,10 @@ namespace EvviLin.Commands
             // upstream sensitivity becomes 0.
             var protecaoMontante = paineisDps.FirstOrDefault(x => (x.Painel ?? string.Empty).IndexOf("MED", System.StringComparison.OrdinalIgnoreCase) >= 0);
             // The upstream panel is left out so it is never checked against itself.
-            var proteoesJusante = paineisDps
+            var protecoesJusante = paineisDps
                 .Where(x => x.UsarIdrPrincipal && (protecaoMontante == null || !string.Equals(x.Painel, protecaoMontante.Painel, System.StringComparison.OrdinalIgnoreCase)))
                 .ToList();
-            foreach (var protecaoJusante in proteoesJusante)
+            foreach (var protecaoJusante in protecoesJusante)
             {
                 double sensMontante = protecaoMontante != null && protecaoMontante.UsarIdrPrincipal ? protecaoMontante.SensibilidadeIdrPrincipalMa : 0.0;
                 double sensJusante = protecaoJusante.SensibilidadeIdrPrincipalMa;

@@ -145,11 +145,11 @@ namespace EvviLin.Commands
 
             // Opens its own transaction only when the document is not already modifiable, because
             // starting one inside a caller's transaction would fail.
-            bool stoppedReadOnly = !doc.IsModifiable;
+            bool criarTransacao = !doc.IsModifiable;
             Transaction trans = null;
             try
             {
-                if (stoppedReadOnly)
+                if (criarTransacao)
                 {
                     trans = new Transaction(doc, "BELRAVEL - Configurações do dimensionamento");
                     trans.Start();
@@ -159,14 +159,14 @@ namespace EvviLin.Commands
                 entity.Set(field, payload);
                 doc.ProjectInformation.SetEntity(entity);
 
-                if (stoppedReadOnly)
+                if (criarTransacao)
                     trans.Commit();
             }
             catch
             {
                 // Rolls back only a transaction this method started, then rethrows so the caller
                 // sees the failure.
-                if (stoppedReadOnly && trans != null && trans.GetStatus() == TransactionStatus.Started)
+                if (criarTransacao && trans != null && trans.GetStatus() == TransactionStatus.Started)
                     trans.RollBack();
                 throw;
             }

@@ -284,13 +284,13 @@ namespace EvviLin.Commands
                 bool celulaStatus = !cabecalho && c == indiceStatus;
                 if (celulaStatus)
                 {
-                    string pilla = classificacaoStatus == 1
+                    string corPilula = classificacaoStatus == 1
                         ? "0.78 0.47 0.00"
                         : classificacaoStatus == 0
                             ? "0.75 0.06 0.10"
                             : "0.05 0.45 0.20";
 
-                    pagina.Comandos.Add(pilla + " rg " + F(x + 2) + " " + F(y + 3) + " " + F(larguras[c] - 4) + " " + F(altura - 6) + " re f");
+                    pagina.Comandos.Add(corPilula + " rg " + F(x + 2) + " " + F(y + 3) + " " + F(larguras[c] - 4) + " " + F(altura - 6) + " re f");
                 }
 
                 // Centralização estimada do texto no sistema de coordenadas da página.

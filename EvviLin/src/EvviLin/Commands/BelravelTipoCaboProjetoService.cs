@@ -770,7 +770,7 @@ namespace EvviLin.Commands
                     // Catalog values are raised to at least 20 and 40. With no matching catalog
                     // model, 0 is used, so the stored values are 20 and 40, for example catalog 12
                     // becomes 20 and catalog 65 stays 65.
-                    double iteCatalogo = Math.Max(20.0, itemCatalogo != null ? itemCatalogo.InKa : 0.0);
+                    double inCatalogo = Math.Max(20.0, itemCatalogo != null ? itemCatalogo.InKa : 0.0);
                     double imaxCatalogo = Math.Max(40.0, itemCatalogo != null ? itemCatalogo.ImaxKa : 0.0);
                     string tipoDps = itemCatalogo != null ? itemCatalogo.TipoClasse : dps.TipoDpsRequerido;
                     var campos = new[]
@@ -783,7 +783,7 @@ namespace EvviLin.Commands
                         dps.ImaxKa.ToString("0.###", CultureInfo.InvariantCulture),
                         CodificarSnapshot(tipoDps),
                         uc.ToString("0.###", CultureInfo.InvariantCulture),
-                        iteCatalogo.ToString("0.###", CultureInfo.InvariantCulture),
+                        inCatalogo.ToString("0.###", CultureInfo.InvariantCulture),
                         imaxCatalogo.ToString("0.###", CultureInfo.InvariantCulture),
                         CodificarSnapshot(dps.FabricanteDpsCatalogo),
                         CodificarSnapshot(dps.ModeloDpsCatalogo),

@@ -96,7 +96,7 @@ namespace EvviLin.Commands
         {
             // EndModuleDiagnostic runs in the outer finally, so it happens on every return path,
             // including the license and document checks.
-            var __belravelDiag = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "CheckEletrico");
+            var diagnosticSession = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "CheckEletrico");
             try
             {
 
@@ -146,7 +146,7 @@ namespace EvviLin.Commands
             }
 
             }
-            finally { CmdDiagnosticoRegressao.EndModuleDiagnostic(__belravelDiag); }
+            finally { CmdDiagnosticoRegressao.EndModuleDiagnostic(diagnosticSession); }
 }
 
         internal static CheckEletricoResultado ExecutarVerificacoes(Document doc, Action<double, string, string> progresso)

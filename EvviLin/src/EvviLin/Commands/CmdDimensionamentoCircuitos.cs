@@ -27,7 +27,7 @@ namespace EvviLin.Commands
         {
             // The diagnostic session is ended in the outer finally, so it closes on every return
             // path, including a cancelled license check.
-            CmdDiagnosticoRegressao.BelravelModuleDiagnosticSession __belravelDiag = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "DimensionarCircuitos");
+            CmdDiagnosticoRegressao.BelravelModuleDiagnosticSession diagnosticSession = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "DimensionarCircuitos");
             try
             {
                 if (!EvviLin.Licensing.LicenseManager.EnsureLicenseOrTrial()) return Result.Cancelled;
@@ -182,7 +182,7 @@ namespace EvviLin.Commands
             }
             finally
             {
-                CmdDiagnosticoRegressao.EndModuleDiagnostic(__belravelDiag);
+                CmdDiagnosticoRegressao.EndModuleDiagnostic(diagnosticSession);
             }
         }
 

@@ -28,7 +28,7 @@ namespace EvviLin.Commands
 
         public Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements)
         {
-            CmdDiagnosticoRegressao.BelravelModuleDiagnosticSession __belravelModuleDiagnosticSession = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "TabelaFiacao");
+            CmdDiagnosticoRegressao.BelravelModuleDiagnosticSession diagnosticSession = CmdDiagnosticoRegressao.BeginModuleDiagnostic(commandData, "TabelaFiacao");
             try
             {
                 if (!EvviLin.Licensing.LicenseManager.EnsureLicenseOrTrial())
@@ -239,7 +239,7 @@ namespace EvviLin.Commands
             }
             finally
             {
-                CmdDiagnosticoRegressao.EndModuleDiagnostic(__belravelModuleDiagnosticSession);
+                CmdDiagnosticoRegressao.EndModuleDiagnostic(diagnosticSession);
             }
         }
 
