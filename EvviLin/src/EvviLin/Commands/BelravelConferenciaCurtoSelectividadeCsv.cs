@@ -158,11 +158,10 @@ namespace EvviLin.Commands
             var aterram = (aterramento ?? Enumerable.Empty<BelravelAterramentoItem>()).FirstOrDefault();
             if (aterram != null)
             {
-                var atermEscolhido = aterram;
                 // The RA, IDR and UL columns are filled only for TT schemes and are left blank
                 // otherwise.
                 linhas.Add(string.Join(";",
-                    "ATERRAMENTO", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", FormatarTexto(atermEscolhido.Resultado), FormatarTexto(atermEscolhido.Esquema), FormatarNumero(atermEscolhido.U0V), "","","","", atermEscolhido.EhTt ? FormatarNumero(atermEscolhido.RaOhm) : "", atermEscolhido.EhTt ? FormatarNumero(atermEscolhido.IdrMa) : "", atermEscolhido.EhTt ? FormatarNumero(atermEscolhido.UlV) : "", FormatarTexto(atermEscolhido.Resultado), "", "", "", "", FormatarTexto(atermEscolhido.ResumoTn), "", "", "", "", FormatarTexto(atermEscolhido.ResumoTt), "", "", "", ""));
+                    "ATERRAMENTO", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", FormatarTexto(aterram.Resultado), FormatarTexto(aterram.Esquema), FormatarNumero(aterram.U0V), "","","","", aterram.EhTt ? FormatarNumero(aterram.RaOhm) : "", aterram.EhTt ? FormatarNumero(aterram.IdrMa) : "", aterram.EhTt ? FormatarNumero(aterram.UlV) : "", FormatarTexto(aterram.Resultado), "", "", "", "", FormatarTexto(aterram.ResumoTn), "", "", "", "", FormatarTexto(aterram.ResumoTt), "", "", "", ""));
             }
 
             // The list is materialized because the same items are read by three loops and updated

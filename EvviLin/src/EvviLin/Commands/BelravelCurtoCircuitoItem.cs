@@ -557,8 +557,7 @@ namespace EvviLin.Commands
             {
                 // Null or blank input resets to "Automático". Other text is stored trimmed,
                 // without validation against OpcoesModeloProtecao.
-                string novo = string.IsNullOrWhiteSpace(value) ? "Automático" : value.Trim();
-                _alterarModelo = novo;
+                _alterarModelo = string.IsNullOrWhiteSpace(value) ? "Automático" : value.Trim();
                 Atualizar();
             }
         }

@@ -80,8 +80,7 @@ namespace EvviLin.Commands
 
             // Installed power is summed from the same clamped values, so it matches the sum of the
             // category totals including unclassified loads.
-            double potInst = cargas.Sum(c => Math.Max(0.0, c.PotenciaVA));
-            resultado.PotenciaInstaladaVA       = potInst;
+            resultado.PotenciaInstaladaVA       = cargas.Sum(c => Math.Max(0.0, c.PotenciaVA));
             resultado.PotenciaDemandadaVA       = totalDem;
             // The 0.0001 VA threshold keeps rounding residue from flagging unclassified load.
             resultado.TemCargaNaoClassificada   = outrasClass > 0.0001;

@@ -231,11 +231,9 @@ namespace EvviLin.Commands
         {
             get
             {
-                var polos = UsarDps && PolosDpsNecessarios > 0
+                return UsarDps && PolosDpsNecessarios > 0
                     ? PolosDpsNecessarios.ToString(CultureInfo.CurrentCulture)
                     : "—";
-
-                return polos;
             }
         }
 
@@ -257,11 +255,9 @@ namespace EvviLin.Commands
         {
             get
             {
-                var esquema = UsarDps && !string.IsNullOrWhiteSpace(EsquemaLigacaoDps)
+                return UsarDps && !string.IsNullOrWhiteSpace(EsquemaLigacaoDps)
                     ? EsquemaLigacaoDps.Trim()
                     : "—";
-
-                return esquema;
             }
         }
 

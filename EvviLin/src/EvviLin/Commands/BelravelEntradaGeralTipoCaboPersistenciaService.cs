@@ -204,8 +204,7 @@ namespace EvviLin.Commands
 
         private static string Codificar(string valor)
         {
-            string texto = valor ?? string.Empty;
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(texto));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(valor ?? string.Empty));
         }
 
         /// <summary>

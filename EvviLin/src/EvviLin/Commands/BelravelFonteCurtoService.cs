@@ -94,8 +94,7 @@ namespace EvviLin.Commands
                 item.OrigemDados = p[9];
                 // Only V3 stores the study level; for V1 and V2 it is inferred, so any positive
                 // X/R means "Avançado" and zero means "Simplificado".
-                string nivel = v3 ? p[10] : xr > 0.000001 ? "Avançado" : "Simplificado";
-                item.NivelEstudo = nivel;
+                item.NivelEstudo = v3 ? p[10] : xr > 0.000001 ? "Avançado" : "Simplificado";
                 item.RelacaoXr = item.EhAvancado ? xr : 0.0;
                 item.IccMinimaInformadaKa = v3 ? P(p[11]) : 0.0;
                 // RelacaoXr must stay 0 unless the study is advanced, even if a nonzero X/R was

@@ -78,8 +78,7 @@ namespace EvviLin.Commands
                     var imax = LerNumero(eq, NomesImax);
                     // The DPS counts as in use when any parameter is filled. Values at or below
                     // 0.0001 count as empty, so a cleared parameter (0) leaves UsarDps false.
-                    var usar = !string.IsNullOrWhiteSpace(tipo) || uc > 0.0001 || inKa > 0.0001 || imax > 0.0001;
-                    item.UsarDps = usar;
+                    item.UsarDps = !string.IsNullOrWhiteSpace(tipo) || uc > 0.0001 || inKa > 0.0001 || imax > 0.0001;
                     if (!string.IsNullOrWhiteSpace(tipo)) item.Tipo = tipo;
                     if (uc > 0.0001) item.UcV = uc;
                     if (inKa > 0.0001) item.InKa = inKa;

@@ -2076,8 +2076,7 @@ namespace EvviLin.Commands
                 return;
             }
 
-            var limiteQueda = LimiteQuedaTrechoPercentual;
-            if (QuedaTensaoPercentual > (limiteQueda + 0.0001) ||
+            if (QuedaTensaoPercentual > (LimiteQuedaTrechoPercentual + 0.0001) ||
                 QuedaAcumuladaPercentual > (LimiteQuedaGlobalPercentual + 0.0001))
             {
                 StatusDimensionamento = "Queda de tensão elevada";
