@@ -375,7 +375,6 @@ namespace EvviLin.Commands
                 var candidatos = new FilteredElementCollector(doc)
                     .OfCategory(BuiltInCategory.OST_ElectricalEquipment)
                     .WhereElementIsNotElementType()
-                    .Cast<Element>()
                     .Where(e =>
                     {
                         string nome = ((e.Name ?? string.Empty) + " " + (doc.GetElement(e.GetTypeId())?.Name ?? string.Empty)).ToUpperInvariant();

@@ -302,7 +302,7 @@ namespace EvviLin.Commands
                                         // read before the delete. After Delete the old Definition
                                         // and the binding it owns no longer exist.
                                         ForgeTypeId grupoOriginal=c.Definicao.GetGroupTypeId();
-                                        Definition definicaoDestino=c.CriarDestino?criadas[c.Nome]:((ParameterElement)c.Oficial).GetDefinition();
+                                        Definition definicaoDestino=c.CriarDestino?criadas[c.Nome]:c.Oficial.GetDefinition();
                                         CategorySet categoriasPreCommit=NovoConjunto(doc,c.Categorias);
                                         log.Add("ETAPA_V8_3;"+c.Nome+";"+etapa+";OK");
 
@@ -562,7 +562,7 @@ namespace EvviLin.Commands
         private static bool BuscarVinculo(Document doc,string nome,out Definition def,out ElementBinding binding,out int quantidade)
         {
             def=null;binding=null;quantidade=0;
-            DefinitionBindingMapIterator it=((DefinitionBindingMap)doc.ParameterBindings).ForwardIterator();it.Reset();
+            DefinitionBindingMapIterator it=doc.ParameterBindings.ForwardIterator();it.Reset();
             // Every binding with a matching name is counted. When there are several, def and
             // binding hold the last one, so callers must check that quantidade equals 1.
             while(it.MoveNext()) if(it.Key!=null && string.Equals(it.Key.Name,nome,StringComparison.OrdinalIgnoreCase)){quantidade++;def=it.Key;binding=it.Current as ElementBinding;}

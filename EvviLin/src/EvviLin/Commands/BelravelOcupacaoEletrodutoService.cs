@@ -338,7 +338,7 @@ namespace EvviLin.Commands
                     // Conduit area uses the internal diameter: π·d²/4. Cable trays use width ×
                     // height instead.
                     double areaInternaMm2 = !ehEletrocalha && diInternoAtualMm > 0.0
-                        ? 3.141592653589793 * diInternoAtualMm * diInternoAtualMm / 4.0
+                        ? Math.PI * diInternoAtualMm * diInternoAtualMm / 4.0
                         : (ehEletrocalha ? ObterAreaGeometricaEletrocalhaMm2(eletroduto) : 0.0);
                     double areaCabosMm2 = condutores.Sum(x => x.AreaTotalMm2);
                     int qtdCabos = condutores.Sum(x => Math.Max(0, x.Quantidade));
@@ -1120,7 +1120,7 @@ namespace EvviLin.Commands
                 if (diInterno <= 0.0)
                     continue;
 
-                double area = 3.141592653589793 * diInterno * diInterno / 4.0;
+                double area = Math.PI * diInterno * diInterno / 4.0;
                 double ocup = area > 0.0 ? areaCabos / area * 100.0 : double.PositiveInfinity;
                 if (ocup <= limite + 0.0001)
                     return diametro;

@@ -840,7 +840,7 @@ namespace EvviLin.Commands
                 if (curve == null) return ElementId.InvalidElementId;
 
                 // Tipo de sistema da tubulação.
-                Parameter p = ((Element)curve).get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
+                Parameter p = curve.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM);
 
                 if (p != null && p.AsElementId() != ElementId.InvalidElementId)
                     return p.AsElementId();
@@ -849,7 +849,7 @@ namespace EvviLin.Commands
 
             try
             {
-                Parameter p2 = ((Element)curve).get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM);
+                Parameter p2 = curve.get_Parameter(BuiltInParameter.RBS_DUCT_SYSTEM_TYPE_PARAM);
 
                 if (p2 != null && p2.AsElementId() != ElementId.InvalidElementId)
                     return p2.AsElementId();

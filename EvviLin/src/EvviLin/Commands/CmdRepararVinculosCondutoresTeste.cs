@@ -584,7 +584,7 @@ namespace EvviLin.Commands
                                         
                                         Definition destinoIdentity = c.CriarDestino
                                             ? (Definition)criadasTemp[c.Nome]
-                                            : ((ParameterElement)c.Oficial).GetDefinition();
+                                            : c.Oficial.GetDefinition();
                                         CategorySet cs = NovoConjunto(doc, c.Categorias);
                                         
                                         historico.Add("ETAPA_V8_3;" + c.Nome + ";" + etapa + ";OK");
