@@ -116,7 +116,7 @@ namespace EvviLin
             "EvviLin.Commands.CmdDesvioManual"
             );
 
-            PushButtonData btnDiagnosticoRegressao = new PushButtonData(
+            PushButtonData btnCheckInfra = new PushButtonData(
             "BELRAVEL_DiagnosticoRegressao",
              "Check de\nInfraestrutura",
              dllLocation,
@@ -198,7 +198,7 @@ namespace EvviLin
             btnEletrocalhas.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
             btnTagsEletrocalhas.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
             btnDesvioManual.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
-            btnDiagnosticoRegressao.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
+            btnCheckInfra.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
             btnAnotacaoAutomatica.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
             btnFiacao.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
             btnVerificarEletrodutos.AvailabilityClassName = "EvviLin.Licensing.ProtectedCommandAvailability";
@@ -251,7 +251,7 @@ namespace EvviLin
             PushButton btnDesvioManualPush = panelEletrica.AddItem(btnDesvioManual) as PushButton;
             panelEletrica.AddSeparator();
 
-            PushButton btnDiagnosticoPush = panelEletrica.AddItem(btnDiagnosticoRegressao) as PushButton;
+            PushButton btnCheckInfraPush = panelEletrica.AddItem(btnCheckInfra) as PushButton;
             panelEletrica.AddSeparator();
 
             PushButton btnFiacaoPush = panelEletrica.AddItem(btnFiacao) as PushButton;
@@ -472,12 +472,12 @@ namespace EvviLin
                         "BELRAVEL Check Elétrico: ferramenta para auditar circuitos, cargas, quadros, parâmetros e inconsistências antes da entrega do projeto.";
                 }
 
-                if (btnDiagnosticoPush != null)
+                if (btnCheckInfraPush != null)
                 {
-                    btnDiagnosticoPush.ToolTip =
+                    btnCheckInfraPush.ToolTip =
                         "Executa o Check de Infraestrutura do projeto elétrico.";
 
-                    btnDiagnosticoPush.LongDescription =
+                    btnCheckInfraPush.LongDescription =
                         "Ferramenta do BELRAVEL Electric Tools para analisar a infraestrutura elétrica do modelo e identificar inconsistências " +
                         "de continuidade, caminhos e elementos de infraestrutura antes da entrega do projeto.";
                 }
@@ -612,7 +612,7 @@ namespace EvviLin
                 // Three check buttons share the same icon file, so replacing it changes all of them.
                 DefinirIcone(btnCheckCircuitacaoPush, dllFolder, "check_belravel.png");
 
-                DefinirIcone(btnDiagnosticoPush, dllFolder, "check_belravel.png");
+                DefinirIcone(btnCheckInfraPush, dllFolder, "check_belravel.png");
 
                 // Etapa 11: Dúvidas?
                 DefinirIcone(btnDuvidasPush, dllFolder, "duvidas_belravel.png");
