@@ -223,9 +223,9 @@ namespace Autodesk.Revit.DB.Electrical
             });
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_NUMBER, () => CircuitNumber);
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_APPARENT_LOAD, () => ApparentLoad);
-            AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEA_PARAM, () => ApparentLoadPhaseA);
-            AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEB_PARAM, () => ApparentLoadPhaseB);
-            AdicionarCalculado(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEC_PARAM, () => ApparentLoadPhaseC);
+            AdicionarCalculado(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEA, () => ApparentLoadPhaseA);
+            AdicionarCalculado(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEB, () => ApparentLoadPhaseB);
+            AdicionarCalculado(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEC, () => ApparentLoadPhaseC);
             // as in Revit, only a spare or a space takes its number of poles from the user
             AdicionarCalculado(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, () => PolesNumber, v =>
             {

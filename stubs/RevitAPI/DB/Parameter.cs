@@ -229,9 +229,9 @@ namespace Autodesk.Revit.DB
             D(BuiltInParameter.RBS_ELECTRICAL_DATA, "Electrical Data", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_APPARENT_LOAD, "Apparent Load", StorageType.Double, SpecTypeId.ApparentPower);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_COMMENTS_PARAM, "Comments", StorageType.String);
-            D(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEA_PARAM, "Apparent Load Phase A", StorageType.Double, SpecTypeId.ApparentPower);
-            D(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEB_PARAM, "Apparent Load Phase B", StorageType.Double, SpecTypeId.ApparentPower);
-            D(BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEC_PARAM, "Apparent Load Phase C", StorageType.Double, SpecTypeId.ApparentPower);
+            D(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEA, "Apparent Load Phase A", StorageType.Double, SpecTypeId.ApparentPower);
+            D(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEB, "Apparent Load Phase B", StorageType.Double, SpecTypeId.ApparentPower);
+            D(BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEC, "Apparent Load Phase C", StorageType.Double, SpecTypeId.ApparentPower);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NAME, "Load Name", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NOTES, "Circuit Notes", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_CIRCUIT_NOTES_PARAM, "Circuit Notes", StorageType.String);
@@ -242,7 +242,7 @@ namespace Autodesk.Revit.DB
             D(BuiltInParameter.RBS_ELEC_NOTES_PARAM, "Notes", StorageType.String);
             D(BuiltInParameter.RBS_ELEC_NUMBER_OF_POLES, "Number of Poles", StorageType.Integer);
             D(BuiltInParameter.RBS_ELEC_PANEL_NAME, "Panel Name", StorageType.String);
-            D(BuiltInParameter.RBS_ELEC_PANEL_TOTALAPPARENTLOAD_PARAM, "Total Connected", StorageType.Double, SpecTypeId.ApparentPower);
+            D(BuiltInParameter.RBS_ELEC_PANEL_TOTALLOAD_PARAM, "Total Connected", StorageType.Double, SpecTypeId.ApparentPower);
             D(BuiltInParameter.RBS_ELEC_POWER_FACTOR, "Power Factor", StorageType.Double);
             D(BuiltInParameter.RBS_ELEC_POWER_FACTOR_STATE, "Power Factor State", StorageType.Integer);
             D(BuiltInParameter.RBS_ELEC_SWITCH_ID_PARAM, "Switch ID", StorageType.String);

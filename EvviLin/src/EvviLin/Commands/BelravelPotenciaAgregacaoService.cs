@@ -283,7 +283,7 @@ namespace EvviLin.Commands
                 return 0.0;
             }
 
-            return LerPotencia(painel, BuiltInParameter.RBS_ELEC_PANEL_TOTALAPPARENTLOAD_PARAM, UnitTypeId.VoltAmperes);
+            return LerPotencia(painel, BuiltInParameter.RBS_ELEC_PANEL_TOTALLOAD_PARAM, UnitTypeId.VoltAmperes);
         }
 
         /// <summary>

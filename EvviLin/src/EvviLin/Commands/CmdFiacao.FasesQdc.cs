@@ -372,9 +372,9 @@ namespace EvviLin.Commands
                 try
                 {
                     BuiltInParameter bip = BuiltInParameter.INVALID;
-                    if (f == "A") bip = BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEA_PARAM;
-                    if (f == "B") bip = BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEB_PARAM;
-                    if (f == "C") bip = BuiltInParameter.RBS_ELEC_CIRCUIT_LOAD_APPARENT_PHASEC_PARAM;
+                    if (f == "A") bip = BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEA;
+                    if (f == "B") bip = BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEB;
+                    if (f == "C") bip = BuiltInParameter.RBS_ELEC_APPARENT_LOAD_PHASEC;
 
                     // A parameter that exists but is stored as text is still marked as found, and
                     // its load stays at zero. The name search below runs next.
