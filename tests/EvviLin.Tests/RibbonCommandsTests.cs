@@ -67,7 +67,7 @@ namespace EvviLin.Tests
             Type t = typeof(CmdSepararAmbientesAutomatico);
             Level nivel = (Level)El(doc, 1);
             object ambientes = Chamar(t, "ColetarAmbientesVinculados", doc, nivel);
-            return EmTransacao(doc, () => Chamar(t, "SepararAmbientes", doc, (ViewPlan)doc.ActiveView, nivel, ambientes));
+            return EmTransacao(doc, () => Chamar(t, "SepararAmbientes", doc, doc.ActiveView, nivel, ambientes));
         }
 
         [Fact]

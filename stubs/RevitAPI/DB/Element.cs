@@ -288,7 +288,7 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, ElementId categoryId)
         {
             if (categoryId == null) return null;
-            return document.Settings.Categories.get_Item((BuiltInCategory)(int)categoryId.Value);
+            return document.Settings.Categories.get_Item((BuiltInCategory)categoryId.Value);
         }
 
         internal static readonly Dictionary<BuiltInCategory, string> Nomes = new Dictionary<BuiltInCategory, string>
