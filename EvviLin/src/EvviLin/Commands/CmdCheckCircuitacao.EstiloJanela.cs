@@ -176,15 +176,7 @@ namespace EvviLin.Commands
 
                     // The fixed 26 column reserves room for the caret. The first column takes the
                     // remaining width, and long item text is cut with an ellipsis.
-                    bodyFactory.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
-                    {
-                        var grid = s as Grid;
-                        if (grid != null && grid.ColumnDefinitions.Count == 0)
-                        {
-                            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-                            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(26) });
-                        }
-                    }));
+                    BelravelColunasTemplate.AdicionarAoCarregar(bodyFactory, 26);
 
                     // Texto do item selecionado (coluna 0)
                     var itemTextFactory = new FrameworkElementFactory(typeof(TextBlock));

@@ -160,13 +160,7 @@ namespace EvviLin.Commands
 
                     // Column 1 is fixed at 26 wide for the arrow. Column 0 takes the rest, and
                     // long text there is cut short with an ellipsis.
-                    gridConteudo.AddHandler(System.Windows.FrameworkElement.LoadedEvent, new System.Windows.RoutedEventHandler((s, e) =>
-                    {
-                        var g = s as System.Windows.Controls.Grid;
-                        if (g == null || g.ColumnDefinitions.Count > 0) return;
-                        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition());
-                        g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(26) });
-                    }));
+                    BelravelColunasTemplate.AdicionarAoCarregar(gridConteudo, 26);
 
                     // Texto do item selecionado (coluna 0)
                     var textBlockFactory = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));

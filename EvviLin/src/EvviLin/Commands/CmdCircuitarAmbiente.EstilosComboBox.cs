@@ -47,18 +47,6 @@ namespace EvviLin.Commands
         }
 
         /// <summary>
-        /// Gives a templated Grid a star text column and a 26-unit arrow column once it is loaded.
-        /// </summary>
-        private static void BelravelAddGridColumns(object sender, RoutedEventArgs e)
-        {
-            if (sender is Grid g && g.ColumnDefinitions.Count == 0)
-            {
-                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
-            }
-        }
-
-        /// <summary>
         /// Replaces the whole template of an editable ComboBox with a dark one. It has a text box,
         /// an arrow toggle and a scrolling popup. Failures are swallowed, leaving the old template
         /// in place.
@@ -84,7 +72,7 @@ namespace EvviLin.Commands
                 // Colunas do texto editável e da seta.
                 // Star width gives the text all space left after the fixed 26-unit arrow column.
                 // For example, a combo 200 wide leaves 174 for text, minus the border.
-                innerGrid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BelravelAddGridColumns));
+                BelravelColunasTemplate.AdicionarAoCarregar(innerGrid, 26);
 
                 var editableTextBox = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBox));
                 // ComboBox finds its editable text box by this exact part name. Renaming it stops
@@ -268,7 +256,7 @@ namespace EvviLin.Commands
 
                 // The first column is one star wide, so the text takes
                 // everything except the 26-unit arrow column.
-                content.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler(BelravelAddGridColumns));
+                BelravelColunasTemplate.AdicionarAoCarregar(content, 26);
 
                 var contentPresenter = new System.Windows.FrameworkElementFactory(typeof(TextBlock));
                 contentPresenter.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 4, 0));

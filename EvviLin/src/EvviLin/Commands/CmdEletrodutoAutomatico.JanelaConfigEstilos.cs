@@ -155,15 +155,7 @@ namespace EvviLin.Commands
                     // takes the rest, and long text is trimmed with an ellipsis before it reaches
                     // the arrow. A Grid takes no ColumnDefinition as a template child, so the
                     // columns are added once the Grid is loaded.
-                    selectedBox.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
-                    {
-                        var grid = s as Grid;
-                        if (grid != null && grid.ColumnDefinitions.Count == 0)
-                        {
-                            grid.ColumnDefinitions.Add(new ColumnDefinition());
-                            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(26) });
-                        }
-                    }));
+                    BelravelColunasTemplate.AdicionarAoCarregar(selectedBox, 26);
 
                     var selectedText = new FrameworkElementFactory(typeof(TextBlock));
                     selectedText.SetValue(FrameworkElement.MarginProperty, new Thickness(8, 0, 4, 0));

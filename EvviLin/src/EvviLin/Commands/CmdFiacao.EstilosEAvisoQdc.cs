@@ -87,7 +87,7 @@ namespace EvviLin.Commands
 
                 // The fixed 26-pixel column keeps room for the arrow. The star column gives all
                 // remaining width to the selected text.
-                dock.AddHandler(System.Windows.FrameworkElement.LoadedEvent, new System.Windows.RoutedEventHandler(BelravelAddComboColumns));
+                BelravelColunasTemplate.AdicionarAoCarregar(dock, 26);
 
                 var text = new System.Windows.FrameworkElementFactory(typeof(System.Windows.Controls.TextBlock));
                 text.SetValue(System.Windows.Controls.TextBlock.MarginProperty, new System.Windows.Thickness(8, 0, 4, 0));
@@ -160,14 +160,6 @@ namespace EvviLin.Commands
                 combo.Template = template;
             }
             catch { }
-        }
-
-        private static void BelravelAddComboColumns(object sender, System.Windows.RoutedEventArgs e)
-        {
-            var g = sender as System.Windows.Controls.Grid;
-            if (g == null || g.ColumnDefinitions.Count > 0) return;
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            g.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(26) });
         }
 
         private static void BelravelStyleButton(Button b, bool primary)

@@ -80,13 +80,7 @@ namespace EvviLin.Commands
 
                     var grid = new FrameworkElementFactory(typeof(Grid));
                     grid.SetValue(Panel.BackgroundProperty, bg);
-                    grid.AddHandler(FrameworkElement.LoadedEvent, new RoutedEventHandler((s, e) =>
-                    {
-                        var g = s as System.Windows.Controls.Grid;
-                        if (g == null || g.ColumnDefinitions.Count > 0) return;
-                        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                        g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(28) });
-                    }));
+                    BelravelColunasTemplate.AdicionarAoCarregar(grid, 28);
 
                     var contentText = new FrameworkElementFactory(typeof(TextBlock));
                     contentText.SetValue(TextBlock.ForegroundProperty, fg);
