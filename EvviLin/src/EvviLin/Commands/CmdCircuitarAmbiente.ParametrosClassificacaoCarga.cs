@@ -655,7 +655,7 @@ namespace EvviLin.Commands
         /// if none was set or no classification was found. If the element has no such parameter,
         /// neither counter changes.
         /// </summary>
-        private static void AplicarClassificacaoCarga(Element e, string nomeClassificacao, ref int ok, ref int falha)
+        private static void AplicarClassificacaoCarga(Element e, string nomeClassificacao, ref int ok, ref int falha, string prefixoExcluido = null)
         {
             try
             {
@@ -663,6 +663,8 @@ namespace EvviLin.Commands
                     return;
 
                 List<Parameter> parametros = EncontrarParametrosClassificacaoCarga(e, true);
+                if (parametros != null && prefixoExcluido != null)
+                    parametros = parametros.Where(p => !NomeParametroNormalizado(p).StartsWith(prefixoExcluido)).ToList();
                 if (parametros == null || parametros.Count == 0)
                     return;
 
@@ -687,50 +689,6 @@ namespace EvviLin.Commands
                         if (p.StorageType != StorageType.ElementId)
                             continue;
 
-                        p.Set(id);
-                        aplicados++;
-                    }
-                    catch
-                    {
-                    }
-                }
-
-                if (aplicados > 0)
-                    ok++;
-                else
-                    falha++;
-            }
-            catch
-            {
-                falha++;
-            }
-        }
-
-        private static void AplicarClassificacaoCargaExcetoTomada(Element e, string nomeClassificacao, ref int ok, ref int falha)
-        {
-            try
-            {
-                if (e == null || string.IsNullOrWhiteSpace(nomeClassificacao))
-                    return;
-
-                List<Parameter> parametros = EncontrarParametrosClassificacaoCarga(e, true)
-                    .Where(p => !NomeParametroNormalizado(p).StartsWith("tomada"))
-                    .ToList();
-                if (parametros.Count == 0)
-                    return;
-
-                ElementId id = EncontrarClassificacaoCargaPorNome(e.Document, nomeClassificacao);
-                if (id == ElementId.InvalidElementId)
-                {
-                    falha++;
-                    return;
-                }
-
-                int aplicados = 0;
-                foreach (Parameter p in parametros)
-                {
-                    try
-                    {
                         p.Set(id);
                         aplicados++;
                     }
@@ -1127,7 +1085,7 @@ namespace EvviLin.Commands
                             // Command items also get a wider classification write, so ElementId
                             // load parameters without an "interruptor" prefix are set too, except
                             // the "tomada" prefixed ones.
-                            AplicarClassificacaoCargaExcetoTomada(e, usoOriginal, ref foco, ref falha);
+                            AplicarClassificacaoCarga(e, usoOriginal, ref foco, ref falha, "tomada");
                             AplicarParametroTexto(e, new string[] {
                                 "Interruptor_Tipo de Carga", "Interruptor_Tipo da Carga", "Interruptor_Load Classification", "Interruptor_Load Type", "Interruptor_Uso", "Interruptor_Use"
                             }, usoOriginal, ref foco, ref falha);
