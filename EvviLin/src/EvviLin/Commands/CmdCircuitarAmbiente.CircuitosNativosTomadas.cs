@@ -245,7 +245,8 @@ namespace EvviLin.Commands
                                     if (sistemaAntigo == null || sistemaAntigo.Id == ElementId.InvalidElementId)
                                         continue;
 
-                                    if (TentarRemoverElementosDoCircuito(sistemaAntigo, ids.Where(id => ObterIdsElementosDoSistema(sistemaAntigo).Contains(BelravelIdInt(id))).ToList(), doc))
+                                    HashSet<int> idsDoSistema = ObterIdsElementosDoSistema(sistemaAntigo);
+                                    if (TentarRemoverElementosDoCircuito(sistemaAntigo, ids.Where(id => idsDoSistema.Contains(BelravelIdInt(id))).ToList(), doc))
                                         algumaRemocaoFeita = true;
                                     else if (SistemaContemSomenteIdsSelecionados(sistemaAntigo, ids))
                                     {
