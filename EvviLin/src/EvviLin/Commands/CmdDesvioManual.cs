@@ -755,13 +755,10 @@ namespace EvviLin.Commands
                     if (el == null)
                         return new List<Element>();
 
-                    if (el != null)
-                    {
-                        // Parameters are copied right after each creation, before any fittings are
-                        // added.
-                        CopiarParametrosEditaveis(infra, el);
-                        criados.Add(el);
-                    }
+                    // Parameters are copied right after each creation, before any fittings are
+                    // added.
+                    CopiarParametrosEditaveis(infra, el);
+                    criados.Add(el);
                 }
             }
             catch
