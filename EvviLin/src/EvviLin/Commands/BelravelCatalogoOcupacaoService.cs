@@ -598,8 +598,8 @@ namespace EvviLin.Commands
                 // Keys are the item positions, so conduit types that share a name stay separate.
                 var dimensoesGerais = UnirTodosOsTamanhos(
                     catalogos.Where(x => x != null && x.DiametroInternoPorNominalMm != null)
-                             .Select((x, i) => new KeyValuePair<string, Dictionary<double, double>>(i.ToString(System.Globalization.CultureInfo.InvariantCulture), x.DiametroInternoPorNominalMm))
-                             .ToDictionary(x => x.Key, x => x.Value, StringComparer.OrdinalIgnoreCase));
+                             .Select((x, i) => new { Posicao = i, x.DiametroInternoPorNominalMm })
+                             .ToDictionary(x => x.Posicao.ToString(System.Globalization.CultureInfo.InvariantCulture), x => x.DiametroInternoPorNominalMm));
 
                 catalogos.Insert(0, new BelravelEletrodutoCatalogoItem
                 {
