@@ -88,11 +88,7 @@ namespace EvviLin.Commands
             // without one, description) matches this circuit's panel name after normalization.
             // Only the first match is added, so the sum covers feeder plus terminal only. For
             // example, a 1.5 % feeder and a 2.0 % terminal give 3.5 %.
-            CircuitoInfo alim = dados.Circuitos.FirstOrDefault(x =>
-            {
-                string destino = !string.IsNullOrWhiteSpace(x.PainelDestino) ? x.PainelDestino : x.Descricao;
-                return !string.IsNullOrWhiteSpace(destino) && Normalizar(destino) == Normalizar(circuito.Painel) && Normalizar(x.Painel) != Normalizar(circuito.Painel);
-            });
+            CircuitoInfo alim = dados.Circuitos.FirstOrDefault(x => !string.IsNullOrWhiteSpace(PainelAlimentado(x)) && Normalizar(PainelAlimentado(x)) == Normalizar(circuito.Painel) && Normalizar(x.Painel) != Normalizar(circuito.Painel));
             if (alim != null) total += Math.Max(0, alim.QuedaTensaoPct);
             return total;
         }
@@ -311,7 +307,7 @@ namespace EvviLin.Commands
             {
                 // The destination panel falls back to the circuit description when PainelDestino
                 // is empty. Feeders without an origin or destination are skipped.
-                string destino = !string.IsNullOrWhiteSpace(c.PainelDestino) ? c.PainelDestino : c.Descricao;
+                string destino = PainelAlimentado(c);
                 if (!string.IsNullOrWhiteSpace(c.Painel) && !string.IsNullOrWhiteSpace(destino))
                     frases.Add(c.Painel + " alimenta " + destino + " pelo circuito " + NumeroCircuitoExibicao(dados, c.Numero) + ", em " + NumUnidade(c.TensaoV, "V", 0) + ".");
             }

@@ -31,6 +31,14 @@ namespace EvviLin.Commands
                 .Normalize(System.Text.NormalizationForm.FormC);
         }
 
+        /// <summary>
+        /// The panel a feeder feeds: its destination panel, or its description when that is empty.
+        /// </summary>
+        private static string PainelAlimentado(CircuitoInfo c)
+        {
+            return !string.IsNullOrWhiteSpace(c.PainelDestino) ? c.PainelDestino : c.Descricao;
+        }
+
         private static string Formatar(double valor, int casas)
         {
             return valor.ToString("N" + casas.ToString(CultureInfo.InvariantCulture), CultureInfo.CurrentCulture);

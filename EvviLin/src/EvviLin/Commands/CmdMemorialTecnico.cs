@@ -636,7 +636,7 @@ namespace EvviLin.Commands
             // then Ib × V. The circuit's own PotenciaVa is used only when all of these are zero.
             if (dados != null && EhCircuitoAlimentador(circuito, dados))
             {
-                var painelAlimentado = dados.Paineis.FirstOrDefault(x => Normalizar(x.Nome) == Normalizar(!string.IsNullOrWhiteSpace(circuito.PainelDestino) ? circuito.PainelDestino : circuito.Descricao));
+                var painelAlimentado = dados.Paineis.FirstOrDefault(x => Normalizar(x.Nome) == Normalizar(PainelAlimentado(circuito)));
                 if (painelAlimentado != null && painelAlimentado.PotenciaDemandadaVa > 0)
                 {
                     return painelAlimentado.PotenciaDemandadaVa;
