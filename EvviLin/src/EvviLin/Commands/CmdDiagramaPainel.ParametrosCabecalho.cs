@@ -555,9 +555,8 @@ namespace EvviLin.Commands
                 if (TryParseDoubleLoose(c.Breaker, out value))
                     maxIn = Math.Max(maxIn, value);
             }
-            // When no breaker parses to a positive value, the current falls back to the TITLE_X_MM
-            // constant.
-            if (maxIn <= 0.0) maxIn = TITLE_X_MM;
+            // When no breaker parses to a positive value, the current falls back to 70 A.
+            if (maxIn <= 0.0) maxIn = 70.0;
             return maxIn;
         }
 
