@@ -404,8 +404,7 @@ public partial class CmdDiagramaPainel
 
     /// <summary>
     /// This finds the row in the upstream panel's schedule whose description contains this panel's
-    /// normalized name, and returns its conductor text. Matching is by substring, so a short name
-    /// can also match a longer panel's row. The first such row wins.
+    /// normalized name as a whole name, and returns its conductor text. The first such row wins.
     /// </summary>
     private static string ReadFeederCableSectionForCurrentPanel(Document doc, Element panel)
     {
@@ -473,7 +472,7 @@ public partial class CmdDiagramaPainel
             if (string.IsNullOrWhiteSpace(txtDesc))
                 continue;
 
-            if (!Normalize(txtDesc).Contains(panelName))
+            if (!ContainsWholeName(Normalize(txtDesc), panelName))
                 continue;
 
             string txtCabo = SafeString(upstreamPsv.GetCellText(SectionType.Body, r, colCabo));
