@@ -148,6 +148,18 @@ namespace EvviLin.Tests
         }
 
         [Fact]
+        public void SecaoDeCalculoFechaAntesDaConclusao()
+        {
+            Document doc = AbrirModelo();
+            string html = GerarHtml(doc, (DadosMemorial)Chamar("ColetarDados", doc), null);
+
+            // Com o memorial de cálculo ligado, toda seção aberta antes da conclusão já foi fechada.
+            string antes = html.Substring(0, html.IndexOf("<section id='sec-conclusao'"));
+            Assert.Contains("<section id='sec-calculo'", antes);
+            Assert.Equal(antes.Split(new[] { "<section" }, StringSplitOptions.None).Length, antes.Split(new[] { "</section>" }, StringSplitOptions.None).Length);
+        }
+
+        [Fact]
         public void LeitorDoSnapshotExigeCabecalhoECircuitosEDecodificaOsTextos()
         {
             Document doc = AbrirModelo();

@@ -206,7 +206,7 @@ namespace EvviLin.Commands
                 b.AppendLine("<li>O curto-circuito apresenta a capacidade de interrupção e os resultados oficiais gravados pelo Dimensionamento. Solicitações manuais de curva/modelo são distinguidas da curva e do modelo reais encontrados no catálogo.</li>");
                 b.AppendLine("<li>A seletividade e a cascata são declaradas somente quando os resultados e as tensões de tabela estiverem gravados. Tensão de tabela igual a zero significa que nenhuma combinação oficial compatível foi aplicada.</li>");
                 b.AppendLine("<li>Parâmetros manuais permanecem editáveis no Revit e são refletidos na próxima geração do memorial.</li>");
-                b.AppendLine("</ul>");
+                b.AppendLine("</ul></section>");
             }
 
             b.AppendLine("<section id='sec-conclusao' class='conclusion-section indexed-section major-section'><h2>4. Diagnóstico e conclusão técnica</h2>");
