@@ -358,5 +358,13 @@ namespace EvviLin.Tests
 
             Assert.Equal("4", Chamar("ReadFeederCableSectionForCurrentPanel", doc, El(doc, 22)));
         }
+
+        [Fact]
+        public void PotenciaEmVaForaDaColunaDePotenciaNaoEMultiplicadaPorMil()
+        {
+            Document doc = EletrodutoAutomaticoTests.Abrir(ModeloTabelaDoQgbt);
+
+            Assert.Equal("500 VA", Chamar("ReadCircuitPowerFromPanelSchedule", doc, El(doc, 20), "1"));
+        }
     }
 }

@@ -357,9 +357,8 @@ namespace EvviLin.Commands
                 if (!TryParseDoubleLoose(value, out double numeric) || numeric <= 0)
                     continue;
 
-                // Values under 1000 are taken as kVA and scaled up: 2.5 becomes "2500 VA". A cell
-                // holding 20 (for example a breaker rating) would become 20000 VA.
-                if (numeric < 1000)
+                // A value in kVA is scaled up: "2,5 kVA" becomes "2500 VA".
+                if (value.ToUpperInvariant().Contains("KVA"))
                     return FormatNumber(numeric * 1000.0, 0, " VA");
 
                 return FormatNumber(numeric, 0, " VA");
