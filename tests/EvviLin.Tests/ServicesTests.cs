@@ -118,6 +118,16 @@ namespace EvviLin.Tests
         }
 
         [Fact]
+        public void CapacidadeDeConducao_MetodoA2TemTabelaPropria()
+        {
+            var cabo = new BelravelTipoCaboProjetoItem { Nome = "Cabo Cu PVC 70 °C - A2", Material = "Cu", Isolacao = "PVC", TemperaturaC = 70 };
+            // Copper PVC, 2 loaded conductors: 2.5 mm² carries 19.5 A in A1 but 18.5 A in A2, so 19 A needs 4 mm² in A2.
+            Assert.Equal(19.5, BelravelCapacidadeConducaoService.ObterCapacidadeA("A1", 2, 2.5, cabo));
+            Assert.Equal(18.5, BelravelCapacidadeConducaoService.ObterCapacidadeA("A2", 2, 2.5, cabo));
+            Assert.Equal(4, BelravelCapacidadeConducaoService.ObterMenorSecaoQueAtende("A2", 2, 19, cabo));
+        }
+
+        [Fact]
         public void CurtoCircuito_DaFonteAoQdcEAosCircuitos()
         {
             Document doc = AbrirModelo();
