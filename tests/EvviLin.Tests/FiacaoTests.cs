@@ -135,6 +135,38 @@ namespace EvviLin.Tests
         }
 
         [Fact]
+        public void LimpezaPorEspaco_SoApagaOsEletrodutosDosEspacosEscolhidos()
+        {
+            Document doc = Abrir();
+            var cmd = new CmdFiacao();
+            GraphBuildResult grafo = PrepararGrafo(cmd, doc);
+            Element tomada = doc.GetElement(new ElementId(70)), interruptor = doc.GetElement(new ElementId(74));
+            foreach (Element e in new[] { tomada, interruptor })
+                Assert.True((bool)Chamar(cmd, "GravarLevantamentoFiacaoTecnicaNoEletroduto", doc, grafo, e, null, "Teste"));
+
+            // Um espaço em volta do eletroduto 70 (y = 0 m) e outro em volta do 74 (y = -3 m).
+            var espacos = new List<Autodesk.Revit.DB.Mechanical.Space>();
+            using (var t = new Transaction(doc, "Espaços"))
+            {
+                t.Start();
+                SketchPlane plano = SketchPlane.Create(doc, Plane.CreateByNormalAndOrigin(XYZ.BasisZ, XYZ.Zero));
+                foreach (double[] r in new[] { new[] { -1.0, -1, 5, 1 }, new[] { -1.0, -4, 3, -2 } })
+                {
+                    XYZ[] p = { new XYZ(r[0], r[1], 0), new XYZ(r[2], r[1], 0), new XYZ(r[2], r[3], 0), new XYZ(r[0], r[3], 0) };
+                    var linhas = new CurveArray();
+                    for (int i = 0; i < 4; i++) linhas.Append(Line.CreateBound(p[i] / 0.3048, p[(i + 1) % 4] / 0.3048));
+                    doc.Create.NewSpaceBoundaryLines(plano, linhas, doc.ActiveView);
+                    espacos.Add(doc.Create.NewSpace((Level)doc.GetElement(new ElementId(1)), new UV((r[0] + r[2]) / 2 / 0.3048, (r[1] + r[3]) / 2 / 0.3048)));
+                }
+                t.Commit();
+            }
+
+            Chamar(cmd, "LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco", doc, doc.ActiveView, espacos.Take(1).ToList());
+            Assert.Empty((List<ConductorSummary>)Chamar(cmd, "BelravelV293LerSummariesDoStorage", tomada));
+            Assert.Single((List<ConductorSummary>)Chamar(cmd, "BelravelV293LerSummariesDoStorage", interruptor));
+        }
+
+        [Fact]
         public void CircuitoDeLinha12BNaTabelaDoQdc_FicaComAPropriaFase()
         {
             var cmd = new CmdFiacao();

@@ -211,7 +211,7 @@ namespace EvviLin.Commands
                 else if (info.Modo == FiacaoModoExecucao.AutomaticoEspaco)
                 {
                     swFase = Stopwatch.StartNew();
-                    LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco(doc, view);
+                    LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco(doc, view, spacesSelecionados);
                     swFase.Stop();
                     BelravelV272SomarTempo("04 - Limpeza de dados antigos", swFase.ElapsedMilliseconds, 0);
                 }

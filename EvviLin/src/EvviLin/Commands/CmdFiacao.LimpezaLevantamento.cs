@@ -283,10 +283,21 @@ namespace EvviLin.Commands
             catch { }
         }
 
-        private void LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco(Document doc, View view)
+        private void LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco(Document doc, View view, List<Autodesk.Revit.DB.Mechanical.Space> spaces)
         {
-            // The space-scoped cleanup currently uses exactly the same scope as the view cleanup.
-            try { LimparLevantamentoFiacaoBelravelDosEletrodutosDaVista(doc, view); } catch { }
+            try
+            {
+                if (doc == null || view == null || spaces == null) return;
+                // The same conduits the space mode writes: those ColetarEletrodutosDoEspaco finds in
+                // each chosen space.
+                List<Element> coleta = new List<Element>();
+                foreach (Autodesk.Revit.DB.Mechanical.Space space in spaces)
+                {
+                    try { coleta.AddRange(ColetarEletrodutosDoEspaco(doc, view, space)); } catch { }
+                }
+                LimparLevantamentoFiacaoBelravelDosElementos(doc, coleta, true);
+            }
+            catch { }
         }
 
         private bool BelravelV382TemResumoCableTrayParaLimpar(Element e)
