@@ -285,19 +285,9 @@ namespace EvviLin.Commands
 
         private void LimparLevantamentoFiacaoBelravelDosEletrodutosDoEspaco(Document doc, View view, List<Autodesk.Revit.DB.Mechanical.Space> spaces)
         {
-            try
-            {
-                if (doc == null || view == null || spaces == null) return;
-                // The same conduits the space mode writes: those ColetarEletrodutosDoEspaco finds in
-                // each chosen space.
-                List<Element> coleta = new List<Element>();
-                foreach (Autodesk.Revit.DB.Mechanical.Space space in spaces)
-                {
-                    try { coleta.AddRange(ColetarEletrodutosDoEspaco(doc, view, space)); } catch { }
-                }
-                LimparLevantamentoFiacaoBelravelDosElementos(doc, coleta, true);
-            }
-            catch { }
+            // The same conduits the space mode writes: those ColetarEletrodutosDoEspaco finds in
+            // each chosen space. It returns an empty list rather than throw.
+            try { LimparLevantamentoFiacaoBelravelDosElementos(doc, spaces.SelectMany(space => ColetarEletrodutosDoEspaco(doc, view, space)), true); } catch { }
         }
 
         private bool BelravelV382TemResumoCableTrayParaLimpar(Element e)
